@@ -1,0 +1,38 @@
+using UnityEngine;
+
+[ExecuteInEditMode]
+public class ReflectiveDepthCamera : MonoBehaviour
+{
+	public Camera CameraToReflect;
+	public float ReflectInPlaneAtYPos;
+
+	private Transform cameraMainTransform;
+
+	void Awake()
+	{
+		// Copied once on Awake; later changes to the reflected camera's projection are not
+		// followed.
+		this.GetComponent<Camera>().projectionMatrix = CameraToReflect.projectionMatrix;
+	}
+
+	void LateUpdate()
+	{
+		if (cameraMainTransform == null)
+		{
+			cameraMainTransform = CameraToReflect.transform;
+		}
+
+		Vector3 prefromMainCamPos = cameraMainTransform.position;
+		// Mirrors the height in the plane: with plane 0 and camera at 2, the reflection sits at
+		// -2.
+		this.transform.position = new Vector3(
+			prefromMainCamPos.x,
+			2 * ReflectInPlaneAtYPos - prefromMainCamPos.y,
+			prefromMainCamPos.z
+		);
+
+		this.transform.rotation = Quaternion.LookRotation(
+			Vector3.Reflect(cameraMainTransform.forward, Vector3.up)
+		);
+	}
+}

@@ -1,0 +1,23 @@
+using UnityEngine;
+
+public static class StoragePaths {
+	private static string cachedInternalStoragePath = null;
+	public static string GetInternalStoragePath_CallOnUIThread()
+	{
+		if (string.IsNullOrEmpty(cachedInternalStoragePath))
+		{
+			using(AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
+			{
+				using (AndroidJavaObject jo = jc.GetStatic<AndroidJavaObject>("currentActivity")) 
+				{ 
+					using (AndroidJavaClass niceClass = new AndroidJavaClass("com.ellevik.getstoragepaths.Storage"))
+					{
+						cachedInternalStoragePath = niceClass.CallStatic<string>("GetInternalStoragePath", jo);
+					}
+				}
+			}
+		}
+		
+		return cachedInternalStoragePath;
+	}
+}
