@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using LinqUtils;
 using UnityEngine;
+using CodeStage.AntiCheat.ObscuredTypes;
 
 /// <summary>
 /// Decides when a rewarded video may be offered and for how many coins, and pays the reward after

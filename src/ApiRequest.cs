@@ -40,7 +40,10 @@ public static class ApiRequest
         {BackendEnvironment.prod, "https://errors.example"}
     };
 
-    public static string EventLoggerUrlBase { get { return eventLoggerUrlBase[BackendEnvironment.prod]; } }
+    // Setting GAME_SERVER_URL (e.g. http://127.0.0.1:PORT/) points the API and the event logger at that server instead.
+    private static string ServerUrlSetting { get { var url = Environment.GetEnvironmentVariable("GAME_SERVER_URL"); return string.IsNullOrEmpty(url) ? null : url.TrimEnd('/'); } }
+
+    public static string EventLoggerUrlBase { get { return ServerUrlSetting ?? eventLoggerUrlBase[BackendEnvironment.prod]; } }
 
     public static bool MatchesAnyBackend(string absoluteUri)
     {
@@ -84,7 +87,7 @@ public static class ApiRequest
             clientVersion = BuildInfo.Current.Version,
             payload = sendData,
         };
-        string absoluteUrl = apiUrlBase[BackendEnvironment.prod] + url;
+        string absoluteUrl = (ServerUrlSetting ?? apiUrlBase[BackendEnvironment.prod]) + url;
         HttpWebRequest req = CertPinnedWebRequest.Create(CurrentBackendEnvironment, absoluteUrl);
         if (timeoutSeconds > 0)
         {

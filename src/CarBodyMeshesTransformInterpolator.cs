@@ -37,7 +37,7 @@ public class CarBodyMeshesTransformInterpolator : MonoBehaviour {
       // Interpolate at framerate for smooth physics at reduced time scales
       for (var i = 0; i < this.numInterpolators; ++i) {
         if (this.cars[i].IsNearVisually) {
-          this.interpolators[i].OnUpdate(interpolate: true);
+          this.interpolators[i].OnUpdate(interpolateFixedPositions: true);
         }
       }
     }

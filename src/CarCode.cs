@@ -130,7 +130,7 @@ public struct CarCode {
 			CarModel carModel = CarModels.FindByPrefabName(deserialized.v1.pf, false) ?? errorFallbackCarModel;
 			SerializedPaintStyleV1 paintStyle = deserialized.v1.ps;
 			return new CarCode(carModel, new CarPaintStyle(CarPaintStyleName.Unnamed, null, "Unnamed",
-				paintStyle.c, (float)paintStyle.se, (float)paintStyle.ss, (float)paintStyle.rs));
+				paintStyle.c, (float)paintStyle.se, (float)paintStyle.ss, (float)paintStyle.rs, 0));
 		} catch (Exception ex) {
 			Debug.LogException(ex);
 			// Fallback, so nothing is entirely broken in game (just a bit imperfect).

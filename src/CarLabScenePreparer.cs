@@ -28,7 +28,7 @@ public class CarLabScenePreparer : MonoBehaviour
         controller.Camera = Camera.main;
         CarToControl.CarController = controller;
 
-        CameraFollow.Init(initialAlpha: 0.5f);
+        CameraFollow.Init(playerExperienceLevelZeroToOne: 0.5f);
 
         // These are initialised after the car and controller exist, as they operate on the scene's
         // cars.

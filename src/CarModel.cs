@@ -1,4 +1,5 @@
 using UnityEngine;
+using CodeStage.AntiCheat.ObscuredTypes;
 
 public class CarModel {
 	public CarModel(string unlockableItemSkuOrNull, CarPrefabName prefabName, string displayName, string manufacturerName,

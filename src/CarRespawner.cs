@@ -214,7 +214,10 @@ public class CarRespawner : MonoBehaviour
     {
         None,
         Raising,
-        Lowering
+        Lowering,
+        // Other names callers use for None: the car is not respawning.
+        Idle = None,
+        FlyingPeacefully = None
     }
 
     public struct RespawnerState

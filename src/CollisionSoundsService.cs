@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using LinqUtils;
 using UnityEngine;
-using UnityUtils;
 
 public class CollisionSoundsService : MonoBehaviour
 {

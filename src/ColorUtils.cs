@@ -7,7 +7,22 @@ public static class ColorUtils
         @"^\#?([0-9a-f]{2})([0-9a-f]{2})([0-9a-f]{2})([0-9a-f]{2})?$",
         RegexOptions.IgnoreCase);
 
-    public static Color ColorWithAlpha(Color baseColor, float alpha)
+    /// <summary>
+    /// Like ColorUtility.TryParseHtmlString for "#RRGGBB" or "#RRGGBBAA" (the # is optional), but
+    /// without the Unity API, so it can run on any thread.
+    /// </summary>
+    public static bool TryParseHtmlStringAllowingBackgroundThread(this string hex, out Color color)
+    {
+        var match = parseHtmlString.Match(hex);
+        color = new Color(0, 0, 0, 1);
+        if (!match.Success)
+            return false;
+        color = new Color(ParseHex255AsFloat01(match.Groups[1].Value), ParseHex255AsFloat01(match.Groups[2].Value), ParseHex255AsFloat01(match.Groups[3].Value),
+            match.Groups[4].Success ? ParseHex255AsFloat01(match.Groups[4].Value) : 1f);
+        return true;
+    }
+
+    public static Color ColorWithAlpha(this Color baseColor, float alpha)
     {
         return new Color(baseColor.r, baseColor.g, baseColor.b, alpha);
     }

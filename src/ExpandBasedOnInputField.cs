@@ -39,7 +39,7 @@ public class ExpandBasedOnInputField : UIBehaviour
     void Update()
     {
         float currentHeight = this.selfLayoutElement.preferredHeight;
-        float newHeight = ExpTween.Next(currentHeight, this.targetPreferredHeight, Time.unscaledDeltaTime);
+        float newHeight = ExpTween.Next(currentHeight, this.targetPreferredHeight, Time.unscaledDeltaTime, 0.1f);
         // Changes of half a unit or less are skipped, which spares needless layout rebuilds once
         // the tween settles.
         if (Mathf.Abs(newHeight - currentHeight) > 0.5f)

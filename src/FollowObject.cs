@@ -147,11 +147,11 @@ public class FollowObject : MonoBehaviour
 		if (Time.timeScale == 0f || (replayRecorder != null && replayRecorder.IsScrubbingTimeline))
 		{
 			UpdateCameraPosition(Time.unscaledDeltaTime);
-			cameraInterpolator.OnUpdate(allowReinitialisationIfPositionIsTooFarFromTarget: false);
+			cameraInterpolator.OnUpdate(interpolateFixedPositions: false);
 		}
 		else
 		{
-			cameraInterpolator.OnUpdate(allowReinitialisationIfPositionIsTooFarFromTarget: true);
+			cameraInterpolator.OnUpdate(interpolateFixedPositions: true);
 		}
 	}
 
@@ -277,7 +277,7 @@ public class FollowObject : MonoBehaviour
 			{
 				currentVerticalOffsetToStayAboveTerrain = desiredVerticalOffset;
 			}
-			cameraInterpolator.OnUpdate(allowReinitialisationIfPositionIsTooFarFromTarget: false);
+			cameraInterpolator.OnUpdate(interpolateFixedPositions: false);
 			disableTweeningForNextUpdate = false;
 		}
 		else

@@ -15,7 +15,7 @@ public class FramesPerSec : MonoBehaviour
     void Start()
     {
         uiText = GetComponent<Text>();
-        uiTextUpdater = new UITextUpdater(uiText, initialStrCapacity: 50);
+        uiTextUpdater = new UITextUpdater(uiText, maxCapacity: 50);
         timeleft = updateInterval;
     }
 

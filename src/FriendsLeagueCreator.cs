@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Sync;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -284,7 +283,7 @@ public class FriendsLeagueCreator : MenuPaneBase
 	private void RecordAnalytics(bool reachedInviteControls, bool createdActiveLeague,
 		IDictionary<Invite.InviteDestination, int> invitesSentOrNull)
 	{
-		BackgroundWorker.Instance.ExecuteBackgroundTask(() => GameDb.Instance.LoadPlayerDriver(forceLoadLiveryOverride: false),
+		BackgroundWorker.Instance.ExecuteBackgroundTask(() => GameDb.Instance.LoadPlayerDriver(requireMultiplayerEnabled: false),
 			(playerDriver) =>
 			{
 				AnalyticsService.RecordExitedFriendsLeagueCreator(

@@ -110,7 +110,7 @@ public class FriendsLeagueInviteReceiver : MenuPaneBase
             SenderFlag.gameObject.SetActive(false);
         }
 
-        var trackInfos = CurrentInvite.InfoFromJson.leagueInfo.trackCodes.Select(trackCode => Tracks.Find(trackCode, allowThrowOrNull: false)).ToList();
+        var trackInfos = CurrentInvite.InfoFromJson.leagueInfo.trackCodes.Select(trackCode => Tracks.Find(trackCode, assertExists: false)).ToList();
         // A code with no known track hides accept and decline and shows the upgrade notice
         // instead.
         if (!trackInfos.Any(x => x == null)) // any == null means that the client couldn't find a matching track, which means the player is out of date
@@ -177,7 +177,7 @@ public class FriendsLeagueInviteReceiver : MenuPaneBase
             BackgroundWorker.Instance.ExecuteBackgroundTask(() => 
                 {
                     Invite.AcceptInvite(invite.InviteGuid);
-                    return GameDb.Instance.LoadPlayerDriver(forceLoadLiveryOverride: false);
+                    return GameDb.Instance.LoadPlayerDriver(requireMultiplayerEnabled: false);
                 },
                 (playerDriver) =>
                 {
@@ -230,7 +230,7 @@ public class FriendsLeagueInviteReceiver : MenuPaneBase
             BackgroundWorker.Instance.ExecuteBackgroundTask(() =>
                 {
                     Invite.RejectInvite(invite.InviteGuid);
-                    return GameDb.Instance.LoadPlayerDriver(forceLoadLiveryOverride: false);
+                    return GameDb.Instance.LoadPlayerDriver(requireMultiplayerEnabled: false);
                 },
                 (playerDriver) =>
                 {

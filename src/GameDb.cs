@@ -604,7 +604,7 @@ public class GameDb {
 			var npc = npcDriversWithoutResult[i];
 			// Each fake time is the previous one plus a positive random gap, so results stay
 			// strictly in order. The best lap is about 85% of the average plus a positive jitter.
-			var newResult = new RaceResult(raceInfo.RaceId, raceInfo.SequenceNumber, npc.DriverGuid, npc.CarCode, 0.85f * bestLapTimeForFakeResults + Math.Abs(NumericUtils.ThreadSafeRandomNormallyDistributed(bestLapTimeForFakeResults * 0.15f, 5)), raceFinishTimeForFakeResults + Math.Abs(NumericUtils.ThreadSafeRandomNormallyDistributed(0, 5)), false, null, null, null, null);
+			var newResult = new RaceResult(raceInfo.RaceId, raceInfo.SequenceNumber, npc.DriverGuid, npc.CarCode, 0.85f * bestLapTimeForFakeResults + Math.Abs(NumericUtils.ThreadSafeRandomNormallyDistributed(bestLapTimeForFakeResults * 0.15f, 5)), raceFinishTimeForFakeResults + Math.Abs(NumericUtils.ThreadSafeRandomNormallyDistributed(0, 5)), false, null, null, null, null, 1);
 			raceFinishTimeForFakeResults = newResult.TotalRaceTime;
 			InsertRaceResult(conn, LeagueType.Career, newResult, needsSync: false, conflictHandling: ConflictHandling.Ignore);
 			raceResultsOrdered.Add(newResult);
@@ -1166,7 +1166,7 @@ public class GameDb {
 				var gml = GetCurrentGlobalMultiplayerLeague(conn);
 				var currentCar = LoadPlayerCurrentCarCode();
 				// Rank is reported one-based. A player missing from the table is reported as 0.
-				AnalyticsService.RecordFinishedGlobalMultiplayerLeague(playerDriver.DriverGuid, gml.LeagueGuid, currentCar.Model, playerRank: 1 + playerLeagueRankZeroBased, wasPromoted: playerWasPromoted, wasRestart: false);
+				AnalyticsService.RecordFinishedGlobalMultiplayerLeague(playerDriver.DriverGuid, gml.LeagueGuid, currentCar.Model, playerRank: 1 + playerLeagueRankZeroBased, playerWasPromoted: playerWasPromoted, playerRestartedLevel: false);
 			}
 		}
 	}
@@ -1183,7 +1183,7 @@ public class GameDb {
 		var gml = GetCurrentGlobalMultiplayerLeague(conn);
 		if (gml != null) {
 			conn.Query("delete from league where league_guid=?").Bind(gml.LeagueGuid).ExecVoid();
-			AnalyticsService.RecordFinishedGlobalMultiplayerLeague(playerDriver.DriverGuid, gml.LeagueGuid, currentCar.Model, playerRank: 0, wasPromoted: false, wasRestart: true);
+			AnalyticsService.RecordFinishedGlobalMultiplayerLeague(playerDriver.DriverGuid, gml.LeagueGuid, currentCar.Model, playerRank: 0, playerWasPromoted: false, playerRestartedLevel: true);
 		}
 	}
 
@@ -1318,7 +1318,7 @@ public class GameDb {
 		for (int i = 0; i < unfinishedDrivers.Count; i++) {
 			var unfinDrv = unfinishedDrivers[i];
 			var previousDriverResult = raceResultsByDriver[unfinDrv.DriverGuid];
-			var newResult = new RaceResult(raceInfo.RaceId, raceInfo.SequenceNumber, unfinDrv.DriverGuid, previousDriverResult.RaceCarCode, 0.85f * bestLapTimeForFakeResults + Math.Abs(NumericUtils.ThreadSafeRandomNormallyDistributed(bestLapTimeForFakeResults * 0.15f, 5)), raceFinishTimeForFakeResults + Math.Abs(NumericUtils.ThreadSafeRandomNormallyDistributed(0, 5)), false, null, previousDriverResult.StartGridPos, null, null);
+			var newResult = new RaceResult(raceInfo.RaceId, raceInfo.SequenceNumber, unfinDrv.DriverGuid, previousDriverResult.RaceCarCode, 0.85f * bestLapTimeForFakeResults + Math.Abs(NumericUtils.ThreadSafeRandomNormallyDistributed(bestLapTimeForFakeResults * 0.15f, 5)), raceFinishTimeForFakeResults + Math.Abs(NumericUtils.ThreadSafeRandomNormallyDistributed(0, 5)), false, null, previousDriverResult.StartGridPos, null, null, 1);
 			raceFinishTimeForFakeResults = newResult.TotalRaceTime;
 			// Update mode overwrites the zero-time placeholder row instead of being ignored.
 			InsertRaceResult(conn, LeagueType.Global, newResult, needsSync: false, conflictHandling: ConflictHandling.Update);
@@ -1866,7 +1866,7 @@ public class GameDb {
 	}
 
 	RaceResult InsertRaceForfeitResult(/*!*/ SQLiteDBConnection conn, LeagueType leagueType, string/*!*/ leagueGuid, int raceId, int raceSequenceNumber, string/*!*/ driverGuid, CarCode carCode, float forfeitRecordTime, bool needsSync, ConflictHandling conflictHandling, TrackInfo/*!*/ track, int numLaps) {
-		var result = new RaceResult(raceId, raceSequenceNumber, driverGuid, carCode, 0, forfeitRecordTime, true, null, null, null, null);
+		var result = new RaceResult(raceId, raceSequenceNumber, driverGuid, carCode, 0, forfeitRecordTime, true, null, null, null, null, 1);
 		this.InsertRaceResult(conn, leagueType, result, needsSync, conflictHandling);
 		BackgroundWorker.Instance.ExecuteForegroundTaskAndForget(() => {
 			AnalyticsService.RecordForfeitedRace(leagueGuid, driverGuid, carCode, leagueType, track, numLaps);

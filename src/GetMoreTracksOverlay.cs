@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Analytics;
 using UnityEngine.UI;
-using UnityEngine.Utility;
 
 /// <summary>
 /// Modal overlay that connects to the store, lists track packs the user does not own, and handles

@@ -233,11 +233,11 @@ public static class GlobalMultiplayer
                 var driverInfo = leagueInfo.drivers[driver.DriverGuid];
                 leagueData.DriversExcludingPlayer.Add(new PcDriver(
                     driverGuid: driver.DriverGuid,
-                    countryCodeAlpha2: driverInfo.countryCode,
+                    nationality: driverInfo.countryCode,
                     displayName: driverInfo.displayName,
-                    firstSeenDateTimeTicks: null,
+                    globalMultiplayerLevel: null,
                     locCity: driverInfo.loc.city,
-                    locState: driverInfo.loc.region,
+                    locRegion: driverInfo.loc.region,
                     locCountry: driverInfo.loc.country,
                     locContinent: driverInfo.loc.continent));
 
@@ -321,6 +321,6 @@ public static class GlobalMultiplayer
                 leaderboardType = leaderboardType,
                 imageFormat = imageFormat.ToString()
             },
-            timeoutOverrideSeconds: 10);
+            timeoutSeconds: 10);
     }
 }

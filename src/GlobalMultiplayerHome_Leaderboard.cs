@@ -2,9 +2,8 @@ using System;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Analytics;
 using UnityEngine.UI;
-using GlobalMultiplayer;
+using static GlobalMultiplayer;
 
 /// <summary>
 /// Compact leaderboard: top ranks plus the player's row and the row just above it, with one

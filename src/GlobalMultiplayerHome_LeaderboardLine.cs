@@ -1,8 +1,7 @@
 using TMPro;
 using UnityEngine;
-using UnityEngine.Analytics;
 using UnityEngine.UI;
-using GlobalMultiplayer;
+using static GlobalMultiplayer;
 
 public class GlobalMultiplayerHome_LeaderboardLine : MonoBehaviour {
     public NationalityService NationalityService;

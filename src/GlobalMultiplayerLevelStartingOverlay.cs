@@ -1,6 +1,5 @@
 using System;
 using LinqUtils;
-using Pathfinding.Serialization.JsonFx;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -91,7 +90,7 @@ public class GlobalMultiplayerLevelStartingOverlay : MenuPaneBase
                 leagueSummaryOrNull = leagueSummaryOrNull,
                 leagueLevel = leagueExistsButHasNotYetStarted ? leagueSummaryOrNull.LevelNumber : (int?)null,
                 tracks = tracks,
-                tracksNewlyUnlocked = leagueExistsButHasNotYetStarted ? tracks.Where(t => GameDb.Instance.WasTrackRecentlyUnlockedForGlobalMultiplayer(t.UnlockableItemSkuOrNull, considerOnlyUnseen: true)).ToList() : null,
+                tracksNewlyUnlocked = leagueExistsButHasNotYetStarted ? tracks.Where(t => GameDb.Instance.WasTrackRecentlyUnlockedForGlobalMultiplayer(t.UnlockableItemSkuOrNull, alsoClearEntry: true)).ToList() : null,
                 driversInLeague = leagueExistsButHasNotYetStarted ? GameDb.Instance.GetDriversByLeague(leagueSummaryOrNull.LeagueGuid).OfType<PcDriver>().ToList() : null,
                 replayUrlsByReplayGuid = nextRaceToStart == null ? null : GlobalMultiplayer.GetReplayDownloadUrlsForGlobalMultiplayerRace(persistentDataPath, driver.DriverGuid, nextRaceToStart),
 
@@ -146,7 +145,7 @@ public class GlobalMultiplayerLevelStartingOverlay : MenuPaneBase
                 if (isActiveAndEnabled)
                 {
                     DataReadyContent.alpha = 0f;
-                    StartCoroutine(AnimationUtils.CrossfadeAlpha(DataReadyContent, 1f));
+                    StartCoroutine(AnimationUtils.CrossfadeAlpha(DataReadyContent, 1f, 1f));
                     ShowGetMoreTracksOverlayIfApplicable();
                 }
                 else

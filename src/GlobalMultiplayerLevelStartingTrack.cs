@@ -17,7 +17,7 @@ public class GlobalMultiplayerLevelStartingTrack : MonoBehaviour
     {
         var sceneInfo = track.SceneInfo;
 
-        TrackImage.sprite = TrackLogos.GetLogo(track);
+        TrackImage.sprite = TrackLogos.GetLogo(track, false);
         // Index is zero-based, so the first track shows "1".
         SequenceNumber.text = (sequenceNumber + 1).ToString();
         TrackNameLine1.text = sceneInfo.DisplayNameLine1 + (isNew ? NewTrackNameSuffix : string.Empty);

@@ -16,7 +16,7 @@ public static class JsonUtils
 		}
 	}
 
-	public static string Stringify(object obj)
+	public static string Stringify(this object obj)
 	{
 		lock (litJsonAccessLock)
 		{

@@ -34,9 +34,9 @@ public class MainMenuScenePreparer : MonoBehaviour
 
         // Now let's try creating the cars.
         var carFactory = new CarFactory(sceneSetup: sceneSetup,
-            progressWatcherFactory: null, inGameHud: null, carUpgradesApplicator: null,
-            raceStatsCollector: null, perRaceData: null, paintStyler: null, waypointsContainer: waypointsContainer, checkpointsContainer: checkpointsContainer,
-            driverIdCardManager: null, audioEffectPlayer: null, gravelEmitterPrefab: GravelEmitterPrefab, nationalityService: NationalityService);
+            playerCarJoystick: null, respawnButton: null, carDirectionArrowPrefab: null,
+            raceResultsDisplay: null, raceStartManager: null, nameBubblePrefab: null, waypointsContainer: waypointsContainer, checkpointsContainer: checkpointsContainer,
+            miniMap: null, replayRecorder: null, gravelEmitterPrefab: GravelEmitterPrefab, nationalityService: NationalityService);
         var carsContainer = new GameObject("Cars").transform;
         // One instance per selectable model, all in their default paint; only the chosen car is
         // repainted below.
@@ -111,15 +111,18 @@ public class MainMenuScenePreparer : MonoBehaviour
     {
         var driverInfo = CreateBlankDriverInfo(carCode);
         var carScript = carFactory.AddRaceCar(
-            gridPosition: null,
+            gridStartPos: null,
             driverInfo: driverInfo,
-            aiDifficulty: 0.0f,
-            brakingMultiplierToUse: 1.0f,
+            minNpcSkillInRace: 0.0f,
+            maxNpcSkillInRace: 1.0f,
             carCode: driverInfo.CarCode,
-            initialProgress: sceneSetup.WaypointsSpline.Length - 10,
-            initialWaypointIndex: 0,
-            pitstopNextLap: false,
-            carsContainer: carsContainer);
+            distanceOnSpline: sceneSetup.WaypointsSpline.Length - 10,
+            lateralDistance: 0,
+            allowLodSwitching: false,
+            addToContainer: carsContainer,
+            increasedDifficultyAdjustment: 0f,
+            raceStartManager: null,
+            playerRacesFinishedCount: 0);
 
         carScript.CarTypeConfig.EnableFakeSuspension = false;
         carScript.TransparencyManager.SetShaderMode(MeshTransparencyManager.ShaderMode.AlphaPlusHalf);

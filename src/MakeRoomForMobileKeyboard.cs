@@ -42,7 +42,7 @@ public class MakeRoomForMobileKeyboard : MonoBehaviour
             this.desiredVerticalOffset = 0f;
         }
 
-        this.currentVerticalOffset = ExpTween.Next(this.currentVerticalOffset, this.desiredVerticalOffset, Time.unscaledDeltaTime, intensity: 0.07f);
+        this.currentVerticalOffset = ExpTween.Next(this.currentVerticalOffset, this.desiredVerticalOffset, Time.unscaledDeltaTime, halfLifeTime: 0.07f);
 
         if (Mathf.Abs(itemToMove.anchoredPosition.y - this.currentVerticalOffset) > 0.5f)
         {

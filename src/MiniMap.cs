@@ -95,7 +95,7 @@ public class MiniMap : MonoBehaviour
             float diff = Mathf.Abs(lapProgress - currentPos);
             // A jump of more than 0.8, for example from 0.95 to 0.05 across the finish line, snaps
             // straight to the new value instead of sliding back across the map.
-            float newPos = (diff > 0.8f) /*lapped, or loop back to the start*/ ? lapProgress /* teleport */ : ExpTween.Next(currentPos, lapProgress, Time.unscaledDeltaTime, intensity: 0.3f);
+            float newPos = (diff > 0.8f) /*lapped, or loop back to the start*/ ? lapProgress /* teleport */ : ExpTween.Next(currentPos, lapProgress, Time.unscaledDeltaTime, halfLifeTime: 0.3f);
 
             var pos = new Vector3(newPos, y: 1f, z: 0f);
 

@@ -69,10 +69,10 @@ public class ShadowOptimisation : OptimisationBase
     {
         // Each lookup expects exactly one SceneSetup and one shadow source and renderer in the
         // scene. The constructor dereferences the source straight away.
-        coroutinesHost = FindObjectOfType<SceneSetup>();
-        shadowVolumeSource = FindObjectOfType<ShadowVolumeSource>();
-        shadowVolumeRenderer = FindObjectOfType<ShadowVolumeRenderer>();
-        shadowComponentToGOs = FindObjectsOfType<ShadowComponentToGO>();
+        coroutinesHost = Object.FindObjectOfType<SceneSetup>();
+        shadowVolumeSource = Object.FindObjectOfType<ShadowVolumeSource>();
+        shadowVolumeRenderer = Object.FindObjectOfType<ShadowVolumeRenderer>();
+        shadowComponentToGOs = Object.FindObjectsOfType<ShadowComponentToGO>();
         // The alpha captured here is the target when fading shadows back in. ShadowColor is later
         // written with an alpha that varies, so it cannot be re-read as the original.
         origShadowColor = shadowVolumeSource.ShadowColor;
@@ -166,7 +166,7 @@ public class TerrainPixelErrorOptimisation : OptimisationBase
 
     public TerrainPixelErrorOptimisation() : base("Terrain pixel error", 1, (int)QualityLevel.High, true)
     {
-        terrain = FindObjectOfType<SceneSetup>().Terrain;
+        terrain = Object.FindObjectOfType<SceneSetup>().Terrain;
         // This assignment presumably triggers OnQualityLevelChanged, which reads terrain. That is
         // why terrain is assigned on the line above.
         CurrentQualityLevel = (int)QualityLevel.Medium;
@@ -202,7 +202,7 @@ public class TerrainResolutionOptimisation : OptimisationBase
     /// </summary>
     public TerrainResolutionOptimisation() : base("Terrain resolution", 1, (int)QualityLevel.FullRes, CheckIfShouldAllowAutoOptimisation())
     {
-        renderTerrainViaRenderTexture = FindObjectOfType<RenderTerrainViaRenderTexture>();
+        renderTerrainViaRenderTexture = Object.FindObjectOfType<RenderTerrainViaRenderTexture>();
     }
 
     static bool CheckIfShouldAllowAutoOptimisation()
@@ -211,7 +211,7 @@ public class TerrainResolutionOptimisation : OptimisationBase
         {
             return false;
         }
-        if (!FindObjectOfType<RenderTerrainViaRenderTexture>().CheckIfIsApplicableToCurrentTerrain())
+        if (!Object.FindObjectOfType<RenderTerrainViaRenderTexture>().CheckIfIsApplicableToCurrentTerrain())
         {
             // Trees on the terrain don't render the same, for example. RenderTerrainViaRenderTexture
             // shouldn't be used, at least currently

@@ -1,4 +1,3 @@
-using Immutable;
 using LinqUtils;
 using TMPro;
 using UnityEngine;

@@ -200,7 +200,7 @@ public class Pane_GlobalMultiplayerHome : MenuPaneBase
                     }
                 }
             },
-            exitEvent: null);
+            discardResultWhen: null);
     }
 
     private static string TruncateIfTooLong(string str, int maxLength)
@@ -376,7 +376,7 @@ public class Pane_GlobalMultiplayerHome : MenuPaneBase
                         ui.Populate(
                             itemData, 
                             OnShowLeaderboardRequested,
-                            numberOfTopRacersToRenderInShortVersion: 3
+                            maxLinesExcludingPlayer: 3
                         );
                     });
 
@@ -395,7 +395,7 @@ public class Pane_GlobalMultiplayerHome : MenuPaneBase
                 // The container must carry a CanvasGroup for the fade-in.
                 CanvasGroup canvasGroup = LeaderboardContentsContainer.GetComponent<CanvasGroup>();
                 canvasGroup.alpha = 0f;
-                StartCoroutine(AnimationUtils.CrossfadeAlpha(canvasGroup, endAlpha: 1, durationInSeconds: 1f));
+                StartCoroutine(AnimationUtils.CrossfadeAlpha(canvasGroup, targetAlpha: 1, duration: 1f));
 
                 if (autoShowLeaderboard)
                 {
@@ -408,7 +408,7 @@ public class Pane_GlobalMultiplayerHome : MenuPaneBase
                     }
                 }
             },
-            exitEvent: ExitEvent);
+            discardResultWhen: ExitEvent);
     }
 
     /// <summary>
@@ -494,7 +494,7 @@ public class Pane_GlobalMultiplayerHome : MenuPaneBase
                 nextRaceToStartOrNull, 
                 null,
                 currentLeagueSummary,
-                CancelTargetPane: MenuManager.Panes.Pane_GlobalMultiplayerHome);
+                onBackReturnToPane: MenuManager.Panes.Pane_GlobalMultiplayerHome);
         }
         else
         {

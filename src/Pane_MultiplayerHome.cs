@@ -123,7 +123,7 @@ public class Pane_MultiplayerHome : MenuPaneBase
                 var friendsLeaguesSummary = GameDb.Instance.LoadAllFriendsLeaguesSummaries(LeaguesPerPage, out enableShowMoreButton);
                 
                 var friendsLeagueGuids = friendsLeaguesSummary.Select(x => x.LeagueGuid).ToArray();
-                var playerDriver = GameDb.Instance.LoadPlayerDriver(sortRaceResults: false);
+                var playerDriver = GameDb.Instance.LoadPlayerDriver(requireMultiplayerEnabled: false);
                 var playerRankInfos = GameDb.Instance.LoadAllPlayerRankInfos(friendsLeagueGuids, playerDriver.DriverGuid);
 
                 return new
@@ -158,7 +158,7 @@ public class Pane_MultiplayerHome : MenuPaneBase
                 var friendsLeaguesSummary = GameDb.Instance.LoadAllFriendsLeaguesSummaries(LeaguesPerPage, out enableShowMoreButton);
                 
                 var friendsLeagueGuids = friendsLeaguesSummary.Select(x => x.LeagueGuid).ToArray();
-                var playerDriver = GameDb.Instance.LoadPlayerDriver(sortRaceResults: false);
+                var playerDriver = GameDb.Instance.LoadPlayerDriver(requireMultiplayerEnabled: false);
                 var playerRankInfos = GameDb.Instance.LoadAllPlayerRankInfos(friendsLeagueGuids, playerDriver.DriverGuid);
 
                 return new
@@ -202,7 +202,7 @@ public class Pane_MultiplayerHome : MenuPaneBase
                 var friendsLeaguesSummary = GameDb.Instance.LoadAllFriendsLeaguesSummaries(LeaguesPerPage, bottomFriendsLeagueLastOpenedDateTicks, out enableShowMoreButton);
 
                 var friendsLeagueGuids = friendsLeaguesSummary.Select(x => x.LeagueGuid).ToArray();
-                var playerDriver = GameDb.Instance.LoadPlayerDriver(sortRaceResults: false);
+                var playerDriver = GameDb.Instance.LoadPlayerDriver(requireMultiplayerEnabled: false);
                 var playerRankInfos = GameDb.Instance.LoadAllPlayerRankInfos(friendsLeagueGuids, playerDriver.DriverGuid);
 
                 return new
@@ -243,7 +243,7 @@ public class Pane_MultiplayerHome : MenuPaneBase
         FriendsLeagueNoneYetLabel.SetActive(friendsLeaguesSummary.Count == 0);
 
         // Scrolls back to the top, where a scroll position of 1 is the start of the list.
-        StartCoroutine(AnimationUtils.AnimateScrollBarToPosition(this.FriendsLeagueScrollRect, 1, transitionDurationInSeconds: 0.5f));
+        StartCoroutine(AnimationUtils.AnimateScrollBarToPosition(this.FriendsLeagueScrollRect, 1, duration: 0.5f));
     }
 
     private void AppendFriendsLeagueListItems(
@@ -328,7 +328,7 @@ public class Pane_MultiplayerHome : MenuPaneBase
         BackgroundWorker.Instance.ExecuteBackgroundTask(
             () =>
             {
-                var playerDriver = GameDb.Instance.LoadPlayerDriver(sortRaceResults: false);
+                var playerDriver = GameDb.Instance.LoadPlayerDriver(requireMultiplayerEnabled: false);
                 return new
                 {
                     friendsLeagueSummary = GameDb.Instance.LoadAllFriendsLeaguesSummaries(leagueGuids),

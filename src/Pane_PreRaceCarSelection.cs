@@ -168,7 +168,7 @@ public class Pane_PreRaceCarSelection : MenuPaneBase
 			// Otherwise the offer stays null.
 			var playerDownloadedVideoAds = GameDb.Instance.HasStartedAtLeastOneRace();
 			var adAvailabilityType = AdOffers.AvailabilityType.NotSet;
-			var adOfferOrNull = playerDownloadedVideoAds ? AdOffers.TryGetVideoAdOffer_CallOnBackgroundThread(includeRewardedVideoOffers: true, includeSponsoredOffers: true, determinedAvailabilityMode: out adAvailabilityType) : null; 
+			var adOfferOrNull = playerDownloadedVideoAds ? AdOffers.TryGetVideoAdOffer_CallOnBackgroundThread(enforceMinRacesSinceLastAd: true, allowExtraRewardIfCloseToBuyingNextCar: true, availabilityType: out adAvailabilityType) : null; 
 			return new {
 				playerDriver = GameDb.Instance.LoadPlayerDriver(),
 				allModelPaintStates = GameDb.Instance.LoadCarModelPaintStates(),
@@ -343,14 +343,14 @@ public class Pane_PreRaceCarSelection : MenuPaneBase
 			var itemToHide = ItemsToHideWhenInPaintMode[i];
 			var canvasGroup = itemToHide.GetComponent< CanvasGroup >();
 			if(canvasGroup != null)
-				StartCoroutine(AnimationUtils.CrossfadeAlpha(canvasGroup, fromAlpha: 0f, durationSeconds: 0.3f, onComplete:() => itemToHide.gameObject.SetActive(false) ));
+				StartCoroutine(AnimationUtils.CrossfadeAlpha(canvasGroup, targetAlpha: 0f, duration: 0.3f, completedCallback:() => itemToHide.gameObject.SetActive(false) ));
 			else
 				itemToHide.gameObject.SetActive(false);
 		}
 
 		PaintPicker.Show(onHidePaintPickerFinished: () => {
 			//Read latest of coins balance from DB as this may have updated as player bought paints
-			BackgroundWorker.Instance.ExecuteBackgroundTask(() => GameDb.Instance.GetCoinsBalance(), OnCoinBalanceChanged, exitEvent: this.ExitEvent);
+			BackgroundWorker.Instance.ExecuteBackgroundTask(() => GameDb.Instance.GetCoinsBalance(), OnCoinBalanceChanged, discardResultWhen: this.ExitEvent);
 		});
 
 		HidePaintButton.gameObject.SetActive(true);
@@ -421,8 +421,8 @@ public class Pane_PreRaceCarSelection : MenuPaneBase
 	private void TransitionNextLockedCarPanelPosition(bool visible)
 	{
 		StartCoroutine(AnimationUtils.Tween01(
-			durationSeconds: 0.5f,
-			onTweenUpdate: (val) => {
+			duration: 0.5f,
+			frameCallback: (val) => {
 				// The offset runs from 0 to 2 when hiding and back from 2 to 0 when showing. It is
 				// added to the panel position in LateUpdate.
 				nextLockedCarPanelPositionOffset = 2f * (visible ? 1f - val : val);
@@ -661,7 +661,7 @@ public class Pane_PreRaceCarSelection : MenuPaneBase
 		BackgroundWorker.Instance.ExecuteBackgroundTask(() => {
 			// The DB checks the balance and spends the coins on the background thread. The result
 			// comes back on the foreground thread.
-			var transactionSucceeded = GameDb.Instance.TryMarkItemAsUnlockedViaSpendingCoinsIfCanAfford(sku, pricePaidSansVideo: purchasePrice, unlockReasonSansVideo: UnlockReasonForAnalytics.SpentCoins);
+			var transactionSucceeded = GameDb.Instance.TryMarkItemAsUnlockedViaSpendingCoinsIfCanAfford(sku, priceCoins: purchasePrice, reasonForAnalytics: UnlockReasonForAnalytics.SpentCoins);
 			return transactionSucceeded;
 		}, transactionSucceeded => {
 			if(transactionSucceeded)
@@ -727,7 +727,7 @@ public class Pane_PreRaceCarSelection : MenuPaneBase
 		var oldBalance = playerCoinBalanceForDisplayOnly;
 		// Counts the shown balance towards the new value over 2 s. UpdateSelection runs each step
 		// so affordability and the bubbles track the count.
-		StartCoroutine(AnimationUtils.Tween01(durationSeconds: 2.0f, onTweenUpdate: t => {
+		StartCoroutine(AnimationUtils.Tween01(duration: 2.0f, frameCallback: t => {
 			playerCoinBalanceForDisplayOnly = Mathf.RoundToInt(Mathf.Lerp(oldBalance, newBalance, t));
 			if(selectedCarIndex != null)
 				UpdateSelection(selectedCarIndex.Value);
@@ -804,7 +804,7 @@ public class Pane_PreRaceCarSelection : MenuPaneBase
 		// The one-frame exponential step towards the target, divided by the frame time, becomes
 		// the desired velocity. The actual velocity is then eased towards it, which replaces the
 		// ScrollRect's own momentum.
-		var newXDiffFromDesired = ExpTween.Next(origXDiffFromDesired, 0f, Time.unscaledDeltaTime, halfLifeSeconds: attractionHalfLife);
+		var newXDiffFromDesired = ExpTween.Next(origXDiffFromDesired, 0f, Time.unscaledDeltaTime, halfLifeTime: attractionHalfLife);
 		var newXForce = (newXDiffFromDesired - origXDiffFromDesired);
 
 		var newVelocityX = newXForce / Time.unscaledDeltaTime;

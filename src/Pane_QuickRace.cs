@@ -123,7 +123,7 @@ public class Pane_QuickRace : MenuPaneBase {
 
 			CarCode playerCarCode = GameDb.Instance.LoadPlayerCurrentCarCode();
 			var npcCarNames = PopulationDb.Instance.GetRandomNames(NationalityService, NumCarsInQuickRace);
-			PcDriver dbPlayerDriver = GameDb.Instance.LoadPlayerDriver(createNewIfNotPresent: false);
+			PcDriver dbPlayerDriver = GameDb.Instance.LoadPlayerDriver(requireMultiplayerEnabled: false);
 			int playerAllTimeRacesFinishedCount = GameDb.Instance.GetPlayerAllTimeRacesFinishedCount();
 
 			for (int i = 0; i < drivers.Length; i++) {
@@ -133,7 +133,7 @@ public class Pane_QuickRace : MenuPaneBase {
 					drivers[i] = new PcDriver(
 						driverGuid: (dbPlayerDriver == null ? null : dbPlayerDriver.DriverGuid),
 						nationality: (dbPlayerDriver == null ? null : dbPlayerDriver.Nationality),
-						fullName: "You");
+						displayName: "You");
 
 				} else {
 					// NPC cars
@@ -148,7 +148,7 @@ public class Pane_QuickRace : MenuPaneBase {
 						carCode: CarCode.CreateRandomCarCodeForNpcSkill(npcSkill),
 						firstName: personInfo.FirstName,
 						lastName: personInfo.LastName,
-						driverSkill: npcSkill);
+						skill: npcSkill);
 
 				}
 			}
@@ -160,7 +160,7 @@ public class Pane_QuickRace : MenuPaneBase {
 				RaceLeagueType = LeagueType.QuickRace,
 				NumLapsInRace = numLaps,
 				Track = Tracks.Find(chosenTrack, true),
-				Drivers = drivers.Select((driver, index) => new LevelLoader.DriverWithStartGridPos(startGridPos: index, driver: driver, carCode: driver is NpcDriver ? ((NpcDriver)driver).CarCode : playerCarCode)).ToArray(),
+				Drivers = drivers.Select((driver, index) => new LevelLoader.DriverWithStartGridPos(startGridPos: index, driver: driver, carCode: driver is NpcDriver ? ((NpcDriver)driver).CarCode : playerCarCode, preRecordedFinishTime: null)).ToArray(),
 				QuickRaceMaxPrize = DifficultyMaxPrizes[difficultyLevel],
 				QuickRaceDifficultyForAnalytics = DifficultyDisplayTexts[difficultyLevel],
 				PlayerAllTimeFinishedRacesCount = playerAllTimeRacesFinishedCount,

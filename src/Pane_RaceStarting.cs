@@ -132,7 +132,7 @@ public class Pane_RaceStarting : MenuPaneBase
                         .Select((driver, index) => new LevelLoader.DriverWithStartGridPos(
                             startGridPos: index,
                             driver: driver,
-                            carCode: (driver is NpcDriver) ? ((NpcDriver)driver).CarCode : playerCurrentCarCode, totalRaceTimeOrNull: null))
+                            carCode: (driver is NpcDriver) ? ((NpcDriver)driver).CarCode : playerCurrentCarCode, preRecordedFinishTime: null))
                         .ToArray();
 
             case LeagueType.Friends:
@@ -227,7 +227,7 @@ public class Pane_RaceStarting : MenuPaneBase
                 var driver = allCarsForRace[0];
                 allCarsForRace.RemoveAt(0);
 
-                driversAndPositions.Add(new LevelLoader.DriverWithStartGridPos(nextGridPos, driver.driver, driver.carCode, totalRaceTimeOrNull: null));
+                driversAndPositions.Add(new LevelLoader.DriverWithStartGridPos(nextGridPos, driver.driver, driver.carCode, preRecordedFinishTime: null));
             }
             ++nextGridPos;
         }

@@ -275,8 +275,8 @@ public class Pane_SinglePlayerLeagueTable : MenuPaneBase
             StartCoroutine(AnimationUtils.AnimateScrollBarToChildRect(
                 LeagueScrollRect, 
                 onShowAnimateScrollToContentItem,
-                segueTimeSeconds: 1.5f,
-                holdTimeSeconds: 0.5f));
+                duration: 1.5f,
+                delay: 0.5f));
         }
 
         if (hasJustCompletedSinglePlayerGame)
@@ -307,7 +307,7 @@ public class Pane_SinglePlayerLeagueTable : MenuPaneBase
             {
                 PreRaceCarSelectionPane.SelectCarThenStartRace(
                     nextCareerRace, nextCareerRaceLeagueInfo,
-                    customAi: null, returnTo: this);
+                    nextRaceGlobalMultiplayerLeagueSummaryOrNull: null, onBackReturnToPane: this);
             }
         }
     }
@@ -321,9 +321,9 @@ public class Pane_SinglePlayerLeagueTable : MenuPaneBase
         BackgroundWorker.Instance.ExecuteBackgroundTask(
             () =>
             {
-                PcDriver playerDriver = GameDb.Instance.LoadPlayerDriver(decryptNameInPlace: false);
+                PcDriver playerDriver = GameDb.Instance.LoadPlayerDriver(requireMultiplayerEnabled: false);
                 GameDb.CareerLeagueEndOfSeasonSummary endOfSeasonSummary
-                    = GameDb.Instance.ProcessCareerEndOfSeason(NationalityService, onlyNeededForDebugScreen: false);
+                    = GameDb.Instance.ProcessCareerEndOfSeason(NationalityService, isEarlyTermination: false);
                 return new { playerDriver, endOfSeasonSummary };
             },
             data =>
@@ -338,8 +338,8 @@ public class Pane_SinglePlayerLeagueTable : MenuPaneBase
     public void OnOptionsClicked()
     {
         // When we're in the middle of a season, let the player choose whether they quit league
-        CareerOptionsOverlay.Show(showQuitLeaguePanel: !isStartingNewSeason,
-                                  playerIsQuittingLeagueWithName: LeagueNameLabel.text);
+        CareerOptionsOverlay.Show(allowRestartSeason: !isStartingNewSeason,
+                                  leagueName: LeagueNameLabel.text);
     }
 
     /// <summary>
@@ -385,7 +385,7 @@ public class Pane_SinglePlayerLeagueTable : MenuPaneBase
         {
             // Transfer to the league they're joining next
             Pane_SinglePlayerLeaguesList.StorePromotionDemotionInfoForNextDisplay(playerPromotionDemotion.ExitingLeagueCode,
-                                                            movingUp: !playerIsBeingDemoted);
+                                                            isPromotion: !playerIsBeingDemoted);
             MenuManager.ShowPane(MenuManager.Panes.Pane_SinglePlayerLeaguesList);
             yield break;
         }

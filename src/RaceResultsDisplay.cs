@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.UI;
 using TMPro;
+using CodeStage.AntiCheat.ObscuredTypes;
 
 public class RaceResultsDisplay : MonoBehaviour
 {

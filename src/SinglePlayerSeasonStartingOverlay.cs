@@ -98,7 +98,7 @@ public class SinglePlayerSeasonStartingOverlay : MenuPaneBase
 				TrackSceneInfo sceneInfo = data.unlockableTrack.SceneInfo;
 				NewTrackAdTrackNameLine1.text = sceneInfo.DisplayNameLine1;
 				NewTrackAdTrackNameLine2.text = sceneInfo.DisplayNameLine2;
-				NewTrackAdTrackImage.sprite = TrackLogos.GetLogo(data.unlockableTrack);
+				NewTrackAdTrackImage.sprite = TrackLogos.GetLogo(data.unlockableTrack, false);
 				NewTrackAdMirrorModeSticker.SetActive(data.unlockableTrack.IsMirrorMode);
 			}
 		});

@@ -25,7 +25,7 @@ public class SinglePlayerSeasonStartingRaceEntry : MonoBehaviour
 	public void Populate(int sequenceNumber, Race raceInfo)
 	{
 		TrackSceneInfo sceneInfo = raceInfo.Track.SceneInfo;
-		TrackImage.sprite = TrackLogos.GetLogo(raceInfo.Track);
+		TrackImage.sprite = TrackLogos.GetLogo(raceInfo.Track, false);
 		// Index is zero-based, so the first race shows as 1.
 		SequenceNumber.text = (sequenceNumber + 1).ToString();
 		TrackNameLine1.text = sceneInfo.DisplayNameLine1;

@@ -1,4 +1,3 @@
-using Immutable;
 using System.Collections.Generic;
 using LinqUtils;
 using UnityEngine;

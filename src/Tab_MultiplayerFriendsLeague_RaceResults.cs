@@ -1,4 +1,3 @@
-using Immutable;
 using System.Collections;
 using System.Collections.Generic;
 using LinqUtils;

@@ -108,10 +108,10 @@ public class TiltFollowObject : MonoBehaviour {
     // time and snapped without interpolation.
     if (Time.timeScale == 0.0f) {
       UpdateCameraPosition(Time.unscaledDeltaTime);
-      this.cameraInterpolator.OnUpdate(interpolate: false);
+      this.cameraInterpolator.OnUpdate(interpolateFixedPositions: false);
     } else {
       // It's important for the camera positioning to interpolate on display frames
-      this.cameraInterpolator.OnUpdate(interpolate: true);
+      this.cameraInterpolator.OnUpdate(interpolateFixedPositions: true);
     }
 
     // Runs after interpolation has written the transform each frame, so the tilt rotation is
@@ -240,7 +240,7 @@ public class TiltFollowObject : MonoBehaviour {
 
       // The respawn tween ends once no respawn phase is active, then hands over to a 0.3 second
       // slow tween from where the camera is.
-      if ((this.targetCar.CarRespawner == null || this.targetCar.CarRespawner.CurrentRespawnPhase == CarRespawn.RespawnPhase.None)) {
+      if ((this.targetCar.CarRespawner == null || this.targetCar.CarRespawner.CurrentRespawnPhase == CarRespawner.RespawnPhase.None)) {
         this.slowTweeningStartPos = this.cameraInterpolator.position;
         this.slowTweeningStartRot = this.cameraInterpolator.rotation;
         this.slowTweeningTimeLeft = this.slowTweeningTotalTime = 0.3f;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using LinqUtils;
 using UnityEngine;
+using CodeStage.AntiCheat.ObscuredTypes;
 
 /// <summary>
 /// Static catalogue of scenes and tracks. Initialisers run in textual order: Scenes must be filled

@@ -117,7 +117,7 @@ public static class TransformExtensions {
   /// <summary>
   /// Retrieves the bounding rectangle for a given rect transform from a given camera.
   /// </summary>
-  public static void GetRectTransformScreenBounds(RectTransform rectTransform, Camera camera,
+  public static void GetRectTransformScreenBounds(this RectTransform rectTransform, Camera camera,
       out Vector2 min, out Vector2 max) {
     rectTransform.GetWorldCorners(bufferForGetRectTransformScreenBounds);
     // The first corner seeds min and max, so the zero start never leaks into the result.

@@ -22,7 +22,7 @@ public class UITextUpdater {
     // Capacity equals max capacity so the builder never swaps its buffer, which would leave
     // mutableString pointing at stale memory.
     StringBuilder = new StringBuilder(maxCapacity, maxCapacity);
-    mutableString = (string)MutableStringField.GetValue(StringBuilder);
+    mutableString = (string)MutableStringField?.GetValue(StringBuilder);
     // Starting at full capacity makes the first EndMutation pad the whole buffer with nulls.
     previousLength = StringBuilder.Capacity;
   }
@@ -60,14 +60,14 @@ public class UITextUpdater {
     // stringbuilder's underlying string will force it to update.
     if(uiText != null) {
       uiText.text = string.Empty;
-      uiText.text = mutableString;
+      uiText.text = mutableString ?? StringBuilder.ToString();
       // The text reference is unchanged between updates, so the generator cache must be
       // invalidated to pick up new characters.
       uiText.cachedTextGenerator.Invalidate();
     }
     if(tmproText != null) {
       tmproText.text = string.Empty;
-      tmproText.text = mutableString;
+      tmproText.text = mutableString ?? StringBuilder.ToString();
     }
   }
 }

@@ -1,0 +1,74 @@
+// The prefabs the code loads by name (each car by its CarPrefabName, MenuMusicPrefab), and the ones scenes hold in
+// inspector fields (joystick, direction arrow, name bubble, car features), kept as assets under host names.
+using System;
+using UnityEngine;
+
+public static class Prefabs
+{
+	public const string Joystick = "host/Joystick", CarDirectionArrow = "host/CarDirectionArrow", NameBubble = "host/NameBubble",
+		CarFeatures = "host/CarFeatures", CollisionSoundsService = "host/CollisionSoundsService";
+
+	public static void Register()
+	{
+		foreach (CarPrefabName car in Enum.GetValues(typeof(CarPrefabName)))
+			Reg(car.ToString(), () => Car(car.ToString()));
+		Reg("MenuMusicPrefab", () => SceneKit.Add<MenuMusic>("MenuMusic").gameObject);
+		Reg(Joystick, () => SceneKit.Add<MovableJoystick>("Joystick").gameObject);
+		Reg(CarDirectionArrow, () => SceneKit.Add<CarDirectionArrow>("CarDirectionArrow").gameObject);
+		Reg(NameBubble, () => SceneKit.Add<NameBubble>("NameBubble").gameObject);
+		Reg(CarFeatures, CarFeaturesTree);
+		Reg(CollisionSoundsService, () => SceneKit.Add<CollisionSoundsService>("CollisionSoundsService").gameObject);
+	}
+
+	static void Reg(string name, Func<GameObject> build) => EngineHost.RegisterPrefab(name, () => SceneKit.Prefab(build));
+
+	/// <summary>A car as CarScript, CarTypeConfig and CarPainter expect it: a rigidbody with four wheel colliders,
+	/// a body mesh container holding a mesh in the paint material, and the probe and shadow children.</summary>
+	static GameObject Car(string name)
+	{
+		GameObject car = SceneKit.NewObject(name);
+		var config = car.AddComponent<CarTypeConfig>();
+		car.AddComponent<Rigidbody>().mass = 1200f;
+		var script = car.AddComponent<CarScript>();
+		script.CarFeaturesPrefab = Resources.Load<GameObject>(CarFeatures);
+		var painter = car.AddComponent<CarPainter>();
+		painter.MaterialToPaint = new Material((Shader)null) { name = "CarPaint" };
+		config.BodyMeshesContainer = SceneKit.NewObject("Body", car.transform).transform;
+		var body = SceneKit.Add<MeshRenderer>("BodyMesh", config.BodyMeshesContainer, typeof(MeshFilter));
+		body.sharedMaterial = painter.MaterialToPaint;
+		body.GetComponent<MeshFilter>().sharedMesh = new Mesh();
+		config.WheelFL = Wheel("WheelFL", car.transform, -0.8f, 1.3f);
+		config.WheelFR = Wheel("WheelFR", car.transform, 0.8f, 1.3f);
+		config.WheelBL = Wheel("WheelBL", car.transform, -0.8f, -1.3f);
+		config.WheelBR = Wheel("WheelBR", car.transform, 0.8f, -1.3f);
+		SceneKit.NewObject("VolumeShadow", car.transform);
+		SceneKit.NewObject("ProbeDirectlyAhead", car.transform).transform.localPosition = new Vector3(0f, 0.5f, 2.5f);
+		return car;
+	}
+
+	static WheelCollider Wheel(string name, Transform car, float x, float z)
+	{
+		var wheel = SceneKit.Add<WheelCollider>(name, car);
+		wheel.transform.localPosition = new Vector3(x, 0.35f, z);
+		var mesh = SceneKit.Add<MeshFilter>("WheelMesh", wheel.transform, typeof(MeshRenderer));
+		mesh.sharedMesh = new Mesh();
+		return wheel;
+	}
+
+	/// <summary>What CarScript copies onto each car: its audio sources (tyres, engine, collisions) and the smoke
+	/// emitter it puts on each wheel.</summary>
+	static GameObject CarFeaturesTree()
+	{
+		GameObject features = SceneKit.NewObject("CarFeatures");
+		Transform audio = SceneKit.NewObject("AudioSources", features.transform).transform;
+		foreach (string loop in new[] { "GravelScrape", "TyreSqueal", "TyresDrivingSlow", "TyresDrivingFast" })
+			SceneKit.Add<AudioSource>(loop, audio);
+		var engine = SceneKit.Add<EngineMixer>("Engine", audio);
+		engine.EngineLoops = new[] { SceneKit.Add<AudioSource>("EngineLow", engine.transform), SceneKit.Add<AudioSource>("EngineHigh", engine.transform) };
+		engine.RecordedRpms = new[] { 2500f, 6000f };
+		SceneKit.Add<CollisionSounds>("CollisionSounds", audio).CollisionSoundsServicePrefab =
+			Resources.Load<GameObject>(CollisionSoundsService).GetComponent<CollisionSoundsService>();
+		SceneKit.Add<ParticleSystem>("SmokeEmitter", features.transform);
+		return features;
+	}
+}

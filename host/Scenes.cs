@@ -1,0 +1,211 @@
+// The scenes the code loads by name, as their scene files would hold them: the scripts each scene starts from, the
+// objects they look up, and the few values they need. No art: the track is a loop of spline points on flat ground.
+using System;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.UI;
+
+public static class Scenes
+{
+	public static void Register()
+	{
+		EngineHost.RegisterScene(GameHost.FirstSceneName, Preloader);
+		EngineHost.RegisterScene(LevelLoader.LoadingSceneName, Loading);
+		EngineHost.RegisterScene(LevelLoader.MainMenuSceneName, MainMenu);
+		EngineHost.RegisterScene(LevelLoader.TutorialSceneName, () => Race(tutorial: true));
+		foreach (string scene in Tracks.AllTracks.Select(t => t.SceneInfo.SceneAssetName).Distinct())
+			EngineHost.RegisterScene(scene, () => Race(tutorial: false));
+	}
+
+	static void Preloader()
+	{
+		SceneKit.Begin();
+		Transform canvas = Canvas("Canvas");
+		var preloader = SceneKit.Add<PreloaderManager>("Preloader", canvas);
+		preloader.MinTimeBeforeTransitionToMenu = 2f;
+		preloader.ExitFadeOutDuration = 0.5f;
+		preloader.ProgressBarBackground = Rect("ProgressBarBackground", canvas, 600f);
+		preloader.ProgressBarProgress = Rect("ProgressBarProgress", preloader.ProgressBarBackground, 0f);
+		SceneKit.FillAll();
+		preloader.HeadphonesNoticeCanvasGroup.gameObject.SetActive(false);
+	}
+
+	static void Loading()
+	{
+		SceneKit.Begin();
+		Transform canvas = Canvas("Canvas");
+		var loader = SceneKit.Add<LevelLoader>("LevelLoader", canvas);
+		loader.MainMixer = new AudioMixer();
+		loader.TargetMixerSnapshot = new AudioMixerSnapshot();
+		loader.ProgressValue = Rect("ProgressValue", Rect("ProgressBar", canvas, 600f), 0f);
+		SceneKit.FillAll();
+	}
+
+	static void MainMenu()
+	{
+		SceneKit.Begin();
+		Track();
+		Transform worldCamera = CameraRig();
+		SceneKit.Shared<NationalityService>("NationalityService");
+		SceneKit.Shared<MonitorNearestCars>("MonitorNearestCars");
+		SceneKit.Shared<OptimisationManager>("OptimisationManager");
+		SceneKit.Shared<ReplayRecorder>("ReplayRecorder");
+		SceneKit.Add<MainMenuScenePreparer>("MainMenuScenePreparer");
+
+		Transform canvas = Canvas("MenuCanvas");
+		var uiCamera = SceneKit.Add<Camera>("UICamera");
+		var manager = SceneKit.Shared<MainMenuManager>("MainMenuManager");
+		manager.enabled = false;   // InitAndEnable enables it
+		manager.WorldCamera = worldCamera;
+		manager.UICamera = uiCamera.transform;
+		manager.UICanvas = canvas;
+		manager.MovingContainer = SceneKit.NewObject("MovingContainer", canvas).transform;
+		Transform panesContainer = SceneKit.NewObject("Panes", manager.MovingContainer).transform;
+		manager.OverlaysContainer = SceneKit.NewObject("Overlays", canvas).transform;
+		manager.ModalOverlaysShadow = SceneKit.Add<Image>("ModalOverlaysShadow", manager.OverlaysContainer);
+		manager.ModalOverlaysShadow.gameObject.SetActive(false);
+		SceneKit.Shared<CanvasElementActivationManager>("CanvasElementActivationManager", canvas);
+		SceneKit.Shared<NetworkProblemBar>("NetworkProblemBar", canvas);
+		SceneKit.Shared<SyncProgress>("SyncProgress", canvas);
+		SceneKit.Shared<NetworkUnavailableOverlay>("NetworkUnavailableOverlay", canvas);
+		SceneKit.Shared<IAPValidationPendingUI>("IAPValidationPendingUI", canvas);
+		SceneKit.Shared<DebugOverlayLauncher>("DebugOverlayLauncher", canvas);
+
+		// Every pane and overlay, one each, hidden until the menu manager shows it.
+		var panes = SceneKit.Shared<MenuPanes>("MenuPanes");
+		foreach (Type type in typeof(MenuPaneBase).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(MenuPaneBase)) && !t.IsAbstract))
+		{
+			bool isPane = type.Name.StartsWith("Pane_");
+			GameObject go = SceneKit.NewObject(type.Name, isPane ? panesContainer : manager.OverlaysContainer, ui: true);
+			go.SetActive(false);
+			var pane = (MenuPaneBase)SceneKit.Share(go.AddComponent(type));
+			FieldInfo slot = typeof(MenuPanes).GetField(type.Name);
+			if (slot != null)
+				slot.SetValue(panes, pane);
+		}
+		SceneKit.FillAll();
+		ManageAllContainers(canvas);
+	}
+
+	static void Race(bool tutorial)
+	{
+		SceneKit.Begin();
+		Track();
+		CameraRig();
+		SceneKit.Shared<NationalityService>("NationalityService");
+		SceneKit.Shared<MonitorNearestCars>("MonitorNearestCars");
+		SceneKit.Shared<OptimisationManager>("OptimisationManager");
+		SceneKit.Shared<NameBubblesManager>("NameBubblesManager");
+		SceneKit.Shared<WaypointsContainer>("WaypointsContainer");
+		SceneKit.Shared<CheckpointsContainer>("CheckpointsContainer");
+
+		Transform canvas = Canvas("RaceCanvas");
+		var uiCamera = SceneKit.Add<Camera>("UICamera");
+		SceneKit.Shared<CanvasElementActivationManager>("CanvasElementActivationManager", canvas);
+		SceneKit.Shared<RaceStartBleeper>("RaceStartBleeper", null, typeof(AudioSource));
+		SceneKit.Shared<RaceResultsDisplay>("RaceResultsDisplay", canvas);
+		SceneKit.Shared<RankAndLapReadouts>("RankAndLapReadouts", canvas);
+		SceneKit.Shared<MiniMap>("MiniMap", canvas);
+		SceneKit.Shared<RespawnButton>("RespawnButton", canvas);
+		SceneKit.Shared<PauseMenu>("PauseMenu", canvas).gameObject.SetActive(false);
+		SceneKit.Shared<RaceEndManager>("RaceEndManager", canvas);
+		SceneKit.Shared<ReplayRecorder>("ReplayRecorder");
+		var raceStart = SceneKit.Shared<RaceStartManager>("GridPreparer");
+		var grid = raceStart.gameObject.AddComponent<GridPreparer>();
+		SceneKit.Share(grid);
+		grid.UiCamera = uiCamera;
+		grid.ControllersContainer = SceneKit.NewObject("Controllers", canvas).transform;
+		grid.JoystickPrefab = Resources.Load<GameObject>(Prefabs.Joystick).GetComponent<MovableJoystick>();
+		grid.CarDirectionArrowPrefab = Resources.Load<GameObject>(Prefabs.CarDirectionArrow);
+		grid.NameBubblePrefab = Resources.Load<GameObject>(Prefabs.NameBubble);
+		grid.DevModeReplayCars = new DevModeReplayCar[0];
+		if (tutorial)
+			SceneKit.Shared<TutorialOrchestrator>("TutorialOrchestrator", canvas);
+		SceneKit.FillAll();
+		ManageAllContainers(canvas);
+	}
+
+	/// <summary>The track: SceneSetup with flat terrain, a closed waypoint loop, two racing lines beside it and
+	/// four checkpoints round it (the first on the start/finish line, where the loop starts).</summary>
+	static void Track()
+	{
+		var setup = SceneKit.Shared<SceneSetup>("SceneSetup");
+		var terrain = SceneKit.Add<Terrain>("Terrain", setup.transform, typeof(TerrainCollider));
+		terrain.terrainData = new TerrainData();
+		terrain.transform.position = new Vector3(-500f, 0f, -500f);
+		setup.Terrain = terrain;
+		setup.WaypointsSpline = Loop("Waypoints", setup.transform, 150f);
+		setup.RacingLineSplines = new[] { Loop("RacingLineInside", setup.transform, 146f), Loop("RacingLineOutside", setup.transform, 154f) };
+		setup.CheckpointsContainer = SceneKit.NewObject("Checkpoints", setup.transform).transform;
+		for (int i = 0; i < 4; i++)
+		{
+			float distance = setup.WaypointsSpline.Length * i / 4f;
+			var checkpoint = SceneKit.Add<SphereCollider>("Checkpoint" + i, setup.CheckpointsContainer);
+			checkpoint.transform.position = setup.WaypointsSpline.InterpolateByDistance(distance);
+			checkpoint.transform.rotation = Quaternion.LookRotation(setup.WaypointsSpline.GetTangentByDistance(distance));
+		}
+		SceneKit.Add<SkidRenderer>("SkidRenderer");
+		SceneKit.Shared<GhostedMaterialManager>("GhostedMaterialManager");
+		SceneKit.Shared<GameObjectToTagCache>("GameObjectToTagCache");
+		SceneKit.Shared<PausedUpdateHelper>("PausedUpdateHelper");
+		SceneKit.Shared<FrameRateWatcher>("FrameRateWatcher");
+		SceneKit.Shared<RenderTerrainViaRenderTexture>("RenderTerrainViaRenderTexture");
+	}
+
+	/// <summary>A closed spline through 24 points on a circle round the origin, anticlockwise seen from above.</summary>
+	static CurvySpline Loop(string name, Transform parent, float radius)
+	{
+		var spline = SceneKit.Add<CurvySpline>(name, parent);
+		spline.Closed = true;
+		for (int i = 0; i < 24; i++)
+		{
+			float angle = i * Mathf.PI * 2f / 24f;
+			SceneKit.Add<CurvySplineSegment>("CP" + i, spline.transform).transform.position = new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
+		}
+		spline.RefreshImmediately();
+		return spline;
+	}
+
+	/// <summary>The world camera with its camera behaviours (the switcher turns them on by mode).</summary>
+	static Transform CameraRig()
+	{
+		var camera = SceneKit.Add<Camera>("Main Camera", null, typeof(AudioListener), typeof(Skybox));
+		camera.tag = "MainCamera";
+		camera.transform.position = new Vector3(0f, 10f, -180f);
+		GameObject go = camera.gameObject;
+		SceneKit.Share(go.AddComponent<FollowObject>());
+		SceneKit.Share(go.AddComponent<TiltFollowObject>());
+		SceneKit.Share(go.AddComponent<MountedOnTarget>());
+		SceneKit.Share(go.AddComponent<OnTrackSpline>());
+		SceneKit.Share(go.AddComponent<DollyCam>());
+		SceneKit.Share(go.AddComponent<ScriptedCamera>());
+		SceneKit.Share(go.AddComponent<MirrorCamera>());
+		SceneKit.Share(go.AddComponent<FadeInFromBlack>());
+		SceneKit.Share(go.AddComponent<CameraSwitcher>());
+		return camera.transform;
+	}
+
+	static Transform Canvas(string name)
+	{
+		var canvas = SceneKit.Add<Canvas>(name, null, typeof(CanvasScaler));
+		return canvas.transform;
+	}
+
+	static RectTransform Rect(string name, Transform parent, float width)
+	{
+		var rect = (RectTransform)SceneKit.NewObject(name, parent, ui: true).transform;
+		rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width);
+		return rect;
+	}
+
+	/// <summary>The canvas element activation manager hides and shows elements within their containers: every
+	/// UI object with children is one.</summary>
+	static void ManageAllContainers(Transform canvas)
+	{
+		var manager = UnityEngine.Object.FindObjectOfType<CanvasElementActivationManager>();
+		manager.ContainersToManage = canvas.GetComponentsInChildren<Transform>(true)
+			.Where(t => t.childCount > 0).Select(t => t.gameObject).ToArray();
+	}
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Which wheels a car's engine drives (CarTypeConfig).
+/// </summary>
+public enum DriveType {
+	FrontWheelDrive,
+	AllWheelDrive
+}

@@ -1,0 +1,7 @@
+public static class GameManager
+{
+	/// <summary>
+	/// Multiplies every car sound volume; 1 leaves them unchanged.
+	/// </summary>
+	public static float GlobalCarAudioVolumeAdjustment = 1f;
+}

@@ -1,0 +1,7 @@
+public static class TimeFormatUtils
+{
+	public static float MillisecondsToSeconds(int milliseconds)
+	{
+		return milliseconds / 1000f;
+	}
+}

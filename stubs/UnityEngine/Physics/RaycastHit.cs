@@ -1,0 +1,9 @@
+// Stand-in for Unity's RaycastHit: where a ray or sweep struck.
+namespace UnityEngine
+{
+	public struct RaycastHit
+	{
+		public Vector3 point { get; set; }
+		public Vector3 normal { get; set; }
+	}
+}

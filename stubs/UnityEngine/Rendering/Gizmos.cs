@@ -1,0 +1,21 @@
+// Stand-in for Unity's Gizmos: editor-only drawing aids; the settings are kept and nothing is drawn.
+namespace UnityEngine
+{
+	public static class Gizmos
+	{
+		public static Color color { get; set; } = Color.white;
+		public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+
+		public static void DrawLine(Vector3 from, Vector3 to)
+		{
+		}
+
+		public static void DrawCube(Vector3 center, Vector3 size)
+		{
+		}
+
+		public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation)
+		{
+		}
+	}
+}
