@@ -14,8 +14,20 @@ public static class Prefabs
 			Reg(car.ToString(), () => Car(car.ToString()));
 		Reg("MenuMusicPrefab", () => SceneKit.Add<MenuMusic>("MenuMusic").gameObject);
 		Reg(Joystick, () => SceneKit.Add<MovableJoystick>("Joystick").gameObject);
-		Reg(CarDirectionArrow, () => SceneKit.Add<CarDirectionArrow>("CarDirectionArrow").gameObject);
-		Reg(NameBubble, () => SceneKit.Add<NameBubble>("NameBubble").gameObject);
+		Reg(CarDirectionArrow, () =>
+		{
+			var arrow = SceneKit.Add<CarDirectionArrow>("CarDirectionArrow");
+			arrow.ArrowTurntable = SceneKit.NewObject("Turntable", arrow.transform).transform;
+			arrow.ArrowMesh = Mesh("ArrowMesh", arrow.ArrowTurntable).transform;
+			return arrow.gameObject;
+		});
+		Reg(NameBubble, () =>
+		{
+			var bubble = SceneKit.Add<NameBubble>("NameBubble");
+			bubble.BubbleMeshRenderer = Mesh("Bubble", bubble.transform);
+			bubble.FlagImageRenderer = Mesh("Flag", bubble.transform);
+			return bubble.gameObject;
+		});
 		Reg(CarFeatures, CarFeaturesTree);
 		Reg(CollisionSoundsService, () => SceneKit.Add<CollisionSoundsService>("CollisionSoundsService").gameObject);
 	}
@@ -44,6 +56,15 @@ public static class Prefabs
 		SceneKit.NewObject("VolumeShadow", car.transform);
 		SceneKit.NewObject("ProbeDirectlyAhead", car.transform).transform.localPosition = new Vector3(0f, 0.5f, 2.5f);
 		return car;
+	}
+
+	/// <summary>A blank mesh drawn with a blank material.</summary>
+	public static MeshRenderer Mesh(string name, Transform parent)
+	{
+		var renderer = SceneKit.Add<MeshRenderer>(name, parent, typeof(MeshFilter));
+		renderer.GetComponent<MeshFilter>().sharedMesh = new Mesh();
+		renderer.sharedMaterial = new Material((Shader)null);
+		return renderer;
 	}
 
 	static WheelCollider Wheel(string name, Transform car, float x, float z)

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.Events;
@@ -12,10 +13,13 @@ public static class SceneKit
 	const int FillDepth = 3;
 	static readonly List<Component> sceneWide = new List<Component>();
 	static readonly List<Component> toFill = new List<Component>();
+	static readonly List<GameObject> roots = new List<GameObject>();
+	static bool inPrefab;   // a prefab holds no other script of the scene: those references are set at run time
 
 	/// <summary>Starts a scene (or prefab) build: no scene-wide scripts yet.</summary>
 	public static void Begin()
 	{
+		roots.Clear();
 		sceneWide.Clear();
 		toFill.Clear();
 	}
@@ -25,7 +29,10 @@ public static class SceneKit
 	{
 		var savedShared = sceneWide.ToArray();
 		var savedToFill = toFill.ToArray();
+		var savedRoots = roots.ToArray();
+		bool savedInPrefab = inPrefab;
 		Begin();
+		inPrefab = true;
 		try
 		{
 			GameObject prefab = build();
@@ -37,6 +44,8 @@ public static class SceneKit
 			Begin();
 			sceneWide.AddRange(savedShared);
 			toFill.AddRange(savedToFill);
+			roots.AddRange(savedRoots);
+			inPrefab = savedInPrefab;
 		}
 	}
 
@@ -74,6 +83,8 @@ public static class SceneKit
 		GameObject go = rect ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
 		if (parent != null)
 			go.transform.SetParent(parent, false);
+		else
+			roots.Add(go);
 		return go;
 	}
 
@@ -83,6 +94,15 @@ public static class SceneKit
 		for (int i = 0; i < toFill.Count; i++)
 			Fill(toFill[i], FillDepth);
 		toFill.Clear();
+	}
+
+	/// <summary>The canvas element activation manager hides and shows elements within their containers: every
+	/// object of the scene with children is one.</summary>
+	public static void ManageAllContainers()
+	{
+		var manager = (CanvasElementActivationManager)sceneWide.Find(c => c is CanvasElementActivationManager);
+		manager.ContainersToManage = roots.SelectMany(r => r.GetComponentsInChildren<Transform>(true))
+			.Where(t => t.childCount > 0).Select(t => t.gameObject).ToArray();
 	}
 
 	static bool IsUi(Type t) =>
@@ -131,7 +151,7 @@ public static class SceneKit
 			return null;
 		if (type == typeof(GameObject))
 			return NewObject(f.Name, owner).gameObject;
-		if (!typeof(Component).IsAssignableFrom(type))
+		if (!typeof(Component).IsAssignableFrom(type) || inPrefab && IsScript(type))
 			return null;   // art (Sprite, Material, AudioClip, ...): none
 		GameObject go = NewObject(f.Name, owner, IsUi(type));
 		Component made = go.AddComponent(type);

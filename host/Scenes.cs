@@ -46,13 +46,13 @@ public static class Scenes
 	static void MainMenu()
 	{
 		SceneKit.Begin();
+		SceneKit.Add<MainMenuScenePreparer>("MainMenuScenePreparer");   // first: its Start makes the cars
 		Track();
 		Transform worldCamera = CameraRig();
 		SceneKit.Shared<NationalityService>("NationalityService");
 		SceneKit.Shared<MonitorNearestCars>("MonitorNearestCars");
 		SceneKit.Shared<OptimisationManager>("OptimisationManager");
 		SceneKit.Shared<ReplayRecorder>("ReplayRecorder");
-		SceneKit.Add<MainMenuScenePreparer>("MainMenuScenePreparer");
 
 		Transform canvas = Canvas("MenuCanvas");
 		var uiCamera = SceneKit.Add<Camera>("UICamera");
@@ -86,12 +86,16 @@ public static class Scenes
 				slot.SetValue(panes, pane);
 		}
 		SceneKit.FillAll();
-		ManageAllContainers(canvas);
+		SceneKit.ManageAllContainers();
 	}
 
 	static void Race(bool tutorial)
 	{
 		SceneKit.Begin();
+		// The grid is built first (its Start makes the cars that the other scripts' Start look up), as the
+		// project's script execution order has it.
+		var raceStart = SceneKit.Shared<RaceStartManager>("GridPreparer");
+		var grid = SceneKit.Share(raceStart.gameObject.AddComponent<GridPreparer>());
 		Track();
 		CameraRig();
 		SceneKit.Shared<NationalityService>("NationalityService");
@@ -105,16 +109,18 @@ public static class Scenes
 		var uiCamera = SceneKit.Add<Camera>("UICamera");
 		SceneKit.Shared<CanvasElementActivationManager>("CanvasElementActivationManager", canvas);
 		SceneKit.Shared<RaceStartBleeper>("RaceStartBleeper", null, typeof(AudioSource));
-		SceneKit.Shared<RaceResultsDisplay>("RaceResultsDisplay", canvas);
+		var results = SceneKit.Shared<RaceResultsDisplay>("RaceResultsDisplay", canvas);
+		results.RowsContainer = SceneKit.NewObject("Rows", results.transform);
+		results.RowTemplate = SceneKit.Add<Image>("RowTemplate", results.RowsContainer.transform).gameObject;
+		foreach (string column in new[] { "Pos", "Name", "Time" })
+			SceneKit.Add<Text>(column, results.RowTemplate.transform);
+		results.WatchVideoAdContainer = SceneKit.Add<LayoutElement>("WatchVideoAd", results.transform, typeof(CanvasGroup)).gameObject;
 		SceneKit.Shared<RankAndLapReadouts>("RankAndLapReadouts", canvas);
-		SceneKit.Shared<MiniMap>("MiniMap", canvas);
+		SceneKit.Shared<MiniMap>("MiniMap", canvas).MarkerMaterial = BlankMaterial();
 		SceneKit.Shared<RespawnButton>("RespawnButton", canvas);
 		SceneKit.Shared<PauseMenu>("PauseMenu", canvas).gameObject.SetActive(false);
 		SceneKit.Shared<RaceEndManager>("RaceEndManager", canvas);
 		SceneKit.Shared<ReplayRecorder>("ReplayRecorder");
-		var raceStart = SceneKit.Shared<RaceStartManager>("GridPreparer");
-		var grid = raceStart.gameObject.AddComponent<GridPreparer>();
-		SceneKit.Share(grid);
 		grid.UiCamera = uiCamera;
 		grid.ControllersContainer = SceneKit.NewObject("Controllers", canvas).transform;
 		grid.JoystickPrefab = Resources.Load<GameObject>(Prefabs.Joystick).GetComponent<MovableJoystick>();
@@ -124,7 +130,7 @@ public static class Scenes
 		if (tutorial)
 			SceneKit.Shared<TutorialOrchestrator>("TutorialOrchestrator", canvas);
 		SceneKit.FillAll();
-		ManageAllContainers(canvas);
+		SceneKit.ManageAllContainers();
 	}
 
 	/// <summary>The track: SceneSetup with flat terrain, a closed waypoint loop, two racing lines beside it and
@@ -146,12 +152,13 @@ public static class Scenes
 			checkpoint.transform.position = setup.WaypointsSpline.InterpolateByDistance(distance);
 			checkpoint.transform.rotation = Quaternion.LookRotation(setup.WaypointsSpline.GetTangentByDistance(distance));
 		}
-		SceneKit.Add<SkidRenderer>("SkidRenderer");
+		SceneKit.Add<SkidRenderer>("SkidRenderer", null, typeof(MeshFilter), typeof(MeshRenderer));
 		SceneKit.Shared<GhostedMaterialManager>("GhostedMaterialManager");
 		SceneKit.Shared<GameObjectToTagCache>("GameObjectToTagCache");
 		SceneKit.Shared<PausedUpdateHelper>("PausedUpdateHelper");
-		SceneKit.Shared<FrameRateWatcher>("FrameRateWatcher");
 		SceneKit.Shared<RenderTerrainViaRenderTexture>("RenderTerrainViaRenderTexture");
+		SceneKit.Shared<ShadowVolumeSource>("ShadowVolumeSource");
+		SceneKit.Shared<ShadowVolumeRenderer>("ShadowVolumeRenderer");
 	}
 
 	/// <summary>A closed spline through 24 points on a circle round the origin, anticlockwise seen from above.</summary>
@@ -174,6 +181,7 @@ public static class Scenes
 		var camera = SceneKit.Add<Camera>("Main Camera", null, typeof(AudioListener), typeof(Skybox));
 		camera.tag = "MainCamera";
 		camera.transform.position = new Vector3(0f, 10f, -180f);
+		camera.GetComponent<Skybox>().material = BlankMaterial();
 		GameObject go = camera.gameObject;
 		SceneKit.Share(go.AddComponent<FollowObject>());
 		SceneKit.Share(go.AddComponent<TiltFollowObject>());
@@ -187,6 +195,8 @@ public static class Scenes
 		return camera.transform;
 	}
 
+	static Material BlankMaterial() => new Material((Shader)null);
+
 	static Transform Canvas(string name)
 	{
 		var canvas = SceneKit.Add<Canvas>(name, null, typeof(CanvasScaler));
@@ -198,14 +208,5 @@ public static class Scenes
 		var rect = (RectTransform)SceneKit.NewObject(name, parent, ui: true).transform;
 		rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width);
 		return rect;
-	}
-
-	/// <summary>The canvas element activation manager hides and shows elements within their containers: every
-	/// UI object with children is one.</summary>
-	static void ManageAllContainers(Transform canvas)
-	{
-		var manager = UnityEngine.Object.FindObjectOfType<CanvasElementActivationManager>();
-		manager.ContainersToManage = canvas.GetComponentsInChildren<Transform>(true)
-			.Where(t => t.childCount > 0).Select(t => t.gameObject).ToArray();
 	}
 }

@@ -20,7 +20,7 @@ public class PollForInvites : MonoBehaviour
     /// <summary>
     /// 4 to 16 letters, digits, hyphens or underscores, covering the whole string.
     /// </summary>
-    public static Regex validInviteShortCodeRegex = new Regex(@"\A[a-zA-Z0-9\-\_]{4,16}\Z");
+    public static Regex validInviteShortCodeRegex = new Regex(@"\A[a-zA-Z0-9\-_]{4,16}\Z");
 
     const float MinSecondsBetweenPolls = 10f;
     public UnityEvent ReceivedNewInvites;

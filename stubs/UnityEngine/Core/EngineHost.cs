@@ -120,15 +120,20 @@ namespace UnityEngine
 			ProcessDestroyQueue();
 		}
 
+		/// <summary>Until none is left: scripts added by a Start get theirs before the next FixedUpdate/Update too.</summary>
 		static void RunStarts()
 		{
-			foreach (Behaviour b in live.ToArray())
+			for (bool again = true; again; )
 			{
-				if (b.started || !b.enabledState)
-					continue;
-				b.started = true;
-				if (Messages.Send(b, "Start") is IEnumerator routine && b is MonoBehaviour m && m.gameObject.activeInHierarchy)
-					m.StartCoroutine(routine);
+				again = false;
+				foreach (Behaviour b in live.ToArray())
+				{
+					if (b.started || !b.enabledState)
+						continue;
+					b.started = again = true;
+					if (Messages.Send(b, "Start") is IEnumerator routine && b is MonoBehaviour m && m.gameObject.activeInHierarchy)
+						m.StartCoroutine(routine);
+				}
 			}
 		}
 

@@ -71,7 +71,14 @@ namespace UnityEngine
 			return found.ToArray();
 		}
 
-		public static Object[] FindObjectsOfType(Type type) => new List<Object>(EngineHost.FindLive(type)).ToArray();
+		/// <summary>The array's element type is the type asked for, so callers may cast it to that type's array.</summary>
+		public static Object[] FindObjectsOfType(Type type)
+		{
+			var found = new List<Object>(EngineHost.FindLive(type));
+			var array = (Object[])Array.CreateInstance(type, found.Count);
+			found.CopyTo(array);
+			return array;
+		}
 
 		/// <summary>Copies a GameObject (or a component's GameObject) with its children and components; references inside
 		/// the copied tree point at the copies. Awake/OnEnable of the copies run once the whole tree exists.</summary>

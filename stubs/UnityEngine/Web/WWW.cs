@@ -77,9 +77,10 @@ namespace UnityEngine
 		{
 			try
 			{
-				if (url.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+				// A file:// URL, or a plain local path (the desktop streamingAssetsPath has no scheme).
+				if (url.StartsWith("file://", StringComparison.OrdinalIgnoreCase) || Path.IsPathRooted(url))
 				{
-					string path = new Uri(url).LocalPath;
+					string path = Path.IsPathRooted(url) ? url : new Uri(url).LocalPath;
 					if (!File.Exists(path))
 					{
 						failure = "Couldn't open file " + path;

@@ -1,0 +1,249 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+public class FriendsLeagueServerTests
+{
+	[Fact]
+	public void AFriendsLeagueIsCreatedChattedInRacedAndItsStandingsComeBackFromTheServer()
+	{
+		string internalStorage = StartWithoutDatabase();
+		using (var server = GameServerHost.Start())
+		{
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
+			try
+			{
+				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Test Racer", "GB"));
+				string leagueGuid = CreateLeague("Test League");
+				var races = RunOnBackgroundThread(() => GameDb.Instance.GetRacesByLeague(leagueGuid));
+				Assert.Equal(new[] { 1, 2 }, races.Select(r => r.SequenceNumber).OrderBy(n => n).ToArray());
+
+				// The chat tab posts a message, then fetches what is new.
+				int fetched = RunOnBackgroundThread(() =>
+				{
+					Chat.PostMessage(leagueGuid, "Good luck everyone");
+					return Chat.FetchNewerMessages(leagueGuid);
+				});
+				Assert.Equal(1, fetched);
+				var messages = RunOnBackgroundThread(() =>
+				{
+					bool hasMore;
+					return GameDb.Instance.ChatGetMostRecentMessages(leagueGuid, 10, out hasMore);
+				});
+				var message = Assert.Single(messages);
+				Assert.Equal("Good luck everyone", message.messageText);
+				Assert.Equal(1, message.sequenceNumber);
+				Assert.Equal(0, RunOnBackgroundThread(() => Chat.FetchNewerMessages(leagueGuid)));
+
+				byte[] replayBytes = Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray();
+				string replayGuid = FinishRace(internalStorage, leagueGuid, 1, 130.25f, replayBytes);
+				string playerGuid = RunOnBackgroundThread(() => GameDb.Instance.GetOrCreatePlayerDriverGuid());
+
+				// The league table pane syncs: results out, then standings in.
+				var afterSync = RunOnBackgroundThread(() =>
+				{
+					Assert.Single(GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Friends));
+					Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
+					var stillNeedingSync = GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Friends).Count;
+					Sync.InboundFriendsLeagueStandings(LeagueType.Friends, leagueGuid);
+					return new
+					{
+						stillNeedingSync,
+						results = GameDb.Instance.GetRaceResultsFullInfo(leagueGuid, 1),
+						lastActivity = GameDb.Instance.GetFriendsLeagueLastActivityInfo(leagueGuid),
+						summary = GameDb.Instance.LoadFriendsLeagueSummary(leagueGuid),
+						downloadUrls = Sync.GetReplayDownloadUrls(new[] { replayGuid }),
+					};
+				});
+				Assert.Equal(0, afterSync.stillNeedingSync);
+				var playerResult = afterSync.results.Single(r => r.Driver.DriverGuid == playerGuid).RaceResult;
+				Assert.NotNull(playerResult);
+				Assert.Equal(130.25f, playerResult.TotalRaceTime);
+				Assert.Equal(41.5f, playerResult.BestLapTime);
+				Assert.Equal(replayGuid, playerResult.ReplayGuid);
+				// The only finisher of the race wins it.
+				Assert.Equal(10, playerResult.PointsAwarded);
+				Assert.True(afterSync.lastActivity.number > 0);
+				// The standings also tell how far the league's chat has got.
+				Assert.Equal(1, afterSync.summary.ServerMaxChatMessageSeqNum);
+				Assert.Equal(1, afterSync.summary.PlayerNumRacesCompleted);
+
+				// The uploaded replay can be downloaded from the URL the server hands out.
+				var url = Assert.Single(afterSync.downloadUrls);
+				Assert.Equal(replayGuid, url.replayGuid);
+				using (var http = new HttpClient())
+				{
+					Assert.Equal(replayBytes, http.GetByteArrayAsync(url.downloadUrl).Result);
+				}
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+			}
+		}
+	}
+
+	[Fact]
+	public void AFriendJoinsThroughAnInviteCodeAndTheFasterDriverWinsTheRace()
+	{
+		string internalStorage = StartWithoutDatabase();
+		string gameDb = Path.Combine(internalStorage, "game.db");
+		using (var server = GameServerHost.Start())
+		{
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
+			try
+			{
+				// The creator's device: a league, and an invite code to share.
+				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Ann", "GB"));
+				string leagueGuid = CreateLeague("Ann's League");
+				var invite = RunOnBackgroundThread(() => ApiRequest.MakeApiRequest<CreateInviteRequest, CreateInviteResponse>(ApiRequestMethod.POST, "/multiplayer/invites/create",
+					new CreateInviteRequest { leagueGuid = leagueGuid, destination = Invite.InviteDestination.SMS.ToString() }));
+				// A code that deep links carry: 4 to 16 letters, digits, hyphens or underscores.
+				Assert.Matches(@"\A[a-zA-Z0-9\-_]{4,16}\Z", invite.inviteShortCode);
+				File.Move(gameDb, gameDb + ".ann");
+
+				// The friend's device: a name already taken is refused, then the code arrives by link
+				// and the invite poll resolves it.
+				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.NameAlreadyTaken, RegisterPlayer("ann", "FR"));
+				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Ben", "FR"));
+				var received = RunOnBackgroundThread(() =>
+				{
+					GameDb.Instance.InviteStoreReceivedShortCode(invite.inviteShortCode);
+					int receivedCount;
+					Sync.InboundInvites(GameDb.Instance.InviteGetMaxReceivedSequenceNumber(), GameDb.Instance.InviteGetUnfetchedShortCodes(20).ToArray(), out receivedCount);
+					return new { receivedCount, invites = GameDb.Instance.InviteGetMostRecentReceived(50) };
+				});
+				Assert.Equal(1, received.receivedCount);
+				var receivedInvite = Assert.Single(received.invites);
+				Assert.Equal("Ann's League", receivedInvite.InfoFromJson.leagueInfo.leagueName);
+				Assert.Equal("Ann", receivedInvite.InfoFromJson.inviterOrNull.displayName);
+
+				// Accepting joins the league; the friend then races first, and faster.
+				RunOnBackgroundThread(() => { Invite.AcceptInvite(receivedInvite.InviteGuid); return 0; });
+				Assert.Equal(2, RunOnBackgroundThread(() => GameDb.Instance.GetRacesByLeague(leagueGuid)).Count);
+				Assert.Empty(RunOnBackgroundThread(() => GameDb.Instance.InviteGetMostRecentReceived(50)));
+				FinishRace(internalStorage, leagueGuid, 1, 120f, new byte[] { 1, 2, 3 });
+				RunOnBackgroundThread(() =>
+				{
+					Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
+					Sync.InboundMultipleFriendsLeagueStandings(LeagueType.Friends, new[] { leagueGuid });
+					return 0;
+				});
+				File.Move(gameDb, gameDb + ".ben");
+				File.Move(gameDb + ".ann", gameDb);
+
+				// Back on the creator's device: race, sync, and read both drivers' results.
+				FinishRace(internalStorage, leagueGuid, 1, 130.25f, new byte[] { 4, 5, 6 });
+				var table = RunOnBackgroundThread(() =>
+				{
+					Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
+					Sync.InboundFriendsLeagueStandings(LeagueType.Friends, leagueGuid);
+					return GameDb.Instance.GetRaceResultsFullInfo(leagueGuid, 1);
+				});
+				var ben = table.Single(r => r.Driver.FullNameFormatted == "Ben");
+				var ann = table.Single(r => r.Driver.FullNameFormatted == "Ann");
+				Assert.Equal("FR", ben.Driver.Nationality);
+				Assert.Equal(120f, ben.RaceResult.TotalRaceTime);
+				Assert.Equal(10, ben.RaceResult.PointsAwarded);
+				Assert.Equal(8, ann.RaceResult.PointsAwarded);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+			}
+		}
+	}
+
+	/// A fresh engine and data folder, with no game database yet; returns the game's storage path.
+	static string StartWithoutDatabase()
+	{
+		EngineHost.Reset();
+		EngineHost.DataFolder = Path.Combine(Path.GetTempPath(), "friends-league-tests-" + Guid.NewGuid().ToString("N"));
+		string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
+		File.Delete(Path.Combine(internalStorage, "game.db"));
+		// As the preloader does at launch, on the engine's thread.
+		BuildInfo.EnsureCurrentIsLoaded();
+		return internalStorage;
+	}
+
+	/// As the name entry pane does: the server must accept the name before the driver is saved.
+	static Sync.UpdatePlayerDriverInfoResult RegisterPlayer(string name, string countryCode)
+	{
+		return RunOnBackgroundThread(() =>
+		{
+			var driver = new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), countryCode, name);
+			var result = Sync.UpdatePlayerDriverInfo(driver.DisplayName, driver.Nationality);
+			if (result == Sync.UpdatePlayerDriverInfoResult.OK)
+			{
+				GameDb.Instance.SavePcDriver(driver);
+				GameDb.Instance.SetIsPlayerDriverMultiplayerEnabled(true);
+			}
+			return result;
+		});
+	}
+
+	/// As the league creator does: a league of the first two tracks, three laps each.
+	static string CreateLeague(string name)
+	{
+		var trackCodes = Tracks.AllTracks.Take(2).Select(t => t.TrackCode).ToArray();
+		return RunOnBackgroundThread(() => FriendsMultiplayer.CreateNewLeague(name, 3, trackCodes));
+	}
+
+	/// A race of the league started and finished as the race scenes do: marked in progress, the
+	/// player's replay saved, the result stored for syncing, then finalised. Returns the replay GUID.
+	static string FinishRace(string internalStorage, string leagueGuid, int raceSequenceNumber, float totalTime, byte[] replayBytes)
+	{
+		string replayGuid = Guid.NewGuid().ToString("D");
+		RunOnBackgroundThread(() =>
+		{
+			var race = GameDb.Instance.GetRaceByLeagueAndSequenceNumber(leagueGuid, raceSequenceNumber);
+			GameDb.Instance.MarkRaceAsInProgress(race.RaceId, true);
+			var replayPath = ReplayStore.GetReplayFilePath(internalStorage, replayGuid);
+			Directory.CreateDirectory(Path.GetDirectoryName(replayPath));
+			File.WriteAllBytes(replayPath, replayBytes);
+			GameDb.Instance.InsertRaceResult(LeagueType.Friends,
+				new RaceResult(race.RaceId, raceSequenceNumber, GameDb.Instance.GetOrCreatePlayerDriverGuid(), GameDb.Instance.LoadPlayerCurrentCarCode(), 41.5f, totalTime, false, null, 3, replayGuid, null, 1.0f),
+				true, GameDb.ConflictHandling.Update);
+			GameDb.Instance.FinaliseAllInProgressRaces();
+			return 0;
+		});
+		return replayGuid;
+	}
+
+	/// Runs work through BackgroundWorker, stepping the engine so that its foreground tasks run.
+	static T RunOnBackgroundThread<T>(Func<T> work)
+	{
+		T result = default(T);
+		Exception error = null;
+		var task = BackgroundWorker.Instance.ExecuteBackgroundTask(work, r => result = r, e => error = e);
+		var deadline = DateTime.UtcNow.AddSeconds(30);
+		while (!task.IsDone)
+		{
+			Assert.True(DateTime.UtcNow < deadline, "The background task did not finish");
+			EngineHost.Step(0.01f);
+			Thread.Sleep(10);
+		}
+		if (error != null)
+		{
+			throw new Exception("The background task failed", error);
+		}
+		return result;
+	}
+
+	// The invite controls' request and answer (FriendsLeagueInviteControls keeps its own private).
+	class CreateInviteRequest
+	{
+		public string leagueGuid;
+		public string destination;
+	}
+
+	class CreateInviteResponse
+	{
+		public string inviteShortCode;
+		public string linkUrl;
+	}
+}

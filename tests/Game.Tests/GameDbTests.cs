@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+public class GameDbTests
+{
+	[Fact]
+	public void StartingACareerFillsTheFirstLeagueWithThePlayerAndNineNamedComputerDrivers()
+	{
+		EngineHost.Reset();
+		EngineHost.DataFolder = Path.Combine(Path.GetTempPath(), "gamedb-tests-" + Guid.NewGuid().ToString("N"));
+		// GameDb keeps its database in the Android internal storage folder; start without one.
+		string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
+		File.Delete(Path.Combine(internalStorage, "game.db"));
+		var nationalityService = new GameObject("NationalityService").AddComponent<NationalityService>();
+
+		// As the game does it: the name entry pane saves the player (creating the database), then
+		// the career pane starts the career.
+		var table = RunOnBackgroundThread(() =>
+		{
+			GameDb.Instance.SavePcDriver(new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), "GB", "Test Driver"));
+			GameDb.Instance.EnsureCareerIsStarted(nationalityService);
+			return GameDb.Instance.GetCurrentCareerLeagueTable();
+		});
+
+		Assert.Equal(10, table.Count);
+		Assert.All(table, row => Assert.Equal(0, row.Points));
+		var player = Assert.Single(table.Select(r => r.Driver).OfType<PcDriver>());
+		Assert.Equal("Test Driver", player.DisplayName);
+		Assert.Equal("GB", player.Nationality);
+
+		var npcs = table.Select(r => r.Driver).OfType<NpcDriver>().ToList();
+		Assert.Equal(9, npcs.Count);
+		// With nine names, no nationality may appear more than floor(9 * 0.2) = 1 time.
+		Assert.Equal(9, npcs.Select(n => n.Nationality).Distinct().Count());
+		var db = new SQLiteDB();
+		try
+		{
+			// A new database is created at the newest schema version: S009's.
+			db.Open(Path.Combine(internalStorage, "game.db"));
+			Assert.Equal(new[] { "9" }, Query(db, "select pref_value from player_pref where pref_key=?", "db_schema_version"));
+			db.Open(Path.Combine(EngineHost.AssetsFolder, "StreamingAssets", "population.db"));
+			foreach (var npc in npcs)
+			{
+				Assert.NotNull(nationalityService.TryFindByCountryCode(npc.Nationality));
+				var country = npc.Nationality.ToLowerInvariant();
+				Assert.Contains(npc.FirstName, Query(db, "select name from names where country=? and type=?", country, "f"));
+				Assert.Contains(npc.LastName, Query(db, "select name from names where country=? and type=?", country, "l"));
+			}
+		}
+		finally
+		{
+			db.Close();
+		}
+	}
+
+	[Fact]
+	public void DisposingAConnectionClosesItAndReleasesTheCallersLock()
+	{
+		var path = Path.Combine(Path.GetTempPath(), "connection-test-" + Guid.NewGuid().ToString("N") + ".db");
+		var connectionLock = new object();
+		Monitor.Enter(connectionLock);
+		using (var conn = new SQLiteDBConnection(new SQLiteDB(), path, connectionLock))
+		{
+			conn.Query("create table t (a integer, b text)").ExecVoid();
+			conn.Query("insert into t (a, b) values (?, ?)").Bind(7).Bind(null).ExecVoid();
+			Assert.Equal(7, conn.Query("select a from t where b is null").ExecSingle(r => r.GetInteger("a")));
+		}
+		Assert.False(Monitor.IsEntered(connectionLock));
+		// Closed, so the file is no longer held.
+		File.Delete(path);
+	}
+
+	static IList<string> Query(SQLiteDB db, string sql, params object[] parameters)
+	{
+		var values = new List<string>();
+		using (var q = new SQLiteQuery(db, sql))
+		{
+			foreach (var p in parameters)
+			{
+				q.Bind(p);
+			}
+			while (q.Step())
+			{
+				values.Add(q.GetString(q.Names[0]));
+			}
+		}
+		return values;
+	}
+
+	/// Runs work through BackgroundWorker, stepping the engine (about in real time, as the game's
+	/// frames would) so that its foreground tasks and coroutines run.
+	static T RunOnBackgroundThread<T>(Func<T> work)
+	{
+		T result = default(T);
+		Exception error = null;
+		var task = BackgroundWorker.Instance.ExecuteBackgroundTask(work, r => result = r, e => error = e);
+		var deadline = DateTime.UtcNow.AddSeconds(30);
+		while (!task.IsDone)
+		{
+			Assert.True(DateTime.UtcNow < deadline, "The background task did not finish");
+			EngineHost.Step(0.01f);
+			Thread.Sleep(10);
+		}
+		if (error != null)
+		{
+			throw new Exception("The background task failed", error);
+		}
+		return result;
+	}
+}
