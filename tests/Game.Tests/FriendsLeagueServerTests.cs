@@ -11,7 +11,7 @@ public class FriendsLeagueServerTests
 	[Fact]
 	public void AFriendsLeagueIsCreatedChattedInRacedAndItsStandingsComeBackFromTheServer()
 	{
-		string internalStorage = StartWithoutDatabase();
+		string internalStorage = TestGame.StartWithoutDatabase();
 		using (var server = GameServerHost.Start())
 		{
 			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
@@ -19,17 +19,17 @@ public class FriendsLeagueServerTests
 			{
 				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Test Racer", "GB"));
 				string leagueGuid = CreateLeague("Test League");
-				var races = RunOnBackgroundThread(() => GameDb.Instance.GetRacesByLeague(leagueGuid));
+				var races = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRacesByLeague(leagueGuid));
 				Assert.Equal(new[] { 1, 2 }, races.Select(r => r.SequenceNumber).OrderBy(n => n).ToArray());
 
 				// The chat tab posts a message, then fetches what is new.
-				int fetched = RunOnBackgroundThread(() =>
+				int fetched = TestGame.RunOnBackgroundThread(() =>
 				{
 					Chat.PostMessage(leagueGuid, "Good luck everyone");
 					return Chat.FetchNewerMessages(leagueGuid);
 				});
 				Assert.Equal(1, fetched);
-				var messages = RunOnBackgroundThread(() =>
+				var messages = TestGame.RunOnBackgroundThread(() =>
 				{
 					bool hasMore;
 					return GameDb.Instance.ChatGetMostRecentMessages(leagueGuid, 10, out hasMore);
@@ -37,14 +37,14 @@ public class FriendsLeagueServerTests
 				var message = Assert.Single(messages);
 				Assert.Equal("Good luck everyone", message.messageText);
 				Assert.Equal(1, message.sequenceNumber);
-				Assert.Equal(0, RunOnBackgroundThread(() => Chat.FetchNewerMessages(leagueGuid)));
+				Assert.Equal(0, TestGame.RunOnBackgroundThread(() => Chat.FetchNewerMessages(leagueGuid)));
 
 				byte[] replayBytes = Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray();
 				string replayGuid = FinishRace(internalStorage, leagueGuid, 1, 130.25f, replayBytes);
-				string playerGuid = RunOnBackgroundThread(() => GameDb.Instance.GetOrCreatePlayerDriverGuid());
+				string playerGuid = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetOrCreatePlayerDriverGuid());
 
 				// The league table pane syncs: results out, then standings in.
-				var afterSync = RunOnBackgroundThread(() =>
+				var afterSync = TestGame.RunOnBackgroundThread(() =>
 				{
 					Assert.Single(GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Friends));
 					Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
@@ -90,7 +90,7 @@ public class FriendsLeagueServerTests
 	[Fact]
 	public void AFriendJoinsThroughAnInviteCodeAndTheFasterDriverWinsTheRace()
 	{
-		string internalStorage = StartWithoutDatabase();
+		string internalStorage = TestGame.StartWithoutDatabase();
 		string gameDb = Path.Combine(internalStorage, "game.db");
 		using (var server = GameServerHost.Start())
 		{
@@ -100,7 +100,7 @@ public class FriendsLeagueServerTests
 				// The creator's device: a league, and an invite code to share.
 				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Ann", "GB"));
 				string leagueGuid = CreateLeague("Ann's League");
-				var invite = RunOnBackgroundThread(() => ApiRequest.MakeApiRequest<CreateInviteRequest, CreateInviteResponse>(ApiRequestMethod.POST, "/multiplayer/invites/create",
+				var invite = TestGame.RunOnBackgroundThread(() => ApiRequest.MakeApiRequest<CreateInviteRequest, CreateInviteResponse>(ApiRequestMethod.POST, "/multiplayer/invites/create",
 					new CreateInviteRequest { leagueGuid = leagueGuid, destination = Invite.InviteDestination.SMS.ToString() }));
 				// A code that deep links carry: 4 to 16 letters, digits, hyphens or underscores.
 				Assert.Matches(@"\A[a-zA-Z0-9\-_]{4,16}\Z", invite.inviteShortCode);
@@ -110,7 +110,7 @@ public class FriendsLeagueServerTests
 				// and the invite poll resolves it.
 				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.NameAlreadyTaken, RegisterPlayer("ann", "FR"));
 				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Ben", "FR"));
-				var received = RunOnBackgroundThread(() =>
+				var received = TestGame.RunOnBackgroundThread(() =>
 				{
 					GameDb.Instance.InviteStoreReceivedShortCode(invite.inviteShortCode);
 					int receivedCount;
@@ -123,11 +123,11 @@ public class FriendsLeagueServerTests
 				Assert.Equal("Ann", receivedInvite.InfoFromJson.inviterOrNull.displayName);
 
 				// Accepting joins the league; the friend then races first, and faster.
-				RunOnBackgroundThread(() => { Invite.AcceptInvite(receivedInvite.InviteGuid); return 0; });
-				Assert.Equal(2, RunOnBackgroundThread(() => GameDb.Instance.GetRacesByLeague(leagueGuid)).Count);
-				Assert.Empty(RunOnBackgroundThread(() => GameDb.Instance.InviteGetMostRecentReceived(50)));
+				TestGame.RunOnBackgroundThread(() => { Invite.AcceptInvite(receivedInvite.InviteGuid); return 0; });
+				Assert.Equal(2, TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRacesByLeague(leagueGuid)).Count);
+				Assert.Empty(TestGame.RunOnBackgroundThread(() => GameDb.Instance.InviteGetMostRecentReceived(50)));
 				FinishRace(internalStorage, leagueGuid, 1, 120f, new byte[] { 1, 2, 3 });
-				RunOnBackgroundThread(() =>
+				TestGame.RunOnBackgroundThread(() =>
 				{
 					Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
 					Sync.InboundMultipleFriendsLeagueStandings(LeagueType.Friends, new[] { leagueGuid });
@@ -138,7 +138,7 @@ public class FriendsLeagueServerTests
 
 				// Back on the creator's device: race, sync, and read both drivers' results.
 				FinishRace(internalStorage, leagueGuid, 1, 130.25f, new byte[] { 4, 5, 6 });
-				var table = RunOnBackgroundThread(() =>
+				var table = TestGame.RunOnBackgroundThread(() =>
 				{
 					Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
 					Sync.InboundFriendsLeagueStandings(LeagueType.Friends, leagueGuid);
@@ -158,22 +158,11 @@ public class FriendsLeagueServerTests
 		}
 	}
 
-	/// A fresh engine and data folder, with no game database yet; returns the game's storage path.
-	static string StartWithoutDatabase()
-	{
-		EngineHost.Reset();
-		EngineHost.DataFolder = Path.Combine(Path.GetTempPath(), "friends-league-tests-" + Guid.NewGuid().ToString("N"));
-		string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
-		File.Delete(Path.Combine(internalStorage, "game.db"));
-		// As the preloader does at launch, on the engine's thread.
-		BuildInfo.EnsureCurrentIsLoaded();
-		return internalStorage;
-	}
 
 	/// As the name entry pane does: the server must accept the name before the driver is saved.
 	static Sync.UpdatePlayerDriverInfoResult RegisterPlayer(string name, string countryCode)
 	{
-		return RunOnBackgroundThread(() =>
+		return TestGame.RunOnBackgroundThread(() =>
 		{
 			var driver = new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), countryCode, name);
 			var result = Sync.UpdatePlayerDriverInfo(driver.DisplayName, driver.Nationality);
@@ -190,7 +179,7 @@ public class FriendsLeagueServerTests
 	static string CreateLeague(string name)
 	{
 		var trackCodes = Tracks.AllTracks.Take(2).Select(t => t.TrackCode).ToArray();
-		return RunOnBackgroundThread(() => FriendsMultiplayer.CreateNewLeague(name, 3, trackCodes));
+		return TestGame.RunOnBackgroundThread(() => FriendsMultiplayer.CreateNewLeague(name, 3, trackCodes));
 	}
 
 	/// A race of the league started and finished as the race scenes do: marked in progress, the
@@ -198,7 +187,7 @@ public class FriendsLeagueServerTests
 	static string FinishRace(string internalStorage, string leagueGuid, int raceSequenceNumber, float totalTime, byte[] replayBytes)
 	{
 		string replayGuid = Guid.NewGuid().ToString("D");
-		RunOnBackgroundThread(() =>
+		TestGame.RunOnBackgroundThread(() =>
 		{
 			var race = GameDb.Instance.GetRaceByLeagueAndSequenceNumber(leagueGuid, raceSequenceNumber);
 			GameDb.Instance.MarkRaceAsInProgress(race.RaceId, true);
@@ -214,25 +203,6 @@ public class FriendsLeagueServerTests
 		return replayGuid;
 	}
 
-	/// Runs work through BackgroundWorker, stepping the engine so that its foreground tasks run.
-	static T RunOnBackgroundThread<T>(Func<T> work)
-	{
-		T result = default(T);
-		Exception error = null;
-		var task = BackgroundWorker.Instance.ExecuteBackgroundTask(work, r => result = r, e => error = e);
-		var deadline = DateTime.UtcNow.AddSeconds(30);
-		while (!task.IsDone)
-		{
-			Assert.True(DateTime.UtcNow < deadline, "The background task did not finish");
-			EngineHost.Step(0.01f);
-			Thread.Sleep(10);
-		}
-		if (error != null)
-		{
-			throw new Exception("The background task failed", error);
-		}
-		return result;
-	}
 
 	// The invite controls' request and answer (FriendsLeagueInviteControls keeps its own private).
 	class CreateInviteRequest

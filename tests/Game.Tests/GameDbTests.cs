@@ -11,16 +11,12 @@ public class GameDbTests
 	[Fact]
 	public void StartingACareerFillsTheFirstLeagueWithThePlayerAndNineNamedComputerDrivers()
 	{
-		EngineHost.Reset();
-		EngineHost.DataFolder = Path.Combine(Path.GetTempPath(), "gamedb-tests-" + Guid.NewGuid().ToString("N"));
-		// GameDb keeps its database in the Android internal storage folder; start without one.
-		string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
-		File.Delete(Path.Combine(internalStorage, "game.db"));
+		string internalStorage = TestGame.StartWithoutDatabase();
 		var nationalityService = new GameObject("NationalityService").AddComponent<NationalityService>();
 
 		// As the game does it: the name entry pane saves the player (creating the database), then
 		// the career pane starts the career.
-		var table = RunOnBackgroundThread(() =>
+		var table = TestGame.RunOnBackgroundThread(() =>
 		{
 			GameDb.Instance.SavePcDriver(new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), "GB", "Test Driver"));
 			GameDb.Instance.EnsureCareerIsStarted(nationalityService);
@@ -92,24 +88,4 @@ public class GameDbTests
 		return values;
 	}
 
-	/// Runs work through BackgroundWorker, stepping the engine (about in real time, as the game's
-	/// frames would) so that its foreground tasks and coroutines run.
-	static T RunOnBackgroundThread<T>(Func<T> work)
-	{
-		T result = default(T);
-		Exception error = null;
-		var task = BackgroundWorker.Instance.ExecuteBackgroundTask(work, r => result = r, e => error = e);
-		var deadline = DateTime.UtcNow.AddSeconds(30);
-		while (!task.IsDone)
-		{
-			Assert.True(DateTime.UtcNow < deadline, "The background task did not finish");
-			EngineHost.Step(0.01f);
-			Thread.Sleep(10);
-		}
-		if (error != null)
-		{
-			throw new Exception("The background task failed", error);
-		}
-		return result;
-	}
 }

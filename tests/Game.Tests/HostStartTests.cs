@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+public class HostStartTests
+{
+	[Fact]
+	public void WithTheTutorialDoneTheGameStartsFromThePreloaderToTheGameModePane()
+	{
+		string dataFolder = Path.Combine(Path.GetTempPath(), "host-start-tests-" + Guid.NewGuid().ToString("N"));
+		EngineHost.Reset();
+		EngineHost.DataFolder = dataFolder;
+		UnityPrefs.HasCompletedTutorialFlag = true;
+		PlayerPrefs.Save();
+
+		string lastScene = null;
+		Action<string> onLoaded = name => lastScene = name;
+		EngineHost.SceneLoaded += onLoaded;
+		try
+		{
+			GameHost.Start(dataFolder);
+			FieldInfo currentPane = typeof(MainMenuManager).GetField("currentPane", BindingFlags.Instance | BindingFlags.NonPublic);
+			MainMenuManager menu = null;
+			for (int frame = 0; frame < 30 * 30; frame++)
+			{
+				GameHost.Step();
+				menu = UnityEngine.Object.FindObjectOfType<MainMenuManager>();
+				if (menu != null && currentPane.GetValue(menu) != null)
+					break;
+			}
+
+			Assert.Equal("MainMenuScene", lastScene);
+			Assert.NotNull(menu);
+			var shown = (MenuPaneBase)currentPane.GetValue(menu);
+			Assert.NotNull(shown);
+			Assert.Same(menu.Panes.Pane_GameMode, shown);
+			Assert.IsType<Pane_GameMode>(shown);
+			Assert.True(shown.gameObject.activeInHierarchy);
+		}
+		finally
+		{
+			EngineHost.SceneLoaded -= onLoaded;
+			EngineHost.Reset();
+		}
+	}
+}

@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+/// Shared set-up for tests that run the game's own code on the engine stand-in.
+static class TestGame
+{
+	/// A fresh engine and data folder with no game database yet, and the build info loaded on the
+	/// engine's thread as the preloader does at launch. Returns the game's storage path.
+	/// (StoragePaths keeps the folder it found first for the whole run, so game.db is deleted.)
+	public static string StartWithoutDatabase()
+	{
+		EngineHost.Reset();
+		EngineHost.DataFolder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+		string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
+		File.Delete(Path.Combine(internalStorage, "game.db"));
+		BuildInfo.EnsureCurrentIsLoaded();
+		return internalStorage;
+	}
+
+	/// Runs work through BackgroundWorker, as the panes do, stepping the engine (about in real time)
+	/// so that its foreground tasks and coroutines run.
+	public static T RunOnBackgroundThread<T>(Func<T> work)
+	{
+		T result = default(T);
+		Exception error = null;
+		var task = BackgroundWorker.Instance.ExecuteBackgroundTask(work, r => result = r, e => error = e);
+		StepUntil(() => task.IsDone, 30f);
+		if (error != null)
+		{
+			throw new Exception("The background task failed", error);
+		}
+		return result;
+	}
+
+	/// Steps the engine until the condition holds, failing after the given wall-clock seconds.
+	public static void StepUntil(Func<bool> condition, float seconds)
+	{
+		var deadline = DateTime.UtcNow.AddSeconds(seconds);
+		while (!condition())
+		{
+			Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the game");
+			EngineHost.Step(0.01f);
+			Thread.Sleep(10);
+		}
+	}
+}
