@@ -49,6 +49,7 @@ public static class Prefabs
 		var body = SceneKit.Add<MeshRenderer>("BodyMesh", config.BodyMeshesContainer, typeof(MeshFilter));
 		body.sharedMaterial = painter.MaterialToPaint;
 		body.GetComponent<MeshFilter>().sharedMesh = new Mesh();
+		config.DeformableMesh = body.GetComponent<MeshFilter>();   // the body dents (Meshinator gives the damage for repair costs)
 		config.WheelFL = Wheel("WheelFL", car.transform, -0.8f, 1.3f);
 		config.WheelFR = Wheel("WheelFR", car.transform, 0.8f, 1.3f);
 		config.WheelBL = Wheel("WheelBL", car.transform, -0.8f, -1.3f);
@@ -58,11 +59,15 @@ public static class Prefabs
 		return car;
 	}
 
-	/// <summary>A blank mesh drawn with a blank material.</summary>
+	/// <summary>A blank unit quad drawn with a blank material.</summary>
 	public static MeshRenderer Mesh(string name, Transform parent)
 	{
 		var renderer = SceneKit.Add<MeshRenderer>(name, parent, typeof(MeshFilter));
-		renderer.GetComponent<MeshFilter>().sharedMesh = new Mesh();
+		renderer.GetComponent<MeshFilter>().sharedMesh = new Mesh
+		{
+			vertices = new[] { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f), new Vector3(0.5f, 0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f) },
+			triangles = new[] { 0, 2, 1, 0, 3, 2 },
+		};
 		renderer.sharedMaterial = new Material((Shader)null);
 		return renderer;
 	}

@@ -1,7 +1,6 @@
 // What a scene file holds, made in code: GameObjects with their components, and a filler that gives each unset
 // inspector reference a fresh object (or the scene's one instance of a scene-wide script), as the editor would have.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -65,6 +64,14 @@ public static class SceneKit
 	public static T Shared<T>(string name, Transform parent = null, params Type[] more) where T : Component
 	{
 		T c = Add<T>(name, parent, more);
+		sceneWide.Add(c);
+		return c;
+	}
+
+	/// <summary>The scene's one T, with its inspector references left empty (the scene sets none).</summary>
+	public static T SharedUnfilled<T>(string name) where T : Component
+	{
+		T c = NewObject(name).AddComponent<T>();
 		sceneWide.Add(c);
 		return c;
 	}
@@ -151,12 +158,18 @@ public static class SceneKit
 			return null;
 		if (type == typeof(GameObject))
 			return NewObject(f.Name, owner).gameObject;
-		if (!typeof(Component).IsAssignableFrom(type) || inPrefab && IsScript(type))
-			return null;   // art (Sprite, Material, AudioClip, ...): none
+		if (!typeof(Component).IsAssignableFrom(type) || inPrefab && IsScript(type) || type == typeof(CarScript))
+			return null;   // art (Sprite, Material, AudioClip, ...): none; cars come from their prefabs
 		GameObject go = NewObject(f.Name, owner, IsUi(type));
 		Component made = go.AddComponent(type);
 		if (IsScript(type))
 			Fill(made, depth - 1);
+		else if (made is UnityEngine.UI.ScrollRect scroll)
+		{
+			scroll.viewport = (RectTransform)NewObject("Viewport", go.transform, true).transform;
+			scroll.content = (RectTransform)NewObject("Content", scroll.viewport, true).transform;
+			scroll.verticalScrollbar = NewObject("Scrollbar", go.transform, true).AddComponent<UnityEngine.UI.Scrollbar>();
+		}
 		return made;
 	}
 }

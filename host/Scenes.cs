@@ -47,12 +47,12 @@ public static class Scenes
 	{
 		SceneKit.Begin();
 		SceneKit.Add<MainMenuScenePreparer>("MainMenuScenePreparer");   // first: its Start makes the cars
+		SceneKit.SharedUnfilled<ReplayRecorder>("ReplayRecorder");   // the cars' lap watchers look it up; nothing replays here
 		Track();
 		Transform worldCamera = CameraRig();
 		SceneKit.Shared<NationalityService>("NationalityService");
 		SceneKit.Shared<MonitorNearestCars>("MonitorNearestCars");
 		SceneKit.Shared<OptimisationManager>("OptimisationManager");
-		SceneKit.Shared<ReplayRecorder>("ReplayRecorder");
 
 		Transform canvas = Canvas("MenuCanvas");
 		var uiCamera = SceneKit.Add<Camera>("UICamera");
@@ -67,11 +67,14 @@ public static class Scenes
 		manager.ModalOverlaysShadow = SceneKit.Add<Image>("ModalOverlaysShadow", manager.OverlaysContainer);
 		manager.ModalOverlaysShadow.gameObject.SetActive(false);
 		SceneKit.Shared<CanvasElementActivationManager>("CanvasElementActivationManager", canvas);
-		SceneKit.Shared<NetworkProblemBar>("NetworkProblemBar", canvas);
+		var problemBar = SceneKit.Shared<NetworkProblemBar>("NetworkProblemBar", canvas, typeof(Animator));   // its slide animations
+		SceneKit.Add<TMPro.TextMeshProUGUI>("Message", problemBar.transform);
 		SceneKit.Shared<SyncProgress>("SyncProgress", canvas);
 		SceneKit.Shared<NetworkUnavailableOverlay>("NetworkUnavailableOverlay", canvas);
 		SceneKit.Shared<IAPValidationPendingUI>("IAPValidationPendingUI", canvas);
-		SceneKit.Shared<DebugOverlayLauncher>("DebugOverlayLauncher", canvas);
+		var debugLauncher = SceneKit.Shared<DebugOverlayLauncher>("DebugOverlayLauncher", canvas);
+		debugLauncher.LeftButton = LabelledButton("LeftButton", debugLauncher.transform);
+		debugLauncher.RightButton = LabelledButton("RightButton", debugLauncher.transform);
 
 		// Every pane and overlay, one each, hidden until the menu manager shows it.
 		var panes = SceneKit.Shared<MenuPanes>("MenuPanes");
@@ -86,6 +89,10 @@ public static class Scenes
 				slot.SetValue(panes, pane);
 		}
 		SceneKit.FillAll();
+		((Pane_PreRaceCarSelection)panes.Pane_PreRaceCarSelection).SelectedCarInfoPanel.AddComponent<CanvasGroup>();
+		var flagPicker = manager.OverlaysContainer.GetComponentInChildren<FlagPicker>(true);   // a scroll list of flag buttons
+		flagPicker.gameObject.AddComponent<ScrollRect>();
+		flagPicker.ButtonTemplate.gameObject.AddComponent<Image>();
 		SceneKit.ManageAllContainers();
 	}
 
@@ -118,7 +125,9 @@ public static class Scenes
 		SceneKit.Shared<RankAndLapReadouts>("RankAndLapReadouts", canvas);
 		SceneKit.Shared<MiniMap>("MiniMap", canvas).MarkerMaterial = BlankMaterial();
 		SceneKit.Shared<RespawnButton>("RespawnButton", canvas);
+		SceneKit.Shared<InGameGUIToggler>("InGameGUIToggler", canvas);
 		SceneKit.Shared<PauseMenu>("PauseMenu", canvas).gameObject.SetActive(false);
+		SceneKit.Shared<ReplayControls>("ReplayControls", canvas).gameObject.SetActive(false);
 		SceneKit.Shared<RaceEndManager>("RaceEndManager", canvas);
 		SceneKit.Shared<ReplayRecorder>("ReplayRecorder");
 		grid.UiCamera = uiCamera;
@@ -127,6 +136,11 @@ public static class Scenes
 		grid.CarDirectionArrowPrefab = Resources.Load<GameObject>(Prefabs.CarDirectionArrow);
 		grid.NameBubblePrefab = Resources.Load<GameObject>(Prefabs.NameBubble);
 		grid.DevModeReplayCars = new DevModeReplayCar[0];
+		// The joystick placement screen (opened from a button wired in the inspector), over the race canvas.
+		var placeJoystick = SceneKit.Shared<PlaceJoystickScreen>("PlaceJoystickScreen", canvas);
+		placeJoystick.Canvas = canvas.GetComponent<Canvas>();
+		placeJoystick.ControllersContainer = grid.ControllersContainer;
+		placeJoystick.gameObject.SetActive(false);
 		if (tutorial)
 			SceneKit.Shared<TutorialOrchestrator>("TutorialOrchestrator", canvas);
 		SceneKit.FillAll();
@@ -149,6 +163,7 @@ public static class Scenes
 		{
 			float distance = setup.WaypointsSpline.Length * i / 4f;
 			var checkpoint = SceneKit.Add<SphereCollider>("Checkpoint" + i, setup.CheckpointsContainer);
+			checkpoint.tag = "Trigger:Checkpoint";   // the tag the cars' lap watchers look for
 			checkpoint.transform.position = setup.WaypointsSpline.InterpolateByDistance(distance);
 			checkpoint.transform.rotation = Quaternion.LookRotation(setup.WaypointsSpline.GetTangentByDistance(distance));
 		}
@@ -193,6 +208,13 @@ public static class Scenes
 		SceneKit.Share(go.AddComponent<FadeInFromBlack>());
 		SceneKit.Share(go.AddComponent<CameraSwitcher>());
 		return camera.transform;
+	}
+
+	static Button LabelledButton(string name, Transform parent)
+	{
+		var button = SceneKit.Add<Button>(name, parent, typeof(Image));
+		SceneKit.Add<TMPro.TextMeshProUGUI>("Label", button.transform);
+		return button;
 	}
 
 	static Material BlankMaterial() => new Material((Shader)null);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 
@@ -11,6 +12,7 @@ public class HostStartTests
 	{
 		string dataFolder = Path.Combine(Path.GetTempPath(), "host-start-tests-" + Guid.NewGuid().ToString("N"));
 		EngineHost.Reset();
+		EngineHost.AssetsFolder = Path.Combine(RepoFolder(), "Assets");   // wherever the build output is
 		EngineHost.DataFolder = dataFolder;
 		UnityPrefs.HasCompletedTutorialFlag = true;
 		PlayerPrefs.Save();
@@ -18,6 +20,13 @@ public class HostStartTests
 		string lastScene = null;
 		Action<string> onLoaded = name => lastScene = name;
 		EngineHost.SceneLoaded += onLoaded;
+		var problems = new System.Collections.Concurrent.ConcurrentQueue<string>();
+		Application.LogCallback onLog = (message, stackTrace, type) =>
+		{
+			if (type == LogType.Exception || type == LogType.Error)
+				problems.Enqueue(message + "\n" + stackTrace);
+		};
+		Application.logMessageReceivedThreaded += onLog;
 		try
 		{
 			GameHost.Start(dataFolder);
@@ -31,6 +40,7 @@ public class HostStartTests
 					break;
 			}
 
+			Assert.True(problems.IsEmpty, string.Join("\n", problems.ToArray(), 0, Math.Min(3, problems.Count)));
 			Assert.Equal("MainMenuScene", lastScene);
 			Assert.NotNull(menu);
 			var shown = (MenuPaneBase)currentPane.GetValue(menu);
@@ -42,7 +52,11 @@ public class HostStartTests
 		finally
 		{
 			EngineHost.SceneLoaded -= onLoaded;
+			Application.logMessageReceivedThreaded -= onLog;
 			EngineHost.Reset();
 		}
 	}
+
+	static string RepoFolder([CallerFilePath] string thisFile = null) =>
+		Path.GetFullPath(Path.Combine(Path.GetDirectoryName(thisFile), "..", ".."));
 }

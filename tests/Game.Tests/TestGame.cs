@@ -7,12 +7,17 @@ using Xunit;
 /// Shared set-up for tests that run the game's own code on the engine stand-in.
 static class TestGame
 {
+	/// The server stand-in that tests talk to unless they start their own: the game's analytics and
+	/// error reports go to it too, never to an outside address.
+	static readonly GameServerHost sharedServer = GameServerHost.Start();
+
 	/// A fresh engine and data folder with no game database yet, and the build info loaded on the
 	/// engine's thread as the preloader does at launch. Returns the game's storage path.
 	/// (StoragePaths keeps the folder it found first for the whole run, so game.db is deleted.)
 	public static string StartWithoutDatabase()
 	{
 		EngineHost.Reset();
+		Environment.SetEnvironmentVariable("GAME_SERVER_URL", sharedServer.BaseUrl);
 		EngineHost.DataFolder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 		string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
 		File.Delete(Path.Combine(internalStorage, "game.db"));

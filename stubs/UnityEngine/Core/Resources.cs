@@ -1,6 +1,7 @@
 // Stand-in for Unity's Resources: a prefab is the GameObject from the builder registered with
 // EngineHost.RegisterPrefab; a TextAsset is read from <AssetsFolder>/Resources/<path>.txt (or .json, .bytes).
-// Anything else is missing, which gives null, as in Unity.
+// A sound is a blank placeholder (a silent minute): the game ships no audio here. Anything else is
+// missing, which gives null, as in Unity.
 using System;
 using System.IO;
 
@@ -29,6 +30,8 @@ namespace UnityEngine
 					if (File.Exists(file))
 						return new TextAsset(File.ReadAllBytes(file)) { name = Path.GetFileName(path) };
 				}
+			if (systemTypeInstance == typeof(AudioClip))
+				return new AudioClip { name = Path.GetFileName(path), samples = 60 * 44100 };
 			return null;
 		}
 

@@ -4,8 +4,8 @@ namespace UnityEngine
 {
 	public class Sprite : Object
 	{
-		internal Texture2D spriteTexture;
-		internal Rect spriteRect;
+		internal Texture2D spriteTexture = new Texture2D(1, 1);   // a sprite always has a texture: blank unless made from one
+		internal Rect spriteRect = new Rect(0f, 0f, 1f, 1f);
 		internal Vector2 pivotPixels;
 		internal float pixelsPerUnit = 100f;
 
