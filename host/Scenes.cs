@@ -93,6 +93,26 @@ public static class Scenes
 		var flagPicker = manager.OverlaysContainer.GetComponentInChildren<FlagPicker>(true);   // a scroll list of flag buttons
 		flagPicker.gameObject.AddComponent<ScrollRect>();
 		flagPicker.ButtonTemplate.gameObject.AddComponent<Image>();
+		var leaguesList = (Pane_SinglePlayerLeaguesList)panes.Pane_SinglePlayerLeaguesList;   // groups in the list, leagues in each group
+		leaguesList.GroupTemplate.transform.SetParent(leaguesList.GroupsListContainer, false);
+		leaguesList.GroupTemplate.LeagueInGroupTemplate.SetParent(leaguesList.GroupTemplate.LeaguesInGroupContainer.transform, false);
+		leaguesList.GroupTemplate.LeagueInGroupTemplate.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+		var careerTable = (Pane_SinglePlayerLeagueTable)panes.Pane_SinglePlayerLeagueTable;
+		careerTable.PlayerNameLabel.gameObject.AddComponent<LayoutElement>();   // sized to the name
+		var careerRow = SceneKit.Add<Image>("Row", careerTable.RowsContainer).transform;
+		SceneKit.Add<TMPro.TextMeshProUGUI>("Rank", careerRow);   // the first row, which the others copy
+		SceneKit.Add<Image>("Flag", careerRow);
+		SceneKit.Add<TMPro.TextMeshProUGUI>("Name", careerRow);
+		SceneKit.Add<TMPro.TextMeshProUGUI>("Points", careerRow);
+		SceneKit.Add<Image>("UpDownArrow", careerRow);
+		var leagueTable = (Pane_MultiplayerFriendsLeagueTable)panes.Pane_MultiplayerFriendsLeagueTable;   // each race tab is labelled
+		SceneKit.Add<TMPro.TextMeshProUGUI>("Label", leagueTable.RaceTabButtonTemplate.transform);
+		foreach (Type part in new[] { typeof(Button), typeof(Image), typeof(CanvasGroup) })   // a tab is a button
+			leagueTable.RaceTabButtonTemplate.gameObject.AddComponent(part);
+		var resultRow = leagueTable.LeagueResultsTab.RowTemplate;   // a points cell per race, beside the row's other cells
+		resultRow.RacePointsTemplate = SceneKit.Add<TMPro.TextMeshProUGUI>("RacePointsTemplate", SceneKit.NewObject("RacePoints", resultRow.transform).transform).transform;
+		((Pane_GlobalMultiplayerHome)panes.Pane_GlobalMultiplayerHome).LeaderboardContentsContainer.gameObject.AddComponent<CanvasGroup>();   // faded in
+		GiveTemplatesTheirOwnLists(canvas);
 		SceneKit.ManageAllContainers();
 	}
 
@@ -114,13 +134,14 @@ public static class Scenes
 
 		Transform canvas = Canvas("RaceCanvas");
 		var uiCamera = SceneKit.Add<Camera>("UICamera");
-		SceneKit.Shared<CanvasElementActivationManager>("CanvasElementActivationManager", canvas);
+		SceneKit.Shared<CanvasElementActivationManager>("CanvasElementActivationManager");   // beside the canvas: the placement screen hides every canvas child
 		SceneKit.Shared<RaceStartBleeper>("RaceStartBleeper", null, typeof(AudioSource));
 		var results = SceneKit.Shared<RaceResultsDisplay>("RaceResultsDisplay", canvas);
 		results.RowsContainer = SceneKit.NewObject("Rows", results.transform);
 		results.RowTemplate = SceneKit.Add<Image>("RowTemplate", results.RowsContainer.transform).gameObject;
 		foreach (string column in new[] { "Pos", "Name", "Time" })
 			SceneKit.Add<Text>(column, results.RowTemplate.transform);
+		results.ExitToMenusButton = SceneKit.Add<Button>("ExitToMenusButton", results.transform, typeof(Image));   // it fades its image in
 		results.WatchVideoAdContainer = SceneKit.Add<LayoutElement>("WatchVideoAd", results.transform, typeof(CanvasGroup)).gameObject;
 		SceneKit.Shared<RankAndLapReadouts>("RankAndLapReadouts", canvas);
 		SceneKit.Shared<MiniMap>("MiniMap", canvas).MarkerMaterial = BlankMaterial();
@@ -208,6 +229,20 @@ public static class Scenes
 		SceneKit.Share(go.AddComponent<FadeInFromBlack>());
 		SceneKit.Share(go.AddComponent<CameraSwitcher>());
 		return camera.transform;
+	}
+
+	/// <summary>Rows are cloned beside their template, which is the first child of a list of its own in the scene
+	/// files: each "...Template" reference the filler made as a child of its script is moved into one.</summary>
+	static void GiveTemplatesTheirOwnLists(Transform root)
+	{
+		foreach (MonoBehaviour script in root.GetComponentsInChildren<MonoBehaviour>(true))
+			foreach (FieldInfo f in script.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+			{
+				object value = f.Name.EndsWith("Template") ? f.GetValue(script) : null;
+				Transform template = value is Component c ? c.transform : (value as GameObject)?.transform;
+				if (template != null && template.parent == script.transform)
+					template.SetParent(SceneKit.NewObject(f.Name + "List", script.transform).transform, false);
+			}
 	}
 
 	static Button LabelledButton(string name, Transform parent)

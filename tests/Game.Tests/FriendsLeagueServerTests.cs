@@ -100,10 +100,9 @@ public class FriendsLeagueServerTests
 				// The creator's device: a league, and an invite code to share.
 				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Ann", "GB"));
 				string leagueGuid = CreateLeague("Ann's League");
-				var invite = TestGame.RunOnBackgroundThread(() => ApiRequest.MakeApiRequest<CreateInviteRequest, CreateInviteResponse>(ApiRequestMethod.POST, "/multiplayer/invites/create",
-					new CreateInviteRequest { leagueGuid = leagueGuid, destination = Invite.InviteDestination.SMS.ToString() }));
+				var invite = TestGame.CreateSmsInviteCode(leagueGuid);
 				// A code that deep links carry: 4 to 16 letters, digits, hyphens or underscores.
-				Assert.Matches(@"\A[a-zA-Z0-9\-_]{4,16}\Z", invite.inviteShortCode);
+				Assert.Matches(@"\A[a-zA-Z0-9\-_]{4,16}\Z", invite);
 				File.Move(gameDb, gameDb + ".ann");
 
 				// The friend's device: a name already taken is refused, then the code arrives by link
@@ -112,7 +111,7 @@ public class FriendsLeagueServerTests
 				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Ben", "FR"));
 				var received = TestGame.RunOnBackgroundThread(() =>
 				{
-					GameDb.Instance.InviteStoreReceivedShortCode(invite.inviteShortCode);
+					GameDb.Instance.InviteStoreReceivedShortCode(invite);
 					int receivedCount;
 					Sync.InboundInvites(GameDb.Instance.InviteGetMaxReceivedSequenceNumber(), GameDb.Instance.InviteGetUnfetchedShortCodes(20).ToArray(), out receivedCount);
 					return new { receivedCount, invites = GameDb.Instance.InviteGetMostRecentReceived(50) };
@@ -201,19 +200,5 @@ public class FriendsLeagueServerTests
 			return 0;
 		});
 		return replayGuid;
-	}
-
-
-	// The invite controls' request and answer (FriendsLeagueInviteControls keeps its own private).
-	class CreateInviteRequest
-	{
-		public string leagueGuid;
-		public string destination;
-	}
-
-	class CreateInviteResponse
-	{
-		public string inviteShortCode;
-		public string linkUrl;
 	}
 }

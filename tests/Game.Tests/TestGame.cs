@@ -51,4 +51,25 @@ static class TestGame
 			Thread.Sleep(10);
 		}
 	}
+
+	/// An invite code for the league as the invite controls ask the server for one to share by SMS.
+	public static string CreateSmsInviteCode(string leagueGuid)
+	{
+		return RunOnBackgroundThread(() => ApiRequest.MakeApiRequest<CreateInviteRequest, CreateInviteResponse>(ApiRequestMethod.POST, "/multiplayer/invites/create",
+			new CreateInviteRequest { leagueGuid = leagueGuid, destination = Invite.InviteDestination.SMS.ToString() })).inviteShortCode;
+	}
+
+
+	// The invite controls' request and answer (FriendsLeagueInviteControls keeps its own private).
+	class CreateInviteRequest
+	{
+		public string leagueGuid;
+		public string destination;
+	}
+
+	class CreateInviteResponse
+	{
+		public string inviteShortCode;
+		public string linkUrl;
+	}
 }

@@ -1,0 +1,423 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+/// The main menu's panes and overlays driven as a player does, through the handlers the scene wires to their
+/// buttons, in the menu scene the host builds.
+public class MenuTests
+{
+	[Fact]
+	public void TheGameModeHubAsksADriverWithoutMultiplayerToRegisterButGoesStraightToTheCareer()
+	{
+		WithMenu((menu, server) =>
+		{
+			SaveDriver("Ann", "GB");
+			var gameMode = (Pane_GameMode)menu.Panes.Pane_GameMode;
+
+			gameMode.FriendsMultiplayer();
+			var nameEntry = (Pane_NameEntry)menu.Panes.Pane_NameEntry;
+			StepUntilShown(menu, nameEntry);
+			Assert.Equal("Ann", nameEntry.NameField.text);
+
+			nameEntry.BackButtonClick();
+			StepUntilShown(menu, gameMode);
+			gameMode.SinglePlayer();
+			StepUntilShown(menu, menu.Panes.Pane_SinglePlayerLeaguesList);
+		});
+	}
+
+	[Fact]
+	public void RegisteringForFriendsLeaguesAsksForAFlagThenSavesTheNameTheServerAccepted()
+	{
+		WithMenu((menu, server) =>
+		{
+			((Pane_GameMode)menu.Panes.Pane_GameMode).FriendsMultiplayer();
+			var nameEntry = (Pane_NameEntry)menu.Panes.Pane_NameEntry;
+			StepUntilShown(menu, nameEntry);
+
+			nameEntry.NameField.text = "  Ann \t Lee ";
+			nameEntry.OKButtonClick();
+			// No flag yet: the picker opens, and picking one sends the form on.
+			Assert.True(menu.IsTopmostVisibleOverlay(nameEntry.FlagSelector));
+			nameEntry.FlagSelector.GetComponentsInChildren<Button>().First(b => !ReferenceEquals(b, nameEntry.FlagSelector.ButtonTemplate)).onClick.Invoke();
+			Assert.False(menu.IsTopmostVisibleOverlay(nameEntry.FlagSelector));
+			StepUntilShown(menu, menu.Panes.Pane_MultiplayerHome);
+
+			var driver = Run(() => GameDb.Instance.LoadPlayerDriver(true));
+			Assert.Equal("Ann Lee", driver.DisplayName);
+			Assert.Equal(nameEntry.NationalityService.NationalitiesByGdpDecending.First().CountryCode, driver.Nationality);
+			Assert.Contains("POST /account/driver", server.Requests);
+		});
+	}
+
+	[Fact]
+	public void TheFriendsHomeListsThePlayersLeaguesAndSyncsTheirStandings()
+	{
+		WithMenu((menu, server) =>
+		{
+			RegisterPlayer("Ann", "GB");
+			CreateLeague("Ann's League");
+
+			var home = OpenFriendsHome(menu);
+			var rows = home.FriendsLeagueItemTemplate.transform.parent.GetComponentsInChildren<FriendsLeagueSummaryItem>().Where(r => r.gameObject.activeSelf).ToArray();
+			Assert.Equal("Ann's League", Assert.Single(rows).LeagueName.text);
+			Assert.False(home.FriendsLeagueNoneYetLabel.activeSelf);
+			Assert.Equal("Ann", home.PlayerNameLabel.text);
+			TestGame.StepUntil(() => server.Requests.Contains("POST /multiplayer/standings"), 20f);
+		});
+	}
+
+	[Fact]
+	public void OpeningAFriendsLeagueShowsItsRacesAndItsRaceAndLeagueResultsTabs()
+	{
+		WithMenu((menu, server) =>
+		{
+			RegisterPlayer("Ann", "GB");
+			CreateLeague("Ann's League");
+			var table = OpenLeague(menu, OpenFriendsHome(menu));
+
+			Assert.Equal("Ann's League", table.LeagueName.text);
+			Assert.True(table.NextRacePanel.activeSelf);
+			var raceTabs = table.RaceTabButtonTemplate.transform.parent.GetComponentsInChildren<TabButton>().Where(t => t != table.RaceTabButtonTemplate && t != table.ResultsTabButton && t != table.ChatTabButton).ToArray();
+			Assert.Equal(3, raceTabs.Length);
+			Assert.False(table.ResultsTabButton.IsEnabled);
+
+			// Once synced, the selected race's tab shows: not yet raced, so the watermark hides the order.
+			TestGame.StepUntil(() => table.StartNextRaceButton.interactable && Rows(table.RaceResultsTab.RowTemplate) == 1, 20f);
+			StepFor(1f);
+			Assert.True(table.RaceResultsTab.NotYetRacedWatermark.activeSelf);
+			table.ShowLeagueResultsTab();
+			TestGame.StepUntil(() => Rows(table.LeagueResultsTab.RowTemplate) == 1, 10f);
+			Assert.False(table.RaceResultsTab.gameObject.activeSelf);
+			Assert.True(table.LeagueResultsTab.gameObject.activeSelf);
+		});
+	}
+
+	[Fact]
+	public void TheLeagueOptionsEditTheDriverAndComeBackToTheSameLeague()
+	{
+		WithMenu((menu, server) =>
+		{
+			RegisterPlayer("Ann", "GB");
+			CreateLeague("Ann's League");
+			var table = OpenLeague(menu, OpenFriendsHome(menu));
+
+			table.OnOptionsClicked();
+			Assert.True(menu.IsTopmostVisibleOverlay(table.FriendsLeagueOptionsOverlay));
+			table.FriendsLeagueOptionsOverlay.OnEditDriverClicked();
+			var nameEntry = (Pane_NameEntry)menu.Panes.Pane_NameEntry;
+			StepUntilShown(menu, nameEntry);
+			Assert.False(table.FriendsLeagueOptionsOverlay.gameObject.activeSelf);
+			Assert.Equal("Ann", nameEntry.NameField.text);
+
+			nameEntry.NameField.text = "Annie";
+			nameEntry.OKButtonClick();
+			StepUntilShown(menu, table);
+			Assert.Equal("Ann's League", table.LeagueName.text);
+			Assert.Equal("Annie", Run(() => GameDb.Instance.LoadPlayerDriver(true)).DisplayName);
+		});
+	}
+
+	[Fact]
+	public void TheGlobalHomeFinishesALeftRaceUploadsItAndShowsTheLevelsTable()
+	{
+		WithMenu((menu, server) =>
+		{
+			RegisterPlayer("Ann", "GB");
+			var home = OpenGlobalHomeWithARaceLeftMidway(menu);
+
+			Assert.Equal("Ann", home.PlayerNameLabel.text);
+			TestGame.StepUntil(() => server.Requests.Contains("POST /sync/raceResults"), 20f);
+			Assert.Empty(Run(() => GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Global)));
+			TestGame.StepUntil(() => home.NextRaceInfoArea.gameObject.activeSelf, 20f);
+			Assert.True(home.NextRacePanel.activeSelf);
+		});
+	}
+
+	[Fact]
+	public void RestartingTheGlobalLevelFromItsOptionsDropsTheLeagueAndStartsTheLevelAgain()
+	{
+		WithMenu((menu, server) =>
+		{
+			RegisterPlayer("Ann", "GB");
+			var home = OpenGlobalHomeWithARaceLeftMidway(menu);
+			TestGame.StepUntil(() => home.NextRaceInfoArea.gameObject.activeSelf, 20f);
+
+			home.OnOptionsClicked();
+			var options = home.GlobalMultiplayerOptionsOverlay;
+			Assert.True(menu.IsTopmostVisibleOverlay(options));
+			Assert.True(options.RestartLevelButton.gameObject.activeSelf);
+			options.OnRestartLevelClicked();
+			var prompt = options.RestartLevelConfirmationPrompt;
+			Assert.True(menu.IsTopmostVisibleOverlay(prompt));
+			prompt.OnConfirmClicked();
+			StepUntilShown(menu, menu.Panes.Pane_GlobalMultiplayerLevelStarting);
+
+			Assert.False(prompt.gameObject.activeSelf);
+			// The level-starting pane makes the new league; the old one is gone.
+			var league = Run(() => GameDb.Instance.GetCurrentGlobalMultiplayerLeague());
+			Assert.True(league == null || league.LevelNumber == 1);
+			Assert.False(Run(() => GameDb.Instance.HasGlobalMultiplayerLeagueWithSomeRaceStarted()));
+		});
+	}
+
+	[Fact]
+	public void StartingTheNextCareerRaceMidSeasonPicksACarThenLoadsThatRace()
+	{
+		WithMenu((menu, server) =>
+		{
+			SaveDriver("Ann", "GB");
+			// The first race of the season was left midway, and finished as a forfeit.
+			var nationalityService = UnityEngine.Object.FindObjectOfType<NationalityService>();
+			Run(() =>
+			{
+				GameDb.Instance.EnsureCareerIsStarted(nationalityService);
+				GameDb.Instance.MarkRaceAsInProgress(GameDb.Instance.GetCurrentCareerLeagueStatusOverview().NextRace.RaceId, false);
+				GameDb.Instance.FinaliseAllInProgressRaces();
+				return 0;
+			});
+			((Pane_GameMode)menu.Panes.Pane_GameMode).SinglePlayer();
+			var leagues = (Pane_SinglePlayerLeaguesList)menu.Panes.Pane_SinglePlayerLeaguesList;
+			StepUntilShown(menu, leagues);
+			leagues.OnStartClicked();
+			var table = (Pane_SinglePlayerLeagueTable)menu.Panes.Pane_SinglePlayerLeagueTable;
+			StepUntilShown(menu, table);
+
+			var next = Run(() => GameDb.Instance.GetCurrentCareerLeagueStatusOverview().NextRace);
+			Assert.Equal(2, next.SequenceNumber);
+			table.OnStartRaceClicked();
+			var cars = (Pane_PreRaceCarSelection)menu.Panes.Pane_PreRaceCarSelection;
+			StepUntilShown(menu, cars);
+			string lastScene = null;
+			Action<string> onLoaded = name => lastScene = name;
+			EngineHost.SceneLoaded += onLoaded;
+			try
+			{
+				// The menu car of a new player is locked: the first tap brings an unlocked one in.
+				cars.OnStartRaceClicked();
+				TestGame.StepUntil(() => cars.SelectedCar.IsUnlocked, 20f);
+				cars.OnStartRaceClicked();
+				TestGame.StepUntil(() => lastScene == LevelLoader.LoadingSceneName, 30f);
+			}
+			finally
+			{
+				EngineHost.SceneLoaded -= onLoaded;
+			}
+			Assert.Equal(LeagueType.Career, LevelLoader.NextRaceStartInfo.RaceLeagueType);
+			Assert.Equal(next.RaceId, LevelLoader.NextRaceStartInfo.RaceId);
+		});
+	}
+
+	[Fact]
+	public void TheCarCarouselSavesAnUnlockedCarAsTheMenuCarAndWillNotRaceALockedOne()
+	{
+		WithMenu((menu, server) =>
+		{
+			SaveDriver("Ann", "GB");
+			// Next to the menu car: one the player has bought, then one still locked.
+			var models = CarModels.SelectableModels;
+			int first = Array.IndexOf(models, UnityPrefs.GetCurrentCarCodeForMenu().Model);
+			Assert.NotNull(models[first + 2].UnlockableItemSkuOrNull);
+			Run(() =>
+			{
+				GameDb.Instance.MarkItemAsUnlocked(models[first + 1].UnlockableItemSkuOrNull, UnlockReasonForAnalytics.SpentCoins);
+				return 0;
+			});
+			((Pane_GameMode)menu.Panes.Pane_GameMode).QuickRace();
+			var quickRace = (Pane_QuickRace)menu.Panes.Pane_QuickRace;
+			StepUntilShown(menu, quickRace);
+			quickRace.OnRaceClicked();
+			var cars = (Pane_PreRaceCarSelection)menu.Panes.Pane_PreRaceCarSelection;
+			StepUntilShown(menu, cars);
+			Assert.Same(models[first], cars.SelectedCar.Car.CarCode.Model);
+
+			// A tap on the right of the screen brings the next car in.
+			TapRight(cars);
+			TestGame.StepUntil(() => cars.SelectedCar.Car.CarCode.Model == models[first + 1], 20f);
+			Assert.Same(models[first + 1], UnityPrefs.GetCurrentCarCodeForMenu().Model);
+
+			// The locked one is shown but kept off the menu car and the grid.
+			TapRight(cars);
+			TestGame.StepUntil(() => cars.SelectedCar.Car.CarCode.Model == models[first + 2], 20f);
+			Assert.False(cars.StartNextRaceButton.interactable);
+			Assert.Same(models[first + 1], UnityPrefs.GetCurrentCarCodeForMenu().Model);
+			cars.OnStartRaceClicked();
+			TestGame.StepUntil(() => cars.SelectedCar.Car.CarCode.Model == models[first + 1], 20f);
+			Assert.Same(cars, CurrentPane(menu));
+		});
+	}
+
+	[Fact]
+	public void MoreStuffReplaysTheTutorial()
+	{
+		WithMenu((menu, server) =>
+		{
+			var gameMode = (Pane_GameMode)menu.Panes.Pane_GameMode;
+			gameMode.OpenMoreStuffMenu();
+			Assert.True(menu.IsTopmostVisibleOverlay(gameMode.GameModeMoreStuffOverlay));
+			Assert.True(gameMode.GameModeMoreStuffOverlay.gameObject.activeInHierarchy);
+
+			Assert.Equal(LevelLoader.TutorialSceneName, ScenesLoadedAfter(() => gameMode.GameModeMoreStuffOverlay.PlayTutorial()).Last());
+		});
+	}
+
+	[Fact]
+	public void ResettingAllGameDataFromTheCreditsWipesTheSavedGameAndStartsTheTutorial()
+	{
+		WithMenu((menu, server) =>
+		{
+			SaveDriver("Ann", "GB");
+			string gameDb = Path.Combine(StoragePaths.GetInternalStoragePath_CallOnUIThread(), "game.db");
+			Assert.True(File.Exists(gameDb));
+			var gameMode = (Pane_GameMode)menu.Panes.Pane_GameMode;
+			gameMode.OpenMoreStuffMenu();
+			var moreStuff = gameMode.GameModeMoreStuffOverlay;
+			moreStuff.ShowCredits();
+			Assert.True(menu.IsTopmostVisibleOverlay(moreStuff.CreditsOverlay));
+			Assert.False(moreStuff.gameObject.activeSelf);
+			moreStuff.CreditsOverlay.ResetAllGameData();
+			var prompt = moreStuff.CreditsOverlay.ResetAllGameDataConfirmationPrompt;
+			Assert.True(menu.IsTopmostVisibleOverlay(prompt));
+
+			Assert.Equal(LevelLoader.TutorialSceneName, ScenesLoadedAfter(() => prompt.ConfirmedResetAllGameData()).Last());
+			Assert.False(File.Exists(gameDb));
+			Assert.False(UnityPrefs.HasCompletedTutorialFlag);
+		});
+	}
+
+	/// The game started from its first scene with the tutorial done and no database, to the menu's first pane,
+	/// talking to a server of its own; the menu's work is let finish before the engine is reset.
+	static void WithMenu(Action<MainMenuManager, GameServerHost> test)
+	{
+		TestGame.StartWithoutDatabase();
+		UnityPrefs.HasCompletedTutorialFlag = true;
+		PlayerPrefs.Save();
+		using (var server = GameServerHost.Start())
+		{
+			GameHost.Start(EngineHost.DataFolder);
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
+			try
+			{
+				MainMenuManager menu = null;
+				TestGame.StepUntil(() => (menu = UnityEngine.Object.FindObjectOfType<MainMenuManager>()) != null && CurrentPane(menu) != null, 60f);
+				test(menu, server);
+			}
+			finally
+			{
+				// A background task left waiting for the engine's thread inside GameDb would hold its lock for good.
+				Run(() => GameDb.Instance.DatabaseExists());
+				StepFor(1f);
+				Run(() => GameDb.Instance.DatabaseExists());
+				EngineHost.Reset();
+				Environment.SetEnvironmentVariable("GAME_SERVER_URL", GameHost.ServerUrl);
+			}
+		}
+	}
+
+	static T Run<T>(Func<T> work) => TestGame.RunOnBackgroundThread(work);
+
+	static void SaveDriver(string name, string countryCode)
+	{
+		Run(() =>
+		{
+			GameDb.Instance.SavePcDriver(new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), countryCode, name));
+			return 0;
+		});
+	}
+
+	/// As the name entry pane does for a multiplayer driver.
+	static void RegisterPlayer(string name, string countryCode)
+	{
+		Run(() =>
+		{
+			Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, Sync.UpdatePlayerDriverInfo(name, countryCode));
+			GameDb.Instance.SavePcDriver(new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), countryCode, name));
+			GameDb.Instance.SetIsPlayerDriverMultiplayerEnabled(true);
+			return 0;
+		});
+	}
+
+	static string CreateLeague(string name) =>
+		Run(() => FriendsMultiplayer.CreateNewLeague(name, 3, Tracks.AllTracks.Take(3).Select(t => t.TrackCode).ToArray()));
+
+	static Pane_MultiplayerHome OpenFriendsHome(MainMenuManager menu)
+	{
+		((Pane_GameMode)menu.Panes.Pane_GameMode).FriendsMultiplayer();
+		var home = (Pane_MultiplayerHome)menu.Panes.Pane_MultiplayerHome;
+		StepUntilShown(menu, home);
+		return home;
+	}
+
+	/// The first league row's click.
+	static Pane_MultiplayerFriendsLeagueTable OpenLeague(MainMenuManager menu, Pane_MultiplayerHome home)
+	{
+		var row = home.FriendsLeagueItemTemplate.transform.parent.GetComponentsInChildren<FriendsLeagueSummaryItem>().First(r => r.gameObject.activeSelf);
+		row.OnShowLeagueClicked();
+		var table = (Pane_MultiplayerFriendsLeagueTable)menu.Panes.Pane_MultiplayerFriendsLeagueTable;
+		StepUntilShown(menu, table);
+		return table;
+	}
+
+	/// A level-1 global league whose first race the player left midway (as the race scene leaves it), opened from
+	/// the game mode pane.
+	static Pane_GlobalMultiplayerHome OpenGlobalHomeWithARaceLeftMidway(MainMenuManager menu)
+	{
+		Run(() =>
+		{
+			GlobalMultiplayer.CreateNewGlobalMultiplayerLeague(1);
+			var race = GameDb.Instance.GetCurrentGlobalMultiplayerLeagueRaces().OrderBy(r => r.SequenceNumber).First();
+			GameDb.Instance.MarkRaceAsInProgress(race.RaceId, false);
+			return 0;
+		});
+		((Pane_GameMode)menu.Panes.Pane_GameMode).GlobalMultiplayer();
+		var home = (Pane_GlobalMultiplayerHome)menu.Panes.Pane_GlobalMultiplayerHome;
+		StepUntilShown(menu, home);
+		return home;
+	}
+
+	/// The rows cloned beside a template.
+	static int Rows(Component template) =>
+		template.transform.parent.Cast<Transform>().Count(t => t != template.transform && t.gameObject.activeSelf);
+
+	static void StepFor(float seconds)
+	{
+		var until = DateTime.UtcNow.AddSeconds(seconds);
+		TestGame.StepUntil(() => DateTime.UtcNow > until, seconds + 5f);
+	}
+
+	static void TapRight(Pane_PreRaceCarSelection cars)
+	{
+		var tap = new UnityEngine.EventSystems.PointerEventData(null) { pressPosition = new Vector2(Screen.width * 0.9f, Screen.height * 0.5f) };
+		cars.OnDragZoneClicked(tap);
+	}
+
+	/// The scenes loaded while stepping after the action, up to the first race or menu scene.
+	static string[] ScenesLoadedAfter(Action action)
+	{
+		var loaded = new System.Collections.Generic.List<string>();
+		Action<string> onLoaded = name => loaded.Add(name);
+		EngineHost.SceneLoaded += onLoaded;
+		try
+		{
+			action();
+			TestGame.StepUntil(() => loaded.Any(s => s != LevelLoader.LoadingSceneName), 30f);
+		}
+		finally
+		{
+			EngineHost.SceneLoaded -= onLoaded;
+		}
+		return loaded.ToArray();
+	}
+
+	static void StepUntilShown(MainMenuManager menu, MenuPaneBase pane)
+	{
+		TestGame.StepUntil(() => CurrentPane(menu) == pane && pane.gameObject.activeInHierarchy, 30f);
+	}
+
+	static MenuPaneBase CurrentPane(MainMenuManager menu) =>
+		(MenuPaneBase)typeof(MainMenuManager).GetField("currentPane", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
+}

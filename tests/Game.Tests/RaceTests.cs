@@ -1,0 +1,441 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+/// The race scene (jobs G): a race started as the panes start it, on the host's track scene. Physics is inert, so
+/// the player's car is moved along the waypoints spline, and it is sent the checkpoint triggers it passes.
+public class RaceTests
+{
+	[Fact]
+	public void TheGridPutsEachDriversCarBehindTheStartLineWithThePlayerOnTheJoystick()
+	{
+		using var race = Race.StartQuick(laps: 2);
+		var cars = race.Setup.RaceCarsContainer.GetComponentsInChildren<CarScript>();
+
+		Assert.Equal(4, cars.Length);
+		Assert.Same(race.Player, cars[0]);
+		Assert.Equal(race.Info.Drivers.Select(d => d.CarCode.Model.PrefabName.ToString()).OrderBy(n => n), cars.Select(c => c.CarCode.Model.PrefabName.ToString()).OrderBy(n => n));
+		Assert.NotNull(race.Player.GetComponent<JoystickController>());
+		Assert.NotNull(race.Player.GetComponentInChildren<CarDirectionArrow>());
+		Assert.All(cars.Where(c => c != race.Player), c => Assert.NotNull(c.GetComponent<NpcController>()));
+		// Grid slot n stands 5 + 4.5 n metres before the line, alternately 3 m either side.
+		float length = race.Setup.WaypointsSpline.Length;
+		foreach (var car in cars)
+		{
+			int slot = car.StartGridPos.Value;
+			Vector3 onLine = race.Setup.WaypointsSpline.InterpolateByDistance(length - (5f + 4.5f * slot));
+			Vector3 offset = car.transform.position - onLine;
+			Assert.Equal(3f, new Vector2(offset.x, offset.z).magnitude, 1);
+		}
+		Assert.Equal(2, race.Setup.NumLapsInRace);
+		Assert.Equal(4, race.Results.NumDriversInRace);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void TheCountdownShowsThreeTwoOneGoThenFreesTheJoystick()
+	{
+		using var race = Race.StartQuick(laps: 1, skipCountdown: false);
+		var start = UnityEngine.Object.FindObjectOfType<RaceStartManager>();
+				var shown = new List<string>();
+		while (!start.RaceHasStarted)
+		{
+			Assert.False(race.Player.CarController.IsAllowingMovement());
+			GameHost.Step();
+			if (start.StartCountdownText.gameObject.activeSelf && shown.LastOrDefault() != start.StartCountdownText.text)
+				shown.Add(start.StartCountdownText.text);
+			Assert.True(Time.time < 10f, "The race never started");
+		}
+
+		Assert.Equal(new[] { "3", "2", "1", "GO" }, shown);
+		Assert.True(race.Player.CarController.IsAllowingMovement());
+		Assert.Equal(ReplayRecorder.TimeExcludingReplays, start.RaceStartTimestamp, 1);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void DrivingThroughTheCheckpointsCountsTheLapsAndPutsThePlayerAhead()
+	{
+		using var race = Race.StartQuick(laps: 2);
+		var watcher = race.Player.LapProgressWatcher;
+		var readouts = UnityEngine.Object.FindObjectOfType<RankAndLapReadouts>();
+		int lapsSeen = -1;
+		watcher.OnLapStartFinish((completed, total) => lapsSeen = completed);
+
+		// Over the start line: lap 1 of 2 begins.
+		race.DriveOverTheLine();
+		Assert.Equal(0, lapsSeen);
+		Assert.Equal(1, watcher.CurrentLapNumberOneBased);
+		// A checkpoint crossed out of turn (the third, before the second) counts for nothing.
+		race.Cross(2);
+		race.Drive(race.Length * 0.6f);
+		readouts.Refresh();
+		Assert.StartsWith("1<size=24>st</size>", readouts.RankText.text);
+		Assert.Equal("LAP 1/2", readouts.LapCountText.text.TrimEnd('\0'));   // padded with nulls, which show as nothing
+		Assert.InRange(watcher.TotalRaceProgress, 0.55f, 0.7f);
+
+		// Round to the line again: one lap done, timed.
+		race.Drive(race.Length * 0.4f);
+		Assert.Equal(1, lapsSeen);
+		Assert.Equal(2, watcher.CurrentLapNumberOneBased);
+		float lap = Assert.Single(watcher.AllLapTimes);
+		Assert.Equal(race.Length / Race.Speed, lap, 0);
+		Assert.Null(watcher.TotalRaceDurationIfCompleted);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void AStrandedCarInThePlayersFirstRacesIsPutBackOnTheTrack()
+	{
+		using var race = Race.StartQuick(laps: 1);
+		race.Drive(60f);
+		int reached = race.Player.LapProgressWatcher.FindClosestWaypointIndexToCurrentPosition(out _);
+		// Off into a field, 100 m from the track, where it stays (respawns are first offered 4 s into the race).
+		race.Player.transform.position *= 1.7f;
+		var respawner = race.Player.CarRespawner;
+		for (int i = 0; i < 30 * 6 && Internal<int>(race.Player.LapProgressWatcher, "NumRespawns") == 0; i++)
+			GameHost.Step();
+
+		Assert.Equal(1, Internal<int>(race.Player.LapProgressWatcher, "NumRespawns"));
+		for (int i = 0; i < 30 * 2; i++)
+			GameHost.Step();
+		Assert.Equal(CarRespawner.RespawnPhase.None, Internal<CarRespawner.RespawnPhase>(respawner, "CurrentRespawnPhase"));
+		Assert.Single(respawner.RespawnLog);
+		// Back on the track, five waypoints behind the last one it reached.
+		Vector3 at = race.Player.transform.position;
+		Assert.InRange(new Vector2(at.x, at.z).magnitude, 145f, 155f);
+		int waypoint = race.Player.LapProgressWatcher.FindClosestWaypointIndexToCurrentPosition(out _);
+		Assert.InRange(waypoint, reached - 6, reached - 4);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void FinishingACareerRaceFirstSavesTheResultWithItsReplayAndPaysTheTopPrize()
+	{
+		using var race = Race.StartCareer();
+		int coinsBefore = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCoinsBalance());
+
+		race.DriveOverTheLine();
+		race.Drive(race.Length);
+		var end = UnityEngine.Object.FindObjectOfType<RaceEndManager>();
+		TestGame.StepUntil(() => Internal<bool>(end, "HasFinishedSavingPlayerRaceResult"), 10f);
+		var saved = TestGame.RunOnBackgroundThread(() => new
+		{
+			result = GameDb.Instance.GetSingleRaceResultFullInfo(race.Info.RaceId, race.Player.DriverGuid),
+			coins = GameDb.Instance.GetCoinsBalance(),
+			finished = GameDb.Instance.GetPlayerAllTimeRacesFinishedCount(),
+			needingSync = GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Career),
+		});
+
+		float raceTime = race.Player.LapProgressWatcher.TotalRaceDurationIfCompleted.Value;
+		Assert.Equal(raceTime, saved.result.RaceResult.TotalRaceTime);
+		Assert.False(saved.result.RaceResult.DidForfeit);
+		Assert.Equal(coinsBefore + (int)race.Info.RaceCareerLeagueInfoOrNull.MaxRacePrize, saved.coins);
+		Assert.Equal(1, saved.finished);
+		Assert.Equal(race.Player.DriverGuid, Assert.Single(saved.needingSync).DriverGuid);
+		string replay = ReplayStore.GetReplayFilePath(race.Storage, saved.result.RaceResult.ReplayGuid);
+		Assert.True(new FileInfo(replay).Length > 1000);
+		// The results panel shows the player first, and the car drives on by itself.
+		Assert.Equal(0, Internal<int>(race.Player.LapProgressWatcher, "CurrentRankZeroBased"));
+		Assert.IsType<NpcController>(race.Player.CarController);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void LeavingAFinishedCareerRaceSavesMadeUpTimesForTheOthersAndOpensTheStandings()
+	{
+		using var race = Race.StartCareer();
+		race.DriveOverTheLine();
+		race.Drive(race.Length);
+		var end = UnityEngine.Object.FindObjectOfType<RaceEndManager>();
+		TestGame.StepUntil(() => Internal<bool>(end, "HasFinishedSavingPlayerRaceResult"), 10f);
+		string lastScene = null;
+		Action<string> onLoaded = name => lastScene = name;
+		EngineHost.SceneLoaded += onLoaded;
+		try
+		{
+			race.Results.OnExitToMenusClicked();
+			TestGame.StepUntil(() => lastScene == LevelLoader.MainMenuSceneName, 30f);
+		}
+		finally
+		{
+			EngineHost.SceneLoaded -= onLoaded;
+		}
+
+		Assert.Equal(LevelLoader.MenuEntryPoint.CareerStandings, LevelLoader.NextMenuEntryPoint);
+		var results = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRaceResultsFullInfo(race.Info.RaceLeagueGuid, race.Info.RaceSequenceNumber));
+		Assert.Equal(race.Info.Drivers.Length, results.Count(r => r.RaceResult != null));
+		float playerTime = results.Single(r => r.Driver is PcDriver).RaceResult.TotalRaceTime;
+		// Cars still on the grid made no progress: about 100 s a lap from the start, give or take a fifth.
+		Assert.All(results.Where(r => !(r.Driver is PcDriver)), r => Assert.InRange(r.RaceResult.TotalRaceTime, playerTime + 75f, playerTime + 125f));
+		// The automatic quality settings are kept for the next race (G15).
+		Assert.False(string.IsNullOrEmpty(PlayerPrefs.GetString("Optimisations")));
+	}
+
+	[Fact]
+	public void PausingStopsTimeAndQuittingMidRaceAsksFirstThenLeavesTheRaceToBeForfeited()
+	{
+		using var race = Race.StartCareer();
+		race.Drive(100f);
+		var pause = UnityEngine.Object.FindObjectOfType<ReplayRecorder>().PauseMenu;
+
+		pause.Show();
+		Assert.Equal(0f, Time.timeScale);
+		Assert.True(PauseMenu.IsPaused);
+		Assert.True(pause.ActionReplayButton.gameObject.activeSelf);
+		pause.Hide();
+		Assert.Equal(1f, Time.timeScale);
+		pause.Show();
+		pause.QuitGame(false);
+		Assert.True(pause.ForfeitRaceUIContainer.activeSelf);
+		var end = UnityEngine.Object.FindObjectOfType<RaceEndManager>();
+		Assert.False(end.enabled);
+
+		pause.QuitGame(true);
+		Assert.True(end.enabled);
+		TestGame.StepUntil(() => LevelLoader.NextMenuEntryPoint == LevelLoader.MenuEntryPoint.CareerStandings && UnityEngine.Object.FindObjectOfType<RaceEndManager>() == null, 30f);
+		// The next menu visit finalises the race: the player, with no result, forfeits.
+		TestGame.RunOnBackgroundThread(() => { GameDb.Instance.FinaliseAllInProgressRaces(); return 0; });
+		var results = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRaceResultsFullInfo(race.Info.RaceLeagueGuid, race.Info.RaceSequenceNumber));
+		Assert.True(results.Single(r => r.Driver is PcDriver).RaceResult.DidForfeit);
+		Assert.All(results.Where(r => !(r.Driver is PcDriver)), r => Assert.False(r.RaceResult.DidForfeit));
+	}
+
+	[Fact]
+	public void TheCameraFollowsThePlayerThenSwitchesByItselfAfterTheFinish()
+	{
+		using var race = Race.StartQuick(laps: 1);
+		var switcher = UnityEngine.Object.FindObjectOfType<CameraSwitcher>();
+		Assert.Equal(CameraSwitcher.CameraMode.FollowObjectMidRotates, switcher.CurrentMode);
+		Assert.True(switcher.GetComponent<FollowObject>().enabled);
+		Assert.False(switcher.EnableAutoModeSwitching);
+
+		race.DriveOverTheLine();
+		race.Drive(race.Length);
+		Assert.True(switcher.EnableAutoModeSwitching);
+		var modes = new HashSet<CameraSwitcher.CameraMode>();
+		for (int i = 0; i < 30 * 40; i++)
+		{
+			GameHost.Step();
+			modes.Add(switcher.CurrentMode);
+		}
+		Assert.True(modes.Count >= 4, string.Join(", ", modes));
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void ThePlacementScreenKeepsTheJoystickChoiceAndWhereThePlayerPutsIt()
+	{
+		using var race = Race.StartQuick(laps: 1);
+		// Hidden screens wait in the canvas manager's holding area.
+		var screen = UnityEngine.Object.FindObjectOfType<CanvasElementActivationManager>().GetComponentInChildren<PlaceJoystickScreen>(true);
+		var switcher = UnityEngine.Object.FindObjectOfType<CameraSwitcher>();
+		var joystick = (RectTransform)UnityEngine.Object.FindObjectOfType<MovableJoystick>().transform;
+
+		screen.Show();
+		GameHost.Step();
+		// This device has no tilt sensor: only the joystick is offered.
+		Assert.False(screen.ControlModeUIContainer.activeSelf);
+		Assert.Equal("PLACE JOYSTICK", screen.PlaceJoystickCaption.text);
+		screen.OnControlModeChosen_Joystick();
+		screen.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(40f, 30f) });
+		screen.OnDrag(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(140f, 90f) });
+		Vector2 placed = ((RectTransform)screen.DraggableJoystick.transform).anchoredPosition;
+		screen.Hide();
+
+		Assert.Equal(CameraSwitcher.CameraMode.FollowObjectMidRotates, switcher.CurrentMode);
+		Assert.True(UnityPrefs.TryGetSavedControlMode(out ControlModeChoice saved));
+		Assert.Equal(ControlModeChoice.Joystick, saved);
+		Assert.Equal(placed, joystick.anchoredPosition);
+		Assert.True(screen.ControllersContainer.gameObject.activeInHierarchy);
+		Assert.Equal(placed.x, PlayerPrefs.GetFloat("MovableJoystick.anchoredPosition.fromLeft", float.NaN));
+		Assert.Equal(placed.y, PlayerPrefs.GetFloat("MovableJoystick.anchoredPosition.fromBottom", float.NaN));
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void ThePushPermissionPromptIsSkippedAndTheCallerCarriesOn()
+	{
+		TestGame.StartWithoutDatabase();
+		var prompt = new GameObject("RequestPushNotificationPermission").AddComponent<RequestPushNotificationPermission>();
+		bool carriedOn = false;
+
+		prompt.ShowIfApplicable("Get told when your friends race", () => carriedOn = true);
+
+		Assert.True(carriedOn);
+		Assert.False(UnityPrefs.HasAcceptedPushNotificationPermissionPromptForIOS);
+	}
+
+	/// A field the game keeps internal.
+	static T Internal<T>(object owner, string field) =>
+		(T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(owner);
+
+	/// A started race: its start info, scene set-up and player car.
+	internal class Race : IDisposable
+	{
+		public const float Speed = 60f;   // metres a second the player's car is moved at
+		public LevelLoader.RaceStartInfo Info;
+		public SceneSetup Setup;
+		public CarScript Player;
+		public RaceResultsDisplay Results;
+		public string Storage;
+		public float Length => Setup.WaypointsSpline.Length;
+		readonly List<string> errors = new List<string>();
+		float driven;   // distance along the spline from where the player started
+		public float Driven => driven;
+
+		/// A quick race as Pane_QuickRace builds it (the player in slot 2 of 4), past its countdown unless asked. Given
+		/// a replay kept from an earlier race (same data), slot 3 races it as a solid car and slot 1 as a ghost.
+		public static Race StartQuick(int laps, bool skipCountdown = true, string replayGuidOnSameData = null)
+		{
+			var race = new Race();
+			race.Storage = replayGuidOnSameData != null ? RestartOnTheSameData() : TestGame.StartWithoutDatabase();
+			var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
+			var info = TestGame.RunOnBackgroundThread(() =>
+			{
+				var player = SavePlayer();
+				var names = PopulationDb.Instance.GetRandomNames(nationalities, 4);
+				return new LevelLoader.RaceStartInfo
+				{
+					RaceId = -3, RaceLeagueGuid = string.Empty, RaceLeagueType = LeagueType.QuickRace, NumLapsInRace = laps,
+					Track = Tracks.AllTracksInPickerOrder.First(t => t.UnlockableItemSkuOrNull == null),
+					Drivers = Enumerable.Range(0, 4).Select(i => i == 2
+						? new LevelLoader.DriverWithStartGridPos(i, new PcDriver(player.DriverGuid, player.Nationality, "You"), GameDb.Instance.LoadPlayerCurrentCarCode(), null)
+						: replayGuidOnSameData != null && i % 2 == 1
+						? new LevelLoader.DriverWithStartGridPos(i, i == 3 ? ReplayDriver.NewAsSolidCar(player, replayGuidOnSameData, 1f) : ReplayDriver.NewAsGhostCar(player, replayGuidOnSameData), GameDb.Instance.LoadPlayerCurrentCarCode(), 100f)
+						: Npc(i, names[i])).ToArray(),
+					QuickRaceMaxPrize = 2200, QuickRaceDifficultyForAnalytics = "Hard", SkipCountdown = skipCountdown,
+					PlayerAllTimeFinishedRacesCount = GameDb.Instance.GetPlayerAllTimeRacesFinishedCount(),
+				};
+			});
+			race.Load(info);
+			return race;
+		}
+
+		/// The first career race, as Pane_RaceStarting starts it: the league's drivers, the race marked in progress.
+		public static Race StartCareer(int playerFinishedRaces = 0)
+		{
+			var race = new Race();
+			race.Storage = TestGame.StartWithoutDatabase();
+			var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
+			var info = TestGame.RunOnBackgroundThread(() =>
+			{
+				SavePlayer();
+				GameDb.Instance.EnsureCareerIsStarted(nationalities);
+				var next = GameDb.Instance.GetCurrentCareerLeagueStatusOverview().NextRace;
+				var drivers = GameDb.Instance.GetDriversByLeague(next.LeagueGuid);
+				var playerCar = GameDb.Instance.LoadPlayerCurrentCarCode();
+				GameDb.Instance.MarkRaceAsInProgress(next.RaceId, false);
+				return new LevelLoader.RaceStartInfo
+				{
+					RaceId = next.RaceId, RaceSequenceNumber = next.SequenceNumber, RaceLeagueGuid = next.LeagueGuid, RaceLeagueType = LeagueType.Career,
+					NumLapsInRace = 1, Track = next.Track, SkipCountdown = true,
+					Drivers = drivers.Select((d, i) => new LevelLoader.DriverWithStartGridPos(i, d, d is NpcDriver ? ((NpcDriver)d).CarCode : playerCar, null)).ToArray(),
+					RaceCareerLeagueInfoOrNull = GameDb.Instance.GetCurrentCareerLeagueInfo(),
+					PlayerAllTimeFinishedRacesCount = GameDb.Instance.GetPlayerAllTimeRacesFinishedCount(),
+				};
+			});
+			race.Load(info);
+			return race;
+		}
+
+		/// Loads the track scene through the loading scene and waits for the race to start.
+		void Load(LevelLoader.RaceStartInfo info)
+		{
+			Info = info;
+			Application.logMessageReceivedThreaded += OnLog;
+			Scenes.Register();
+			Prefabs.Register();
+			LevelLoader.StartRaceViaLoadingScreen(info);
+			TestGame.StepUntil(() => UnityEngine.Object.FindObjectOfType<SceneSetup>()?.PlayerCar != null, 30f);
+			Setup = UnityEngine.Object.FindObjectOfType<SceneSetup>();
+			Player = Setup.PlayerCar;
+			Results = UnityEngine.Object.FindObjectOfType<GridPreparer>().ResultsDisplay;
+			if (info.SkipCountdown)
+				TestGame.StepUntil(() => UnityEngine.Object.FindObjectOfType<RaceStartManager>().RaceHasStarted, 10f);
+			driven = Length - (5f + 4.5f * Player.StartGridPos.Value);
+		}
+
+		/// Moves the player's car on along the waypoints spline at Speed, a frame at a time, sending it each checkpoint
+		/// trigger it passes (checkpoint k stands k quarters of the way round from the start line); then it stops.
+		public void Drive(float metres)
+		{
+			float step = Speed * GameHost.FrameTime, quarter = Length / 4f;
+			var body = Player.GetComponent<Rigidbody>();
+			for (float end = driven + metres; driven < end; )
+			{
+				float from = driven;
+				driven = Mathf.Min(end, driven + step);
+				float at = driven % Length;
+				Player.transform.position = Setup.WaypointsSpline.InterpolateByDistance(at);
+				Vector3 heading = Setup.WaypointsSpline.GetTangentByDistance(at).normalized;
+				Player.transform.rotation = Quaternion.LookRotation(heading);
+				body.velocity = heading * Speed;
+				if (Mathf.Floor(driven / quarter) > Mathf.Floor(from / quarter))
+					Cross((int)Mathf.Floor(driven / quarter) % 4);
+				GameHost.Step();
+			}
+			body.velocity = Vector3.zero;
+		}
+
+		/// From the grid to 5 m past the start line.
+		public void DriveOverTheLine() => Drive(Length + 5f - driven);
+
+		/// The physics message of the player's car entering checkpoint k.
+		public void Cross(int checkpoint)
+		{
+			var collider = Setup.CheckpointsContainer.GetChild(checkpoint).GetComponent<Collider>();
+			typeof(LapProgressWatcher).GetMethod("OnTriggerEnter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Player.LapProgressWatcher, new object[] { collider });
+		}
+
+		/// Lets the game's database work finish before the engine is reset (a task left waiting for the engine's
+		/// thread would hold the database lock for every later test).
+		public void Dispose()
+		{
+			Application.logMessageReceivedThreaded -= OnLog;
+			TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
+			var until = DateTime.UtcNow.AddSeconds(1);
+			TestGame.StepUntil(() => DateTime.UtcNow > until, 5f);
+			TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
+			EngineHost.Reset();
+		}
+
+		public void AssertNoErrors()
+		{
+			lock (errors)
+				Assert.True(errors.Count == 0, string.Join("\n---\n", errors.Take(3)));
+		}
+
+		void OnLog(string message, string stackTrace, LogType type)
+		{
+			if (type == LogType.Exception || type == LogType.Error)
+				lock (errors)
+					errors.Add(message + "\n" + stackTrace);
+		}
+
+		static PcDriver SavePlayer()
+		{
+			GameDb.Instance.SavePcDriver(new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), "GB", "Test Driver"));
+			return GameDb.Instance.LoadPlayerDriver(requireMultiplayerEnabled: false);
+		}
+
+		static LevelLoader.DriverWithStartGridPos Npc(int gridPos, PersonInfo person)
+		{
+			var carCode = CarCode.CreateRandomCarCodeForNpcSkill(0.5f);
+			return new LevelLoader.DriverWithStartGridPos(gridPos, new NpcDriver(null, person.Nationality.CountryCode, carCode, person.FirstName, person.LastName, 0.5f), carCode, null);
+		}
+
+		/// A fresh engine on the same data folder: the prefs, database and replays stay.
+		static string RestartOnTheSameData()
+		{
+			string folder = EngineHost.DataFolder;
+			EngineHost.Reset();
+			EngineHost.DataFolder = folder;
+			return StoragePaths.GetInternalStoragePath_CallOnUIThread();
+		}
+	}
+}
