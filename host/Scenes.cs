@@ -111,6 +111,10 @@ public static class Scenes
 			leagueTable.RaceTabButtonTemplate.gameObject.AddComponent(part);
 		var resultRow = leagueTable.LeagueResultsTab.RowTemplate;   // a points cell per race, beside the row's other cells
 		resultRow.RacePointsTemplate = SceneKit.Add<TMPro.TextMeshProUGUI>("RacePointsTemplate", SceneKit.NewObject("RacePoints", resultRow.transform).transform).transform;
+		var gameModePane = (Pane_GameMode)panes.Pane_GameMode;   // the invite poll, on the panes that show invites
+		InvitePoll(gameModePane).AddListener(gameModePane.OnReceivedInvites);
+		var friendsHome = (Pane_MultiplayerHome)panes.Pane_MultiplayerHome;
+		InvitePoll(friendsHome).AddListener(friendsHome.OnReceivedInvites);
 		((Pane_GlobalMultiplayerHome)panes.Pane_GlobalMultiplayerHome).LeaderboardContentsContainer.gameObject.AddComponent<CanvasGroup>();   // faded in
 		GiveTemplatesTheirOwnLists(canvas);
 		SceneKit.ManageAllContainers();
@@ -165,6 +169,7 @@ public static class Scenes
 		if (tutorial)
 			SceneKit.Shared<TutorialOrchestrator>("TutorialOrchestrator", canvas);
 		SceneKit.FillAll();
+		results.RequestFeedbackPanel.gameObject.SetActive(false);   // shown when the criteria are met
 		SceneKit.ManageAllContainers();
 	}
 
@@ -243,6 +248,13 @@ public static class Scenes
 				if (template != null && template.parent == script.transform)
 					template.SetParent(SceneKit.NewObject(f.Name + "List", script.transform).transform, false);
 			}
+	}
+
+	static UnityEngine.Events.UnityEvent InvitePoll(MenuPaneBase pane)
+	{
+		var poll = pane.gameObject.AddComponent<PollForInvites>();
+		poll.ReceivedNewInvites = new UnityEngine.Events.UnityEvent();
+		return poll.ReceivedNewInvites;
 	}
 
 	static Button LabelledButton(string name, Transform parent)

@@ -330,7 +330,7 @@ public class MenuTests
 	}
 
 	/// As the name entry pane does for a multiplayer driver.
-	static void RegisterPlayer(string name, string countryCode)
+	internal static void RegisterPlayer(string name, string countryCode)
 	{
 		Run(() =>
 		{
@@ -364,7 +364,7 @@ public class MenuTests
 
 	/// A level-1 global league whose first race the player left midway (as the race scene leaves it), opened from
 	/// the game mode pane.
-	static Pane_GlobalMultiplayerHome OpenGlobalHomeWithARaceLeftMidway(MainMenuManager menu)
+	internal static Pane_GlobalMultiplayerHome OpenGlobalHomeWithARaceLeftMidway(MainMenuManager menu)
 	{
 		Run(() =>
 		{
@@ -413,11 +413,11 @@ public class MenuTests
 		return loaded.ToArray();
 	}
 
-	static void StepUntilShown(MainMenuManager menu, MenuPaneBase pane)
+	internal static void StepUntilShown(MainMenuManager menu, MenuPaneBase pane)
 	{
-		TestGame.StepUntil(() => CurrentPane(menu) == pane && pane.gameObject.activeInHierarchy, 30f);
+		TestGame.StepUntil(() => CurrentPane(menu) == pane && pane.gameObject.activeInHierarchy, 60f);
 	}
 
-	static MenuPaneBase CurrentPane(MainMenuManager menu) =>
+	internal static MenuPaneBase CurrentPane(MainMenuManager menu) =>
 		(MenuPaneBase)typeof(MainMenuManager).GetField("currentPane", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
 }

@@ -11,6 +11,33 @@ using Xunit;
 public class RaceTests
 {
 	[Fact]
+	public void ANewPlayersTutorialIsRacedAloneAndItsLastLapMarksItDoneAndOpensTheMenu()
+	{
+		using var race = Race.StartTutorial();
+		Assert.Equal(LeagueType.Tutorial, race.Info.RaceLeagueType);
+		Assert.Same(race.Player, Assert.Single(race.Setup.RaceCarsContainer.GetComponentsInChildren<CarScript>()));
+		var start = UnityEngine.Object.FindObjectOfType<RaceStartManager>();
+		TestGame.StepUntil(() => start.RaceHasStarted, 20f);
+		string lastScene = null;
+		Action<string> onLoaded = name => lastScene = name;
+		EngineHost.SceneLoaded += onLoaded;
+		try
+		{
+			race.DriveOverTheLine();
+			race.Drive(race.Length * (race.Info.NumLapsInRace - 1) + race.Length * 0.9f);
+			Assert.False(UnityPrefs.HasCompletedTutorialFlag);
+			race.Drive(race.Length * 0.1f);
+			Assert.True(UnityPrefs.HasCompletedTutorialFlag);
+			race.AssertNoErrors();
+			TestGame.StepUntil(() => lastScene == LevelLoader.MainMenuSceneName, 30f);
+		}
+		finally
+		{
+			EngineHost.SceneLoaded -= onLoaded;
+		}
+	}
+
+	[Fact]
 	public void TheGridPutsEachDriversCarBehindTheStartLineWithThePlayerOnTheJoystick()
 	{
 		using var race = Race.StartQuick(laps: 2);
@@ -288,9 +315,10 @@ public class RaceTests
 		float driven;   // distance along the spline from where the player started
 		public float Driven => driven;
 
-		/// A quick race as Pane_QuickRace builds it (the player in slot 2 of 4), past its countdown unless asked. Given
-		/// a replay kept from an earlier race (same data), slot 3 races it as a solid car and slot 1 as a ghost.
-		public static Race StartQuick(int laps, bool skipCountdown = true, string replayGuidOnSameData = null)
+		/// A quick race as Pane_QuickRace builds it (the player in slot 2 of 4, having finished the given number of
+		/// races before), past its countdown unless asked. Given a replay kept from an earlier race (same data), slot 3
+		/// races it as a solid car and slot 1 as a ghost.
+		public static Race StartQuick(int laps, bool skipCountdown = true, string replayGuidOnSameData = null, int playerFinishedRaces = 0)
 		{
 			var race = new Race();
 			race.Storage = replayGuidOnSameData != null ? RestartOnTheSameData() : TestGame.StartWithoutDatabase();
@@ -298,6 +326,8 @@ public class RaceTests
 			var info = TestGame.RunOnBackgroundThread(() =>
 			{
 				var player = SavePlayer();
+				for (int i = 0; i < playerFinishedRaces; i++)
+					GameDb.Instance.IncrementPlayerAllTimeRacesFinishedCount();
 				var names = PopulationDb.Instance.GetRandomNames(nationalities, 4);
 				return new LevelLoader.RaceStartInfo
 				{
@@ -317,7 +347,7 @@ public class RaceTests
 		}
 
 		/// The first career race, as Pane_RaceStarting starts it: the league's drivers, the race marked in progress.
-		public static Race StartCareer(int playerFinishedRaces = 0)
+		public static Race StartCareer()
 		{
 			var race = new Race();
 			race.Storage = TestGame.StartWithoutDatabase();
@@ -351,11 +381,29 @@ public class RaceTests
 			Scenes.Register();
 			Prefabs.Register();
 			LevelLoader.StartRaceViaLoadingScreen(info);
+			Attach();
+		}
+
+		/// A new player's first launch, from the first scene: the tutorial's own race is set up, up to its countdown.
+		public static Race StartTutorial()
+		{
+			var race = new Race();
+			race.Storage = TestGame.StartWithoutDatabase();
+			GameHost.Start(EngineHost.DataFolder);
+			Application.logMessageReceivedThreaded += race.OnLog;
+			race.Attach();
+			race.Info = LevelLoader.NextRaceStartInfo;
+			return race;
+		}
+
+		/// Waits for the loaded scene's grid, and for the race to start if it skips the countdown.
+		void Attach()
+		{
 			TestGame.StepUntil(() => UnityEngine.Object.FindObjectOfType<SceneSetup>()?.PlayerCar != null, 30f);
 			Setup = UnityEngine.Object.FindObjectOfType<SceneSetup>();
 			Player = Setup.PlayerCar;
 			Results = UnityEngine.Object.FindObjectOfType<GridPreparer>().ResultsDisplay;
-			if (info.SkipCountdown)
+			if (LevelLoader.NextRaceStartInfo.SkipCountdown)
 				TestGame.StepUntil(() => UnityEngine.Object.FindObjectOfType<RaceStartManager>().RaceHasStarted, 10f);
 			driven = Length - (5f + 4.5f * Player.StartGridPos.Value);
 		}

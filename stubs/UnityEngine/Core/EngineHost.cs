@@ -174,6 +174,7 @@ namespace UnityEngine
 			Invokes.Clear();
 			Time.Reset();
 			PlayerPrefs.Forget();
+			Application.targetFrameRate = -1;
 			QuitRequested = false;
 		}
 	}

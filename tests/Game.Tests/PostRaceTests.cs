@@ -1,0 +1,191 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using UnityEngine;
+using Xunit;
+
+/// After the race (G9: the results screen's video ad multiplier and feedback request) and before the next one
+/// (H3: opponents' replays downloaded from the URLs the server hands out).
+public class PostRaceTests
+{
+	[Fact]
+	public void AFinisherWellDownTheFieldIsOfferedToDoubleTheWinningsAndWatchingTheAdPaysThem()
+	{
+		// The preloader fetches an ad at launch.
+		AdService.TryFetchNextAd(true);
+		using var race = RaceTests.Race.StartQuick(laps: 1, playerFinishedRaces: 2);
+		var others = race.Setup.RaceCarsContainer.GetComponentsInChildren<CarScript>().Where(c => c != race.Player).ToArray();
+		FinishAtOnce(race, others[0]);
+		FinishAtOnce(race, others[1]);
+
+		race.DriveOverTheLine();
+		race.Drive(race.Length);
+		// Third of four in a 2200 quick race: 440 + 1760 / 3, which is under 70% of the prize.
+		Assert.StartsWith("3", race.Results.PlayerPositionText.text);
+		Assert.Equal("1027", race.Results.PlayerWinningsText.text);
+		TestGame.StepUntil(() => race.Results.WatchVideoAdContainer.activeSelf, 10f);
+		Assert.Equal("Double your winnings", race.Results.WatchVideoAdRewardLabel.text);
+		Assert.False(race.Results.RequestFeedbackPanel.gameObject.activeSelf);
+
+		race.Results.OnWatchVideoAdClicked();
+		TestGame.StepUntil(() => race.Results.PlayerWinningsText.text == "2054", 10f);
+		Assert.False(race.Results.WatchVideoAdContainer.activeSelf);
+		// The starting 3500, the winnings, and as much again for the ad.
+		TestGame.StepUntil(() => TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCoinsBalance()) == 3500 + 2 * 1027, 10f);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void AWinAfterFiveFinishedRacesWithNoAdOfferAsksForFeedbackAndPaysTheAnswer()
+	{
+		using var race = RaceTests.Race.StartQuick(laps: 1, playerFinishedRaces: 5);
+		race.DriveOverTheLine();
+		race.Drive(race.Length);
+		var panel = race.Results.RequestFeedbackPanel;
+		TestGame.StepUntil(() => panel.gameObject.activeSelf, 10f);
+		Assert.Equal("Are you enjoying the game?", panel.QuestionText.text);
+		// The winner's full prize leaves nothing to multiply, so no ad is offered beside it.
+		Assert.False(race.Results.WatchVideoAdContainer.activeSelf);
+		// Not asked again for another 15 races (5 + 15).
+		Assert.Equal(20, UnityPrefs.AllowRequestFeedbackAfterFinishedRaceCount);
+		GameHost.Step();
+
+		panel.YesButton.onClick.Invoke();
+		Assert.Equal("Great! Would you rate it in the store?", panel.QuestionText.text);
+		panel.YesButton.onClick.Invoke();
+
+		Assert.False(panel.gameObject.activeSelf);
+		Assert.Equal(int.MaxValue, UnityPrefs.AllowRequestFeedbackAfterFinishedRaceCount);
+		// The answer's 100 coins are added to the winnings shown and to the balance.
+		TestGame.StepUntil(() => race.Results.PlayerWinningsText.text == "2300", 10f);
+		TestGame.StepUntil(() => TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCoinsBalance()) == 3500 + 2200 + 100, 10f);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void TheDownloadOverlayFetchesAnOpponentsReplayFromTheServersUrlIntoTheReplayStore()
+	{
+		WithServer((server, internalStorage) =>
+		{
+			var uploaded = UploadAReplay(internalStorage);
+			var urls = TestGame.RunOnBackgroundThread(() => Sync.GetReplayDownloadUrls(new[] { uploaded.replayGuid }));
+			var overlay = NewOverlay();
+			bool completed = false;
+			string error = null;
+
+			overlay.StartNewDownload(overlay.ExitEvent, urls, () => completed = true, e => error = e);
+			TestGame.StepUntil(() => completed || error != null, 10f);
+
+			Assert.Null(error);
+			Assert.True(overlay.DownloadsCompletedSuccessfully);
+			Assert.Equal(uploaded.bytes, File.ReadAllBytes(ReplayStore.GetReplayFilePath(internalStorage, uploaded.replayGuid)));
+			GameHost.Step();
+			Assert.Equal(1f, overlay.ProgressFill.localScale.x);
+			Assert.False(overlay.RetryButtonContainer.activeSelf);
+		});
+	}
+
+	[Fact]
+	public void AReplayThatCannotBeFetchedReportsTheErrorAndOffersARetry()
+	{
+		WithServer((server, internalStorage) =>
+		{
+			var uploaded = UploadAReplay(internalStorage);
+			var urls = TestGame.RunOnBackgroundThread(() => Sync.GetReplayDownloadUrls(new[] { uploaded.replayGuid }));
+			// The server goes away between handing out the URL and the download.
+			server.Dispose();
+			var overlay = NewOverlay();
+			bool completed = false;
+			int errors = 0;
+
+			overlay.StartNewDownload(overlay.ExitEvent, urls, () => completed = true, e => errors++);
+			TestGame.StepUntil(() => errors == 1 && overlay.RetryButtonContainer.activeSelf, 10f);
+			Assert.Equal(0f, overlay.ProgressFill.localScale.x);
+			overlay.OnRetryClicked();
+			TestGame.StepUntil(() => errors == 2, 10f);
+
+			Assert.False(completed);
+			Assert.False(overlay.DownloadsCompletedSuccessfully);
+			Assert.False(ReplayStore.HasReplayLocally(internalStorage, uploaded.replayGuid));
+		});
+	}
+
+	/// Sends another car the checkpoint triggers of a whole lap (the start line, each checkpoint, the line again):
+	/// it finishes the 1-lap race straight away, ahead of the player.
+	static void FinishAtOnce(RaceTests.Race race, CarScript car)
+	{
+		var onTriggerEnter = typeof(LapProgressWatcher).GetMethod("OnTriggerEnter", BindingFlags.Instance | BindingFlags.NonPublic);
+		foreach (int checkpoint in new[] { 0, 1, 2, 3, 0 })
+			onTriggerEnter.Invoke(car.LapProgressWatcher, new object[] { race.Setup.CheckpointsContainer.GetChild(checkpoint).GetComponent<Collider>() });
+		Assert.NotNull(car.LapProgressWatcher.TotalRaceDurationIfCompleted);
+	}
+
+	/// The replays downloading overlay as the menu scene holds it, with its download manager, for a pane just entered.
+	static ReplaysDownloadingOverlay NewOverlay()
+	{
+		var go = new GameObject("ReplaysDownloadingOverlay", typeof(RectTransform), typeof(CanvasGroup));
+		var overlay = go.AddComponent<ReplaysDownloadingOverlay>();
+		overlay.DownloadManager = new GameObject("DownloadManager").AddComponent<DownloadManager>();
+		overlay.RetryButtonContainer = new GameObject("RetryButtonContainer", typeof(RectTransform));
+		overlay.RetryButtonContainer.transform.SetParent(go.transform, false);
+		overlay.ProgressFill = (RectTransform)new GameObject("ProgressFill", typeof(RectTransform)).transform;
+		overlay.ProgressFill.SetParent(go.transform, false);
+		overlay.ResetExitMenuEvent();
+		return overlay;
+	}
+
+	/// A friends race finished and synced on this device (its replay uploaded), then the device's replays are lost,
+	/// as on a reinstall. Returns the replay's GUID and bytes.
+	static (string replayGuid, byte[] bytes) UploadAReplay(string internalStorage)
+	{
+		byte[] bytes = Encoding.UTF8.GetBytes("replay of Ann's race " + Guid.NewGuid());
+		string replayGuid = Guid.NewGuid().ToString("D");
+		TestGame.RunOnBackgroundThread(() =>
+		{
+			var db = GameDb.Instance;
+			var driver = new PcDriver(db.GetOrCreatePlayerDriverGuid(), "GB", "Ann");
+			Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, Sync.UpdatePlayerDriverInfo(driver.DisplayName, driver.Nationality));
+			db.SavePcDriver(driver);
+			db.SetIsPlayerDriverMultiplayerEnabled(true);
+			string leagueGuid = FriendsMultiplayer.CreateNewLeague("Ann's League", 3, new[] { Tracks.AllTracks[0].TrackCode });
+			var race = db.GetRaceByLeagueAndSequenceNumber(leagueGuid, 1);
+			db.MarkRaceAsInProgress(race.RaceId, true);
+			string replayPath = ReplayStore.GetReplayFilePath(internalStorage, replayGuid);
+			Directory.CreateDirectory(Path.GetDirectoryName(replayPath));
+			File.WriteAllBytes(replayPath, bytes);
+			db.InsertRaceResult(LeagueType.Friends, new RaceResult(race.RaceId, 1, driver.DriverGuid, db.LoadPlayerCurrentCarCode(), 40f, 120f, false, null, 0, replayGuid, null, 1f), true, GameDb.ConflictHandling.Update);
+			db.FinaliseAllInProgressRaces();
+			Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
+			File.Delete(replayPath);
+			return 0;
+		});
+		return (replayGuid, bytes);
+	}
+
+	/// A fresh game and a server stand-in of the test's own, with the game's API pointed at it; the game's background
+	/// work settled and the engine reset afterwards.
+	static void WithServer(Action<GameServerHost, string> test)
+	{
+		string internalStorage = TestGame.StartWithoutDatabase();
+		string sharedServerUrl = Environment.GetEnvironmentVariable("GAME_SERVER_URL");
+		using (var server = GameServerHost.Start())
+		{
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
+			try
+			{
+				test(server, internalStorage);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("GAME_SERVER_URL", sharedServerUrl);
+				TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
+				var until = DateTime.UtcNow.AddSeconds(1);
+				TestGame.StepUntil(() => DateTime.UtcNow > until, 5f);
+				TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
+				EngineHost.Reset();
+			}
+		}
+	}
+}
