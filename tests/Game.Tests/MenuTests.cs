@@ -11,6 +11,22 @@ using Xunit;
 public class MenuTests
 {
 	[Fact]
+	public void TheMenuBackdropRacesACarOfEachSelectableModelAndKeepsOnlyTheMenuCarInView()
+	{
+		WithMenu((menu, server) =>
+		{
+			var preparer = UnityEngine.Object.FindObjectOfType<MainMenuScenePreparer>();
+			var cars = ((System.Collections.Generic.List<CarWithMeshesShifter>)typeof(MainMenuScenePreparer).GetField("SelectableCarInstances", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(preparer)).Select(c => c.Car).ToArray();
+			var playerCar = UnityEngine.Object.FindObjectOfType<SceneSetup>().PlayerCar;
+
+			Assert.Equal(CarModels.SelectableModels, cars.Select(c => c.CarCode.Model));
+			Assert.Same(UnityPrefs.GetCurrentCarCodeForMenu().Model, playerCar.CarCode.Model);
+			Assert.All(cars, c => Assert.Equal(NpcController.NpcDrivingMode.JustGoAroundTrack, c.GetComponent<NpcController>().DrivingMode));
+			Assert.Equal(new[] { playerCar }, cars.Where(c => c.gameObject.activeSelf));
+		});
+	}
+
+	[Fact]
 	public void TheGameModeHubAsksADriverWithoutMultiplayerToRegisterButGoesStraightToTheCareer()
 	{
 		WithMenu((menu, server) =>

@@ -116,6 +116,25 @@ public class RaceTests
 	}
 
 	[Fact]
+	public void ComputerDriversSteerForTheRacingLineAheadAndSpeedUpWhenThePlayerPullsAway()
+	{
+		using var race = Race.StartQuick(laps: 2);
+		var npc = race.Setup.RaceCarsContainer.GetComponentsInChildren<NpcController>().First(c => c.gameObject != race.Player.gameObject);
+		var until = Time.time + 16f;   // past the reaction time and the catch-up fade-in
+		TestGame.StepUntil(() => Time.time > until, 60f);
+
+		// On the grid, pointing along the track: the wanted heading is the track's, give or take a lane change.
+		Vector3 along = race.Setup.WaypointsSpline.GetTangentByDistance(race.Length - (5f + 4.5f * npc.GetComponent<CarScript>().StartGridPos.Value));
+		Assert.InRange(Mathf.Abs(Mathf.DeltaAngle(Mathf.Atan2(along.x, along.z) * Mathf.Rad2Deg, npc.GetDesiredWorldAngle())), 0f, 30f);
+
+		float besideThePlayer = npc.GetDriveDirection();
+		race.DriveOverTheLine();
+		race.Drive(race.Length * 0.5f);
+		Assert.True(npc.GetDriveDirection() > besideThePlayer * 1.2f, "The computer driver did not give chase");
+		race.AssertNoErrors();
+	}
+
+	[Fact]
 	public void AStrandedCarInThePlayersFirstRacesIsPutBackOnTheTrack()
 	{
 		using var race = Race.StartQuick(laps: 1);
