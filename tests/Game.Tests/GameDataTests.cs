@@ -31,7 +31,8 @@ public class GameDataTests
 	public void ABetaPlayersFirstLaunchOfThisVersionUpgradesTheirCareerAndMenuCar()
 	{
 		string gameDb = StartWithPlayer();
-		TestGame.RunOnBackgroundThread(() => { GameDb.Instance.EnsureCareerIsStarted(new GameObject("NationalityService").AddComponent<NationalityService>()); return 0; });
+		var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
+		TestGame.RunOnBackgroundThread(() => { GameDb.Instance.EnsureCareerIsStarted(nationalities); return 0; });
 		// The first public beta recorded no schema version, showed the TinyCityCar and had other league and track codes.
 		var tiny = CarModels.Find(CarPrefabName.TinyCityCar, true);
 		UnityPrefs.SetCurrentCarCodeForMenu(new CarCode(tiny, tiny.DefaultPaintStyle));
@@ -68,7 +69,8 @@ public class GameDataTests
 	public void OnlyDataFromBefore061HasItsRetiredLeagueCodesMapped()
 	{
 		string gameDb = StartWithPlayer();
-		TestGame.RunOnBackgroundThread(() => { GameDb.Instance.EnsureCareerIsStarted(new GameObject("NationalityService").AddComponent<NationalityService>()); return 0; });
+		var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
+		TestGame.RunOnBackgroundThread(() => { GameDb.Instance.EnsureCareerIsStarted(nationalities); return 0; });
 		Exec(gameDb, "update career_league set league_code='mas-a'");
 
 		foreach (var version in new[] { "0.6.1", "0.10.0" })
@@ -115,9 +117,10 @@ public class GameDataTests
 		WithLocalServer(() =>
 		{
 			StartWithPlayer();
+			var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
 			var raceAndResults = TestGame.RunOnBackgroundThread(() =>
 			{
-				GameDb.Instance.EnsureCareerIsStarted(new GameObject("NationalityService").AddComponent<NationalityService>());
+				GameDb.Instance.EnsureCareerIsStarted(nationalities);
 				var race = GameDb.Instance.GetCurrentCareerLeagueStatusOverview().NextRace;
 				GameDb.Instance.MarkRaceAsInProgress(race.RaceId, false);
 				// The game was closed mid-race; the next menu pane finalises it.
@@ -144,9 +147,10 @@ public class GameDataTests
 	public void RealFinishersKeepTheirOrderAheadOfMadeUpTimesWhenACareerRaceIsFinalised()
 	{
 		StartWithPlayer();
+		var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
 		var outcome = TestGame.RunOnBackgroundThread(() =>
 		{
-			GameDb.Instance.EnsureCareerIsStarted(new GameObject("NationalityService").AddComponent<NationalityService>());
+			GameDb.Instance.EnsureCareerIsStarted(nationalities);
 			var race = GameDb.Instance.GetCurrentCareerLeagueStatusOverview().NextRace;
 			GameDb.Instance.MarkRaceAsInProgress(race.RaceId, false);
 			// As the race scene saves them: an NPC that beat the player, then the player.

@@ -13,8 +13,13 @@ namespace UnityEngine
 		static List<Component> deferred = new List<Component>();
 		static int deferDepth;
 
+		/// <summary>The thread that resets and steps the engine; as in Unity, objects are made on it alone.</summary>
+		static System.Threading.Thread mainThread;
+
 		internal static void Register(GameObject go)
 		{
+			if (mainThread != null && mainThread != System.Threading.Thread.CurrentThread)
+				throw new InvalidOperationException("A GameObject can only be created from the main thread.");
 			if (!go.isAsset)
 				sceneObjects.Add(go);
 		}

@@ -94,6 +94,7 @@ namespace UnityEngine
 		/// WaitForEndOfFrame coroutines, then the objects destroyed this frame go (OnDisable, OnDestroy).</summary>
 		public static void Step(float deltaTime)
 		{
+			mainThread = System.Threading.Thread.CurrentThread;
 			Time.BeginFrame(deltaTime);
 			ProcessSceneLoads();
 			RunStarts();
@@ -159,6 +160,7 @@ namespace UnityEngine
 		/// Registrations stay. PlayerPrefs are read from the (maybe new) data folder on next use.</summary>
 		public static void Reset()
 		{
+			mainThread = System.Threading.Thread.CurrentThread;
 			foreach (GameObject go in sceneObjects.ToArray())
 				if (go.transform.parentTransform == null)
 					DestroyNow(go);
