@@ -94,7 +94,7 @@ public class CareerTests
 	[Fact]
 	public void AnUnlockedTrackIsPutIntoTheNewSeasonsRaces()
 	{
-		WithLocalServer(() =>
+		TestGame.WithLocalServer(() =>
 		{
 			StartCareer();
 			var track = Tracks.TracksUnlockableInCareerOrGlobalMode[0];
@@ -186,7 +186,7 @@ public class CareerTests
 	[Fact]
 	public void AtSeasonEndTheTopTwoGoUpAndTheBottomTwoGoDownButThePlayerIsNeverDemoted()
 	{
-		WithLocalServer(() =>
+		TestGame.WithLocalServer(() =>
 		{
 			var nationalityService = StartCareer();
 			WinSeason();
@@ -233,23 +233,6 @@ public class CareerTests
 			ranks.Select(r => leagues[5].PromotionOutcomeByLeagueRank(r, 10)));
 		Assert.Equal(new GameDb.CareerLeaguePromotionDemotionDirection?[] { null, null, null, null, null, null, null, null, down, down },
 			ranks.Select(r => leagues[leagues.Length - 1].PromotionOutcomeByLeagueRank(r, 10)));
-	}
-
-	/// Analytics events (forfeits, unlocks) go to the test's own server only.
-	static void WithLocalServer(Action test)
-	{
-		using (var server = GameServerHost.Start())
-		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
-			{
-				test();
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			}
-		}
 	}
 
 	/// A player, and the career started as the leagues list pane starts it.

@@ -114,7 +114,7 @@ public class GameDataTests
 	[Fact]
 	public void ACareerRaceLeftMidwayIsFinishedAsAForfeitBehindMadeUpNpcTimes()
 	{
-		WithLocalServer(() =>
+		TestGame.WithLocalServer(() =>
 		{
 			StartWithPlayer();
 			var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
@@ -174,7 +174,7 @@ public class GameDataTests
 	[Fact]
 	public void AFriendsRaceLeftMidwayIsForfeitedAtTenMinutesAndQueuedForSync()
 	{
-		WithLocalServer(() =>
+		TestGame.WithLocalServer(() =>
 		{
 			StartWithPlayer();
 			string leagueGuid = Guid.NewGuid().ToString();
@@ -211,23 +211,6 @@ public class GameDataTests
 			return 0;
 		});
 		return Path.Combine(internalStorage, "game.db");
-	}
-
-	/// Analytics events (forfeits) go to the test's own server only.
-	static void WithLocalServer(Action test)
-	{
-		using (var server = GameServerHost.Start())
-		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
-			{
-				test();
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			}
-		}
 	}
 
 	/// Whether a read through the game's own connection succeeds (it fails while views are missing) and holds.

@@ -52,6 +52,23 @@ static class TestGame
 		}
 	}
 
+	/// Runs the test against a server of its own, so that its analytics events (forfeits, unlocks) go there only.
+	public static void WithLocalServer(Action test)
+	{
+		using (var server = GameServerHost.Start())
+		{
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
+			try
+			{
+				test();
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+			}
+		}
+	}
+
 	/// An invite code for the league as the invite controls ask the server for one to share by SMS.
 	public static string CreateSmsInviteCode(string leagueGuid)
 	{

@@ -15,7 +15,5 @@ namespace UnityEngine
 		public void Invoke(string methodName, float time) => Invokes.Add(this, methodName, time, 0f);
 
 		public void InvokeRepeating(string methodName, float time, float repeatRate) => Invokes.Add(this, methodName, time, repeatRate);
-
-		public void CancelInvoke() => Invokes.Cancel(this);
 	}
 }

@@ -37,8 +37,6 @@ namespace UnityEngine
 
 		public static Matrix4x4 Scale(Vector3 vector) => new Matrix4x4 { m00 = vector.x, m11 = vector.y, m22 = vector.z, m33 = 1f };
 
-		public static Matrix4x4 Translate(Vector3 vector) => TRS(vector, Quaternion.identity, Vector3.one);
-
 		// OpenGL-style projection, as Unity's: fov is vertical, in degrees.
 		public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
 		{
@@ -95,13 +93,6 @@ namespace UnityEngine
 						res[r * 4 + c] = (float)m[r, c + 4];
 				return FromArray(res);
 			}
-		}
-
-		public Vector3 MultiplyPoint(Vector3 point)
-		{
-			Vector3 v = MultiplyPoint3x4(point);
-			float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-			return v / w;
 		}
 
 		public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
