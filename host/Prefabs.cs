@@ -43,6 +43,7 @@ public static class Prefabs
 		car.AddComponent<Rigidbody>().mass = 1200f;
 		var script = car.AddComponent<CarScript>();
 		script.CarFeaturesPrefab = Resources.Load<GameObject>(CarFeatures);
+		car.AddComponent<WheelSuspensionPositioner>();
 		var painter = car.AddComponent<CarPainter>();
 		painter.MaterialToPaint = new Material((Shader)null) { name = "CarPaint" };
 		config.BodyMeshesContainer = SceneKit.NewObject("Body", car.transform).transform;

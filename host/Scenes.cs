@@ -75,6 +75,11 @@ public static class Scenes
 		var debugLauncher = SceneKit.Shared<DebugOverlayLauncher>("DebugOverlayLauncher", canvas);
 		debugLauncher.LeftButton = LabelledButton("LeftButton", debugLauncher.transform);
 		debugLauncher.RightButton = LabelledButton("RightButton", debugLauncher.transform);
+		debugLauncher.LeftButton.onClick.AddListener(debugLauncher.ClickedLeft);
+		debugLauncher.RightButton.onClick.AddListener(debugLauncher.ClickedRight);
+		SceneKit.Shared<TrackLogos>("TrackLogos");   // every track tile's logos
+		SceneKit.Shared<DownloadManager>("DownloadManager");   // downloads go on while their overlay is hidden
+		RenderSettings.skybox = BlankMaterial();
 
 		// Every pane and overlay, one each, hidden until the menu manager shows it.
 		var panes = SceneKit.Shared<MenuPanes>("MenuPanes");
@@ -116,6 +121,27 @@ public static class Scenes
 		var friendsHome = (Pane_MultiplayerHome)panes.Pane_MultiplayerHome;
 		InvitePoll(friendsHome).AddListener(friendsHome.OnReceivedInvites);
 		((Pane_GlobalMultiplayerHome)panes.Pane_GlobalMultiplayerHome).LeaderboardContentsContainer.gameObject.AddComponent<CanvasGroup>();   // faded in
+		Transform overlays = manager.OverlaysContainer;
+		debugLauncher.OnCorrectSequence.AddListener(overlays.GetComponentInChildren<DebugMenuOverlay>(true).Show);
+		overlays.GetComponentInChildren<RestartSeasonConfirmationPrompt>(true).Title.text = "Restart the {0} season?";   // title templates
+		overlays.GetComponentInChildren<GlobalMultiplayerRestartLevelConfirmationPrompt>(true).Title.text = "Restart level {0}?";
+		var buyCoins = overlays.GetComponentInChildren<BuyCoinsOverlay>(true);   // each coin pack is a button
+		foreach (var option in new[] { buyCoins.BuyCoinsOptionTemplate, buyCoins.BuyCoinsFeaturedOption })
+			option.gameObject.AddComponent<Button>().image = option.gameObject.AddComponent<Image>();
+		var creator = friendsHome.FriendsLeagueCreator;   // the track picker's first tile, which the others copy
+		SceneKit.Add<TrackPickerEntry>("TrackPickerEntry", creator.TrackPickerItemsContainer);
+		creator.CreationControls.gameObject.AddComponent<CanvasGroup>();   // faded between the two views
+		creator.InviteControls.gameObject.AddComponent<CanvasGroup>();
+		creator.LeagueNameField.characterLimit = 30;
+		var chat = leagueTable.ChatTab;   // the pull-to-refresh spinner heads the chat's scroll list
+		chat.PullToFetchNewMessages.transform.SetParent(chat.ScrollRect.content, false);
+		chat.PullToFetchNewMessages.gameObject.AddComponent<CanvasGroup>();
+		chat.PullToFetchNewMessages.gameObject.AddComponent<LayoutElement>();
+		SceneKit.Add<Image>("Spinner", chat.PullToFetchNewMessages.transform, typeof(Animator));
+		var paints = ((Pane_PreRaceCarSelection)panes.Pane_PreRaceCarSelection).PaintPicker.SwatchTemplate;   // a swatch shows its paint and name
+		paints.image = paints.gameObject.AddComponent<Image>();
+		SceneKit.Add<TMPro.TextMeshProUGUI>("Label", paints.transform);
+		SceneKit.FillAll();
 		GiveTemplatesTheirOwnLists(canvas);
 		SceneKit.ManageAllContainers();
 	}

@@ -239,7 +239,7 @@ public class CareerTests
 	static NationalityService StartCareer()
 	{
 		TestGame.StartWithoutDatabase();
-		var nationalityService = new GameObject("NationalityService").AddComponent<NationalityService>();
+		var nationalityService = TestGame.MenuSceneObject<NationalityService>();
 		TestGame.RunOnBackgroundThread(() =>
 		{
 			GameDb.Instance.SavePcDriver(new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), "GB", "Test Driver"));

@@ -31,7 +31,7 @@ public class GameDataTests
 	public void ABetaPlayersFirstLaunchOfThisVersionUpgradesTheirCareerAndMenuCar()
 	{
 		string gameDb = StartWithPlayer();
-		var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
+		var nationalities = TestGame.MenuSceneObject<NationalityService>();
 		TestGame.RunOnBackgroundThread(() => { GameDb.Instance.EnsureCareerIsStarted(nationalities); return 0; });
 		// The first public beta recorded no schema version, showed the TinyCityCar and had other league and track codes.
 		var tiny = CarModels.Find(CarPrefabName.TinyCityCar, true);
@@ -69,7 +69,7 @@ public class GameDataTests
 	public void OnlyDataFromBefore061HasItsRetiredLeagueCodesMapped()
 	{
 		string gameDb = StartWithPlayer();
-		var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
+		var nationalities = TestGame.MenuSceneObject<NationalityService>();
 		TestGame.RunOnBackgroundThread(() => { GameDb.Instance.EnsureCareerIsStarted(nationalities); return 0; });
 		Exec(gameDb, "update career_league set league_code='mas-a'");
 
@@ -117,7 +117,7 @@ public class GameDataTests
 		TestGame.WithLocalServer(() =>
 		{
 			StartWithPlayer();
-			var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
+			var nationalities = TestGame.MenuSceneObject<NationalityService>();
 			var raceAndResults = TestGame.RunOnBackgroundThread(() =>
 			{
 				GameDb.Instance.EnsureCareerIsStarted(nationalities);
@@ -147,7 +147,7 @@ public class GameDataTests
 	public void RealFinishersKeepTheirOrderAheadOfMadeUpTimesWhenACareerRaceIsFinalised()
 	{
 		StartWithPlayer();
-		var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
+		var nationalities = TestGame.MenuSceneObject<NationalityService>();
 		var outcome = TestGame.RunOnBackgroundThread(() =>
 		{
 			GameDb.Instance.EnsureCareerIsStarted(nationalities);

@@ -12,7 +12,7 @@ public class GameDbTests
 	public void StartingACareerFillsTheFirstLeagueWithThePlayerAndNineNamedComputerDrivers()
 	{
 		string internalStorage = TestGame.StartWithoutDatabase();
-		var nationalityService = new GameObject("NationalityService").AddComponent<NationalityService>();
+		var nationalityService = TestGame.MenuSceneObject<NationalityService>();
 
 		// As the game does it: the name entry pane saves the player (creating the database), then
 		// the career pane starts the career.

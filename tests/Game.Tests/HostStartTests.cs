@@ -11,7 +11,7 @@ public class HostStartTests
 	public void WithTheTutorialDoneTheGameStartsFromThePreloaderToTheGameModePane()
 	{
 		string dataFolder = Path.Combine(Path.GetTempPath(), "host-start-tests-" + Guid.NewGuid().ToString("N"));
-		EngineHost.Reset();
+		TestGame.Reset();
 		EngineHost.AssetsFolder = Path.Combine(RepoFolder(), "Assets");   // wherever the build output is
 		EngineHost.DataFolder = dataFolder;
 		UnityPrefs.HasCompletedTutorialFlag = true;
@@ -53,7 +53,7 @@ public class HostStartTests
 		{
 			EngineHost.SceneLoaded -= onLoaded;
 			Application.logMessageReceivedThreaded -= onLog;
-			EngineHost.Reset();
+			TestGame.Reset();
 		}
 	}
 

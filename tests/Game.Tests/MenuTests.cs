@@ -92,9 +92,7 @@ public class MenuTests
 	{
 		WithMenu((menu, server) =>
 		{
-			RegisterPlayer("Ann", "GB");
-			CreateLeague("Ann's League");
-			var table = OpenLeague(menu, OpenFriendsHome(menu));
+			var table = OpenAnnsNewLeague(menu);
 
 			Assert.Equal("Ann's League", table.LeagueName.text);
 			Assert.True(table.NextRacePanel.activeSelf);
@@ -118,9 +116,7 @@ public class MenuTests
 	{
 		WithMenu((menu, server) =>
 		{
-			RegisterPlayer("Ann", "GB");
-			CreateLeague("Ann's League");
-			var table = OpenLeague(menu, OpenFriendsHome(menu));
+			var table = OpenAnnsNewLeague(menu);
 
 			table.OnOptionsClicked();
 			Assert.True(menu.IsTopmostVisibleOverlay(table.FriendsLeagueOptionsOverlay));
@@ -233,7 +229,6 @@ public class MenuTests
 	{
 		WithMenu((menu, server) =>
 		{
-			SaveDriver("Ann", "GB");
 			// Next to the menu car: one the player has bought, then one still locked.
 			var models = CarModels.SelectableModels;
 			int first = Array.IndexOf(models, UnityPrefs.GetCurrentCarCodeForMenu().Model);
@@ -243,12 +238,7 @@ public class MenuTests
 				GameDb.Instance.MarkItemAsUnlocked(models[first + 1].UnlockableItemSkuOrNull, UnlockReasonForAnalytics.SpentCoins);
 				return 0;
 			});
-			((Pane_GameMode)menu.Panes.Pane_GameMode).QuickRace();
-			var quickRace = (Pane_QuickRace)menu.Panes.Pane_QuickRace;
-			StepUntilShown(menu, quickRace);
-			quickRace.OnRaceClicked();
-			var cars = (Pane_PreRaceCarSelection)menu.Panes.Pane_PreRaceCarSelection;
-			StepUntilShown(menu, cars);
+			var cars = OpenCarSelection(menu);
 			Assert.Same(models[first], cars.SelectedCar.Car.CarCode.Model);
 
 			// A tap on the right of the screen brings the next car in.
@@ -305,10 +295,205 @@ public class MenuTests
 		});
 	}
 
+	[Fact]
+	public void ALeagueIsCreatedWithThePlayersNameAndTracksButNotWithAnEmptyName()
+	{
+		WithMenu((menu, server) =>
+		{
+			RegisterPlayer("Ann", "GB");
+			var home = OpenFriendsHome(menu);
+			home.OnCreateFriendsLeagueClicked();
+			var creator = home.FriendsLeagueCreator;
+			Assert.InRange(creator.LeagueNameField.text.Length, 1, creator.LeagueNameField.characterLimit);
+			var tiles = creator.TrackPickerItemsContainer.GetComponentsInChildren<TrackPickerEntry>();
+			tiles[0].OnTrackClicked();
+			tiles[1].OnTrackClicked();
+
+			creator.LeagueNameField.text = "";
+			creator.OnCreateClicked();
+			StepFor(1f);
+			Assert.DoesNotContain("POST /multiplayer/leagues", server.Requests);
+
+			creator.LeagueNameField.text = "Ann's Cup";
+			creator.OnCreateClicked();
+			TestGame.StepUntil(() => creator.InviteControls.gameObject.activeSelf, 20f);
+			var league = Run(() => GameDb.Instance.LoadAllFriendsLeaguesSummaries(5, out _)).Single();
+			Assert.Equal("Ann's Cup", league.LeagueName);
+			Assert.Equal(new[] { tiles[0].TrackInfo.TrackCode, tiles[1].TrackInfo.TrackCode }, Run(() => GameDb.Instance.GetRacesByLeague(league.LeagueGuid)).Select(r => r.Track.TrackCode));
+			Assert.Contains("POST /multiplayer/leagues", server.Requests);
+
+			// One invite sent by SMS: closing keeps the league (the push prompt is skipped) and earns the achievement.
+			var achievements = SA_Singleton<UM_GameServiceManager>.Instance;
+			achievements.ResetAchievements();
+			creator.InviteControlsPrefab.SMSButton.onClick.Invoke();
+			TestGame.StepUntil(() => creator.InviteControlsPrefab.InvitesSentSinceShow.Count == 1, 20f);
+			menu.CloseModalOverlay();
+			Assert.False(creator.gameObject.activeSelf);
+			Assert.False(UnityPrefs.HasAcceptedPushNotificationPermissionPromptForIOS);
+			TestGame.StepUntil(() => { lock (achievements.RecordedAchievements) return achievements.RecordedAchievements.Any(a => a.Key == "FriendsLeagueCreated"); }, 10f);
+			Assert.NotNull(Run(() => GameDb.Instance.LoadFriendsLeagueSummary(league.LeagueGuid)));
+		});
+	}
+
+	[Fact]
+	public void TwoMessagesSentInTheLeagueChatAreShownInOrder()
+	{
+		WithMenu((menu, server) =>
+		{
+			var table = OpenAnnsNewLeague(menu);
+			table.ShowChatTab();
+			var chat = table.ChatTab;
+			foreach (string message in new[] { "Hello", "Ready?" })
+			{
+				chat.MessageInputField.text = message;
+				chat.OnSendClicked();
+				TestGame.StepUntil(() => chat.MessageInputField.text == "", 20f);
+			}
+			chat.OnRefreshRequestedByUser();
+			StepFor(1f);
+			Assert.Equal(new[] { "Hello", "Ready?" }, chat.MessageTemplate.transform.parent.GetComponentsInChildren<Tab_MultiplayerChat_MessageRow>().Select(r => r.MessageText.text));
+			Assert.Equal("Reply:", chat.ReplyLabel.text);
+		});
+	}
+
+	[Fact]
+	public void ALockedPaintIsBoughtWithCoinsFromThePickerAndSavedForTheCar()
+	{
+		WithMenu((menu, server) =>
+		{
+			var cars = OpenCarSelection(menu);
+			cars.OnStartRaceClicked();   // a new player's menu car is locked: this brings an unlocked one in
+			TestGame.StepUntil(() => cars.SelectedCar.IsUnlocked, 20f);
+			cars.OnShowPaintClicked();
+			Button[] swatches = null;
+			TestGame.StepUntil(() => (swatches = cars.PaintPicker.SwatchTemplate.transform.parent.GetComponentsInChildren<Button>()).Length == CarPaintStyle.KnownStyles.Length, 20f);
+			var paint = CarPaintStyle.KnownStyles.First(p => p.UnlockableItemSkuOrNull != null);
+			var swatch = swatches[Array.IndexOf(CarPaintStyle.KnownStyles, paint)];
+			Assert.Contains(paint.UnlockPriceCoins.ToString(), swatch.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+
+			swatch.onClick.Invoke();
+			var unlock = cars.PaintPicker.UnlockPaintOverlay;
+			Assert.True(menu.IsTopmostVisibleOverlay(unlock));
+			unlock.OnUnlockClicked();
+			TestGame.StepUntil(() => !unlock.gameObject.activeSelf, 20f);
+			StepFor(1f);
+			Assert.Equal(paint.DisplayName, swatch.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+			Assert.Equal(paint.DisplayName, cars.PaintPicker.SelectedPaintName.text);
+			Assert.True(UnityPrefs.GetCurrentCarCodeForMenu().PaintStyle.AppearsIdenticalTo(paint));
+			Assert.True(Run(() => GameDb.Instance.LoadCarModelPaintStates())[cars.SelectedCar.Car.CarCode.Model.PrefabName].AppearsIdenticalTo(paint));
+			Assert.Equal(3500 - paint.UnlockPriceCoins, Run(() => GameDb.Instance.GetCoinsBalance()));
+		});
+	}
+
+	[Fact]
+	public void GetCoinsListsTheStoresPacksAndAnUnpaidPurchaseLeavesTheOverlayOpenWithNothingGranted()
+	{
+		WithMenu((menu, server) =>
+		{
+			var cars = OpenCarSelection(menu);
+			TestGame.StepUntil(() => cars.BuyCarPanel.gameObject.activeInHierarchy, 20f);
+			cars.BuyCarPanel.GetCoinsViaIAPButton.onClick.Invoke();
+			var overlay = cars.BuyCarPanel.BuyCoinsOverlay;
+			Assert.True(menu.IsTopmostVisibleOverlay(overlay));
+			var options = overlay.GetComponentsInChildren<BuyCoinsOptionButton>();
+			Assert.Equal(new[] { "Celebrity Status $29.99", "Quick Boost $0.99", "Level Up $2.99", "Baller Pack $5.99", "Trust Fund $12.99" },
+				options.Select(o => o.ProductNameText.text + " " + o.LocalPriceText.text));
+
+			overlay.OnBuyCoinsOptionClicked(options[1]);
+			Assert.False(options[1].Button.interactable);
+			TestGame.StepUntil(() => options[1].Button.interactable, 20f);
+			Assert.True(overlay.CanExitNow());
+			Assert.True(menu.IsTopmostVisibleOverlay(overlay));
+			Assert.Equal(3500, Run(() => GameDb.Instance.GetCoinsBalance()));
+			Assert.Empty(Run(() => GameDb.Instance.GetDistinctProductIDsPurchased(true)));
+			Assert.Empty(server.ReceiptsReceived);
+		});
+	}
+
+	[Fact]
+	public void GetMoreTracksListsTheServersThreePacksAndOffersToRestorePurchases()
+	{
+		WithMenu((menu, server) =>
+		{
+			var gameMode = (Pane_GameMode)menu.Panes.Pane_GameMode;
+			gameMode.OpenMoreStuffMenu();
+			gameMode.GameModeMoreStuffOverlay.GetMoreTracks();
+			var overlay = gameMode.GameModeMoreStuffOverlay.GetMoreTracksOverlay;
+			TestGame.StepUntil(() => overlay.RestorePurchasesUIContainer.activeInHierarchy, 20f);
+			Assert.Equal(new[] { "$1.99", "$1.99", "$2.99" }, overlay.GetComponentsInChildren<TrackPackItem>().Select(p => p.PriceLabel.text));
+			Assert.Contains("POST /iap/trackpackoffers", server.Requests);
+		});
+	}
+
+	[Fact]
+	public void TheSpecialOfferShowsTheNextCarInTheShowroomAfterTenRaces()
+	{
+		WithMenu((menu, server) =>
+		{
+			UnityPrefs.NumRacesStartedSinceLastBoughtCar = 10;
+			var cars = OpenCarSelection(menu);
+			cars.OnStartRaceClicked();   // to an unlocked car, then back: the offer comes as the pane shows with one
+			TestGame.StepUntil(() => cars.SelectedCar.IsUnlocked, 20f);
+			cars.OnBackClicked();
+			StepUntilShown(menu, menu.Panes.Pane_QuickRace);
+			((Pane_QuickRace)menu.Panes.Pane_QuickRace).OnRaceClicked();
+			var offer = cars.CarSpecialOfferOverlay;
+			TestGame.StepUntil(() => menu.IsTopmostVisibleOverlay(offer), 20f);
+			StepFor(0.5f);
+			Assert.True(offer.CarShowroom.gameObject.activeInHierarchy);
+			var car = offer.CarShowroom.CarContainer.GetComponentInChildren<CarScript>();
+			Assert.Same(car, offer.CarShowroom.ShowroomCamera.Target);
+			var model = CarModels.SelectableModels.First(m => m.UnlockableItemSkuOrNull != null);   // the next locked car
+			Assert.StartsWith(model.PrefabName.ToString(), car.name);
+			Assert.Equal(Mathf.RoundToInt(model.UnlockPriceCoins.Value * 0.75f).ToString(), offer.DealPriceText.text);
+		});
+	}
+
+	[Fact]
+	public void TheRestartPromptsNameTheSeasonsLeagueAndTheLevel()
+	{
+		WithMenu((menu, server) =>
+		{
+			SaveDriver("Ann", "GB");
+			Run(() => { GameDb.Instance.EnsureCareerIsStarted(UnityEngine.Object.FindObjectOfType<NationalityService>()); return 0; });
+			var career = (Pane_SinglePlayerLeagueTable)menu.Panes.Pane_SinglePlayerLeagueTable;
+			menu.ShowPane(career);
+			StepUntilShown(menu, career);
+			career.OnOptionsClicked();
+			career.CareerOptionsOverlay.OnRestartSeasonClicked();
+			var prompt = career.CareerOptionsOverlay.RestartSeasonConfirmationPrompt;
+			Assert.True(menu.IsTopmostVisibleOverlay(prompt));
+			Assert.Equal("Restart the " + career.LeagueNameLabel.text.ToUpper() + " season?", prompt.Title.text);
+
+			var global = ((Pane_GlobalMultiplayerHome)menu.Panes.Pane_GlobalMultiplayerHome).GlobalMultiplayerOptionsOverlay.RestartLevelConfirmationPrompt;
+			global.Show(4);
+			Assert.Equal("Restart level 4?", global.Title.text);
+		});
+	}
+
+	[Fact]
+	public void TheDebugMenuOpensAfterTheSecretTapsButNotAfterAWrongOne()
+	{
+		WithMenu((menu, server) =>
+		{
+			var launcher = UnityEngine.Object.FindObjectOfType<DebugOverlayLauncher>();
+			Action<string> tap = taps => { foreach (char side in taps) (side == 'L' ? launcher.LeftButton : launcher.RightButton).onClick.Invoke(); };
+			tap("RLRRLRRRR");
+			tap("RLRRLRRR");
+			Assert.Null(UnityEngine.Object.FindObjectOfType<DebugMenuOverlay>());
+			tap("L");
+			var debugMenu = UnityEngine.Object.FindObjectOfType<DebugMenuOverlay>();
+			Assert.True(menu.IsTopmostVisibleOverlay(debugMenu));
+			Assert.Equal(BuildInfo.Current.BundleVersion, debugMenu.BundleVersionText.text);
+		});
+	}
+
 	/// The game started from its first scene with the tutorial done and no database, to the menu's first pane,
 	/// talking to a server of its own; the menu's work is let finish before the engine is reset.
-	static void WithMenu(Action<MainMenuManager, GameServerHost> test)
+	internal static void WithMenu(Action<MainMenuManager, GameServerHost> test)
 	{
+		lock (errors)
+			errors.Clear();
 		TestGame.StartWithoutDatabase();
 		UnityPrefs.HasCompletedTutorialFlag = true;
 		PlayerPrefs.Save();
@@ -320,21 +505,30 @@ public class MenuTests
 			{
 				MainMenuManager menu = null;
 				TestGame.StepUntil(() => (menu = UnityEngine.Object.FindObjectOfType<MainMenuManager>()) != null && CurrentPane(menu) != null, 60f);
+				Application.logMessageReceivedThreaded += OnError;
 				test(menu, server);
+				lock (errors)
+					Assert.True(errors.Count == 0, string.Join("\n---\n", errors));
 			}
 			finally
 			{
-				// A background task left waiting for the engine's thread inside GameDb would hold its lock for good.
-				Run(() => GameDb.Instance.DatabaseExists());
-				StepFor(1f);
-				Run(() => GameDb.Instance.DatabaseExists());
-				EngineHost.Reset();
+				Application.logMessageReceivedThreaded -= OnError;
+				TestGame.Reset();
 				Environment.SetEnvironmentVariable("GAME_SERVER_URL", GameHost.ServerUrl);
 			}
 		}
 	}
 
-	static T Run<T>(Func<T> work) => TestGame.RunOnBackgroundThread(work);
+	static readonly System.Collections.Generic.List<string> errors = new System.Collections.Generic.List<string>();
+
+	static void OnError(string message, string stackTrace, LogType type)
+	{
+		if (type == LogType.Exception || type == LogType.Error)
+			lock (errors)
+				errors.Add(message + "\n" + stackTrace);
+	}
+
+	internal static T Run<T>(Func<T> work) => TestGame.RunOnBackgroundThread(work);
 
 	static void SaveDriver(string name, string countryCode)
 	{
@@ -360,7 +554,7 @@ public class MenuTests
 	static string CreateLeague(string name) =>
 		Run(() => FriendsMultiplayer.CreateNewLeague(name, 3, Tracks.AllTracks.Take(3).Select(t => t.TrackCode).ToArray()));
 
-	static Pane_MultiplayerHome OpenFriendsHome(MainMenuManager menu)
+	internal static Pane_MultiplayerHome OpenFriendsHome(MainMenuManager menu)
 	{
 		((Pane_GameMode)menu.Panes.Pane_GameMode).FriendsMultiplayer();
 		var home = (Pane_MultiplayerHome)menu.Panes.Pane_MultiplayerHome;
@@ -368,8 +562,28 @@ public class MenuTests
 		return home;
 	}
 
+	/// A quick race's car selection, for a player with a driver.
+	static Pane_PreRaceCarSelection OpenCarSelection(MainMenuManager menu)
+	{
+		SaveDriver("Ann", "GB");
+		((Pane_GameMode)menu.Panes.Pane_GameMode).QuickRace();
+		var quickRace = (Pane_QuickRace)menu.Panes.Pane_QuickRace;
+		StepUntilShown(menu, quickRace);
+		quickRace.OnRaceClicked();
+		var cars = (Pane_PreRaceCarSelection)menu.Panes.Pane_PreRaceCarSelection;
+		StepUntilShown(menu, cars);
+		return cars;
+	}
+
+	static Pane_MultiplayerFriendsLeagueTable OpenAnnsNewLeague(MainMenuManager menu)
+	{
+		RegisterPlayer("Ann", "GB");
+		CreateLeague("Ann's League");
+		return OpenLeague(menu, OpenFriendsHome(menu));
+	}
+
 	/// The first league row's click.
-	static Pane_MultiplayerFriendsLeagueTable OpenLeague(MainMenuManager menu, Pane_MultiplayerHome home)
+	internal static Pane_MultiplayerFriendsLeagueTable OpenLeague(MainMenuManager menu, Pane_MultiplayerHome home)
 	{
 		var row = home.FriendsLeagueItemTemplate.transform.parent.GetComponentsInChildren<FriendsLeagueSummaryItem>().First(r => r.gameObject.activeSelf);
 		row.OnShowLeagueClicked();

@@ -42,12 +42,7 @@ public class MoreJobsTests
 		WithGame(server =>
 		{
 			string code = AnnCreatesALeagueAndAnInviteCodeOnAnotherDevice();
-			StartGame(server);
-			var menu = WaitForMenu();
-			RegisterPlayer("Ben", "FR");
-			var home = (Pane_MultiplayerHome)menu.Panes.Pane_MultiplayerHome;
-			((Pane_GameMode)menu.Panes.Pane_GameMode).FriendsMultiplayer();
-			StepUntilShown(menu, home);
+			var home = BenAtTheFriendsHome(server);
 			// The poll on showing finds nothing to ask for, and waits for something to wake it.
 			StepGameTime(3f);
 			Assert.False(home.InvitesReceivedButtonHolder.activeSelf);
@@ -55,15 +50,29 @@ public class MoreJobsTests
 			// No pane opens it (a debug menu would); hidden overlays wait in the canvas manager's holding area.
 			var overlay = UnityEngine.Object.FindObjectOfType<CanvasElementActivationManager>().GetComponentInChildren<FakeReceiveInviteOverlay>(true);
 			overlay.Show();
-			Assert.True(menu.IsTopmostVisibleOverlay(overlay));
+			Assert.True(home.MenuManager.IsTopmostVisibleOverlay(overlay));
 			overlay.ShortCode.text = code;
 			overlay.OnOK();
 
 			TestGame.StepUntil(() => home.InvitesReceivedButtonHolder.activeSelf, 10f);
 			Assert.False(overlay.gameObject.activeSelf);
 			Assert.StartsWith("1 ", home.InvitesReceivedButtonLabel.text);
-			var invite = Assert.Single(Run(() => GameDb.Instance.InviteGetMostRecentReceived(50)));
-			Assert.Equal("Ann's League", invite.InfoFromJson.leagueInfo.leagueName);
+			AssertAnnsInviteIsStored();
+		});
+	}
+
+	[Fact]
+	public void AnInviteLinkTheGameIsOpenedFromIsFetchedAndOfferedOnTheFriendsHome()
+	{
+		WithGame(server =>
+		{
+			string code = AnnCreatesALeagueAndAnInviteCodeOnAnotherDevice();
+			// Codes sometimes arrive with spaces around them.
+			Branch.SetLinkParametersForTests(new System.Collections.Generic.Dictionary<string, object> { { "invite", " " + code + " " } });
+			var home = BenAtTheFriendsHome(server);
+
+			TestGame.StepUntil(() => home.InvitesReceivedButtonHolder.activeSelf, 20f);
+			AssertAnnsInviteIsStored();
 		});
 	}
 
@@ -152,11 +161,7 @@ public class MoreJobsTests
 			}
 			finally
 			{
-				// A background task left waiting for the engine's thread inside GameDb would hold its lock for good.
-				Run(() => GameDb.Instance.DatabaseExists());
-				StepGameTime(1f);
-				Run(() => GameDb.Instance.DatabaseExists());
-				EngineHost.Reset();
+				TestGame.Reset();
 				Environment.SetEnvironmentVariable("GAME_SERVER_URL", GameHost.ServerUrl);
 			}
 		}
@@ -186,6 +191,24 @@ public class MoreJobsTests
 		string code = TestGame.CreateSmsInviteCode(leagueGuid);
 		File.Delete(Path.Combine(StoragePaths.GetInternalStoragePath_CallOnUIThread(), "game.db"));
 		return code;
+	}
+
+	/// The game started on this device: Ben registers, then opens the friends home.
+	static Pane_MultiplayerHome BenAtTheFriendsHome(GameServerHost server)
+	{
+		StartGame(server);
+		var menu = WaitForMenu();
+		RegisterPlayer("Ben", "FR");
+		((Pane_GameMode)menu.Panes.Pane_GameMode).FriendsMultiplayer();
+		var home = (Pane_MultiplayerHome)menu.Panes.Pane_MultiplayerHome;
+		StepUntilShown(menu, home);
+		return home;
+	}
+
+	static void AssertAnnsInviteIsStored()
+	{
+		var invite = Assert.Single(Run(() => GameDb.Instance.InviteGetMostRecentReceived(50)));
+		Assert.Equal("Ann's League", invite.InfoFromJson.leagueInfo.leagueName);
 	}
 
 	/// Empties the analytics queue and has it sent from this engine (its first scan was scheduled on whichever engine

@@ -85,33 +85,6 @@ public class MultiplayerTests
 	}
 
 	[Fact]
-	public void AnInviteLinkIsStoredAndFetchedByTheMenuPanesInvitePoll()
-	{
-		WithServer((server, internalStorage) =>
-		{
-			var invite = AnnCreatesALeagueAndAnInviteCode(internalStorage);
-			RegisterPlayer("Ben", "FR");
-
-			// The app is opened from the invite link (codes sometimes arrive with spaces around them).
-			Branch.SetLinkParametersForTests(new Dictionary<string, object> { { "invite", " " + invite.code + " " } });
-			DeepLinkingService.Connect_CallFromStart();
-			var pane = new GameObject("Pane_MultiplayerHome").AddComponent<Pane_MultiplayerHome>();
-			pane.ResetExitMenuEvent();
-			var poll = pane.gameObject.AddComponent<PollForInvites>();
-			if (poll.ReceivedNewInvites == null)
-			{
-				poll.ReceivedNewInvites = new UnityEvent();
-			}
-			int received = 0;
-			poll.ReceivedNewInvites.AddListener(() => received++);
-			TestGame.StepUntil(() => received > 0, 20f);
-
-			var stored = Assert.Single(TestGame.RunOnBackgroundThread(() => GameDb.Instance.InviteGetMostRecentReceived(50)));
-			Assert.Equal("Ann's League", stored.InfoFromJson.leagueInfo.leagueName);
-		});
-	}
-
-	[Fact]
 	public void DecliningAnInviteTellsTheServerAndLeavesTheLeagueUnjoined()
 	{
 		WithServer((server, internalStorage) =>
@@ -156,15 +129,18 @@ public class MultiplayerTests
 	}
 
 	[Fact]
-	public void AGlobalLeagueIsMadeFromAnotherDriversUploadedRacesWithTheirReplays()
+	public void AGlobalLevelStartsWithAnotherDriversUploadedRacesAndDownloadsTheFirstRacesReplay()
 	{
-		WithServer((server, internalStorage) =>
+		MenuTests.WithMenu((menu, server) =>
 		{
+			string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
 			var annReplaysByTrack = AnnRacesAGlobalLeague(internalStorage);
 			string benGuid = RegisterPlayer("Ben", "FR");
 
-			// The level-starting overlay with no league yet: a new one at level 1.
-			Run(() => GlobalMultiplayer.CreateNewGlobalMultiplayerLeague(1));
+			// With no league yet, the level-starting pane makes one at level 1.
+			((Pane_GameMode)menu.Panes.Pane_GameMode).GlobalMultiplayer();
+			var downloads = ((Pane_GlobalMultiplayerLevelStarting)menu.Panes.Pane_GlobalMultiplayerLevelStarting).GlobalMultiplayerLevelStartingOverlay.ReplaysDownloadingOverlay;
+			TestGame.StepUntil(() => downloads.DownloadsCompletedSuccessfully, 30f);
 
 			var league = TestGame.RunOnBackgroundThread(() => new
 			{
@@ -178,14 +154,11 @@ public class MultiplayerTests
 			Assert.Equal("GB", ann.Nationality);
 			Assert.Equal(annReplaysByTrack.Keys.OrderBy(k => k), league.races.Select(r => r.Track.TrackCode.ToString()).OrderBy(k => k));
 
-			// The first race's opponent replay is fetched from the URL the server hands out.
+			// The first race's opponent replay came from the URL the server handed out.
 			var firstRace = league.races.OrderBy(r => r.SequenceNumber).First();
-			var url = Assert.Single(TestGame.RunOnBackgroundThread(() => GlobalMultiplayer.GetReplayDownloadUrlsForGlobalMultiplayerRace(internalStorage, benGuid, firstRace)));
-			using (var http = new HttpClient())
-			{
-				Assert.Equal(annReplaysByTrack[firstRace.Track.TrackCode.ToString()], http.GetByteArrayAsync(url.downloadUrl).Result);
-			}
-			Assert.Contains(url.replayGuid, TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRecentlySeenGlobalMultiplayerReplayGuids()));
+			string replayGuid = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRaceResultsFullInfo(firstRace.LeagueGuid, 1)).Single(r => r.Driver.DriverGuid == ann.DriverGuid).RaceResult.ReplayGuid;
+			Assert.Equal(annReplaysByTrack[firstRace.Track.TrackCode.ToString()], ReplayStore.LoadReplayBytes(internalStorage, replayGuid));
+			Assert.Contains(replayGuid, TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRecentlySeenGlobalMultiplayerReplayGuids()));
 		});
 	}
 

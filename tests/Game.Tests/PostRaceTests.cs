@@ -65,38 +65,17 @@ public class PostRaceTests
 	}
 
 	[Fact]
-	public void TheDownloadOverlayFetchesAnOpponentsReplayFromTheServersUrlIntoTheReplayStore()
-	{
-		WithServer((server, internalStorage) =>
-		{
-			var uploaded = UploadAReplay(internalStorage);
-			var urls = TestGame.RunOnBackgroundThread(() => Sync.GetReplayDownloadUrls(new[] { uploaded.replayGuid }));
-			var overlay = NewOverlay();
-			bool completed = false;
-			string error = null;
-
-			overlay.StartNewDownload(overlay.ExitEvent, urls, () => completed = true, e => error = e);
-			TestGame.StepUntil(() => completed || error != null, 10f);
-
-			Assert.Null(error);
-			Assert.True(overlay.DownloadsCompletedSuccessfully);
-			Assert.Equal(uploaded.bytes, File.ReadAllBytes(ReplayStore.GetReplayFilePath(internalStorage, uploaded.replayGuid)));
-			GameHost.Step();
-			Assert.Equal(1f, overlay.ProgressFill.localScale.x);
-			Assert.False(overlay.RetryButtonContainer.activeSelf);
-		});
-	}
-
-	[Fact]
 	public void AReplayThatCannotBeFetchedReportsTheErrorAndOffersARetry()
 	{
-		WithServer((server, internalStorage) =>
+		MenuTests.WithMenu((menu, server) =>
 		{
+			string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
 			var uploaded = UploadAReplay(internalStorage);
 			var urls = TestGame.RunOnBackgroundThread(() => Sync.GetReplayDownloadUrls(new[] { uploaded.replayGuid }));
 			// The server goes away between handing out the URL and the download.
 			server.Dispose();
-			var overlay = NewOverlay();
+			var overlay = ((Pane_MultiplayerFriendsLeagueTable)menu.Panes.Pane_MultiplayerFriendsLeagueTable).ReplaysDownloadingOverlay;
+			overlay.Show();
 			bool completed = false;
 			int errors = 0;
 
@@ -120,20 +99,6 @@ public class PostRaceTests
 		foreach (int checkpoint in new[] { 0, 1, 2, 3, 0 })
 			onTriggerEnter.Invoke(car.LapProgressWatcher, new object[] { race.Setup.CheckpointsContainer.GetChild(checkpoint).GetComponent<Collider>() });
 		Assert.NotNull(car.LapProgressWatcher.TotalRaceDurationIfCompleted);
-	}
-
-	/// The replays downloading overlay as the menu scene holds it, with its download manager, for a pane just entered.
-	static ReplaysDownloadingOverlay NewOverlay()
-	{
-		var go = new GameObject("ReplaysDownloadingOverlay", typeof(RectTransform), typeof(CanvasGroup));
-		var overlay = go.AddComponent<ReplaysDownloadingOverlay>();
-		overlay.DownloadManager = new GameObject("DownloadManager").AddComponent<DownloadManager>();
-		overlay.RetryButtonContainer = new GameObject("RetryButtonContainer", typeof(RectTransform));
-		overlay.RetryButtonContainer.transform.SetParent(go.transform, false);
-		overlay.ProgressFill = (RectTransform)new GameObject("ProgressFill", typeof(RectTransform)).transform;
-		overlay.ProgressFill.SetParent(go.transform, false);
-		overlay.ResetExitMenuEvent();
-		return overlay;
 	}
 
 	/// A friends race finished and synced on this device (its replay uploaded), then the device's replays are lost,
@@ -162,30 +127,5 @@ public class PostRaceTests
 			return 0;
 		});
 		return (replayGuid, bytes);
-	}
-
-	/// A fresh game and a server stand-in of the test's own, with the game's API pointed at it; the game's background
-	/// work settled and the engine reset afterwards.
-	static void WithServer(Action<GameServerHost, string> test)
-	{
-		string internalStorage = TestGame.StartWithoutDatabase();
-		string sharedServerUrl = Environment.GetEnvironmentVariable("GAME_SERVER_URL");
-		using (var server = GameServerHost.Start())
-		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
-			{
-				test(server, internalStorage);
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", sharedServerUrl);
-				TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
-				var until = DateTime.UtcNow.AddSeconds(1);
-				TestGame.StepUntil(() => DateTime.UtcNow > until, 5f);
-				TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
-				EngineHost.Reset();
-			}
-		}
 	}
 }

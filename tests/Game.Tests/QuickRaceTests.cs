@@ -45,7 +45,7 @@ public class QuickRaceTests
 		}
 		finally
 		{
-			LeaveTheGame();
+			TestGame.Reset();
 		}
 	}
 
@@ -98,7 +98,7 @@ public class QuickRaceTests
 		}
 		finally
 		{
-			LeaveTheGame();
+			TestGame.Reset();
 		}
 	}
 
@@ -113,18 +113,6 @@ public class QuickRaceTests
 		MainMenuManager menu = null;
 		TestGame.StepUntil(() => (menu = UnityEngine.Object.FindObjectOfType<MainMenuManager>()) != null && CurrentPane(menu) != null, 60f);
 		return menu;
-	}
-
-	/// Lets the menu's database work finish before the engine is reset: a background task left
-	/// waiting for the engine's thread inside GameDb.Connect would hold the database lock for good,
-	/// and every later test would hang.
-	static void LeaveTheGame()
-	{
-		TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
-		var until = DateTime.UtcNow.AddSeconds(1);
-		TestGame.StepUntil(() => DateTime.UtcNow > until, 5f);
-		TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
-		EngineHost.Reset();
 	}
 
 	static void StepUntilShown(MainMenuManager menu, MenuPaneBase pane)

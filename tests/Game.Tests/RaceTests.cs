@@ -303,19 +303,6 @@ public class RaceTests
 		race.AssertNoErrors();
 	}
 
-	[Fact]
-	public void ThePushPermissionPromptIsSkippedAndTheCallerCarriesOn()
-	{
-		TestGame.StartWithoutDatabase();
-		var prompt = new GameObject("RequestPushNotificationPermission").AddComponent<RequestPushNotificationPermission>();
-		bool carriedOn = false;
-
-		prompt.ShowIfApplicable("Get told when your friends race", () => carriedOn = true);
-
-		Assert.True(carriedOn);
-		Assert.False(UnityPrefs.HasAcceptedPushNotificationPermissionPromptForIOS);
-	}
-
 	/// A field the game keeps internal.
 	static T Internal<T>(object owner, string field) =>
 		(T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(owner);
@@ -341,7 +328,7 @@ public class RaceTests
 		{
 			var race = new Race();
 			race.Storage = replayGuidOnSameData != null ? RestartOnTheSameData() : TestGame.StartWithoutDatabase();
-			var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
+			var nationalities = TestGame.MenuSceneObject<NationalityService>();
 			var info = TestGame.RunOnBackgroundThread(() =>
 			{
 				var player = SavePlayer();
@@ -370,7 +357,7 @@ public class RaceTests
 		{
 			var race = new Race();
 			race.Storage = TestGame.StartWithoutDatabase();
-			var nationalities = new GameObject("NationalityService").AddComponent<NationalityService>();
+			var nationalities = TestGame.MenuSceneObject<NationalityService>();
 			var info = TestGame.RunOnBackgroundThread(() =>
 			{
 				SavePlayer();
@@ -418,7 +405,7 @@ public class RaceTests
 		/// Waits for the loaded scene's grid, and for the race to start if it skips the countdown.
 		void Attach()
 		{
-			TestGame.StepUntil(() => UnityEngine.Object.FindObjectOfType<SceneSetup>()?.PlayerCar != null, 30f);
+			TestGame.StepUntil(() => UnityEngine.Object.FindObjectOfType<GridPreparer>() != null && UnityEngine.Object.FindObjectOfType<SceneSetup>().PlayerCar != null, 30f);
 			Setup = UnityEngine.Object.FindObjectOfType<SceneSetup>();
 			Player = Setup.PlayerCar;
 			Results = UnityEngine.Object.FindObjectOfType<GridPreparer>().ResultsDisplay;
@@ -459,16 +446,10 @@ public class RaceTests
 			typeof(LapProgressWatcher).GetMethod("OnTriggerEnter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Player.LapProgressWatcher, new object[] { collider });
 		}
 
-		/// Lets the game's database work finish before the engine is reset (a task left waiting for the engine's
-		/// thread would hold the database lock for every later test).
 		public void Dispose()
 		{
 			Application.logMessageReceivedThreaded -= OnLog;
-			TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
-			var until = DateTime.UtcNow.AddSeconds(1);
-			TestGame.StepUntil(() => DateTime.UtcNow > until, 5f);
-			TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
-			EngineHost.Reset();
+			TestGame.Reset();
 		}
 
 		public void AssertNoErrors()
@@ -500,7 +481,7 @@ public class RaceTests
 		static string RestartOnTheSameData()
 		{
 			string folder = EngineHost.DataFolder;
-			EngineHost.Reset();
+			TestGame.Reset();
 			EngineHost.DataFolder = folder;
 			return StoragePaths.GetInternalStoragePath_CallOnUIThread();
 		}

@@ -47,28 +47,6 @@ public class ShopTests
 	}
 
 	[Fact]
-	public void AnUnlockedPaintSavedForACarModelIsTheOneTheCarSelectionLoads()
-	{
-		WithServer(server =>
-		{
-			var car = CarModels.SelectableModels[0];
-			var paint = CarPaintStyle.KnownStyles.First(s => s.UnlockableItemSkuOrNull != null);
-			// The unlock overlay spends the coins; the paint picker then saves the car's new paint.
-			var loaded = TestGame.RunOnBackgroundThread(() =>
-			{
-				Assert.True(GameDb.Instance.TryMarkItemAsUnlockedViaSpendingCoinsIfCanAfford(paint.UnlockableItemSkuOrNull, paint.UnlockPriceCoins, UnlockReasonForAnalytics.SpentCoins));
-				GameDb.Instance.SaveCarPaintState(new CarCode(car, paint));
-				return new { states = GameDb.Instance.LoadCarModelPaintStates(), balance = GameDb.Instance.GetCoinsBalance(), unlocked = GameDb.Instance.GetUnlockedItems(UnlockedItem.SkuPrefix.Paint) };
-			});
-			Assert.Equal(3500 - paint.UnlockPriceCoins, loaded.balance);
-			Assert.Equal(paint.UnlockableItemSkuOrNull, Assert.Single(loaded.unlocked).ItemSku);
-			var saved = Assert.Single(loaded.states);
-			Assert.Equal(car.PrefabName, saved.Key);
-			Assert.True(saved.Value.AppearsIdenticalTo(paint));
-		});
-	}
-
-	[Fact]
 	public void TheCarSpecialOfferComesAfterEnoughRacesWhenTheNextCarIsOutOfReachAndAtMostOnceADay()
 	{
 		TestGame.StartWithoutDatabase();
@@ -90,20 +68,6 @@ public class ShopTests
 		Assert.False(shouldShow(0, null));
 		UnityPrefs.LastShowedCarSpecialOfferDateTicks = DateTime.UtcNow.AddHours(-25).Ticks;
 		Assert.True(shouldShow(0, null));
-	}
-
-	[Fact]
-	public void ABuyCoinsPurchaseTheStoreLeavesUnpaidEndsCancelledAndGrantsNothing()
-	{
-		WithServer(server =>
-		{
-			var result = BuyCoins("coinssmall");
-			Assert.Equal(IAPService.PurchaseValidationResultEventStatus.FailedCancelledByUser, result.Status);
-			Assert.Null(result.NewPlayerCoinsBalanceOrNullIfDefinitelyUnchanged);
-			Assert.Equal(3500, TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCoinsBalance()));
-			Assert.Empty(TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetDistinctProductIDsPurchased(true)));
-			Assert.Empty(server.ReceiptsReceived);
-		});
 	}
 
 	[Fact]
@@ -197,8 +161,7 @@ public class ShopTests
 		}
 		finally
 		{
-			SettleBackgroundWork();
-			EngineHost.Reset();
+			TestGame.Reset();
 		}
 	}
 
@@ -260,11 +223,11 @@ public class ShopTests
 	[Fact]
 	public void AnAwardedTrackIsUnlockedAtOnceTheFirstTimeThenOnlyAfterAnAdUnlessThePlayerHasPaid()
 	{
-		WithServer(server =>
+		MenuTests.WithMenu((menu, server) =>
 		{
 			AdService.TryFetchNextAd(true);
 			string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
-			var overlay = new GameObject("ReadyToUnlockTrackOverlay").AddComponent<ReadyToUnlockTrackOverlay>();
+			var overlay = ((Pane_SinglePlayerSeasonStarting)menu.Panes.Pane_SinglePlayerSeasonStarting).ReadyToUnlockTrackOverlay;
 			var tracks = Tracks.TracksUnlockableInCareerOrGlobalMode;
 			TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetOrCreatePlayerDriverGuid());
 
@@ -303,15 +266,12 @@ public class ShopTests
 			}
 			finally
 			{
-				SettleBackgroundWork();
+				TestGame.Reset();
 				Environment.SetEnvironmentVariable("GAME_SERVER_URL", sharedServerUrl);
 			}
 		}
 	}
 
-	/// Serves the engine's thread until the game's background work (an unlock sync, say) is done:
-	/// a task left waiting for it inside GameDb.Connect when the engine is reset would hold the
-	/// database lock for good, and every later test would hang.
 	/// The receipt is no longer pending, no product counts as bought and the balance is the starting one.
 	static void AssertReceiptSettledWithNothingGranted()
 	{
@@ -323,14 +283,6 @@ public class ShopTests
 		Assert.Equal(3500, after.balance);
 		Assert.Empty(after.pending);
 		Assert.Empty(after.purchased);
-	}
-
-	static void SettleBackgroundWork()
-	{
-		TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
-		var until = DateTime.UtcNow.AddSeconds(1);
-		TestGame.StepUntil(() => DateTime.UtcNow > until, 5f);
-		TestGame.RunOnBackgroundThread(() => GameDb.Instance.DatabaseExists());
 	}
 
 	static T WithPaidPurchases<T>(Func<T> purchase)

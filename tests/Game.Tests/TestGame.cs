@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -16,13 +17,40 @@ static class TestGame
 	/// (StoragePaths keeps the folder it found first for the whole run, so game.db is deleted.)
 	public static string StartWithoutDatabase()
 	{
-		EngineHost.Reset();
+		Reset();
 		Environment.SetEnvironmentVariable("GAME_SERVER_URL", sharedServer.BaseUrl);
 		EngineHost.DataFolder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 		string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
 		File.Delete(Path.Combine(internalStorage, "game.db"));
 		BuildInfo.EnsureCurrentIsLoaded();
 		return internalStorage;
+	}
+
+	/// Resets the engine while no game task is inside the database: one left waiting there for the engine's thread
+	/// would hold the database's lock for good (one that comes after finds the engine gone and gives up).
+	public static void Reset()
+	{
+		object dbLock = typeof(GameDb).GetField("_connectionLock", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(GameDb.Instance);
+		StepUntil(() => Monitor.TryEnter(dbLock), 30f);
+		try
+		{
+			EngineHost.Reset();
+		}
+		finally
+		{
+			Monitor.Exit(dbLock);
+		}
+	}
+
+	/// The scene-wide script of the host's menu scene (the nationalities, say) that a test hands to the game's data
+	/// calls, as the menu's panes hand theirs: the menu scene is loaded.
+	public static T MenuSceneObject<T>() where T : UnityEngine.Object
+	{
+		Scenes.Register();
+		Prefabs.Register();
+		UnityEngine.SceneManagement.SceneManager.LoadScene(LevelLoader.MainMenuSceneName);
+		EngineHost.Step(0.01f);
+		return UnityEngine.Object.FindObjectOfType<T>();
 	}
 
 	/// Runs work through BackgroundWorker, as the panes do, stepping the engine (about in real time)
