@@ -1,7 +1,9 @@
 // The prefabs the code loads by name (each car by its CarPrefabName, MenuMusicPrefab), and the ones scenes hold in
 // inspector fields (joystick, direction arrow, name bubble, car features), kept as assets under host names.
 using System;
+using System.Linq;
 using UnityEngine;
+using Materials = CollisionSoundsService.AllowedMaterials;
 
 public static class Prefabs
 {
@@ -13,7 +15,7 @@ public static class Prefabs
 		foreach (CarPrefabName car in Enum.GetValues(typeof(CarPrefabName)))
 			Reg(car.ToString(), () => Car(car.ToString()));
 		Reg("MenuMusicPrefab", () => SceneKit.Add<MenuMusic>("MenuMusic").gameObject);
-		Reg(Joystick, () => SceneKit.Add<MovableJoystick>("Joystick").gameObject);
+		Reg(Joystick, () => AnchorLowerLeft(SceneKit.Add<MovableJoystick>("Joystick")).gameObject);
 		Reg(CarDirectionArrow, () =>
 		{
 			var arrow = SceneKit.Add<CarDirectionArrow>("CarDirectionArrow");
@@ -29,7 +31,18 @@ public static class Prefabs
 			return bubble.gameObject;
 		});
 		Reg(CarFeatures, CarFeaturesTree);
-		Reg(CollisionSoundsService, () => SceneKit.Add<CollisionSoundsService>("CollisionSoundsService").gameObject);
+		Reg(CollisionSoundsService, () =>
+		{
+			// Silent placeholder clips from a knock to a crash, in rising impact, for every material.
+			var service = SceneKit.Add<CollisionSoundsService>("CollisionSoundsService");
+			service.Sounds = new[] { 0.25f, 0.5f, 1f }.Select(impact => new global::CollisionSoundsService.Sound
+			{
+				Impact = impact, Volume = 1f, AudioClip = new AudioClip { name = "Impact" + impact },
+				AllowedMaterials = Materials.MetalOrRock | Materials.Wood | Materials.Hollow,
+			}).ToArray();
+			service.WheelHitGroundClip = new AudioClip { name = "WheelHitGround" };
+			return service.gameObject;
+		});
 	}
 
 	static void Reg(string name, Func<GameObject> build) => EngineHost.RegisterPrefab(name, () => SceneKit.Prefab(build));
@@ -41,6 +54,9 @@ public static class Prefabs
 		GameObject car = SceneKit.NewObject(name);
 		var config = car.AddComponent<CarTypeConfig>();
 		car.AddComponent<Rigidbody>().mass = 1200f;
+		var chassis = car.AddComponent<BoxCollider>();
+		chassis.center = BodyCentre;
+		chassis.size = BodySize;
 		var script = car.AddComponent<CarScript>();
 		script.CarFeaturesPrefab = Resources.Load<GameObject>(CarFeatures);
 		car.AddComponent<WheelSuspensionPositioner>();
@@ -49,7 +65,7 @@ public static class Prefabs
 		config.BodyMeshesContainer = SceneKit.NewObject("Body", car.transform).transform;
 		var body = SceneKit.Add<MeshRenderer>("BodyMesh", config.BodyMeshesContainer, typeof(MeshFilter));
 		body.sharedMaterial = painter.MaterialToPaint;
-		body.GetComponent<MeshFilter>().sharedMesh = new Mesh();
+		body.GetComponent<MeshFilter>().sharedMesh = Box(BodyCentre, BodySize);
 		config.DeformableMesh = body.GetComponent<MeshFilter>();   // the body dents (Meshinator gives the damage for repair costs)
 		config.WheelFL = Wheel("WheelFL", car.transform, -0.8f, 1.3f);
 		config.WheelFR = Wheel("WheelFR", car.transform, 0.8f, 1.3f);
@@ -58,6 +74,25 @@ public static class Prefabs
 		SceneKit.NewObject("VolumeShadow", car.transform);
 		SceneKit.NewObject("ProbeDirectlyAhead", car.transform).transform.localPosition = new Vector3(0f, 0.5f, 2.5f);
 		return car;
+	}
+
+	/// <summary>A joystick keeps its place from the lower left of its container (MovableJoystick saves it so).</summary>
+	public static MovableJoystick AnchorLowerLeft(MovableJoystick joystick)
+	{
+		var rect = (RectTransform)joystick.transform;
+		rect.anchorMin = rect.anchorMax = Vector2.zero;
+		return joystick;
+	}
+
+	static readonly Vector3 BodyCentre = new Vector3(0f, 0.8f, 0f), BodySize = new Vector3(1.8f, 1.2f, 4.2f);
+
+	/// <summary>A blank box: its eight corners, two triangles a face.</summary>
+	static Mesh Box(Vector3 centre, Vector3 size)
+	{
+		var corners = new Vector3[8];
+		for (int i = 0; i < 8; i++)
+			corners[i] = centre + Vector3.Scale(size / 2f, new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f));
+		return new Mesh { vertices = corners, triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 } };
 	}
 
 	/// <summary>A blank unit quad drawn with a blank material.</summary>

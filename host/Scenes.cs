@@ -9,6 +9,9 @@ using UnityEngine.UI;
 
 public static class Scenes
 {
+	/// <summary>The one track scene with traffic trucks.</summary>
+	public const string TrucksSceneName = "DesertScene";
+
 	public static void Register()
 	{
 		EngineHost.RegisterScene(GameHost.FirstSceneName, Preloader);
@@ -16,7 +19,7 @@ public static class Scenes
 		EngineHost.RegisterScene(LevelLoader.MainMenuSceneName, MainMenu);
 		EngineHost.RegisterScene(LevelLoader.TutorialSceneName, () => Race(tutorial: true));
 		foreach (string scene in Tracks.AllTracks.Select(t => t.SceneInfo.SceneAssetName).Distinct())
-			EngineHost.RegisterScene(scene, () => Race(tutorial: false));
+			EngineHost.RegisterScene(scene, () => Race(tutorial: false, trucks: scene == TrucksSceneName));
 	}
 
 	static void Preloader()
@@ -55,7 +58,7 @@ public static class Scenes
 		SceneKit.Shared<OptimisationManager>("OptimisationManager");
 
 		Transform canvas = Canvas("MenuCanvas");
-		var uiCamera = SceneKit.Add<Camera>("UICamera");
+		var uiCamera = UiCamera();
 		var manager = SceneKit.Shared<MainMenuManager>("MainMenuManager");
 		manager.enabled = false;   // InitAndEnable enables it
 		manager.WorldCamera = worldCamera;
@@ -146,24 +149,27 @@ public static class Scenes
 		SceneKit.ManageAllContainers();
 	}
 
-	static void Race(bool tutorial)
+	static void Race(bool tutorial, bool trucks = false)
 	{
 		SceneKit.Begin();
 		// The grid is built first (its Start makes the cars that the other scripts' Start look up), as the
 		// project's script execution order has it.
 		var raceStart = SceneKit.Shared<RaceStartManager>("GridPreparer");
 		var grid = SceneKit.Share(raceStart.gameObject.AddComponent<GridPreparer>());
-		Track();
+		SceneSetup setup = Track();
 		CameraRig();
 		SceneKit.Shared<NationalityService>("NationalityService");
 		SceneKit.Shared<MonitorNearestCars>("MonitorNearestCars");
 		SceneKit.Shared<OptimisationManager>("OptimisationManager");
 		SceneKit.Shared<NameBubblesManager>("NameBubblesManager");
+		var qualityMenu = SceneKit.Shared<QualityMenu>("QualityMenu");   // the developers' settings window, opened by Show
+		qualityMenu.enabled = false;
 		SceneKit.Shared<WaypointsContainer>("WaypointsContainer");
 		SceneKit.Shared<CheckpointsContainer>("CheckpointsContainer");
 
 		Transform canvas = Canvas("RaceCanvas");
-		var uiCamera = SceneKit.Add<Camera>("UICamera");
+		var uiCamera = UiCamera();
+		qualityMenu.GUICanvas = canvas.GetComponent<Canvas>();
 		SceneKit.Shared<CanvasElementActivationManager>("CanvasElementActivationManager");   // beside the canvas: the placement screen hides every canvas child
 		SceneKit.Shared<RaceStartBleeper>("RaceStartBleeper", null, typeof(AudioSource));
 		var results = SceneKit.Shared<RaceResultsDisplay>("RaceResultsDisplay", canvas);
@@ -175,33 +181,83 @@ public static class Scenes
 		results.WatchVideoAdContainer = SceneKit.Add<LayoutElement>("WatchVideoAd", results.transform, typeof(CanvasGroup)).gameObject;
 		SceneKit.Shared<RankAndLapReadouts>("RankAndLapReadouts", canvas);
 		SceneKit.Shared<MiniMap>("MiniMap", canvas).MarkerMaterial = BlankMaterial();
-		SceneKit.Shared<RespawnButton>("RespawnButton", canvas);
+		SceneKit.Shared<RespawnButton>("RespawnButton", canvas).gameObject.SetActive(false);   // shown when the car is stuck
 		SceneKit.Shared<InGameGUIToggler>("InGameGUIToggler", canvas);
 		SceneKit.Shared<PauseMenu>("PauseMenu", canvas).gameObject.SetActive(false);
-		SceneKit.Shared<ReplayControls>("ReplayControls", canvas).gameObject.SetActive(false);
+		var replayControls = SceneKit.Shared<ReplayControls>("ReplayControls", canvas);
+		replayControls.gameObject.SetActive(false);
 		SceneKit.Shared<RaceEndManager>("RaceEndManager", canvas);
 		SceneKit.Shared<ReplayRecorder>("ReplayRecorder");
 		grid.UiCamera = uiCamera;
-		grid.ControllersContainer = SceneKit.NewObject("Controllers", canvas).transform;
+		grid.ControllersContainer = Stretch(SceneKit.NewObject("Controllers", canvas).transform, Vector2.zero);   // joysticks are placed from its lower left
 		grid.JoystickPrefab = Resources.Load<GameObject>(Prefabs.Joystick).GetComponent<MovableJoystick>();
 		grid.CarDirectionArrowPrefab = Resources.Load<GameObject>(Prefabs.CarDirectionArrow);
 		grid.NameBubblePrefab = Resources.Load<GameObject>(Prefabs.NameBubble);
 		grid.DevModeReplayCars = new DevModeReplayCar[0];
 		// The joystick placement screen (opened from a button wired in the inspector), over the race canvas.
 		var placeJoystick = SceneKit.Shared<PlaceJoystickScreen>("PlaceJoystickScreen", canvas);
+		Stretch(placeJoystick.transform, Vector2.zero);
 		placeJoystick.Canvas = canvas.GetComponent<Canvas>();
 		placeJoystick.ControllersContainer = grid.ControllersContainer;
 		placeJoystick.gameObject.SetActive(false);
 		if (tutorial)
+		{
 			SceneKit.Shared<TutorialOrchestrator>("TutorialOrchestrator", canvas);
+			// A corner trigger a quarter and three quarters of the way round the loop, which bends left all the way.
+			foreach (float quarter in new[] { 1f, 3f })
+			{
+				var corner = SceneKit.Add<TutorialCornerTrigger>("CornerTrigger" + quarter, setup.transform);
+				corner.transform.position = setup.WaypointsSpline.InterpolateByDistance(setup.WaypointsSpline.Length * quarter / 4f);
+				corner.GetComponent<SphereCollider>().radius = 20f;
+				corner.WarningMessage = "Slow down for the bend!";
+				corner.IsEagerSteeringGuidanceZone = true;
+				corner.SteeringMessage = "Steer left into the bend";
+				corner.SteeringMessageMinDirectedAngle = -20f;
+			}
+		}
+		if (trucks)
+			Trucks();
 		SceneKit.FillAll();
 		results.RequestFeedbackPanel.gameObject.SetActive(false);   // shown when the criteria are met
+		foreach (var mode in new[] { CameraSwitcher.CameraMode.None, CameraSwitcher.CameraMode.FollowObjectMidFixed, CameraSwitcher.CameraMode.TracksideStatic,
+			CameraSwitcher.CameraMode.DriverView, CameraSwitcher.CameraMode.Scripted })
+		{
+			// The replay's camera choices; the first turns automatic switching back on.
+			var button = SceneKit.Add<CameraModeButton>(mode.ToString(), replayControls.CameraModeButtonsContainer, typeof(Button), typeof(Image));
+			button.CameraMode = mode;
+			button.EnableAutoSwitching = mode == CameraSwitcher.CameraMode.None;
+		}
+		placeJoystick.DraggableJoystick.UiCamera = uiCamera;   // the preview joystick, placed like the real one
+		Prefabs.AnchorLowerLeft(placeJoystick.DraggableJoystick);
+		Stretch(placeJoystick.AllowedJoystickRect, new Vector2(0.5f, 0.5f));
 		SceneKit.ManageAllContainers();
+	}
+
+	/// <summary>The trucks' highway, a loop round the track: the trucks manager drives one truck along the path that the
+	/// editor bakes from the loop (a sample every InterpolationDistance).</summary>
+	static void Trucks()
+	{
+		var manager = SceneKit.Shared<TrucksManager>("TrucksManager");
+		manager.Speed = 20f;
+		var drive = manager.GetComponent<DriveAlongSpline>();
+		drive.Spline = Loop("Highway", manager.transform, 200f);
+		drive.TotalDistance = drive.Spline.Length;
+		drive.PrecomputedPath = Enumerable.Range(0, Mathf.CeilToInt(drive.TotalDistance / drive.InterpolationDistance) + 1)
+			.Select(i => Mathf.Min(i * drive.InterpolationDistance, drive.TotalDistance))
+			.Select(d => new DriveAlongSpline.MovementSnapshot { Position = drive.Spline.InterpolateByDistance(d), Rotation = Quaternion.LookRotation(drive.Spline.GetTangentByDistance(d)) })
+			.ToArray();
+		manager.VehicleInstancesContainer = SceneKit.NewObject("Trucks", manager.transform).transform;
+		var truck = SceneKit.Add<TruckScript>("Truck", manager.VehicleInstancesContainer, typeof(Rigidbody), typeof(CarTypeConfig), typeof(CarPainter));
+		truck.transform.position = drive.PrecomputedPath[0].Position;
+		var body = Prefabs.Mesh("Body", truck.transform);
+		truck.GetComponent<CarTypeConfig>().BodyMeshesContainer = body.transform;
+		truck.GetComponent<CarPainter>().MaterialToPaint = body.sharedMaterial;
+		drive.ObjectBeingDriven = truck.transform;
 	}
 
 	/// <summary>The track: SceneSetup with flat terrain, a closed waypoint loop, two racing lines beside it and
 	/// four checkpoints round it (the first on the start/finish line, where the loop starts).</summary>
-	static void Track()
+	static SceneSetup Track()
 	{
 		var setup = SceneKit.Shared<SceneSetup>("SceneSetup");
 		var terrain = SceneKit.Add<Terrain>("Terrain", setup.transform, typeof(TerrainCollider));
@@ -226,6 +282,7 @@ public static class Scenes
 		SceneKit.Shared<RenderTerrainViaRenderTexture>("RenderTerrainViaRenderTexture");
 		SceneKit.Shared<ShadowVolumeSource>("ShadowVolumeSource");
 		SceneKit.Shared<ShadowVolumeRenderer>("ShadowVolumeRenderer");
+		return setup;
 	}
 
 	/// <summary>A closed spline through 24 points on a circle round the origin, anticlockwise seen from above.</summary>
@@ -242,7 +299,7 @@ public static class Scenes
 		return spline;
 	}
 
-	/// <summary>The world camera with its camera behaviours (the switcher turns them on by mode).</summary>
+	/// <summary>The world camera with its camera behaviours: those the switcher turns on by mode start off.</summary>
 	static Transform CameraRig()
 	{
 		var camera = SceneKit.Add<Camera>("Main Camera", null, typeof(AudioListener), typeof(Skybox));
@@ -250,12 +307,8 @@ public static class Scenes
 		camera.transform.position = new Vector3(0f, 10f, -180f);
 		camera.GetComponent<Skybox>().material = BlankMaterial();
 		GameObject go = camera.gameObject;
-		SceneKit.Share(go.AddComponent<FollowObject>());
-		SceneKit.Share(go.AddComponent<TiltFollowObject>());
-		SceneKit.Share(go.AddComponent<MountedOnTarget>());
-		SceneKit.Share(go.AddComponent<OnTrackSpline>());
-		SceneKit.Share(go.AddComponent<DollyCam>());
-		SceneKit.Share(go.AddComponent<ScriptedCamera>());
+		foreach (Type switched in new[] { typeof(FollowObject), typeof(TiltFollowObject), typeof(MountedOnTarget), typeof(OnTrackSpline), typeof(DollyCam), typeof(ScriptedCamera) })
+			SceneKit.Share((MonoBehaviour)go.AddComponent(switched)).enabled = false;
 		SceneKit.Share(go.AddComponent<MirrorCamera>());
 		SceneKit.Share(go.AddComponent<FadeInFromBlack>());
 		SceneKit.Share(go.AddComponent<CameraSwitcher>());
@@ -292,10 +345,31 @@ public static class Scenes
 
 	static Material BlankMaterial() => new Material((Shader)null);
 
+	/// <summary>A root canvas: it covers the screen, a world unit a pixel.</summary>
 	static Transform Canvas(string name)
 	{
 		var canvas = SceneKit.Add<Canvas>(name, null, typeof(CanvasScaler));
-		return canvas.transform;
+		return Stretch(canvas.transform, new Vector2(0.5f, 0.5f));
+	}
+
+	/// <summary>The UI camera, as far in front of the canvas as makes the canvas fill its view.</summary>
+	static Camera UiCamera()
+	{
+		var camera = SceneKit.Add<Camera>("UICamera");
+		camera.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, -Screen.height / 2f / (float)Math.Tan(camera.fieldOfView * Mathf.Deg2Rad / 2f));
+		return camera;
+	}
+
+	/// <summary>Fills its parent (or the screen), with its pivot where given.</summary>
+	static RectTransform Stretch(Transform transform, Vector2 pivot)
+	{
+		var rect = (RectTransform)transform;
+		rect.anchorMin = Vector2.zero;
+		rect.anchorMax = Vector2.one;
+		rect.pivot = pivot;
+		rect.sizeDelta = Vector2.zero;
+		rect.anchoredPosition = Vector2.zero;
+		return rect;
 	}
 
 	static RectTransform Rect(string name, Transform parent, float width)

@@ -184,6 +184,7 @@ public class CarFactory
         var controller = carScript.gameObject.AddComponent<JoystickController>();
         controller.Joystick = joystick;
         controller.RespawnButton = respawnButton;
+        respawnButton.OnRespawnTriggered.AddListener(() => carScript.CarRespawner.RespawnNow());
         controller.Camera = Camera.main;
         controller.AutoRespawn = autoRespawn;
 

@@ -95,8 +95,10 @@ public class TrucksManager : MonoBehaviour {
 		private void ApplyUpdatesForTripNumber(int tripNumber, VehicleInstance vehicle) {
 			vehicle.LastAppliedUpdatesForTripNumber = tripNumber;
 			// The step of 1583 for each trip changes the colour every lap, and the modulo keeps
-			// the index within KnownStyles.
+			// the index within KnownStyles (also for a trip before the race start, which counts
+			// below zero).
 			int num = (vehicle.InitialStyleNumber + tripNumber * 1583) % CarPaintStyle.KnownStyles.Length;
+			if (num < 0) num += CarPaintStyle.KnownStyles.Length;
 			vehicle.CarPainter.PaintStyle = CarPaintStyle.KnownStyles[num];
 			vehicle.CarPainter.UpdateMeshColor();
 		}

@@ -9,8 +9,7 @@ public class QuickRaceTests
 	[Fact]
 	public void AQuickRaceFromTheMenuPutsEightDriversOnAnOpenTrackWithThePlayersCar()
 	{
-		var menu = StartAtTheMenu();
-		try
+		MenuTests.WithMenu((menu, server) =>
 		{
 			string playerGuid = TestGame.RunOnBackgroundThread(() =>
 			{
@@ -21,12 +20,12 @@ public class QuickRaceTests
 			// The game mode pane's Quick race button, then one more lap, then Race.
 			((Pane_GameMode)menu.Panes.Pane_GameMode).QuickRace();
 			var quickRace = (Pane_QuickRace)menu.Panes.Pane_QuickRace;
-			StepUntilShown(menu, quickRace);
+			MenuTests.StepUntilShown(menu, quickRace);
 			quickRace.OnIncreaseLapsClicked();
 			quickRace.OnRaceClicked();
 			// The race goes to the car selection, which starts it once a car is chosen.
 			var carSelection = (Pane_PreRaceCarSelection)menu.Panes.Pane_PreRaceCarSelection;
-			StepUntilShown(menu, carSelection);
+			MenuTests.StepUntilShown(menu, carSelection);
 
 			var race = (LevelLoader.RaceStartInfo)typeof(Pane_PreRaceCarSelection).GetField("nextRaceWithAdHocData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(carSelection);
 			Assert.Equal(LeagueType.QuickRace, race.RaceLeagueType);
@@ -42,18 +41,13 @@ public class QuickRaceTests
 			// The prize follows the difficulty: Easy 1400 up to Extreme 3000.
 			var difficulties = new[] { "Easy", "Medium", "Hard", "Pro", "Extreme" };
 			Assert.Equal(1400 + 400 * Array.IndexOf(difficulties, race.QuickRaceDifficultyForAnalytics), race.QuickRaceMaxPrize);
-		}
-		finally
-		{
-			TestGame.Reset();
-		}
+		});
 	}
 
 	[Fact]
 	public void ALockedTrackUnlockedFromTheQuickRacePickerCostsItsPriceAndCanThenBeChosen()
 	{
-		var menu = StartAtTheMenu();
-		try
+		MenuTests.WithMenu((menu, server) =>
 		{
 			TestGame.RunOnBackgroundThread(() =>
 			{
@@ -65,7 +59,7 @@ public class QuickRaceTests
 			int balanceBefore = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCoinsBalance());
 			((Pane_GameMode)menu.Panes.Pane_GameMode).QuickRace();
 			var quickRace = (Pane_QuickRace)menu.Panes.Pane_QuickRace;
-			StepUntilShown(menu, quickRace);
+			MenuTests.StepUntilShown(menu, quickRace);
 
 			quickRace.OnChangeTrackClicked();
 			var entries = quickRace.TrackPicker.GetComponentsInChildren<QuickRaceTrackPickerEntry>();
@@ -95,34 +89,7 @@ public class QuickRaceTests
 			// Now unlocked, clicking it chooses it for the race.
 			locked.OnPickerButtonClicked();
 			Assert.Equal(locked.TrackInfo.TrackCode, ChosenTrack(quickRace));
-		}
-		finally
-		{
-			TestGame.Reset();
-		}
-	}
-
-	/// The game started from its first scene, with the tutorial done and no database yet, up to
-	/// the main menu's first pane.
-	static MainMenuManager StartAtTheMenu()
-	{
-		TestGame.StartWithoutDatabase();
-		UnityPrefs.HasCompletedTutorialFlag = true;
-		PlayerPrefs.Save();
-		GameHost.Start(EngineHost.DataFolder);
-		MainMenuManager menu = null;
-		TestGame.StepUntil(() => (menu = UnityEngine.Object.FindObjectOfType<MainMenuManager>()) != null && CurrentPane(menu) != null, 60f);
-		return menu;
-	}
-
-	static void StepUntilShown(MainMenuManager menu, MenuPaneBase pane)
-	{
-		TestGame.StepUntil(() => CurrentPane(menu) == pane && pane.gameObject.activeInHierarchy, 30f);
-	}
-
-	static MenuPaneBase CurrentPane(MainMenuManager menu)
-	{
-		return (MenuPaneBase)typeof(MainMenuManager).GetField("currentPane", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
+		});
 	}
 
 	static TrackCode ChosenTrack(Pane_QuickRace pane)

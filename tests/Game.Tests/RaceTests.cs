@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 /// The race scene (jobs G): a race started as the panes start it, on the host's track scene. Physics is inert, so
@@ -24,7 +25,12 @@ public class RaceTests
 		try
 		{
 			race.DriveOverTheLine();
-			race.Drive(race.Length * (race.Info.NumLapsInRace - 1) + race.Length * 0.9f);
+			// Towards the first corner at 60 m/s: its trigger warns of it.
+			var tutorial = UnityEngine.Object.FindObjectOfType<TutorialOrchestrator>();
+			race.Drive(race.Length * 0.2f);
+			Assert.True(tutorial.MessageText.gameObject.activeSelf);
+			Assert.Equal("Slow down for the bend!", tutorial.MessageText.text);
+			race.Drive(race.Length * (race.Info.NumLapsInRace - 1) + race.Length * 0.7f);
 			Assert.False(UnityPrefs.HasCompletedTutorialFlag);
 			race.Drive(race.Length * 0.1f);
 			Assert.True(UnityPrefs.HasCompletedTutorialFlag);
@@ -85,6 +91,33 @@ public class RaceTests
 	}
 
 	[Fact]
+	public void ATouchInsideTheDeadZoneDoesNotDriveWhilePushesAheadLeftAndRightDriveAndSteerApart()
+	{
+		using var race = Race.StartQuick(laps: 1);
+		var joystick = ((JoystickController)race.Player.CarController).Joystick;
+		Vector2 centre = joystick.transform.position;   // the canvas covers the screen, a pixel a unit
+		Func<float, float, (float drive, float steer)> touch = (x, y) =>
+		{
+			joystick.OnPointerDown(new PointerEventData(null) { position = centre + new Vector2(x, y) });
+			GameHost.Step();
+			GameHost.Step();
+			var control = (race.Player.CarController.GetDriveDirection(), race.Player.CurrentSteerAngle);
+			joystick.OnPointerUp(new PointerEventData(null));
+			GameHost.Step();
+			return control;
+		};
+
+		Assert.Equal((0f, 0f), touch(5f, 0f));
+		Assert.Equal((1f, 0f), touch(0f, 100f));
+		var left = touch(-100f, 0f);
+		var right = touch(100f, 0f);
+		Assert.Equal((1f, 1f), (left.drive, right.drive));
+		Assert.True(left.steer < 0f, "Left steers " + left.steer);
+		Assert.Equal(-left.steer, right.steer);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
 	public void DrivingThroughTheCheckpointsCountsTheLapsAndPutsThePlayerAhead()
 	{
 		using var race = Race.StartQuick(laps: 2);
@@ -138,20 +171,47 @@ public class RaceTests
 	public void AStrandedCarInThePlayersFirstRacesIsPutBackOnTheTrack()
 	{
 		using var race = Race.StartQuick(laps: 1);
-		race.Drive(60f);
-		int reached = race.Player.LapProgressWatcher.FindClosestWaypointIndexToCurrentPosition(out _);
-		// Off into a field, 100 m from the track, where it stays (respawns are first offered 4 s into the race).
-		race.Player.transform.position *= 1.7f;
-		var respawner = race.Player.CarRespawner;
-		for (int i = 0; i < 30 * 6 && Internal<int>(race.Player.LapProgressWatcher, "NumRespawns") == 0; i++)
+		int reached = Strand(race);
+		for (int i = 0; i < 30 * 6 && race.Player.CarRespawner.RespawnLog.Count == 0; i++)
 			GameHost.Step();
 
-		Assert.Equal(1, Internal<int>(race.Player.LapProgressWatcher, "NumRespawns"));
+		AssertRespawnedBehind(race, reached);
+	}
+
+	[Fact]
+	public void AfterTenRacesAStrandedCarWaitsForATapOnTheRespawnButton()
+	{
+		using var race = Race.StartQuick(laps: 1, playerFinishedRaces: 10);
+		var button = ((JoystickController)race.Player.CarController).RespawnButton;
+		button.RespawnPlayerIfAvailable();   // hidden: nothing happens
+		int reached = Strand(race);
+		for (int i = 0; i < 30 * 6 && !button.IsVisible; i++)
+			GameHost.Step();
+		Assert.True(button.gameObject.activeSelf);
+		Assert.Empty(race.Player.CarRespawner.RespawnLog);
+
+		button.RespawnPlayerIfAvailable();
+		AssertRespawnedBehind(race, reached);
+	}
+
+	/// Off into a field, 100 m from the track, 60 m into the race, where it stays (respawns are first offered 4 s into
+	/// the race); returns the last waypoint it reached.
+	static int Strand(Race race)
+	{
+		race.Drive(60f);
+		int reached = race.Player.LapProgressWatcher.FindClosestWaypointIndexToCurrentPosition(out _);
+		race.Player.transform.position *= 1.7f;
+		return reached;
+	}
+
+	/// Once, back on the track, five waypoints behind the last one it reached.
+	static void AssertRespawnedBehind(Race race, int reached)
+	{
+		var respawner = race.Player.CarRespawner;
 		for (int i = 0; i < 30 * 2; i++)
 			GameHost.Step();
 		Assert.Equal(CarRespawner.RespawnPhase.None, Internal<CarRespawner.RespawnPhase>(respawner, "CurrentRespawnPhase"));
 		Assert.Single(respawner.RespawnLog);
-		// Back on the track, five waypoints behind the last one it reached.
 		Vector3 at = race.Player.transform.position;
 		Assert.InRange(new Vector2(at.x, at.z).magnitude, 145f, 155f);
 		int waypoint = race.Player.LapProgressWatcher.FindClosestWaypointIndexToCurrentPosition(out _);
@@ -274,32 +334,90 @@ public class RaceTests
 	}
 
 	[Fact]
-	public void ThePlacementScreenKeepsTheJoystickChoiceAndWhereThePlayerPutsIt()
+	public void ThePlacementScreenKeepsTheJoystickChoiceAndTheNextRaceStartsItWhereThePlayerLastPutIt()
+	{
+		using (var race = Race.StartQuick(laps: 1))
+		{
+			// Hidden screens wait in the canvas manager's holding area.
+			var screen = UnityEngine.Object.FindObjectOfType<CanvasElementActivationManager>().GetComponentInChildren<PlaceJoystickScreen>(true);
+			var switcher = UnityEngine.Object.FindObjectOfType<CameraSwitcher>();
+			var joystick = (RectTransform)UnityEngine.Object.FindObjectOfType<MovableJoystick>().transform;
+
+			screen.Show();
+			GameHost.Step();
+			// This device has no tilt sensor: only the joystick is offered.
+			Assert.False(screen.ControlModeUIContainer.activeSelf);
+			Assert.Equal("PLACE JOYSTICK", screen.PlaceJoystickCaption.text);
+			screen.OnControlModeChosen_Joystick();
+			// Dragged to a point, then shown again and dragged to another: each is saved from the lower left.
+			foreach (var point in new[] { new Vector2(300f, 200f), new Vector2(140f, 90f) })
+			{
+				if (point.x < 300f)
+					screen.Show();
+				screen.OnPointerDown(new PointerEventData(null) { position = point - new Vector2(100f, 60f) });
+				screen.OnDrag(new PointerEventData(null) { position = point });
+				screen.Hide();
+				Assert.True((point - joystick.anchoredPosition).magnitude < 0.5f, joystick.anchoredPosition.ToString());
+				Assert.Equal(joystick.anchoredPosition, SavedJoystickPosition());
+			}
+
+			Assert.Equal(CameraSwitcher.CameraMode.FollowObjectMidRotates, switcher.CurrentMode);
+			Assert.True(UnityPrefs.TryGetSavedControlMode(out ControlModeChoice saved));
+			Assert.Equal(ControlModeChoice.Joystick, saved);
+			Assert.True(screen.ControllersContainer.gameObject.activeInHierarchy);
+			race.AssertNoErrors();
+		}
+		using (var next = Race.StartQuick(laps: 1, sameData: true))
+			Assert.Equal(SavedJoystickPosition(), ((RectTransform)((JoystickController)next.Player.CarController).Joystick.transform).anchoredPosition);
+	}
+
+	static Vector2 SavedJoystickPosition() =>
+		new Vector2(PlayerPrefs.GetFloat("MovableJoystick.anchoredPosition.fromLeft", float.NaN), PlayerPrefs.GetFloat("MovableJoystick.anchoredPosition.fromBottom", float.NaN));
+
+	[Fact]
+	public void ALightBumpFromAnotherCarSoundsAndAHardHitDentsTheBodyForARepairCostAtTheFinish()
 	{
 		using var race = Race.StartQuick(laps: 1);
-		// Hidden screens wait in the canvas manager's holding area.
-		var screen = UnityEngine.Object.FindObjectOfType<CanvasElementActivationManager>().GetComponentInChildren<PlaceJoystickScreen>(true);
-		var switcher = UnityEngine.Object.FindObjectOfType<CameraSwitcher>();
-		var joystick = (RectTransform)UnityEngine.Object.FindObjectOfType<MovableJoystick>().transform;
+		race.Drive(30f);
+		var other = race.Setup.RaceCarsContainer.GetComponentsInChildren<CarScript>().First(c => c != race.Player);
+		var collisionAudio = race.Player.GetComponentInChildren<CollisionSounds>().GetComponent<AudioSource>();
+		Vector3 side = race.Player.transform.right;
+		Vector3 frontRightCorner = race.Player.transform.TransformPoint(new Vector3(0.9f, 1.2f, 1.8f));
 
-		screen.Show();
+		race.Hit(other, frontRightCorner, side, -side * 10f, -side * 500f);
+		Assert.NotEqual(1f, collisionAudio.pitch);   // a clip was played, at a pitch of its own
+		for (int i = 0; i < 10; i++)
+			GameHost.Step();
+		Assert.Equal(0f, race.Player.Meshinator.CurrentDamageProportion);
+
+		race.Hit(other, frontRightCorner, side, -side * 40f, -side * 40000f);
+		TestGame.StepUntil(() => race.Player.Meshinator.CurrentDamageProportion > 0f, 10f);
+		race.DriveOverTheLine();
+		race.Drive(race.Length);
+		TestGame.StepUntil(() => race.Results.PlayerRepairCostText.text.Length > 0, 10f);
+		Assert.True(int.Parse(race.Results.PlayerRepairCostText.text) > 0, race.Results.PlayerRepairCostText.text);
+		Assert.False(race.Results.PlayerDamageText.text.StartsWith("0<"), race.Results.PlayerDamageText.text);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void TheQualityMenuCyclesTheFrameRateAndTakesComputerCarsOffTheTrack()
+	{
+		using var race = Race.StartQuick(laps: 1);
+		var menu = UnityEngine.Object.FindObjectOfType<QualityMenu>();
+		menu.Show();
 		GameHost.Step();
-		// This device has no tilt sensor: only the joystick is offered.
-		Assert.False(screen.ControlModeUIContainer.activeSelf);
-		Assert.Equal("PLACE JOYSTICK", screen.PlaceJoystickCaption.text);
-		screen.OnControlModeChosen_Joystick();
-		screen.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(40f, 30f) });
-		screen.OnDrag(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(140f, 90f) });
-		Vector2 placed = ((RectTransform)screen.DraggableJoystick.transform).anchoredPosition;
-		screen.Hide();
+		Assert.False(UnityEngine.Object.FindObjectOfType<OptimisationManager>().AutomaticOptimisation);
+		Application.targetFrameRate = 60;
+		Action<string, object[]> click = (handler, args) => typeof(QualityMenu).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(menu, args);
 
-		Assert.Equal(CameraSwitcher.CameraMode.FollowObjectMidRotates, switcher.CurrentMode);
-		Assert.True(UnityPrefs.TryGetSavedControlMode(out ControlModeChoice saved));
-		Assert.Equal(ControlModeChoice.Joystick, saved);
-		Assert.Equal(placed, joystick.anchoredPosition);
-		Assert.True(screen.ControllersContainer.gameObject.activeInHierarchy);
-		Assert.Equal(placed.x, PlayerPrefs.GetFloat("MovableJoystick.anchoredPosition.fromLeft", float.NaN));
-		Assert.Equal(placed.y, PlayerPrefs.GetFloat("MovableJoystick.anchoredPosition.fromBottom", float.NaN));
+		click("CycleTargetFrameRate", null);
+		Assert.Equal(120, Application.targetFrameRate);
+		var npcs = race.Setup.RaceCarsContainer.GetComponentsInChildren<NpcController>().Where(n => n.gameObject != race.Player.gameObject).ToArray();
+		click("ChangeCarCount", new object[] { false });
+		Assert.Equal(npcs.Length - 1, npcs.Count(n => n.gameObject.activeSelf));
+		click("ChangeCarCount", new object[] { true });
+		Assert.All(npcs, n => Assert.True(n.gameObject.activeSelf));
 		race.AssertNoErrors();
 	}
 
@@ -323,11 +441,11 @@ public class RaceTests
 
 		/// A quick race as Pane_QuickRace builds it (the player in slot 2 of 4, having finished the given number of
 		/// races before), past its countdown unless asked. Given a replay kept from an earlier race (same data), slot 3
-		/// races it as a solid car and slot 1 as a ghost.
-		public static Race StartQuick(int laps, bool skipCountdown = true, string replayGuidOnSameData = null, int playerFinishedRaces = 0)
+		/// races it as a solid car and slot 1 as a ghost. The track is the first open one unless given.
+		public static Race StartQuick(int laps, bool skipCountdown = true, string replayGuidOnSameData = null, int playerFinishedRaces = 0, TrackInfo track = null, bool sameData = false)
 		{
 			var race = new Race();
-			race.Storage = replayGuidOnSameData != null ? RestartOnTheSameData() : TestGame.StartWithoutDatabase();
+			race.Storage = replayGuidOnSameData != null || sameData ? RestartOnTheSameData() : TestGame.StartWithoutDatabase();
 			var nationalities = TestGame.MenuSceneObject<NationalityService>();
 			var info = TestGame.RunOnBackgroundThread(() =>
 			{
@@ -338,7 +456,7 @@ public class RaceTests
 				return new LevelLoader.RaceStartInfo
 				{
 					RaceId = -3, RaceLeagueGuid = string.Empty, RaceLeagueType = LeagueType.QuickRace, NumLapsInRace = laps,
-					Track = Tracks.AllTracksInPickerOrder.First(t => t.UnlockableItemSkuOrNull == null),
+					Track = track ?? Tracks.AllTracksInPickerOrder.First(t => t.UnlockableItemSkuOrNull == null),
 					Drivers = Enumerable.Range(0, 4).Select(i => i == 2
 						? new LevelLoader.DriverWithStartGridPos(i, new PcDriver(player.DriverGuid, player.Nationality, "You"), GameDb.Instance.LoadPlayerCurrentCarCode(), null)
 						: replayGuidOnSameData != null && i % 2 == 1
@@ -445,6 +563,26 @@ public class RaceTests
 			var collider = Setup.CheckpointsContainer.GetChild(checkpoint).GetComponent<Collider>();
 			typeof(LapProgressWatcher).GetMethod("OnTriggerEnter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Player.LapProgressWatcher, new object[] { collider });
 		}
+
+		/// The physics message of the player's car hit by another car's chassis at the point, the closing velocity
+		/// and impulse given (physics, inert here, would send it).
+		public void Hit(CarScript by, Vector3 point, Vector3 normal, Vector3 relativeVelocity, Vector3 impulse)
+		{
+			var collider = by.GetComponent<Collider>();
+			object contact = new ContactPoint();
+			SetInternal(contact, "contactPoint", point);
+			SetInternal(contact, "contactNormal", normal);
+			SetInternal(contact, "contactOtherCollider", collider);
+			var collision = new Collision();
+			SetInternal(collision, "otherCollider", collider);
+			SetInternal(collision, "contactPoints", new[] { (ContactPoint)contact });
+			SetInternal(collision, "collisionRelativeVelocity", relativeVelocity);
+			SetInternal(collision, "collisionImpulse", impulse);
+			typeof(CarScript).GetMethod("OnCollisionEnter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Player, new object[] { collision });
+		}
+
+		static void SetInternal(object owner, string field, object value) =>
+			owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(owner, value);
 
 		public void Dispose()
 		{

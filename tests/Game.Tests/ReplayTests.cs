@@ -31,6 +31,14 @@ public class ReplayTests
 		// The scrubber seeks: five seconds after the start the car had driven 300 m from the grid.
 		recorder.SeekPlaybackTime(recorder.RaceStartTimeIntoRecording + 5f);
 		AssertNear(race, startedAt + 5f * RaceTests.Race.Speed, car.position);
+		// The camera buttons: a trackside camera, then automatic switching again.
+		GameHost.Step();
+		var cameraButtons = recorder.ReplayControls.CameraModeButtonsContainer.GetComponentsInChildren<CameraModeButton>();
+		cameraButtons.Single(b => b.CameraMode == CameraSwitcher.CameraMode.TracksideStatic).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+		Assert.Equal(CameraSwitcher.CameraMode.TracksideStatic, camera.CurrentMode);
+		Assert.False(camera.EnableAutoModeSwitching);
+		cameraButtons.Single(b => b.EnableAutoSwitching).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+		Assert.True(camera.EnableAutoModeSwitching);
 
 		recorder.EndPlayback();
 		Assert.Equal(stoppedAt, car.position);
@@ -41,6 +49,62 @@ public class ReplayTests
 		recorder.PauseMenu.Hide();
 		GameHost.Step();
 		Assert.Equal(raceTime + GameHost.FrameTime, ReplayRecorder.TimeExcludingReplays, 2);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void TheScriptedCameraPlaysItsKeyframesBackFromTheFirstAndHandsTheControlsBackAfterTheLast()
+	{
+		using var race = RaceTests.Race.StartQuick(laps: 2);
+		race.DriveOverTheLine();
+		race.Drive(300f);
+		var recorder = UnityEngine.Object.FindObjectOfType<ReplayRecorder>();
+		var scripted = UnityEngine.Object.FindObjectOfType<ScriptedCamera>();
+		recorder.PauseMenu.Show();
+		recorder.StartPlayback();
+		GameHost.Step();
+		// Keyframes set in the editor: two seconds apart, from where the camera stands.
+		foreach (float second in new[] { 1f, 3f })
+		{
+			recorder.SeekPlaybackTime(recorder.RaceStartTimeIntoRecording + second);
+			scripted.AddKeyframe(scripted.transform);
+		}
+		bool played = false;
+
+		// The scripted camera's button (the editor shows it), then its playback.
+		recorder.ReplayControls.CameraModeButtonsContainer.GetComponentsInChildren<CameraModeButton>().Single(b => b.CameraMode == CameraSwitcher.CameraMode.Scripted)
+			.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+		scripted.BeginScriptedPlayback(() => played = true);
+		Assert.Equal(1f, recorder.CurrentPlaybackTimeSinceRaceStarted, 1);
+		Assert.False(recorder.ReplayControls.gameObject.activeSelf);
+		for (int i = 0; i < 30 * 3 && !played; i++)
+			GameHost.Step();
+		Assert.True(played);
+		Assert.True(recorder.ReplayControls.gameObject.activeSelf);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
+	public void TheDesertsTruckIsPulledAlongItsHighwayAndTheReplayPutsItWhereItWas()
+	{
+		var desert = Tracks.AllTracks.First(t => t.SceneInfo.SceneAssetName == Scenes.TrucksSceneName);
+		using var race = RaceTests.Race.StartQuick(laps: 1, track: desert);
+		var trucks = UnityEngine.Object.FindObjectOfType<TrucksManager>();
+		var highway = trucks.GetComponent<DriveAlongSpline>();
+		var truck = trucks.VehicleInstancesContainer.GetChild(0);
+		race.Drive(300f);
+		// The spring pulls it on along the highway (physics, inert here, would carry it).
+		Vector3 ahead = highway.InterpolateDistance(ReplayRecorder.TimeExcludingReplays * trucks.Speed + 1f).Position - truck.position;
+		Assert.True(Vector3.Dot(truck.GetComponent<Rigidbody>().velocity, ahead) > 0f);
+
+		var recorder = UnityEngine.Object.FindObjectOfType<ReplayRecorder>();
+		recorder.PauseMenu.Show();
+		recorder.StartPlayback();
+		foreach (float second in new[] { 2f, 4f })
+		{
+			recorder.SeekPlaybackTime(recorder.RaceStartTimeIntoRecording + second);
+			Assert.Equal(highway.InterpolateDistance(second * trucks.Speed).Position, truck.position);
+		}
 		race.AssertNoErrors();
 	}
 
