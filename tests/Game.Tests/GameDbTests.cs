@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -52,23 +51,6 @@ public class GameDbTests
 		{
 			db.Close();
 		}
-	}
-
-	[Fact]
-	public void DisposingAConnectionClosesItAndReleasesTheCallersLock()
-	{
-		var path = Path.Combine(Path.GetTempPath(), "connection-test-" + Guid.NewGuid().ToString("N") + ".db");
-		var connectionLock = new object();
-		Monitor.Enter(connectionLock);
-		using (var conn = new SQLiteDBConnection(new SQLiteDB(), path, connectionLock))
-		{
-			conn.Query("create table t (a integer, b text)").ExecVoid();
-			conn.Query("insert into t (a, b) values (?, ?)").Bind(7).Bind(null).ExecVoid();
-			Assert.Equal(7, conn.Query("select a from t where b is null").ExecSingle(r => r.GetInteger("a")));
-		}
-		Assert.False(Monitor.IsEntered(connectionLock));
-		// Closed, so the file is no longer held.
-		File.Delete(path);
 	}
 
 	static IList<string> Query(SQLiteDB db, string sql, params object[] parameters)

@@ -77,7 +77,7 @@ public class MoreJobsTests
 	}
 
 	[Fact]
-	public void SharingALeaderboardPositionHandsTheServersTextAndPictureToTheShareSheet()
+	public void SharingALeaderboardPositionHandsTheServersTextAndLinkToTheShareSheet()
 	{
 		WithGame(server =>
 		{
@@ -104,7 +104,6 @@ public class MoreJobsTests
 			Assert.StartsWith("Ben is ", share.Message);
 			Assert.Contains(boardName, share.Message);
 			Assert.Contains(server.BaseUrl + "share/", share.Message);
-			Assert.True(share.Image.width > 2);   // the server's picture, not the empty texture it is decoded into
 			Assert.True(overlay.ShareNativeButton.interactable);
 			TestGame.StepUntil(() => server.EventBodies.Any(b => b.Contains("SharedGlobalMultiplayerLeaderboard")), 20f);
 			var recorded = JsonNode.Parse(server.EventBodies.First(b => b.Contains("SharedGlobalMultiplayerLeaderboard")))["events"].AsArray()

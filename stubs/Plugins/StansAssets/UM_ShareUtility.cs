@@ -7,20 +7,18 @@ public static class UM_ShareUtility
 	public class Share
 	{
 		public string Channel;   // "twitter" or "media"
-		public string Caption;
 		public string Message;
-		public Texture2D Image;
 	}
 
 	public static readonly List<Share> RecordedShares = new List<Share>();
 
 	public static void TwitterShare(string message, Texture2D image)
 	{
-		RecordedShares.Add(new Share { Channel = "twitter", Message = message, Image = image });
+		RecordedShares.Add(new Share { Channel = "twitter", Message = message });
 	}
 
 	public static void ShareMedia(string caption, string message, Texture2D image)
 	{
-		RecordedShares.Add(new Share { Channel = "media", Caption = caption, Message = message, Image = image });
+		RecordedShares.Add(new Share { Channel = "media", Message = message });
 	}
 }
