@@ -1,7 +1,5 @@
 // Stand-in for Unity's Component: something attached to a GameObject. Also tracks the component's lifecycle
 // (Awake once when first active, OnEnable/OnDisable as its active-and-enabled state changes).
-using System;
-
 namespace UnityEngine
 {
 	public class Component : Object
@@ -17,15 +15,12 @@ namespace UnityEngine
 
 		public string tag
 		{
-			get { return gameObjectField.tag; }
 			set { gameObjectField.tag = value; }
 		}
 
 		public bool CompareTag(string tag) => gameObjectField.CompareTag(tag);
 
 		public T GetComponent<T>() => gameObjectField.GetComponent<T>();
-
-		public Component GetComponent(Type type) => gameObjectField.GetComponent(type);
 
 		public T[] GetComponents<T>() => gameObjectField.GetComponents<T>();
 

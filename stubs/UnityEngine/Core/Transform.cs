@@ -23,7 +23,6 @@ namespace UnityEngine
 		public Vector3 localEulerAngles
 		{
 			get { return localRotationField.eulerAngles; }
-			set { localRotationField = Quaternion.Euler(value); }
 		}
 
 		public Vector3 position
@@ -41,7 +40,6 @@ namespace UnityEngine
 		public Vector3 eulerAngles
 		{
 			get { return rotation.eulerAngles; }
-			set { rotation = Quaternion.Euler(value); }
 		}
 
 		/// <summary>The world scale, read off the world matrix with the world rotation taken out.</summary>
@@ -61,19 +59,16 @@ namespace UnityEngine
 		public Vector3 forward
 		{
 			get { return rotation * Vector3.forward; }
-			set { rotation = Quaternion.LookRotation(value); }
 		}
 
 		public Vector3 right
 		{
 			get { return rotation * Vector3.right; }
-			set { rotation = Quaternion.FromToRotation(Vector3.right, value); }
 		}
 
 		public Vector3 up
 		{
 			get { return rotation * Vector3.up; }
-			set { rotation = Quaternion.FromToRotation(Vector3.up, value); }
 		}
 
 		public Matrix4x4 localToWorldMatrix

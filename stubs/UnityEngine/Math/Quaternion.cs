@@ -52,8 +52,6 @@ namespace UnityEngine
 		public static Quaternion Euler(float x, float y, float z) =>
 			AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-		public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
 		public Vector3 eulerAngles
 		{
 			get
@@ -78,7 +76,6 @@ namespace UnityEngine
 					Mathf.Repeat(ey * Mathf.Rad2Deg, 360f),
 					Mathf.Repeat(ez * Mathf.Rad2Deg, 360f));
 			}
-			set { this = Euler(value); }
 		}
 
 		public static Quaternion Inverse(Quaternion rotation)

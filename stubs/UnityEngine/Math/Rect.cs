@@ -23,49 +23,43 @@ namespace UnityEngine
 		{
 		}
 
-		public float x { get => m_XMin; set => m_XMin = value; }
-		public float y { get => m_YMin; set => m_YMin = value; }
-		public float width { get => m_Width; set => m_Width = value; }
-		public float height { get => m_Height; set => m_Height = value; }
+		public float x { get => m_XMin; }
+		public float y { get => m_YMin; }
+		public float width { get => m_Width; }
+		public float height { get => m_Height; }
 
 		public Vector2 position
 		{
 			get => new Vector2(m_XMin, m_YMin);
-			set { m_XMin = value.x; m_YMin = value.y; }
 		}
 
 		public Vector2 size
 		{
 			get => new Vector2(m_Width, m_Height);
-			set { m_Width = value.x; m_Height = value.y; }
 		}
 
 		public Vector2 center
 		{
 			get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
-			set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
 		}
 
 		public Vector2 max
 		{
 			get => new Vector2(xMax, yMax);
-			set { xMax = value.x; yMax = value.y; }
 		}
 
 		public float xMin
 		{
 			get => m_XMin;
-			set { float oldXMax = xMax; m_XMin = value; m_Width = oldXMax - m_XMin; }
 		}
 
 		public float yMin
 		{
 			get => m_YMin;
-			set { float oldYMax = yMax; m_YMin = value; m_Height = oldYMax - m_YMin; }
 		}
 
-		public float xMax { get => m_Width + m_XMin; set => m_Width = value - m_XMin; }
-		public float yMax { get => m_Height + m_YMin; set => m_Height = value - m_YMin; }
+		public float xMax { get => m_Width + m_XMin; }
+		public float yMax { get => m_Height + m_YMin; }
 
 		public static bool operator ==(Rect lhs, Rect rhs) =>
 			lhs.m_XMin == rhs.m_XMin && lhs.m_YMin == rhs.m_YMin && lhs.m_Width == rhs.m_Width && lhs.m_Height == rhs.m_Height;

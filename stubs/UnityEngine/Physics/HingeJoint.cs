@@ -4,6 +4,6 @@ namespace UnityEngine
 	public class HingeJoint : Joint
 	{
 		public JointLimits limits { get; set; }
-		public bool useLimits { get; set; }
+		public bool useLimits { get; }
 	}
 }

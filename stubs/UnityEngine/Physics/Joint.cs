@@ -3,7 +3,7 @@ namespace UnityEngine
 {
 	public class Joint : Component
 	{
-		public Rigidbody connectedBody { get; set; }
+		public Rigidbody connectedBody { get; }
 		public Vector3 anchor { get; set; }
 		public bool autoConfigureConnectedAnchor { get; set; } = true;
 	}

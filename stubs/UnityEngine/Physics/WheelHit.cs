@@ -3,6 +3,6 @@ namespace UnityEngine
 {
 	public struct WheelHit
 	{
-		public float force { get; set; }
+		public float force { get; }
 	}
 }

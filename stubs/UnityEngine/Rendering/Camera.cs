@@ -10,7 +10,7 @@ namespace UnityEngine
 		internal float nearClipPlane = 0.3f;
 		public float farClipPlane { get; set; } = 1000f;
 		public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-		public RenderTexture targetTexture { get; set; }
+		public RenderTexture targetTexture { get; }
 		public bool useOcclusionCulling { get; set; } = true;
 		public int cullingMask { get; set; } = -1;
 

@@ -5,7 +5,7 @@ namespace UnityEngine
 	{
 		public delegate void WindowFunction(int id);
 
-		public static GUISkin skin { get; set; } = new GUISkin();
+		public static GUISkin skin { get; } = new GUISkin();
 
 		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
 		{

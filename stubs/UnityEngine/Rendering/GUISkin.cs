@@ -3,7 +3,7 @@ namespace UnityEngine
 {
 	public class GUISkin : Object
 	{
-		public GUIStyle label { get; set; } = new GUIStyle();
-		public GUIStyle box { get; set; } = new GUIStyle();
+		public GUIStyle label { get; } = new GUIStyle();
+		public GUIStyle box { get; } = new GUIStyle();
 	}
 }

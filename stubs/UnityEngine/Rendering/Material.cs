@@ -32,7 +32,6 @@ namespace UnityEngine
 
 		public Texture mainTexture
 		{
-			get { return GetTexture("_MainTex"); }
 			set { values["_MainTex"] = value; }
 		}
 

@@ -11,7 +11,7 @@ namespace TMPro
 
 		internal float fontSize = 36f;
 
-		public TMP_FontAsset font { get; set; } = TMP_FontAsset.Default;
+		public TMP_FontAsset font { get; } = TMP_FontAsset.Default;
 		public TextOverflowModes OverflowMode { get; set; }
 
 		public string text

@@ -13,8 +13,8 @@ namespace UnityEngine.UI
 		string value = "";
 
 		public int characterLimit { get; set; }
-		public Text textComponent { get; set; }
-		public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+		public Text textComponent { get; }
+		public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
 
 		public string text
 		{

@@ -10,6 +10,6 @@ namespace UnityEngine.EventSystems
 
 		public Vector2 position { get; set; }
 		public Vector2 pressPosition { get; set; }
-		public bool dragging { get; set; }
+		public bool dragging { get; }
 	}
 }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's Scrollbar: a Selectable holding a position between 0 and 1; as a ScrollRect's scrollbar it
-// shows, and sets, that ScrollRect's normalised position.
+// sets that ScrollRect's normalised position.
 namespace UnityEngine.UI
 {
 	public class Scrollbar : Selectable
@@ -9,7 +9,6 @@ namespace UnityEngine.UI
 
 		public float value
 		{
-			get { return verticalOf != null ? verticalOf.verticalNormalizedPosition : scrollbarValue; }
 			set
 			{
 				scrollbarValue = Mathf.Clamp01(value);

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -50,16 +49,6 @@ namespace UnityEngine
 		public byte[] bytes
 		{
 			get { return done && data != null ? data : new byte[0]; }
-		}
-
-		public string text
-		{
-			get
-			{
-				byte[] body = bytes;
-				int skip = body.Length >= 3 && body[0] == 0xEF && body[1] == 0xBB && body[2] == 0xBF ? 3 : 0;
-				return Encoding.UTF8.GetString(body, skip, body.Length - skip);
-			}
 		}
 
 		/// <summary>Null on success; otherwise what went wrong, e.g. "404 Not Found".</summary>
