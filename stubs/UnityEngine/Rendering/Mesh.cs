@@ -38,7 +38,6 @@ namespace UnityEngine
 
 		public Color[] colors
 		{
-			get { return (Color[])meshColors.Clone(); }
 			set { meshColors = (Color[])value.Clone(); }
 		}
 

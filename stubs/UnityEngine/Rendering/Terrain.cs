@@ -13,8 +13,8 @@ namespace UnityEngine
 		}
 
 		public TerrainData terrainData { get; set; }
-		public Material materialTemplate { get; set; }
-		public MaterialType materialType { get; set; }
+		public Material materialTemplate { get; }
+		public MaterialType materialType { get; }
 		public float basemapDistance { get; set; } = 1000f;
 		public float heightmapPixelError { get; set; } = 5f;
 

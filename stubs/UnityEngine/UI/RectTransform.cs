@@ -60,13 +60,11 @@ namespace UnityEngine
 
 		public Vector2 anchorMax
 		{
-			get { return max; }
 			set { KeepingLayout(() => max = value); }
 		}
 
 		public Vector2 pivot
 		{
-			get { return pivotPoint; }
 			set { KeepingLayout(() => pivotPoint = value); }
 		}
 
