@@ -62,6 +62,15 @@ namespace LinqUtils
 		}
 
 		/// <summary>
+		/// The first item, or defaultValue when the list is empty. It takes an IList so that
+		/// list.FirstOrDefault(null) picks this overload rather than the predicate one.
+		/// </summary>
+		public static T FirstOrDefault<T>(this IList<T> source, T defaultValue)
+		{
+			return source.Count > 0 ? source[0] : defaultValue;
+		}
+
+		/// <summary>
 		/// Index of the first item matching the predicate, or -1 if none does.
 		/// </summary>
 		public static int FirstIndex<T>(this IEnumerable<T> source, Func<T, bool> predicate)

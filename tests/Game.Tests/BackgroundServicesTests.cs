@@ -15,100 +15,73 @@ public class BackgroundServicesTests
 	public void AnalyticsEventsReachTheEventLoggerInABatchWithTheDevicesSharedInfo()
 	{
 		var queue = AnalyticsSubmitter.SubmissionQueue;
-		TestGame.StartWithoutDatabase();
-		using (var server = GameServerHost.Start())
+		TestGame.WithServer((server, _) =>
 		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
-			{
-				KeepSubmitting(queue);
-				AnalyticsService.RecordStartedTutorial(true);
-				AnalyticsService.RecordInviteResponse("driver-1", false);
+			KeepSubmitting(queue);
+			AnalyticsService.RecordStartedTutorial(true);
+			AnalyticsService.RecordInviteResponse("driver-1", false);
 
-				StepUntilSent(() => server.EventBodies.Any(b => b.Contains("RespondedToInvite")), 30f);
-				var batch = JsonNode.Parse(server.EventBodies.Single(b => b.Contains("RespondedToInvite")));
-				Assert.Equal(DeviceUniqueId.Get_CallOnUIThread(), (string)batch["shared"]["deviceId"]);
-				Assert.Equal(BuildInfo.Current.Version, (string)batch["shared"]["client"]);
-				var events = batch["events"].AsArray();
-				Assert.Equal(new[] { "StartedTutorial", "RespondedToInvite" }, events.Select(e => (string)e["type"]));
-				// Values keep their JSON types for the event store.
-				Assert.True((bool)events[0]["values"]["firstAttempt"]);
-				Assert.False((bool)events[1]["values"]["didAccept"]);
-				// Once answered, the sent events leave the queue.
-				StepUntilSent(() => { lock (queue.QueuedItems_AccessOnlyWithLock) return queue.QueuedItems_AccessOnlyWithLock.Count == 0; }, 10f);
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			}
-		}
+			StepUntilSent(() => server.EventBodies.Any(b => b.Contains("RespondedToInvite")), 30f);
+			var batch = JsonNode.Parse(server.EventBodies.Single(b => b.Contains("RespondedToInvite")));
+			Assert.Equal(DeviceUniqueId.Get_CallOnUIThread(), (string)batch["shared"]["deviceId"]);
+			Assert.Equal(BuildInfo.Current.Version, (string)batch["shared"]["client"]);
+			var events = batch["events"].AsArray();
+			Assert.Equal(new[] { "StartedTutorial", "RespondedToInvite" }, events.Select(e => (string)e["type"]));
+			// Values keep their JSON types for the event store.
+			Assert.True((bool)events[0]["values"]["firstAttempt"]);
+			Assert.False((bool)events[1]["values"]["didAccept"]);
+			// Once answered, the sent events leave the queue.
+			StepUntilSent(() => { lock (queue.QueuedItems_AccessOnlyWithLock) return queue.QueuedItems_AccessOnlyWithLock.Count == 0; }, 10f);
+		});
 	}
 
 	[Fact]
 	public void RepeatedErrorsAreReportedToTheLogOnceWithTheirCount()
 	{
 		var queue = GlobalErrorHandler.SubmissionQueue;
-		TestGame.StartWithoutDatabase();
-		using (var server = GameServerHost.Start())
+		TestGame.WithServer((server, _) =>
 		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
+			KeepSubmitting(queue);
+			GlobalErrorHandler.Init();
+			string message = "Test error " + Guid.NewGuid().ToString("N");
+			for (int i = 0; i < 3; i++)
 			{
-				KeepSubmitting(queue);
-				GlobalErrorHandler.Init();
-				string message = "Test error " + Guid.NewGuid().ToString("N");
-				for (int i = 0; i < 3; i++)
-				{
-					// Logged from one place, on a background thread as much of the game's logging is.
-					var logged = new Thread(() => Debug.LogError(message));
-					logged.Start();
-					logged.Join();
-				}
-				Debug.Log("Not an error: " + message);
+				// Logged from one place, on a background thread as much of the game's logging is.
+				var logged = new Thread(() => Debug.LogError(message));
+				logged.Start();
+				logged.Join();
+			}
+			Debug.Log("Not an error: " + message);
 
-				StepUntilSent(() => server.LogBodies.Any(b => b.Contains(message)), 60f);
-				var report = JsonNode.Parse(server.LogBodies.Single(b => b.Contains(message)));
-				Assert.Equal(message, (string)report["message"]);
-				Assert.Equal(3, (int)report["count"]);
-				Assert.Equal(DeviceUniqueId.Get_CallOnUIThread(), (string)report["deviceId"]);
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			}
-		}
+			StepUntilSent(() => server.LogBodies.Any(b => b.Contains(message)), 60f);
+			var report = JsonNode.Parse(server.LogBodies.Single(b => b.Contains(message)));
+			Assert.Equal(message, (string)report["message"]);
+			Assert.Equal(3, (int)report["count"]);
+			Assert.Equal(DeviceUniqueId.Get_CallOnUIThread(), (string)report["deviceId"]);
+		});
 	}
 
 	[Fact]
 	public void UnlockedItemsSyncToTheServerAndToAnotherDeviceOfTheSameGameServiceUser()
 	{
-		string internalStorage = TestGame.StartWithoutDatabase();
-		string gameDb = System.IO.Path.Combine(internalStorage, "game.db");
 		string sku = Tracks.TracksUnlockableInCareerOrGlobalMode[2].UnlockableItemSkuOrNull;
-		using (var server = GameServerHost.Start())
+		TestGame.WithServer((server, internalStorage) =>
 		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
-			{
-				// The first device unlocks a track, and the unlock pane starts the sync.
-				TestGame.RunOnBackgroundThread(() => { GameDb.Instance.MarkItemAsUnlocked(sku, UnlockReasonForAnalytics.SpentCoins); return 0; });
-				UnlockedItem.TryBeginSyncingUnlockedItemsFromForegroundThread();
-				TestGame.StepUntil(() => TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetUnlocksNeedingSync().Count) == 0, 20f);
-				System.IO.File.Delete(gameDb);
+			string gameDb = System.IO.Path.Combine(internalStorage, "game.db");
+			// The first device unlocks a track, and the unlock pane starts the sync.
+			TestGame.RunOnBackgroundThread(() => { GameDb.Instance.MarkItemAsUnlocked(sku, UnlockReasonForAnalytics.SpentCoins); return 0; });
+			UnlockedItem.TryBeginSyncingUnlockedItemsFromForegroundThread();
+			TestGame.StepUntil(() => TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetUnlocksNeedingSync().Count) == 0, 20f);
+			System.IO.File.Delete(gameDb);
 
-				// Another device, signed in as the same user, gets it on its first sync.
-				UnlockedItem.TryBeginSyncingUnlockedItemsFromForegroundThread();
-				TestGame.StepUntil(() => TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetUnlockedItems(UnlockedItem.SkuPrefix.Track)).Any(), 20f);
-				var unlocked = Assert.Single(TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetUnlockedItems(UnlockedItem.SkuPrefix.Track)));
-				Assert.Equal(sku, unlocked.ItemSku);
-				Assert.Equal(GameServiceUtil.TryGetLoggedInUserId(), unlocked.SyncedAsGameServiceUserId);
-				Assert.Equal(1, unlocked.SyncedAsSequenceNumber);
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			}
-		}
+			// Another device, signed in as the same user, gets it on its first sync.
+			UnlockedItem.TryBeginSyncingUnlockedItemsFromForegroundThread();
+			TestGame.StepUntil(() => TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetUnlockedItems(UnlockedItem.SkuPrefix.Track)).Any(), 20f);
+			var unlocked = Assert.Single(TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetUnlockedItems(UnlockedItem.SkuPrefix.Track)));
+			Assert.Equal(sku, unlocked.ItemSku);
+			Assert.Equal(GameServiceUtil.TryGetLoggedInUserId(), unlocked.SyncedAsGameServiceUserId);
+			Assert.Equal(1, unlocked.SyncedAsSequenceNumber);
+		});
 	}
 
 	/// The shipped build never sets mustValidateAppLicense (every build counts as licensed); with it set, as a build

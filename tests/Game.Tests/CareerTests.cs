@@ -94,26 +94,23 @@ public class CareerTests
 	[Fact]
 	public void AnUnlockedTrackIsPutIntoTheNewSeasonsRaces()
 	{
-		TestGame.WithLocalServer(() =>
+		StartCareer();
+		var track = Tracks.TracksUnlockableInCareerOrGlobalMode[0];
+
+		// The awarded track is unlocked, then the season-starting overlay makes sure a race uses it.
+		var races = TestGame.RunOnBackgroundThread(() =>
 		{
-			StartCareer();
-			var track = Tracks.TracksUnlockableInCareerOrGlobalMode[0];
-
-			// The awarded track is unlocked, then the season-starting overlay makes sure a race uses it.
-			var races = TestGame.RunOnBackgroundThread(() =>
-			{
-				GameDb.Instance.MarkItemAsUnlocked(track.UnlockableItemSkuOrNull, UnlockReasonForAnalytics.AwardForProgress);
-				GameDb.Instance.FinaliseAllInProgressRaces();
-				var leagueGuid = GameDb.Instance.GetCurrentCareerLeagueStatusOverview().LeagueGuid;
-				Assert.DoesNotContain(GameDb.Instance.GetRacesByLeague(leagueGuid), r => r.Track == track);
-				GameDb.Instance.RecomputeTracksForCurrentCareerLeague(GameDb.Instance.GetCurrentCareerLeagueInfo());
-				return GameDb.Instance.GetRacesByLeague(leagueGuid);
-			});
-
-			Assert.Contains(races, r => r.Track == track);
-			// No two races of a season share a scene.
-			Assert.Equal(races.Count, races.Select(r => r.Track.SceneInfo.SceneCode).Distinct().Count());
+			GameDb.Instance.MarkItemAsUnlocked(track.UnlockableItemSkuOrNull, UnlockReasonForAnalytics.AwardForProgress);
+			GameDb.Instance.FinaliseAllInProgressRaces();
+			var leagueGuid = GameDb.Instance.GetCurrentCareerLeagueStatusOverview().LeagueGuid;
+			Assert.DoesNotContain(GameDb.Instance.GetRacesByLeague(leagueGuid), r => r.Track == track);
+			GameDb.Instance.RecomputeTracksForCurrentCareerLeague(GameDb.Instance.GetCurrentCareerLeagueInfo());
+			return GameDb.Instance.GetRacesByLeague(leagueGuid);
 		});
+
+		Assert.Contains(races, r => r.Track == track);
+		// No two races of a season share a scene.
+		Assert.Equal(races.Count, races.Select(r => r.Track.SceneInfo.SceneCode).Distinct().Count());
 	}
 
 	[Fact]
@@ -186,37 +183,34 @@ public class CareerTests
 	[Fact]
 	public void AtSeasonEndTheTopTwoGoUpAndTheBottomTwoGoDownButThePlayerIsNeverDemoted()
 	{
-		TestGame.WithLocalServer(() =>
-		{
-			var nationalityService = StartCareer();
-			WinSeason();
-			TestGame.RunOnBackgroundThread(() => GameDb.Instance.ProcessCareerEndOfSeason(nationalityService, false));
-			// In the second league the player quits both races, so finishes last.
-			RunNextCareerRace(playerTime: null);
-			RunNextCareerRace(playerTime: null);
-			var finalTable = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCurrentCareerLeagueTable());
-			Assert.IsType<PcDriver>(finalTable[9].Driver);
+		var nationalityService = StartCareer();
+		WinSeason();
+		TestGame.RunOnBackgroundThread(() => GameDb.Instance.ProcessCareerEndOfSeason(nationalityService, false));
+		// In the second league the player quits both races, so finishes last.
+		RunNextCareerRace(playerTime: null);
+		RunNextCareerRace(playerTime: null);
+		var finalTable = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCurrentCareerLeagueTable());
+		Assert.IsType<PcDriver>(finalTable[9].Driver);
 
-			var summary = TestGame.RunOnBackgroundThread(() => GameDb.Instance.ProcessCareerEndOfSeason(nationalityService, false));
-			var after = TestGame.RunOnBackgroundThread(() => new { leagueInfo = GameDb.Instance.GetCurrentCareerLeagueInfo(), table = GameDb.Instance.GetCurrentCareerLeagueTable() });
+		var summary = TestGame.RunOnBackgroundThread(() => GameDb.Instance.ProcessCareerEndOfSeason(nationalityService, false));
+		var after = TestGame.RunOnBackgroundThread(() => new { leagueInfo = GameDb.Instance.GetCurrentCareerLeagueInfo(), table = GameDb.Instance.GetCurrentCareerLeagueTable() });
 
-			Assert.False(summary.PlayerWasPromoted);
-			Assert.Equal(10, summary.PlayerRankOneBased);
-			Assert.Equal(2, summary.SeasonNumber);
-			Assert.Equal("ama-c", after.leagueInfo.LeagueCode);
-			var exits = summary.PromotionsDemotions.ToDictionary(p => p.ExitingDriver.DriverGuid, p => p.ExitDirection);
-			Assert.Equal(3, exits.Count);
-			Assert.Equal(GameDb.CareerLeaguePromotionDemotionDirection.Up, exits[finalTable[0].Driver.DriverGuid]);
-			Assert.Equal(GameDb.CareerLeaguePromotionDemotionDirection.Up, exits[finalTable[1].Driver.DriverGuid]);
-			Assert.Equal(GameDb.CareerLeaguePromotionDemotionDirection.Down, exits[finalTable[8].Driver.DriverGuid]);
+		Assert.False(summary.PlayerWasPromoted);
+		Assert.Equal(10, summary.PlayerRankOneBased);
+		Assert.Equal(2, summary.SeasonNumber);
+		Assert.Equal("ama-c", after.leagueInfo.LeagueCode);
+		var exits = summary.PromotionsDemotions.ToDictionary(p => p.ExitingDriver.DriverGuid, p => p.ExitDirection);
+		Assert.Equal(3, exits.Count);
+		Assert.Equal(GameDb.CareerLeaguePromotionDemotionDirection.Up, exits[finalTable[0].Driver.DriverGuid]);
+		Assert.Equal(GameDb.CareerLeaguePromotionDemotionDirection.Up, exits[finalTable[1].Driver.DriverGuid]);
+		Assert.Equal(GameDb.CareerLeaguePromotionDemotionDirection.Down, exits[finalTable[8].Driver.DriverGuid]);
 
-			// Each leaver is replaced by a new driver; everyone else carries on.
-			var newGuids = after.table.Select(r => r.Driver.DriverGuid).ToList();
-			Assert.Equal(10, newGuids.Count);
-			Assert.Equal(finalTable.Select(r => r.Driver.DriverGuid).Except(exits.Keys).OrderBy(g => g), newGuids.Intersect(finalTable.Select(r => r.Driver.DriverGuid)).OrderBy(g => g));
-			Assert.All(summary.PromotionsDemotions, p => Assert.Contains(p.EnteringDriverOrNull.DriverGuid, newGuids));
-			Assert.Equal(3, summary.PromotionsDemotions.Select(p => p.EnteringDriverOrNull.DriverGuid).Except(finalTable.Select(r => r.Driver.DriverGuid)).Count());
-		});
+		// Each leaver is replaced by a new driver; everyone else carries on.
+		var newGuids = after.table.Select(r => r.Driver.DriverGuid).ToList();
+		Assert.Equal(10, newGuids.Count);
+		Assert.Equal(finalTable.Select(r => r.Driver.DriverGuid).Except(exits.Keys).OrderBy(g => g), newGuids.Intersect(finalTable.Select(r => r.Driver.DriverGuid)).OrderBy(g => g));
+		Assert.All(summary.PromotionsDemotions, p => Assert.Contains(p.EnteringDriverOrNull.DriverGuid, newGuids));
+		Assert.Equal(3, summary.PromotionsDemotions.Select(p => p.EnteringDriverOrNull.DriverGuid).Except(finalTable.Select(r => r.Driver.DriverGuid)).Count());
 	}
 
 	[Fact]

@@ -10,145 +10,127 @@ public class FriendsLeagueServerTests
 	[Fact]
 	public void AFriendsLeagueIsCreatedChattedInRacedAndItsStandingsComeBackFromTheServer()
 	{
-		string internalStorage = TestGame.StartWithoutDatabase();
-		using (var server = GameServerHost.Start())
+		TestGame.WithServer((server, internalStorage) =>
 		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
+			Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Test Racer", "GB"));
+			string leagueGuid = CreateLeague("Test League");
+			var races = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRacesByLeague(leagueGuid));
+			Assert.Equal(new[] { 1, 2 }, races.Select(r => r.SequenceNumber).OrderBy(n => n).ToArray());
+
+			// The chat tab posts a message, then fetches what is new.
+			int fetched = TestGame.RunOnBackgroundThread(() =>
 			{
-				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Test Racer", "GB"));
-				string leagueGuid = CreateLeague("Test League");
-				var races = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRacesByLeague(leagueGuid));
-				Assert.Equal(new[] { 1, 2 }, races.Select(r => r.SequenceNumber).OrderBy(n => n).ToArray());
-
-				// The chat tab posts a message, then fetches what is new.
-				int fetched = TestGame.RunOnBackgroundThread(() =>
-				{
-					Chat.PostMessage(leagueGuid, "Good luck everyone");
-					return Chat.FetchNewerMessages(leagueGuid);
-				});
-				Assert.Equal(1, fetched);
-				var messages = TestGame.RunOnBackgroundThread(() =>
-				{
-					bool hasMore;
-					return GameDb.Instance.ChatGetMostRecentMessages(leagueGuid, 10, out hasMore);
-				});
-				var message = Assert.Single(messages);
-				Assert.Equal("Good luck everyone", message.messageText);
-				Assert.Equal(1, message.sequenceNumber);
-				Assert.Equal(0, TestGame.RunOnBackgroundThread(() => Chat.FetchNewerMessages(leagueGuid)));
-
-				byte[] replayBytes = Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray();
-				string replayGuid = FinishRace(internalStorage, leagueGuid, 1, 130.25f, replayBytes);
-				string playerGuid = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetOrCreatePlayerDriverGuid());
-
-				// The league table pane syncs: results out, then standings in.
-				var afterSync = TestGame.RunOnBackgroundThread(() =>
-				{
-					Assert.Single(GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Friends));
-					Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
-					var stillNeedingSync = GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Friends).Count;
-					Sync.InboundFriendsLeagueStandings(LeagueType.Friends, leagueGuid);
-					return new
-					{
-						stillNeedingSync,
-						results = GameDb.Instance.GetRaceResultsFullInfo(leagueGuid, 1),
-						lastActivity = GameDb.Instance.GetFriendsLeagueLastActivityInfo(leagueGuid),
-						summary = GameDb.Instance.LoadFriendsLeagueSummary(leagueGuid),
-						downloadUrls = Sync.GetReplayDownloadUrls(new[] { replayGuid }),
-					};
-				});
-				Assert.Equal(0, afterSync.stillNeedingSync);
-				var playerResult = afterSync.results.Single(r => r.Driver.DriverGuid == playerGuid).RaceResult;
-				Assert.NotNull(playerResult);
-				Assert.Equal(130.25f, playerResult.TotalRaceTime);
-				Assert.Equal(41.5f, playerResult.BestLapTime);
-				Assert.Equal(replayGuid, playerResult.ReplayGuid);
-				// The only finisher of the race wins it.
-				Assert.Equal(10, playerResult.PointsAwarded);
-				Assert.True(afterSync.lastActivity.number > 0);
-				// The standings also tell how far the league's chat has got.
-				Assert.Equal(1, afterSync.summary.ServerMaxChatMessageSeqNum);
-				Assert.Equal(1, afterSync.summary.PlayerNumRacesCompleted);
-
-				// The uploaded replay is offered for download.
-				Assert.Equal(replayGuid, Assert.Single(afterSync.downloadUrls).replayGuid);
-			}
-			finally
+				Chat.PostMessage(leagueGuid, "Good luck everyone");
+				return Chat.FetchNewerMessages(leagueGuid);
+			});
+			Assert.Equal(1, fetched);
+			var messages = TestGame.RunOnBackgroundThread(() =>
 			{
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			}
-		}
+				bool hasMore;
+				return GameDb.Instance.ChatGetMostRecentMessages(leagueGuid, 10, out hasMore);
+			});
+			var message = Assert.Single(messages);
+			Assert.Equal("Good luck everyone", message.messageText);
+			Assert.Equal(1, message.sequenceNumber);
+			Assert.Equal(0, TestGame.RunOnBackgroundThread(() => Chat.FetchNewerMessages(leagueGuid)));
+
+			byte[] replayBytes = Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray();
+			string replayGuid = FinishRace(internalStorage, leagueGuid, 1, 130.25f, replayBytes);
+			string playerGuid = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetOrCreatePlayerDriverGuid());
+
+			// The league table pane syncs: results out, then standings in.
+			var afterSync = TestGame.RunOnBackgroundThread(() =>
+			{
+				Assert.Single(GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Friends));
+				Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
+				var stillNeedingSync = GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Friends).Count;
+				Sync.InboundFriendsLeagueStandings(LeagueType.Friends, leagueGuid);
+				return new
+				{
+					stillNeedingSync,
+					results = GameDb.Instance.GetRaceResultsFullInfo(leagueGuid, 1),
+					lastActivity = GameDb.Instance.GetFriendsLeagueLastActivityInfo(leagueGuid),
+					summary = GameDb.Instance.LoadFriendsLeagueSummary(leagueGuid),
+					downloadUrls = Sync.GetReplayDownloadUrls(new[] { replayGuid }),
+				};
+			});
+			Assert.Equal(0, afterSync.stillNeedingSync);
+			var playerResult = afterSync.results.Single(r => r.Driver.DriverGuid == playerGuid).RaceResult;
+			Assert.NotNull(playerResult);
+			Assert.Equal(130.25f, playerResult.TotalRaceTime);
+			Assert.Equal(41.5f, playerResult.BestLapTime);
+			Assert.Equal(replayGuid, playerResult.ReplayGuid);
+			// The only finisher of the race wins it.
+			Assert.Equal(10, playerResult.PointsAwarded);
+			Assert.True(afterSync.lastActivity.number > 0);
+			// The standings also tell how far the league's chat has got.
+			Assert.Equal(1, afterSync.summary.ServerMaxChatMessageSeqNum);
+			Assert.Equal(1, afterSync.summary.PlayerNumRacesCompleted);
+
+			// The uploaded replay is offered for download.
+			Assert.Equal(replayGuid, Assert.Single(afterSync.downloadUrls).replayGuid);
+		});
 	}
 
 	[Fact]
 	public void AFriendJoinsThroughAnInviteCodeAndTheFasterDriverWinsTheRace()
 	{
-		string internalStorage = TestGame.StartWithoutDatabase();
-		string gameDb = Path.Combine(internalStorage, "game.db");
-		using (var server = GameServerHost.Start())
+		TestGame.WithServer((server, internalStorage) =>
 		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
+			string gameDb = Path.Combine(internalStorage, "game.db");
+			// The creator's device: a league, and an invite code to share.
+			Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Ann", "GB"));
+			string leagueGuid = CreateLeague("Ann's League");
+			var invite = TestGame.CreateSmsInviteCode(leagueGuid);
+			// A code that deep links carry: 4 to 16 letters, digits, hyphens or underscores.
+			Assert.Matches(@"\A[a-zA-Z0-9\-_]{4,16}\Z", invite);
+			File.Move(gameDb, gameDb + ".ann");
+
+			// The friend's device: a name already taken is refused, then the code arrives by link
+			// and the invite poll resolves it.
+			Assert.Equal(Sync.UpdatePlayerDriverInfoResult.NameAlreadyTaken, RegisterPlayer("ann", "FR"));
+			Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Ben", "FR"));
+			var received = TestGame.RunOnBackgroundThread(() =>
 			{
-				// The creator's device: a league, and an invite code to share.
-				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Ann", "GB"));
-				string leagueGuid = CreateLeague("Ann's League");
-				var invite = TestGame.CreateSmsInviteCode(leagueGuid);
-				// A code that deep links carry: 4 to 16 letters, digits, hyphens or underscores.
-				Assert.Matches(@"\A[a-zA-Z0-9\-_]{4,16}\Z", invite);
-				File.Move(gameDb, gameDb + ".ann");
+				GameDb.Instance.InviteStoreReceivedShortCode(invite);
+				int receivedCount;
+				Sync.InboundInvites(GameDb.Instance.InviteGetMaxReceivedSequenceNumber(), GameDb.Instance.InviteGetUnfetchedShortCodes(20).ToArray(), out receivedCount);
+				return new { receivedCount, invites = GameDb.Instance.InviteGetMostRecentReceived(50) };
+			});
+			Assert.Equal(1, received.receivedCount);
+			var receivedInvite = Assert.Single(received.invites);
+			Assert.Equal("Ann's League", receivedInvite.InfoFromJson.leagueInfo.leagueName);
+			Assert.Equal("Ann", receivedInvite.InfoFromJson.inviterOrNull.displayName);
 
-				// The friend's device: a name already taken is refused, then the code arrives by link
-				// and the invite poll resolves it.
-				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.NameAlreadyTaken, RegisterPlayer("ann", "FR"));
-				Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, RegisterPlayer("Ben", "FR"));
-				var received = TestGame.RunOnBackgroundThread(() =>
-				{
-					GameDb.Instance.InviteStoreReceivedShortCode(invite);
-					int receivedCount;
-					Sync.InboundInvites(GameDb.Instance.InviteGetMaxReceivedSequenceNumber(), GameDb.Instance.InviteGetUnfetchedShortCodes(20).ToArray(), out receivedCount);
-					return new { receivedCount, invites = GameDb.Instance.InviteGetMostRecentReceived(50) };
-				});
-				Assert.Equal(1, received.receivedCount);
-				var receivedInvite = Assert.Single(received.invites);
-				Assert.Equal("Ann's League", receivedInvite.InfoFromJson.leagueInfo.leagueName);
-				Assert.Equal("Ann", receivedInvite.InfoFromJson.inviterOrNull.displayName);
-
-				// Accepting joins the league; the friend then races first, and faster.
-				TestGame.RunOnBackgroundThread(() => { Invite.AcceptInvite(receivedInvite.InviteGuid); return 0; });
-				Assert.Equal(2, TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRacesByLeague(leagueGuid)).Count);
-				Assert.Empty(TestGame.RunOnBackgroundThread(() => GameDb.Instance.InviteGetMostRecentReceived(50)));
-				FinishRace(internalStorage, leagueGuid, 1, 120f, new byte[] { 1, 2, 3 });
-				TestGame.RunOnBackgroundThread(() =>
-				{
-					Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
-					Sync.InboundMultipleFriendsLeagueStandings(LeagueType.Friends, new[] { leagueGuid });
-					return 0;
-				});
-				File.Move(gameDb, gameDb + ".ben");
-				File.Move(gameDb + ".ann", gameDb);
-
-				// Back on the creator's device: race, sync, and read both drivers' results.
-				FinishRace(internalStorage, leagueGuid, 1, 130.25f, new byte[] { 4, 5, 6 });
-				var table = TestGame.RunOnBackgroundThread(() =>
-				{
-					Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
-					Sync.InboundFriendsLeagueStandings(LeagueType.Friends, leagueGuid);
-					return GameDb.Instance.GetRaceResultsFullInfo(leagueGuid, 1);
-				});
-				var ben = table.Single(r => r.Driver.FullNameFormatted == "Ben");
-				var ann = table.Single(r => r.Driver.FullNameFormatted == "Ann");
-				Assert.Equal("FR", ben.Driver.Nationality);
-				Assert.Equal(120f, ben.RaceResult.TotalRaceTime);
-				Assert.Equal(10, ben.RaceResult.PointsAwarded);
-				Assert.Equal(8, ann.RaceResult.PointsAwarded);
-			}
-			finally
+			// Accepting joins the league; the friend then races first, and faster.
+			TestGame.RunOnBackgroundThread(() => { Invite.AcceptInvite(receivedInvite.InviteGuid); return 0; });
+			Assert.Equal(2, TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetRacesByLeague(leagueGuid)).Count);
+			Assert.Empty(TestGame.RunOnBackgroundThread(() => GameDb.Instance.InviteGetMostRecentReceived(50)));
+			FinishRace(internalStorage, leagueGuid, 1, 120f, new byte[] { 1, 2, 3 });
+			TestGame.RunOnBackgroundThread(() =>
 			{
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			}
-		}
+				Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
+				Sync.InboundMultipleFriendsLeagueStandings(LeagueType.Friends, new[] { leagueGuid });
+				return 0;
+			});
+			File.Move(gameDb, gameDb + ".ben");
+			File.Move(gameDb + ".ann", gameDb);
+
+			// Back on the creator's device: race, sync, and read both drivers' results.
+			FinishRace(internalStorage, leagueGuid, 1, 130.25f, new byte[] { 4, 5, 6 });
+			var table = TestGame.RunOnBackgroundThread(() =>
+			{
+				Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
+				Sync.InboundFriendsLeagueStandings(LeagueType.Friends, leagueGuid);
+				return GameDb.Instance.GetRaceResultsFullInfo(leagueGuid, 1);
+			});
+			var ben = table.Single(r => r.Driver.FullNameFormatted == "Ben");
+			var ann = table.Single(r => r.Driver.FullNameFormatted == "Ann");
+			Assert.Equal("FR", ben.Driver.Nationality);
+			Assert.Equal(120f, ben.RaceResult.TotalRaceTime);
+			Assert.Equal(10, ben.RaceResult.PointsAwarded);
+			Assert.Equal(8, ann.RaceResult.PointsAwarded);
+		});
 	}
 
 

@@ -114,33 +114,30 @@ public class GameDataTests
 	[Fact]
 	public void ACareerRaceLeftMidwayIsFinishedAsAForfeitBehindMadeUpNpcTimes()
 	{
-		TestGame.WithLocalServer(() =>
+		StartWithPlayer();
+		var nationalities = TestGame.MenuSceneObject<NationalityService>();
+		var raceAndResults = TestGame.RunOnBackgroundThread(() =>
 		{
-			StartWithPlayer();
-			var nationalities = TestGame.MenuSceneObject<NationalityService>();
-			var raceAndResults = TestGame.RunOnBackgroundThread(() =>
-			{
-				GameDb.Instance.EnsureCareerIsStarted(nationalities);
-				var race = GameDb.Instance.GetCurrentCareerLeagueStatusOverview().NextRace;
-				GameDb.Instance.MarkRaceAsInProgress(race.RaceId, false);
-				// The game was closed mid-race; the next menu pane finalises it.
-				GameDb.Instance.FinaliseAllInProgressRaces();
-				return new { race, results = GameDb.Instance.GetRaceResultsFullInfo(race.LeagueGuid, race.SequenceNumber), table = GameDb.Instance.GetCurrentCareerLeagueTable(),
-					status = GameDb.Instance.GetRaceByLeagueAndSequenceNumber(race.LeagueGuid, race.SequenceNumber).Status };
-			});
-
-			var results = raceAndResults.results.OrderBy(r => r.RaceResult.TotalRaceTime).ToList();
-			Assert.Equal(10, results.Count);
-			var player = results.Last();
-			Assert.IsType<PcDriver>(player.Driver);
-			Assert.True(player.RaceResult.DidForfeit);
-			Assert.Equal(results[8].RaceResult.TotalRaceTime + 60, player.RaceResult.TotalRaceTime, 3);
-			Assert.All(results.Take(9), r => Assert.False(r.RaceResult.DidForfeit));
-			Assert.True(results[0].RaceResult.TotalRaceTime >= raceAndResults.race.NumLapsInRace * GameDb.MadeUpRaceResult_ApproxTimePerLap);
-			Assert.Equal(Race.RaceStatus.Finished, raceAndResults.status);
-			Assert.Equal(results.Select(r => r.Driver.DriverGuid), raceAndResults.table.Select(r => r.Driver.DriverGuid));
-			Assert.Equal(new[] { 10, 8, 6, 5, 4, 3, 2, 1, 0, 0 }, raceAndResults.table.Select(r => r.Points));
+			GameDb.Instance.EnsureCareerIsStarted(nationalities);
+			var race = GameDb.Instance.GetCurrentCareerLeagueStatusOverview().NextRace;
+			GameDb.Instance.MarkRaceAsInProgress(race.RaceId, false);
+			// The game was closed mid-race; the next menu pane finalises it.
+			GameDb.Instance.FinaliseAllInProgressRaces();
+			return new { race, results = GameDb.Instance.GetRaceResultsFullInfo(race.LeagueGuid, race.SequenceNumber), table = GameDb.Instance.GetCurrentCareerLeagueTable(),
+				status = GameDb.Instance.GetRaceByLeagueAndSequenceNumber(race.LeagueGuid, race.SequenceNumber).Status };
 		});
+
+		var results = raceAndResults.results.OrderBy(r => r.RaceResult.TotalRaceTime).ToList();
+		Assert.Equal(10, results.Count);
+		var player = results.Last();
+		Assert.IsType<PcDriver>(player.Driver);
+		Assert.True(player.RaceResult.DidForfeit);
+		Assert.Equal(results[8].RaceResult.TotalRaceTime + 60, player.RaceResult.TotalRaceTime, 3);
+		Assert.All(results.Take(9), r => Assert.False(r.RaceResult.DidForfeit));
+		Assert.True(results[0].RaceResult.TotalRaceTime >= raceAndResults.race.NumLapsInRace * GameDb.MadeUpRaceResult_ApproxTimePerLap);
+		Assert.Equal(Race.RaceStatus.Finished, raceAndResults.status);
+		Assert.Equal(results.Select(r => r.Driver.DriverGuid), raceAndResults.table.Select(r => r.Driver.DriverGuid));
+		Assert.Equal(new[] { 10, 8, 6, 5, 4, 3, 2, 1, 0, 0 }, raceAndResults.table.Select(r => r.Points));
 	}
 
 	[Fact]
@@ -174,31 +171,28 @@ public class GameDataTests
 	[Fact]
 	public void AFriendsRaceLeftMidwayIsForfeitedAtTenMinutesAndQueuedForSync()
 	{
-		TestGame.WithLocalServer(() =>
+		StartWithPlayer();
+		string leagueGuid = Guid.NewGuid().ToString();
+		var result = TestGame.RunOnBackgroundThread(() =>
 		{
-			StartWithPlayer();
-			string leagueGuid = Guid.NewGuid().ToString();
-			var result = TestGame.RunOnBackgroundThread(() =>
+			// A league as the server returns it on creation.
+			Assert.Null(GameDb.Instance.InsertFriendsLeagueAndGetErrorMessage(new FriendsMultiplayer.CreateLeagueResponse
 			{
-				// A league as the server returns it on creation.
-				Assert.Null(GameDb.Instance.InsertFriendsLeagueAndGetErrorMessage(new FriendsMultiplayer.CreateLeagueResponse
-				{
-					leagueGuid = leagueGuid, leagueName = "Friends", lapsPerRace = 2, playerJoinedDateTicks = 1,
-					races = new[] { new FriendsMultiplayer.FriendsRaceInfo { raceSequenceNumber = 1, trackCode = "desert_1", numLaps = 2 } },
-				}));
-				var race = GameDb.Instance.GetRaceByLeagueAndSequenceNumber(leagueGuid, 1);
-				GameDb.Instance.MarkRaceAsInProgress(race.RaceId, true);
-				GameDb.Instance.FinaliseAllInProgressRaces();
-				return new { status = GameDb.Instance.GetRaceByLeagueAndSequenceNumber(leagueGuid, 1).Status, results = GameDb.Instance.GetRaceResultsFullInfo(leagueGuid, 1),
-					needingSync = GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Friends) };
-			});
-
-			Assert.Equal(Race.RaceStatus.Finished, result.status);
-			var forfeit = Assert.Single(result.results).RaceResult;
-			Assert.True(forfeit.DidForfeit);
-			Assert.Equal(600f, forfeit.TotalRaceTime);
-			Assert.Equal(leagueGuid, Assert.Single(result.needingSync).LeagueGuid);
+				leagueGuid = leagueGuid, leagueName = "Friends", lapsPerRace = 2, playerJoinedDateTicks = 1,
+				races = new[] { new FriendsMultiplayer.FriendsRaceInfo { raceSequenceNumber = 1, trackCode = "desert_1", numLaps = 2 } },
+			}));
+			var race = GameDb.Instance.GetRaceByLeagueAndSequenceNumber(leagueGuid, 1);
+			GameDb.Instance.MarkRaceAsInProgress(race.RaceId, true);
+			GameDb.Instance.FinaliseAllInProgressRaces();
+			return new { status = GameDb.Instance.GetRaceByLeagueAndSequenceNumber(leagueGuid, 1).Status, results = GameDb.Instance.GetRaceResultsFullInfo(leagueGuid, 1),
+				needingSync = GameDb.Instance.GetRaceResultsNeedingSync(LeagueType.Friends) };
 		});
+
+		Assert.Equal(Race.RaceStatus.Finished, result.status);
+		var forfeit = Assert.Single(result.results).RaceResult;
+		Assert.True(forfeit.DidForfeit);
+		Assert.Equal(600f, forfeit.TotalRaceTime);
+		Assert.Equal(leagueGuid, Assert.Single(result.needingSync).LeagueGuid);
 	}
 
 	/// A fresh device whose player has saved their name, which creates the database.

@@ -166,6 +166,7 @@ public class MenuTests
 			options.OnRestartLevelClicked();
 			var prompt = options.RestartLevelConfirmationPrompt;
 			Assert.True(menu.IsTopmostVisibleOverlay(prompt));
+			Assert.Equal("Restart level 1?", prompt.Title.text);
 			prompt.OnConfirmClicked();
 			StepUntilShown(menu, menu.Panes.Pane_GlobalMultiplayerLevelStarting);
 
@@ -411,21 +412,6 @@ public class MenuTests
 	}
 
 	[Fact]
-	public void GetMoreTracksListsTheServersThreePacksAndOffersToRestorePurchases()
-	{
-		WithMenu((menu, server) =>
-		{
-			var gameMode = (Pane_GameMode)menu.Panes.Pane_GameMode;
-			gameMode.OpenMoreStuffMenu();
-			gameMode.GameModeMoreStuffOverlay.GetMoreTracks();
-			var overlay = gameMode.GameModeMoreStuffOverlay.GetMoreTracksOverlay;
-			TestGame.StepUntil(() => overlay.RestorePurchasesUIContainer.activeInHierarchy, 20f);
-			Assert.Equal(new[] { "$1.99", "$1.99", "$2.99" }, overlay.GetComponentsInChildren<TrackPackItem>().Select(p => p.PriceLabel.text));
-			Assert.Contains("POST /iap/trackpackoffers", server.Requests);
-		});
-	}
-
-	[Fact]
 	public void TheSpecialOfferShowsTheNextCarInTheShowroomAfterTenRaces()
 	{
 		WithMenu((menu, server) =>
@@ -450,7 +436,7 @@ public class MenuTests
 	}
 
 	[Fact]
-	public void TheRestartPromptsNameTheSeasonsLeagueAndTheLevel()
+	public void TheRestartSeasonPromptNamesTheLeague()
 	{
 		WithMenu((menu, server) =>
 		{
@@ -464,10 +450,6 @@ public class MenuTests
 			var prompt = career.CareerOptionsOverlay.RestartSeasonConfirmationPrompt;
 			Assert.True(menu.IsTopmostVisibleOverlay(prompt));
 			Assert.Equal("Restart the " + career.LeagueNameLabel.text.ToUpper() + " season?", prompt.Title.text);
-
-			var global = ((Pane_GlobalMultiplayerHome)menu.Panes.Pane_GlobalMultiplayerHome).GlobalMultiplayerOptionsOverlay.RestartLevelConfirmationPrompt;
-			global.Show(4);
-			Assert.Equal("Restart level 4?", global.Title.text);
 		});
 	}
 
@@ -489,34 +471,45 @@ public class MenuTests
 	}
 
 	/// The game started from its first scene with the tutorial done and no database, to the menu's first pane,
-	/// talking to a server of its own; the menu's work is let finish before the engine is reset.
-	internal static void WithMenu(Action<MainMenuManager, GameServerHost> test)
+	/// talking to a server of its own.
+	internal static void WithMenu(Action<MainMenuManager, GameServerHost> test) => WithGame(server =>
+	{
+		StartGame(server);
+		test(WaitForMenu(), server);
+	});
+
+	/// A fresh data folder with the tutorial done and a server of its own; the game may log no error.
+	internal static void WithGame(Action<GameServerHost> test) => TestGame.WithServer((server, _) =>
 	{
 		lock (errors)
 			errors.Clear();
-		TestGame.StartWithoutDatabase();
 		UnityPrefs.HasCompletedTutorialFlag = true;
 		PlayerPrefs.Save();
-		using (var server = GameServerHost.Start())
+		Application.logMessageReceivedThreaded += OnError;
+		try
 		{
-			GameHost.Start(EngineHost.DataFolder);
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
-			{
-				MainMenuManager menu = null;
-				TestGame.StepUntil(() => (menu = UnityEngine.Object.FindObjectOfType<MainMenuManager>()) != null && CurrentPane(menu) != null, 60f);
-				Application.logMessageReceivedThreaded += OnError;
-				test(menu, server);
-				lock (errors)
-					Assert.True(errors.Count == 0, string.Join("\n---\n", errors));
-			}
-			finally
-			{
-				Application.logMessageReceivedThreaded -= OnError;
-				TestGame.Reset();
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", GameHost.ServerUrl);
-			}
+			test(server);
+			lock (errors)
+				Assert.True(errors.Count == 0, string.Join("\n---\n", errors));
 		}
+		finally
+		{
+			Application.logMessageReceivedThreaded -= OnError;
+		}
+	});
+
+	/// Starts the game from its first scene, on the test's server (GameHost points the game at its own).
+	internal static void StartGame(GameServerHost server)
+	{
+		GameHost.Start(EngineHost.DataFolder);
+		Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
+	}
+
+	internal static MainMenuManager WaitForMenu()
+	{
+		MainMenuManager menu = null;
+		TestGame.StepUntil(() => (menu = UnityEngine.Object.FindObjectOfType<MainMenuManager>()) != null && CurrentPane(menu) != null, 60f);
+		return menu;
 	}
 
 	static readonly System.Collections.Generic.List<string> errors = new System.Collections.Generic.List<string>();
@@ -540,16 +533,13 @@ public class MenuTests
 	}
 
 	/// As the name entry pane does for a multiplayer driver.
-	internal static void RegisterPlayer(string name, string countryCode)
+	internal static string RegisterPlayer(string name, string countryCode) => Run(() =>
 	{
-		Run(() =>
-		{
-			Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, Sync.UpdatePlayerDriverInfo(name, countryCode));
-			GameDb.Instance.SavePcDriver(new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), countryCode, name));
-			GameDb.Instance.SetIsPlayerDriverMultiplayerEnabled(true);
-			return 0;
-		});
-	}
+		Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, Sync.UpdatePlayerDriverInfo(name, countryCode));
+		GameDb.Instance.SavePcDriver(new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), countryCode, name));
+		GameDb.Instance.SetIsPlayerDriverMultiplayerEnabled(true);
+		return GameDb.Instance.GetOrCreatePlayerDriverGuid();
+	});
 
 	static string CreateLeague(string name) =>
 		Run(() => FriendsMultiplayer.CreateNewLeague(name, 3, Tracks.AllTracks.Take(3).Select(t => t.TrackCode).ToArray()));

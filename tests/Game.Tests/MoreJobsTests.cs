@@ -101,6 +101,7 @@ public class MoreJobsTests
 			Assert.Contains("POST /globalMultiplayer/shareLeaderboard", server.Requests);
 			var share = UM_ShareUtility.RecordedShares.Last();
 			Assert.Equal("media", share.Channel);
+			Assert.Matches("^Ben is (#[0-9]+|unranked) in " + boardName + "$", share.Caption);
 			Assert.StartsWith("Ben is ", share.Message);
 			Assert.Contains(boardName, share.Message);
 			Assert.Contains(server.BaseUrl + "share/", share.Message);
@@ -143,44 +144,6 @@ public class MoreJobsTests
 
 	static int[] Levels(OptimisationManager optimiser) =>
 		JsonUtils.Parse<SavedOptimisationState[]>(optimiser.FormatCurrentStateAsJson()).Select(s => s.L).ToArray();
-
-	/// A fresh data folder with the tutorial done and a server of its own; the game's work is let finish before the
-	/// engine is reset.
-	static void WithGame(Action<GameServerHost> test)
-	{
-		TestGame.StartWithoutDatabase();
-		UnityPrefs.HasCompletedTutorialFlag = true;
-		PlayerPrefs.Save();
-		using (var server = GameServerHost.Start())
-		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
-			{
-				test(server);
-			}
-			finally
-			{
-				TestGame.Reset();
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", GameHost.ServerUrl);
-			}
-		}
-	}
-
-	/// Starts the game from its first scene, on the test's server (GameHost points the game at its own).
-	static void StartGame(GameServerHost server)
-	{
-		GameHost.Start(EngineHost.DataFolder);
-		Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-	}
-
-	static MainMenuManager WaitForMenu()
-	{
-		MainMenuManager menu = null;
-		TestGame.StepUntil(() => (menu = UnityEngine.Object.FindObjectOfType<MainMenuManager>()) != null && CurrentPane(menu) != null, 60f);
-		return menu;
-	}
-
-	static T Run<T>(Func<T> work) => TestGame.RunOnBackgroundThread(work);
 
 	/// Ann makes a league and a code to share it by; then her database goes, so the game starts as another device.
 	static string AnnCreatesALeagueAndAnInviteCodeOnAnotherDevice()

@@ -15,9 +15,9 @@ public class MultiplayerTests
 	[Fact]
 	public void TheHomeListShowsTheLastOpenedLeagueFirstAndPagesTheRest()
 	{
-		WithServer((server, internalStorage) =>
+		TestGame.WithServer((server, internalStorage) =>
 		{
-			RegisterPlayer("Ann", "GB");
+			MenuTests.RegisterPlayer("Ann", "GB");
 			string a = CreateLeague("A", 1);
 			string b = CreateLeague("B", 1);
 			string c = CreateLeague("C", 1);
@@ -42,9 +42,9 @@ public class MultiplayerTests
 	[Fact]
 	public void DiscardingANewLeagueDeletesItHereAndEndsItOnTheServer()
 	{
-		WithServer((server, internalStorage) =>
+		TestGame.WithServer((server, internalStorage) =>
 		{
-			RegisterPlayer("Ann", "GB");
+			MenuTests.RegisterPlayer("Ann", "GB");
 			string leagueGuid = CreateLeague("Ann's League", 2);
 
 			// As the league creator does when it is closed with no invites sent and the player confirms.
@@ -60,9 +60,9 @@ public class MultiplayerTests
 	[Fact]
 	public void RestartingAFinishedLeagueMakesItsRacesPlayableAgainAndARerunReplacesTheOldResult()
 	{
-		WithServer((server, internalStorage) =>
+		TestGame.WithServer((server, internalStorage) =>
 		{
-			RegisterPlayer("Ann", "GB");
+			MenuTests.RegisterPlayer("Ann", "GB");
 			string leagueGuid = CreateLeague("Ann's League", 2);
 			FinishFriendsRace(internalStorage, leagueGuid, 1, 130f);
 			FinishFriendsRace(internalStorage, leagueGuid, 2, 140f);
@@ -86,10 +86,10 @@ public class MultiplayerTests
 	[Fact]
 	public void DecliningAnInviteTellsTheServerAndLeavesTheLeagueUnjoined()
 	{
-		WithServer((server, internalStorage) =>
+		TestGame.WithServer((server, internalStorage) =>
 		{
 			var invite = AnnCreatesALeagueAndAnInviteCode(internalStorage);
-			RegisterPlayer("Ben", "FR");
+			MenuTests.RegisterPlayer("Ben", "FR");
 			var received = TestGame.RunOnBackgroundThread(() =>
 			{
 				GameDb.Instance.InviteStoreReceivedShortCode(invite.code);
@@ -111,9 +111,9 @@ public class MultiplayerTests
 	[Fact]
 	public void RaceResultsWaitForTheNextSyncWhileTheServerCannotBeReached()
 	{
-		WithServer((server, internalStorage) =>
+		TestGame.WithServer((server, internalStorage) =>
 		{
-			RegisterPlayer("Ann", "GB");
+			MenuTests.RegisterPlayer("Ann", "GB");
 			string leagueGuid = CreateLeague("Ann's League", 1);
 			FinishFriendsRace(internalStorage, leagueGuid, 1, 130f);
 
@@ -134,7 +134,7 @@ public class MultiplayerTests
 		{
 			string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
 			var annReplaysByTrack = AnnRacesAGlobalLeague(internalStorage);
-			string benGuid = RegisterPlayer("Ben", "FR");
+			string benGuid = MenuTests.RegisterPlayer("Ben", "FR");
 
 			// With no league yet, the level-starting pane makes one at level 1.
 			((Pane_GameMode)menu.Panes.Pane_GameMode).GlobalMultiplayer();
@@ -164,10 +164,10 @@ public class MultiplayerTests
 	[Fact]
 	public void BeatingTheOpponentInEveryGlobalRaceScoresTopPointsAndPromotesThePlayer()
 	{
-		WithServer((server, internalStorage) =>
+		TestGame.WithServer((server, internalStorage) =>
 		{
 			AnnRacesAGlobalLeague(internalStorage);
-			string benGuid = RegisterPlayer("Ben", "FR");
+			string benGuid = MenuTests.RegisterPlayer("Ben", "FR");
 			Run(() => GlobalMultiplayer.CreateNewGlobalMultiplayerLeague(1));
 			var races = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCurrentGlobalMultiplayerLeagueRaces());
 			Assert.Equal(2, races.Count);
@@ -204,10 +204,10 @@ public class MultiplayerTests
 	[Fact]
 	public void TheRankingsShowTheTopDriversAndAddThePlayerWithNoPointsYet()
 	{
-		WithServer((server, internalStorage) =>
+		TestGame.WithServer((server, internalStorage) =>
 		{
 			AnnRacesAGlobalLeague(internalStorage);
-			RegisterPlayer("Ben", "FR");
+			MenuTests.RegisterPlayer("Ben", "FR");
 
 			var boards = TestGame.RunOnBackgroundThread(() => GlobalMultiplayer.FetchLeaderboards());
 
@@ -227,10 +227,10 @@ public class MultiplayerTests
 	[Fact]
 	public void RestartingAGlobalLevelDropsItsLeagueAndTheNextOneReusesSeenReplaysWhenNoOthersExist()
 	{
-		WithServer((server, internalStorage) =>
+		TestGame.WithServer((server, internalStorage) =>
 		{
 			AnnRacesAGlobalLeague(internalStorage);
-			RegisterPlayer("Ben", "FR");
+			MenuTests.RegisterPlayer("Ben", "FR");
 			Run(() => GlobalMultiplayer.CreateNewGlobalMultiplayerLeague(1));
 			var first = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCurrentGlobalMultiplayerLeague());
 			var firstRace = TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCurrentGlobalMultiplayerLeagueRaces()).OrderBy(r => r.SequenceNumber).First();
@@ -255,24 +255,6 @@ public class MultiplayerTests
 	}
 
 
-	/// A fresh game and server stand-in, with the game's API pointed at it.
-	static void WithServer(Action<GameServerHost, string> test)
-	{
-		string internalStorage = TestGame.StartWithoutDatabase();
-		using (var server = GameServerHost.Start())
-		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
-			{
-				test(server, internalStorage);
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			}
-		}
-	}
-
 	static void Run(Action work)
 	{
 		TestGame.RunOnBackgroundThread(() => { work(); return 0; });
@@ -295,19 +277,6 @@ public class MultiplayerTests
 		}
 	}
 
-	/// As the name entry pane does for a multiplayer driver. Returns the driver's GUID.
-	static string RegisterPlayer(string name, string countryCode)
-	{
-		return TestGame.RunOnBackgroundThread(() =>
-		{
-			var driver = new PcDriver(GameDb.Instance.GetOrCreatePlayerDriverGuid(), countryCode, name);
-			Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, Sync.UpdatePlayerDriverInfo(driver.DisplayName, driver.Nationality));
-			GameDb.Instance.SavePcDriver(driver);
-			GameDb.Instance.SetIsPlayerDriverMultiplayerEnabled(true);
-			return driver.DriverGuid;
-		});
-	}
-
 	static string CreateLeague(string name, int numTracks)
 	{
 		var trackCodes = Tracks.AllTracks.Take(numTracks).Select(t => t.TrackCode).ToArray();
@@ -320,7 +289,7 @@ public class MultiplayerTests
 	/// Ann's device makes a league and a code to share, then the friend's device is used.
 	static (string leagueGuid, string code) AnnCreatesALeagueAndAnInviteCode(string internalStorage)
 	{
-		RegisterPlayer("Ann", "GB");
+		MenuTests.RegisterPlayer("Ann", "GB");
 		string leagueGuid = CreateLeague("Ann's League", 2);
 		var invite = TestGame.CreateSmsInviteCode(leagueGuid);
 		SwitchToANewDevice(internalStorage);
@@ -379,7 +348,7 @@ public class MultiplayerTests
 	/// device is used. Returns her replays by track code.
 	static Dictionary<string, byte[]> AnnRacesAGlobalLeague(string internalStorage)
 	{
-		RegisterPlayer("Ann", "GB");
+		MenuTests.RegisterPlayer("Ann", "GB");
 		Run(() => GlobalMultiplayer.CreateNewGlobalMultiplayerLeague(1));
 		var replays = new Dictionary<string, byte[]>();
 		foreach (var race in TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetCurrentGlobalMultiplayerLeagueRaces()))

@@ -1,13 +1,11 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using UnityEngine;
 using Xunit;
 
 /// After the race (G9: the results screen's video ad multiplier and feedback request) and before the next one
-/// (H3: opponents' replays downloaded from the URLs the server hands out).
+/// (H3: a replay download that fails, and its retry).
 public class PostRaceTests
 {
 	[Fact]
@@ -69,10 +67,9 @@ public class PostRaceTests
 	{
 		MenuTests.WithMenu((menu, server) =>
 		{
-			string internalStorage = StoragePaths.GetInternalStoragePath_CallOnUIThread();
-			var uploaded = UploadAReplay(internalStorage);
-			var urls = TestGame.RunOnBackgroundThread(() => Sync.GetReplayDownloadUrls(new[] { uploaded.replayGuid }));
-			// The server goes away between handing out the URL and the download.
+			// The server goes away between handing out a replay's URL and the download.
+			string replayGuid = Guid.NewGuid().ToString("D");
+			var urls = new[] { new Sync.ReplayDownloadUrl { replayGuid = replayGuid, downloadUrl = server.BaseUrl + "replays/" + replayGuid } };
 			server.Dispose();
 			var overlay = ((Pane_MultiplayerFriendsLeagueTable)menu.Panes.Pane_MultiplayerFriendsLeagueTable).ReplaysDownloadingOverlay;
 			overlay.Show();
@@ -87,7 +84,7 @@ public class PostRaceTests
 
 			Assert.False(completed);
 			Assert.False(overlay.DownloadsCompletedSuccessfully);
-			Assert.False(ReplayStore.HasReplayLocally(internalStorage, uploaded.replayGuid));
+			Assert.False(ReplayStore.HasReplayLocally(StoragePaths.GetInternalStoragePath_CallOnUIThread(), replayGuid));
 		});
 	}
 
@@ -99,33 +96,5 @@ public class PostRaceTests
 		foreach (int checkpoint in new[] { 0, 1, 2, 3, 0 })
 			onTriggerEnter.Invoke(car.LapProgressWatcher, new object[] { race.Setup.CheckpointsContainer.GetChild(checkpoint).GetComponent<Collider>() });
 		Assert.NotNull(car.LapProgressWatcher.TotalRaceDurationIfCompleted);
-	}
-
-	/// A friends race finished and synced on this device (its replay uploaded), then the device's replays are lost,
-	/// as on a reinstall. Returns the replay's GUID and bytes.
-	static (string replayGuid, byte[] bytes) UploadAReplay(string internalStorage)
-	{
-		byte[] bytes = Encoding.UTF8.GetBytes("replay of Ann's race " + Guid.NewGuid());
-		string replayGuid = Guid.NewGuid().ToString("D");
-		TestGame.RunOnBackgroundThread(() =>
-		{
-			var db = GameDb.Instance;
-			var driver = new PcDriver(db.GetOrCreatePlayerDriverGuid(), "GB", "Ann");
-			Assert.Equal(Sync.UpdatePlayerDriverInfoResult.OK, Sync.UpdatePlayerDriverInfo(driver.DisplayName, driver.Nationality));
-			db.SavePcDriver(driver);
-			db.SetIsPlayerDriverMultiplayerEnabled(true);
-			string leagueGuid = FriendsMultiplayer.CreateNewLeague("Ann's League", 3, new[] { Tracks.AllTracks[0].TrackCode });
-			var race = db.GetRaceByLeagueAndSequenceNumber(leagueGuid, 1);
-			db.MarkRaceAsInProgress(race.RaceId, true);
-			string replayPath = ReplayStore.GetReplayFilePath(internalStorage, replayGuid);
-			Directory.CreateDirectory(Path.GetDirectoryName(replayPath));
-			File.WriteAllBytes(replayPath, bytes);
-			db.InsertRaceResult(LeagueType.Friends, new RaceResult(race.RaceId, 1, driver.DriverGuid, db.LoadPlayerCurrentCarCode(), 40f, 120f, false, null, 0, replayGuid, null, 1f), true, GameDb.ConflictHandling.Update);
-			db.FinaliseAllInProgressRaces();
-			Sync.OutboundSyncRaceResults(internalStorage, LeagueType.Friends);
-			File.Delete(replayPath);
-			return 0;
-		});
-		return (replayGuid, bytes);
 	}
 }

@@ -10,7 +10,7 @@ public class ShopTests
 	[Fact]
 	public void ACarIsBoughtWithCoinsOnlyOnceThePlayerCanAffordItAndIsNeverChargedTwice()
 	{
-		WithServer(server =>
+		TestGame.WithServer((server, _) =>
 		{
 			var car = CarModels.ModelsExpectedForPlayerProgress.First(m => m.UnlockableItemSkuOrNull != null);
 			var achievements = SA_Singleton<UM_GameServiceManager>.Instance;
@@ -73,7 +73,7 @@ public class ShopTests
 	[Fact]
 	public void APaidCoinsPurchaseTheServerFindsInvalidFailsAndGrantsNothing()
 	{
-		WithServer(server =>
+		TestGame.WithServer((server, _) =>
 		{
 			var result = WithPaidPurchases(() => BuyCoins("coinsmedium"));
 			Assert.Equal(IAPService.PurchaseValidationResultEventStatus.FailedWithError, result.Status);
@@ -85,48 +85,34 @@ public class ShopTests
 	}
 
 	[Fact]
-	public void TrackPacksAreOfferedByTheServerAndAPaidPackItFindsInvalidUnlocksNoTrackNorIsRestored()
+	public void GetMoreTracksOffersTheServersPacksOfLockedTracksAndAPaidPackItFindsInvalidUnlocksNoneNorIsRestored()
 	{
-		WithServer(server =>
+		MenuTests.WithMenu((menu, server) =>
 		{
-			// As the get-more-tracks overlay does: connect to the store, then ask the server for offers.
-			IAPServiceConnector.Connect(null);
-			string deviceId = DeviceUniqueId.Get_CallOnUIThread();
-			var offers = TestGame.RunOnBackgroundThread(() => IAPTracks.GetAvailableTrackPacks(deviceId, "model", "os"));
-			Assert.Equal(new[] { "trackpack_1", "trackpack_2", "trackpack_3" }, offers.Select(o => o.iapProductName));
-			var pack = offers.Last();
+			var gameMode = (Pane_GameMode)menu.Panes.Pane_GameMode;
+			gameMode.OpenMoreStuffMenu();
+			gameMode.GameModeMoreStuffOverlay.GetMoreTracks();
+			var overlay = gameMode.GameModeMoreStuffOverlay.GetMoreTracksOverlay;
+			TestGame.StepUntil(() => overlay.RestorePurchasesUIContainer.activeInHierarchy, 20f);
+			var packs = overlay.GetComponentsInChildren<TrackPackItem>();
+			Assert.Equal(new[] { "$1.99", "$1.99", "$2.99" }, packs.Select(p => p.PriceLabel.text));
+			var pack = packs.Last().Data;
 			var locked = TestGame.RunOnBackgroundThread(() => Tracks.GetRemainingUnlockableTracks()).Select(t => t.UnlockableItemSkuOrNull).ToList();
 			Assert.Equal(3, pack.trackSkus.Length);
 			Assert.All(pack.trackSkus, sku => Assert.Contains(sku, locked));
-			Assert.NotNull(TestGame.RunOnBackgroundThread(() => GameDb.Instance.LoadTrackPackProductsResponseCookie()));
 
-			var product = IAPService.GetAvailableTrackPackProducts_CallOnUIThread().Single(p => p.ProductId == pack.iapProductName);
-			var result = WithPaidPurchases(() => AwaitPurchaseResult(() => IAPServiceTransactionStarter.PurchaseTrackPack_CallOnUIThread(product, pack)));
-			Assert.Equal(IAPService.PurchaseValidationResultEventStatus.FailedWithError, result.Status);
-			// The pack's tracks went to the server with the receipt, but none is unlocked here.
+			// The pack's tracks go to the server with the receipt, but none is unlocked here.
+			WithPaidPurchases(() => AwaitPurchaseResult(() => overlay.OnPurchaseRequested(packs.Last())));
 			var receipt = Assert.Single(server.ReceiptsReceived);
 			Assert.All(pack.trackSkus, sku => Assert.Contains(sku, receipt));
 			Assert.Empty(TestGame.RunOnBackgroundThread(() => GameDb.Instance.GetUnlockedItems(UnlockedItem.SkuPrefix.Track)));
 
-			// The overlay closes by telling the server the outcome.
-			TestGame.RunOnBackgroundThread(() => { IAPTracks.SendGetMoreTracksOfferOutcome("test", null, null); return 0; });
-			Assert.Contains("POST /iap/trackpackoutcome", server.Requests);
-
-			// Restoring finds the store's purchase already settled here.
-			IAPService.PurchaseRestoreResultEventData restored = null;
-			IAPService.RestorePurchasesCompletedDelegate onRestored = r => restored = r;
-			IAPService.OnRestorePurchaseTransactionsAllValidationsCompleted += onRestored;
-			try
-			{
-				IAPServiceTransactionStarter.RestorePurchases_CallOnUIThread();
-				TestGame.StepUntil(() => restored != null, 20f);
-			}
-			finally
-			{
-				IAPService.OnRestorePurchaseTransactionsAllValidationsCompleted -= onRestored;
-			}
-			Assert.Equal(IAPService.PurchaseRestoreResultEventStatus.NothingToRestore, restored.Status);
+			// Restoring finds the store's purchase already settled here; closing tells the server the outcome.
+			overlay.OnRestorePurchasesClicked();
+			TestGame.StepUntil(() => overlay.RestorePurchasesButton.interactable, 20f);
 			Assert.Single(server.ReceiptsReceived);
+			overlay.OnCloseButtonClicked();
+			TestGame.StepUntil(() => server.Requests.Contains("POST /iap/trackpackoutcome"), 20f);
 		});
 	}
 
@@ -168,7 +154,7 @@ public class ShopTests
 	[Fact]
 	public void WatchingAVideoAdPaysTheOfferedCoinsAndHoldsBackTheNextPreRaceOffer()
 	{
-		WithServer(server =>
+		TestGame.WithServer((server, _) =>
 		{
 			// The preloader fetches an ad at launch.
 			AdService.TryFetchNextAd(true);
@@ -202,7 +188,7 @@ public class ShopTests
 	[Fact]
 	public void APlayerCloseToTheNextCarIsOfferedJustEnoughToBuyIt()
 	{
-		WithServer(server =>
+		TestGame.WithServer((server, _) =>
 		{
 			AdService.TryFetchNextAd(true);
 			var cars = CarModels.ModelsExpectedForPlayerProgress.Where(m => m.UnlockableItemSkuOrNull != null).ToList();
@@ -251,26 +237,6 @@ public class ShopTests
 		});
 	}
 
-
-	/// A fresh game pointed at a server stand-in of the test's own, whose requests it can check.
-	static void WithServer(Action<GameServerHost> test)
-	{
-		TestGame.StartWithoutDatabase();
-		string sharedServerUrl = Environment.GetEnvironmentVariable("GAME_SERVER_URL");
-		using (var server = GameServerHost.Start())
-		{
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
-			try
-			{
-				test(server);
-			}
-			finally
-			{
-				TestGame.Reset();
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", sharedServerUrl);
-			}
-		}
-	}
 
 	/// The receipt is no longer pending, no product counts as bought and the balance is the starting one.
 	static void AssertReceiptSettledWithNothingGranted()

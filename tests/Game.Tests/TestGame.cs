@@ -80,19 +80,22 @@ static class TestGame
 		}
 	}
 
-	/// Runs the test against a server of its own, so that its analytics events (forfeits, unlocks) go there only.
-	public static void WithLocalServer(Action test)
+	/// A fresh game (as StartWithoutDatabase) on a server stand-in of the test's own, whose requests it can check; the
+	/// engine is reset afterwards. The test is given the server and the game's storage path.
+	public static void WithServer(Action<GameServerHost, string> test)
 	{
+		string internalStorage = StartWithoutDatabase();
 		using (var server = GameServerHost.Start())
 		{
 			Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.BaseUrl);
 			try
 			{
-				test();
+				test(server, internalStorage);
 			}
 			finally
 			{
-				Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+				Reset();
+				Environment.SetEnvironmentVariable("GAME_SERVER_URL", sharedServer.BaseUrl);
 			}
 		}
 	}

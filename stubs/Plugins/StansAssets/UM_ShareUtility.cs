@@ -7,6 +7,7 @@ public static class UM_ShareUtility
 	public class Share
 	{
 		public string Channel;   // "twitter" or "media"
+		public string Caption;
 		public string Message;
 	}
 
@@ -19,6 +20,6 @@ public static class UM_ShareUtility
 
 	public static void ShareMedia(string caption, string message, Texture2D image)
 	{
-		RecordedShares.Add(new Share { Channel = "media", Message = message });
+		RecordedShares.Add(new Share { Channel = "media", Caption = caption, Message = message });
 	}
 }

@@ -7,8 +7,6 @@ namespace UnityEngine
 {
 	internal static class Coroutines
 	{
-		internal enum Phase { FixedUpdate, Update, EndOfFrame }
-
 		static readonly List<Coroutine> running = new List<Coroutine>();
 
 		internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
@@ -39,11 +37,11 @@ namespace UnityEngine
 					co.finished = true;
 		}
 
-		/// <summary>Resumes every coroutine whose wait is over in this phase of the frame.</summary>
-		internal static void Resume(Phase phase)
+		/// <summary>Resumes every coroutine whose wait is over.</summary>
+		internal static void Resume()
 		{
 			foreach (Coroutine co in running.ToArray())
-				if (!co.finished && co.Ready(phase))
+				if (!co.finished && co.Ready())
 					Advance(co);
 			running.RemoveAll(c => c.finished);
 		}

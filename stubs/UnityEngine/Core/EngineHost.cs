@@ -91,7 +91,7 @@ namespace UnityEngine
 
 		/// <summary>One frame: a pending scene load, Start for new scripts, FixedUpdate as often as fixed time needs to
 		/// catch up with scaled time, Update, Invoke timers, coroutines, LateUpdate, FrameTick, OnGUI (IMGUI is inert),
-		/// WaitForEndOfFrame coroutines, then the objects destroyed this frame go (OnDisable, OnDestroy).</summary>
+		/// then the objects destroyed this frame go (OnDisable, OnDestroy).</summary>
 		public static void Step(float deltaTime)
 		{
 			mainThread = System.Threading.Thread.CurrentThread;
@@ -105,19 +105,17 @@ namespace UnityEngine
 				{
 					RunStarts();
 					Broadcast("FixedUpdate");
-					Coroutines.Resume(Coroutines.Phase.FixedUpdate);
 				}
 				finally { Time.inFixedStep = false; }
 			}
 			RunStarts();
 			Broadcast("Update");
 			Invokes.Run();
-			Coroutines.Resume(Coroutines.Phase.Update);
+			Coroutines.Resume();
 			RunStarts();
 			Broadcast("LateUpdate");
 			RaiseFrameTick();
 			Broadcast("OnGUI");
-			Coroutines.Resume(Coroutines.Phase.EndOfFrame);
 			ProcessDestroyQueue();
 		}
 

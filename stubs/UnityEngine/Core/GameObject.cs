@@ -78,9 +78,8 @@ namespace UnityEngine
 			if (typeof(Transform).IsAssignableFrom(componentType))
 				return transform.GetType() == componentType ? transform : transform.ReplaceWith(componentType);
 			foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-				foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-					if (t != null && !t.IsAbstract && GetComponent(t) == null)
-						AddComponent(t);
+				if (!req.m_Type0.IsAbstract && GetComponent(req.m_Type0) == null)
+					AddComponent(req.m_Type0);
 			var c = (Component)Activator.CreateInstance(componentType, true);
 			Attach(c);
 			c.Refresh();
