@@ -63,6 +63,11 @@ public static class AssetUtils
 		}
 		var www = new WWW(sourcePath);
 		yield return www;
+		if (!string.IsNullOrEmpty(www.error))
+		{
+			Debug.LogError(string.Format("Failed to copy streaming asset from {0}: {1}", sourcePath, www.error));
+			yield break;
+		}
 		// Written to .tmp then moved, so the polling thread never sees a partly written file.
 		System.IO.File.WriteAllBytes(tempFilePath, www.bytes);
 		System.IO.File.Move(tempFilePath, destinationPath);
