@@ -189,7 +189,8 @@ public class BackgroundWorker : MonoBehaviour
                         {
                             try
                             {                                
-                                handleResultOnForegroundThread(result);
+                                if (discardResultWhen == null || !discardResultWhen.HasOccurred)
+                                    handleResultOnForegroundThread(result);
                             }
                             finally
                             {
