@@ -261,7 +261,13 @@ public class BestEffortBackgroundWorker : MonoBehaviour
                 } else {
                     // Only tasks whose background part ran reach this queue, so the continuation
                     // always gets true here.
-                    RunForegroundTaskNow(nextTask, true);
+                    try {
+                        RunForegroundTaskNow(nextTask, true);
+                    } catch {
+                        // Leaves the trigger set so the remaining continuations run next frame.
+                        foregroundWakeUpTrigger.Set();
+                        throw;
+                    }
                 }
             } else {
                 break;
