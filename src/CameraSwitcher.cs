@@ -52,6 +52,7 @@ public class CameraSwitcher : MonoBehaviour
     /// </summary>
     private Dictionary<CameraMode, float> specialCameraModeWeights = new Dictionary<CameraMode, float> {
         { CameraMode.DriverView, 1.5f }, { CameraMode.WingMirrorView, 1.5f }, { CameraMode.FollowObjectCloseFromFront, 3f }, { CameraMode.SlowmoBehind, 0f },
+        { CameraMode.None, 0f }, { CameraMode.Scripted, 0f },
     };
 
     /// <summary>
@@ -177,8 +178,8 @@ public class CameraSwitcher : MonoBehaviour
         for (int i = 0; i < cameraModeValues.Length; i++)
         {
             var entry = cameraModeValues[i];
-            // None and Scripted are enum values too, so with weight 1 they can be chosen at random
-            // just like the others.
+            // None and Scripted are enum values too, so they are given weight 0 to keep them out
+            // of random selection.
             var weight = specialCameraModeWeights.ContainsKey(entry) ? specialCameraModeWeights[entry] : 1f;
             denominator += weight;
         }
