@@ -243,6 +243,7 @@ public class CarFactory
             // Invalid replay probably, or file was deleted by user after this screen was displayed
             carScript.gameObject.SetActive(false);
             Object.Destroy(carScript.gameObject);
+            return null;
         }
 
         // Currently irrelevant since we don't use the minimap/waypoints. We want to make sure we get any new lap callbacks (from new format recordings), though.
@@ -250,7 +251,7 @@ public class CarFactory
         lapProgressWatcher.MiniMapColor = Color.white;
         lapProgressWatcher.PlayerName = replayDriverInfo.FullNameFormatted;
 
-        // Setup continues on the destroyed object so the caller still gets a non-null car;
+        // Setup only continues when the recording loaded; a failed load returns null above, and
         // AddRaceCar's null check only sees what this returns.
         var npcReplayController = carScript.gameObject.AddComponent<NpcPlusReplayController>();
         npcReplayController.ReplayTimeScale = replayDriverInfo.TimeScale;
@@ -274,6 +275,7 @@ public class CarFactory
             // Invalid replay probably, or file was deleted by user after this screen was displayed
             carScript.gameObject.SetActive(false);
             Object.Destroy(carScript.gameObject);
+            return null;
         }
 
         // We want a LapProgressWatcher as well so the car can display time progress etc. as it drives down the track

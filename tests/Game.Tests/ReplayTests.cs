@@ -137,6 +137,17 @@ public class ReplayTests
 	}
 
 	[Fact]
+	public void AReplayWhoseFileIsGoneLeavesItsSolidCarAndGhostOffTheGrid()
+	{
+		TestGame.StartWithoutDatabase();
+		using var race = RaceTests.Race.StartQuick(laps: 1, replayGuidOnSameData: Guid.NewGuid().ToString("D"));
+		race.Drive(100f);
+		var cars = race.Setup.RaceCarsContainer.GetComponentsInChildren<CarScript>(true);
+		Assert.DoesNotContain(cars, c => c.GetComponent<NpcPlusReplayController>() != null || c.GetComponent<GhostCarScript>() != null);
+		race.AssertNoErrors();
+	}
+
+	[Fact]
 	public void AStraightRunIsStoredAsItsEndsAndACornerKeptWhileFramesReadBackAsWritten()
 	{
 		var compressor = new SlidingClusteredCompressor(10);
