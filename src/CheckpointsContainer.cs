@@ -78,8 +78,8 @@ public class CheckpointsContainer : MonoBehaviour
             thisCheckpoint.MinAllowableWaypointIndexOnApproach = lowerBoundExclusive % allWaypoints.Count; // handle trivial case
             thisCheckpoint.MaxAllowableWaypointIndexOnApproach = upperBoundInclusive % allWaypoints.Count;
             // Wraps across the start of the waypoint list; e.g. 100 waypoints, previous at 95,
-            // this at 3: lower bound 96, width 3 - 96 + 100 = 7.
-            thisCheckpoint.AllowableWaypointIndexRangeWidth = upperBoundInclusive - lowerBoundExclusive;
+            // this at 3: lower bound 96, width 3 - 96 + 1 + 100 = 8.
+            thisCheckpoint.AllowableWaypointIndexRangeWidth = upperBoundInclusive - lowerBoundExclusive + 1;
             if (thisCheckpoint.AllowableWaypointIndexRangeWidth < 0)
             {
                 thisCheckpoint.AllowableWaypointIndexRangeWidth += allWaypoints.Count;
@@ -119,8 +119,8 @@ public class CheckpointInfo
         if (adjustedIndex < 0)
             adjustedIndex += TotalNumWaypointsOnEntireTrack;
 
-        // Strict comparison, so with the width computed from an exclusive lower and inclusive
-        // upper bound, the checkpoint's own nearest waypoint falls outside the range.
+        // Strict comparison; the width counts every index from the minimum up to and including
+        // the checkpoint's own nearest waypoint, so that waypoint falls inside the range.
         return adjustedIndex < AllowableWaypointIndexRangeWidth;
     }
 }
