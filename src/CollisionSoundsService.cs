@@ -86,8 +86,10 @@ public class CollisionSoundsService : MonoBehaviour
                 var selectedSound = FindClosestToSpecifiedImpact(eligibleSounds, desiredImpact);
 
                 // Divides by the clip's own Impact to bring it to the target loudness; a clip with
-                // Impact 0 would make this divide by zero.
-                var finalVolume = selectedSound.Volume * volume / selectedSound.Impact;
+                // Impact 0 is scaled by the target loudness alone.
+                var finalVolume = selectedSound.Impact > 0
+                    ? selectedSound.Volume * volume / selectedSound.Impact
+                    : selectedSound.Volume * volume;
                 var pitchVariation = 0.4f;
                 audioSource.pitch = 1f + UnityEngine.Random.Range(-pitchVariation/2, pitchVariation/2);
                 audioSource.PlayOneShot(selectedSound.AudioClip, finalVolume);
