@@ -37,8 +37,10 @@ public class DrivingLog : MonoBehaviour
 	/// Static and opened with append, so rows from every session and every car with this script go
 	/// into the same file.
 	/// </summary>
-	private static string LogPath = Path.Combine(UnityEngine.Application.persistentDataPath, "DrivingLog.txt");
+	private static string LogPath;
 	private StreamWriter outputWriter;
+	private static StreamWriter sharedWriter;
+	private static int sharedWriterUsers;
 
 	private void Start()
 	{
@@ -48,12 +50,22 @@ public class DrivingLog : MonoBehaviour
 		var terrain = UnityEngine.Object.FindObjectOfType<SceneSetup>().Terrain;
 		// Waypoints are lifted to terrain height so the pitch columns reflect slopes.
 		waypoints = WaypointsContainer.GetWaypoints().Select(w => new Vector3(w.x, terrain.SampleHeight(new Vector3(w.x, 0, w.y)), w.y)).ToList();
-		outputWriter = new StreamWriter(LogPath, append:true);
+		if(sharedWriter == null)
+		{
+			LogPath = LogPath ?? Path.Combine(UnityEngine.Application.persistentDataPath, "DrivingLog.txt");
+			sharedWriter = new StreamWriter(LogPath, append:true);
+		}
+		sharedWriterUsers++;
+		outputWriter = sharedWriter;
 	}
 
 	private void OnDestroy()
 	{
-		outputWriter.Dispose();
+		if(outputWriter != null && --sharedWriterUsers == 0)
+		{
+			sharedWriter.Dispose();
+			sharedWriter = null;
+		}
 	}
 
 	private void FixedUpdate()
