@@ -67,7 +67,7 @@ public class ExpandBasedOnInputField : UIBehaviour
         Vector2 extents = text.rectTransform.rect.size;
         TextGenerationSettings settings = text.GetGenerationSettings(extents);
         // Measures all wrapped lines, not only those that fit the current rect.
-        settings.generateOutOfBounds = false;
+        settings.generateOutOfBounds = true;
         float pha = this.textGenerator.GetPreferredHeight(this.currentFullText, settings);
 
         // The result is kept in [MinFocusedHeight, MaxFocusedHeight], e.g. text 90 plus padding 25
