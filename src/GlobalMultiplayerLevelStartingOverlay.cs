@@ -76,8 +76,8 @@ public class GlobalMultiplayerLevelStartingOverlay : MenuPaneBase
             // started, because All is true on an empty sequence.
             var leagueExistsButHasNotYetStarted = leagueSummaryOrNull != null && races.All(r => r.Status == Race.RaceStatus.NotStarted);
 
-            // First throws if a league exists but has no races.
-            nextRaceToStart = races == null ? null : races.OrderBy(r => r.SequenceNumber).First();
+            // A league with no races has no next race to start.
+            nextRaceToStart = races == null || !races.Any() ? null : races.OrderBy(r => r.SequenceNumber).First();
 
             var tracks = leagueExistsButHasNotYetStarted ? races.Select(r => r.Track).ToList() : null;
 
