@@ -185,7 +185,10 @@ public class GridPreparer : MonoBehaviour
         // Only present in certain modes
         MirrorCamera mirrorCamera = Camera.main.GetComponent<MirrorCamera>();
         // Track is null for direct dev launches, so mirror mode is off there.
-        mirrorCamera.enabled = startInfo.Track != null && startInfo.Track.IsMirrorMode;
+        if (mirrorCamera != null)
+        {
+            mirrorCamera.enabled = startInfo.Track != null && startInfo.Track.IsMirrorMode;
+        }
 
         // set the initial camera position at this point because it's when the cars settle
         // into the grid. race start wasn't a good time since the idle camera relies on
