@@ -72,6 +72,10 @@ public class ImageBackgroundCover : Image
 		}
 		Rect rect = new Rect(num, num3, num2 - num, num4 - num3);
 		Rect rect2 = new Rect(num5, num7, num6 - num5, num8 - num7);
+		if (base.sprite == null)
+		{
+			return;
+		}
 		Vector3 extents = base.sprite.bounds.extents;
 		// Degenerate meshes are left as Image built them.
 		if (!(rect.width <= 0f) && !(rect2.width <= 0f) && !(rect.height <= 0f) && !(rect2.height <= 0f))
