@@ -121,6 +121,20 @@ public class KDTree2D<T>
 		// Odd counts split at the middle item, even counts halfway between the two middle items:
 		// values 1, 2, 4, 8 give 3.
 		float threshold = (((list.Count % 2 != 0) ? GetItemPositionOnDimension(list[(list.Count - 1) / 2], itemToPosition, isXDimension) : ((GetItemPositionOnDimension(list[list.Count / 2 - 1], itemToPosition, isXDimension) + GetItemPositionOnDimension(list[list.Count / 2], itemToPosition, isXDimension)) / 2f)));
+		float maxValue = GetItemPositionOnDimension(list[list.Count - 1], itemToPosition, isXDimension);
+		if (threshold >= maxValue)
+		{
+			// The median equals the maximum, so split just below the maximum instead.
+			for (int i = list.Count - 2; i >= 0; i--)
+			{
+				float value = GetItemPositionOnDimension(list[i], itemToPosition, isXDimension);
+				if (value < maxValue)
+				{
+					threshold = value;
+					break;
+				}
+			}
+		}
 		List<T> list2 = new List<T>();
 		List<T> list3 = new List<T>();
 		foreach (T item in list)

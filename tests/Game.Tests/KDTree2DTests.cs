@@ -30,6 +30,16 @@ public class KDTree2DTests
 	}
 
 	[Fact]
+	public void BuildsFromDistinctPointsWhoseMedianIsTheMaximumOnBothAxes()
+	{
+		var points = new[] { new Vector2(0f, 1f), new Vector2(1f, 0f), new Vector2(1f, 1f) };
+		var tree = new KDTree2D<Vector2>(points, p => p);
+		float distanceSqr;
+		foreach (var p in points)
+			Assert.Equal(p, tree.FindClosestToPoint(p, out distanceSqr));
+	}
+
+	[Fact]
 	public void RefusesDuplicatePositions()
 	{
 		Assert.ThrowsAny<System.ArgumentException>(() => new KDTree2D<Vector2>(new[] { Vector2.one, Vector2.one }, p => p));
