@@ -7,11 +7,14 @@ public class LapTimesLog : MonoBehaviour {
 
 	private CarScript carScript;
 	private float currentLapStartTime;
-	private static string LogPath = Path.Combine(Application.persistentDataPath, "LapTimes.txt");
+	private static string LogPath;
 	private static object fileWriteLock = new object();
 	private int respawnsOnThisLapCount;
 
 	void Start () {
+		if (LogPath == null) {
+			LogPath = Path.Combine(Application.persistentDataPath, "LapTimes.txt");
+		}
 		carScript = GetComponent<CarScript>();
 		LapProgressWatcher lapWatcher = carScript.LapProgressWatcher;
 
