@@ -265,7 +265,7 @@ public class NpcController : ControllerBase
                 hasConsideredDeliberatelyLosingControlOnThisTurn = false;
             }
 
-            if (ProbabilityOfDeliberatelyLosingControl > 0 && !hasConsideredDeliberatelyLosingControlOnThisTurn)
+            if (attemptingDrift && ProbabilityOfDeliberatelyLosingControl > 0 && !hasConsideredDeliberatelyLosingControlOnThisTurn)
             {
                 hasConsideredDeliberatelyLosingControlOnThisTurn = true;
 
