@@ -63,7 +63,7 @@ public class PullToRefresh : MonoBehaviour
 			willRefreshOnDragEnd = false;
 			RefreshRequested.Invoke();
 		}
-		else
+		else if (!isRefreshing)
 		{
 			// Releasing before reaching full opacity fades the spinner out with no refresh.
 			StartCoroutine(AnimationUtils.CrossfadeAlpha(canvasGroup, 0f, 0.1f, null));
