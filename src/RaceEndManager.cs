@@ -116,13 +116,16 @@ public class RaceEndManager : MonoBehaviour
                 if (needsSync)
                 {
                     carRecordingToSave = this.ReplayRecorder.TryFindRecordingForCar(carScript);
-                    // Frozen on the UI thread before handing off, so the background save sees a
-                    // recording that no longer changes.
-                    carRecordingToSave.MakeReadOnly();
-                    replayGuidWhereApplicable = GuidUtils.NewStrongGuid().ToString("D");
+                    if (carRecordingToSave != null)
+                    {
+                        // Frozen on the UI thread before handing off, so the background save sees a
+                        // recording that no longer changes.
+                        carRecordingToSave.MakeReadOnly();
+                        replayGuidWhereApplicable = GuidUtils.NewStrongGuid().ToString("D");
 
-                    // So that we can record all other stats (race time) via a background race.
-                    replayGuidOutParamAssignedSynchronouslyOrNull = replayGuidWhereApplicable;
+                        // So that we can record all other stats (race time) via a background race.
+                        replayGuidOutParamAssignedSynchronouslyOrNull = replayGuidWhereApplicable;
+                    }
                 }
 
                 return BackgroundWorker.Instance.ExecuteBackgroundTask(() =>
