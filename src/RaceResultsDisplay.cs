@@ -517,10 +517,9 @@ public class RaceResultsDisplay : MonoBehaviour
         float? displayTime = driver.PrerecordedFinishTime != null ?
                              (driver.PrerecordedFinishTime.Value < CurrentRaceDuration ? driver.PrerecordedFinishTime : null) :
                              driver.LapProgressWatcherOrNull.TotalRaceDurationIfCompleted;
-        // The text is rewritten only when the enabled state changes. Rows are reordered every
-        // tick, so a row that moves to a driver with a different finish time while already enabled
-        // keeps its old text.
-        if (displayTime != null != rowItem.Time.enabled)
+        // The text is rewritten on every tick while a time is shown. Rows are reordered every
+        // tick, so a row may move to a driver with a different finish time while already enabled.
+        if (displayTime != null || rowItem.Time.enabled)
         {
             if (displayTime != null)
             {
