@@ -105,9 +105,9 @@ public class ReadyToUnlockTrackOverlay : MenuPaneBase {
 					MarkTrackAsUnlocked_CallOnBackgroundThread(trackSku, this.trackToUnlockReason);
 				}
 			}, () => {
-				// Closes with the SKU even when the ad failed, so the caller receives a SKU that
-				// may not have been unlocked.
-				CloseAndExit(trackSku);
+				// Closes with the SKU only when the ad succeeded, so the caller receives a SKU
+				// only for a track that was unlocked.
+				CloseAndExit(result.Success ? trackSku : null);
 			});
 		});
 	}
