@@ -183,8 +183,9 @@ public class ReplayControls : MonoBehaviour
     public void Hide () {
         CanvasElementActivationManager.SetCanvasElementActivation(gameObject, false, false);
         InGameGUIToggler.SetInGameGUIVisibility(true);
-        // Restores normal time on hide whatever speed was chosen for the replay.
+        // Restores normal time and audio on hide whatever speed was chosen for the replay.
         Time.timeScale = 1f;
+        AudioListener.pause = false;
     }
 
     private void UpdatePlaybackSpeed (float speed) {
