@@ -37,17 +37,28 @@ public class RestartSeasonConfirmationPrompt : MenuPaneBase
 		// Do the actual work in a background thread to keep UI responsive
 		BackgroundWorker.Instance.ExecuteBackgroundTask(() =>
 		{
-			var pd = GameDb.Instance.LoadPlayerDriver();
-			var endOfSeasonSummary = GameDb.Instance.EarlyTerminateCurrentCareerSeason(this.NationalityService);
+			try
+			{
+				var pd = GameDb.Instance.LoadPlayerDriver();
+				var endOfSeasonSummary = GameDb.Instance.EarlyTerminateCurrentCareerSeason(this.NationalityService);
 
-			// The driver is loaded before the season ends and is passed with the summary to the
-			// completion callback for analytics.
-			return new { playerDriver = pd, endOfSeasonSummary = endOfSeasonSummary };
+				// The driver is loaded before the season ends and is passed with the summary to the
+				// completion callback for analytics.
+				return new { playerDriver = pd, endOfSeasonSummary = endOfSeasonSummary };
+			}
+			catch (System.Exception e)
+			{
+				Debug.LogException(e);
+				return null;
+			}
 		},
 		(data) =>
 		{
 			// Back to re-enabled button
 			this.ConfirmButton.interactable = true;
+
+			if (data == null)
+				return;
 
 			MenuManager.CloseModalOverlay();
 			MenuManager.ShowPane(MenuManager.Panes.Pane_SinglePlayerSeasonStarting);
