@@ -61,6 +61,7 @@ public class RigidbodyReplayRecording : IReplayRecording
         // The ghost reads a read-only clone of the other recording's frames rather than taking a
         // capacity of its own.
         this.replayCompressor = viewOtherRecording.replayCompressor.MakeReadOnlyClone();
+        raceStartTimeIntoRecording = viewOtherRecording.raceStartTimeIntoRecording;
         hasRecordedAnyFrames = true;
         isReadOnly = true;
     }
