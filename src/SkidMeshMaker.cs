@@ -70,7 +70,7 @@ public class SkidMeshMaker : MonoBehaviour {
 			if (gravelEmitter != null && !gravelEmitter.isPlaying && EnableGravelIfAttached) {
 				gravelEmitter.Play();
 			}
-		} else if (prevLeft != Vector3.zero) {
+		} else {
 			prevLeft = prevRight = Vector3.zero;
 			if (gravelEmitter != null && !gravelEmitter.isPaused) {
 				gravelEmitter.Pause();
