@@ -170,8 +170,7 @@ public static class AnimationUtils
 			float proportion = elapsedTime / duration;
 			float newValue;
 			if(tweening == null) {
-				// Without a tweening function SmoothStep eases both ends; the final frame may stop
-				// just short of the target because no call at exactly 1 follows.
+				// Without a tweening function SmoothStep eases both ends.
 				newValue = Mathf.SmoothStep(initialProportion, desiredScrollPos, proportion);
 			}
 			else {
@@ -180,6 +179,8 @@ public static class AnimationUtils
 			scrollRect.verticalNormalizedPosition = newValue;
 			yield return null;
 		}
+		// The final frame rarely lands on duration, so the target is set after the loop.
+		scrollRect.verticalNormalizedPosition = desiredScrollPos;
 	}
 
 	public static IEnumerator AnimateScrollBarToChildRect( ScrollRect scrollRect, RectTransform childRect, float duration, float delay )

@@ -28,5 +28,6 @@ public static class TMProUtils {
 			textMesh.color = Color.Lerp(startColor, toColor, currentTime / duration);
 			yield return null;
 		}
+		textMesh.color = toColor;
 	}
 }
