@@ -111,7 +111,7 @@ public class Tab_MultiplayerFriendsLeague_RaceResults : MonoBehaviour
             var startOnIndicatorBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(StartRacePointsAt.transform, ContainerPane.GetComponent<Transform>());
             var arrowBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(StartRaceArrow.parent, ContainerPane.GetComponent<Transform>());
 
-            var distanceBetweenArrowAndIndicator = arrowBounds.center - startOnIndicatorBounds.center;
+            var distanceBetweenArrowAndIndicator = startOnIndicatorBounds.center - arrowBounds.center;
 
             // Moves the arrow to the indicator's right edge and 15 units up. For a 100-wide
             // indicator the offset is (50, 15).
