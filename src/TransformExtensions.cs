@@ -58,9 +58,9 @@ public static class TransformExtensions {
 
   public static void SetLayerWithDescendants(this Transform transform, int layer) {
     transform.gameObject.layer = layer;
-    // GetComponentsInChildren includes this transform itself and also inactive children only if
-    // asked, so inactive descendants keep their layer.
-    var all = transform.GetComponentsInChildren<Transform>();
+    // GetComponentsInChildren includes this transform itself and also inactive children when
+    // asked, so inactive descendants get the layer too.
+    var all = transform.GetComponentsInChildren<Transform>(true);
     for (int i = 0; i < all.Length; i++) {
       all[i].gameObject.layer = layer;
     }
