@@ -19,7 +19,7 @@ public class AN_PlusShareListener : MonoBehaviour {
 		// bool.Parse accepts only "true" or "false", case-insensitively; any other text throws
 		// FormatException.
 		bool result = bool.Parse(res);
-        var G_result = new AN_PlusShareResult(result);
-        builderCallback(G_result);
+        var shareResult = new AN_PlusShareResult(result);
+        builderCallback(shareResult);
 	}
 }

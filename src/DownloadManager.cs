@@ -67,8 +67,8 @@ public class DownloadManager : MonoBehaviour
 				return;
 			}
 			int count = Files.Count;
-			bool flag = false;
-			float num = 0f;
+			bool anyFileInProgress = false;
+			float progressSum = 0f;
 			for (int i = 0; i < count; i++)
 			{
 				FileDownload fileDownload = Files[i];
@@ -82,11 +82,11 @@ public class DownloadManager : MonoBehaviour
 					}
 					return;
 				case DownloadStatus.InProgress:
-					flag = true;
-					num += fileDownload.Progress;
+					anyFileInProgress = true;
+					progressSum += fileDownload.Progress;
 					break;
 				case DownloadStatus.Succeeded:
-					num += 1f;
+					progressSum += 1f;
 					// FinishedFiles guards against saving the same file twice, since Poll sees a
 					// succeeded file again on every later frame.
 					if (!FinishedFiles.Contains(fileDownload))
@@ -99,10 +99,10 @@ public class DownloadManager : MonoBehaviour
 			}
 			// The batch stays in progress until every background disk write is done, so completion
 			// means the files are on disk, not just downloaded.
-			if (flag || saveFileToDiskTasks.Any((IBackgroundTask x) => !x.IsDone))
+			if (anyFileInProgress || saveFileToDiskTasks.Any((IBackgroundTask x) => !x.IsDone))
 			{
 				BatchStatus = DownloadStatus.InProgress;
-				BatchProgress = num / (float)count;
+				BatchProgress = progressSum / (float)count;
 			}
 			else
 			{
@@ -244,10 +244,10 @@ public class DownloadManager : MonoBehaviour
 
 	public BatchDownload StartReplayDownloads(IEventTracker discardIfEvent, IEnumerable<Sync.ReplayDownloadUrl> replaysToDownload, Action onBatchComplete, Action<string> onBatchError)
 	{
-		string internalStoragePath_CallOnUIThread = StoragePaths.GetInternalStoragePath_CallOnUIThread();
+		string internalStoragePath = StoragePaths.GetInternalStoragePath_CallOnUIThread();
 		// Replays already stored locally are skipped; the storage path is read once up front on
 		// the calling thread.
-		List<FileDownload> files = replaysToDownload.Where((Sync.ReplayDownloadUrl r) => !ReplayStore.HasReplayLocally(internalStoragePath_CallOnUIThread, r.replayGuid)).Select((Sync.ReplayDownloadUrl r) => new FileDownload(r.downloadUrl, ReplayStore.GetReplayFilePath(internalStoragePath_CallOnUIThread, r.replayGuid))).ToList();
+		List<FileDownload> files = replaysToDownload.Where((Sync.ReplayDownloadUrl r) => !ReplayStore.HasReplayLocally(internalStoragePath, r.replayGuid)).Select((Sync.ReplayDownloadUrl r) => new FileDownload(r.downloadUrl, ReplayStore.GetReplayFilePath(internalStoragePath, r.replayGuid))).ToList();
 		// Both callbacks are suppressed once discardIfEvent has occurred, so a caller can ignore a
 		// batch it no longer wants.
 		return StartDownloads(files, delegate

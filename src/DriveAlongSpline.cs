@@ -35,14 +35,14 @@ public class DriveAlongSpline : MonoBehaviour
 	public MovementSnapshot InterpolateDistance(float distance)
 	{
 		// Needs at least two samples.
-		int num = Mathf.Min(PrecomputedPath.Length - 2, Mathf.FloorToInt(distance / InterpolationDistance));
-		float t = distance / InterpolationDistance - (float)num;
-		MovementSnapshot movementSnapshot = PrecomputedPath[num];
-		MovementSnapshot movementSnapshot2 = PrecomputedPath[num + 1];
+		int sampleIndex = Mathf.Min(PrecomputedPath.Length - 2, Mathf.FloorToInt(distance / InterpolationDistance));
+		float t = distance / InterpolationDistance - (float)sampleIndex;
+		MovementSnapshot fromSnapshot = PrecomputedPath[sampleIndex];
+		MovementSnapshot toSnapshot = PrecomputedPath[sampleIndex + 1];
 		return new MovementSnapshot
 		{
-			Position = Vector3.Lerp(movementSnapshot.Position, movementSnapshot2.Position, t),
-			Rotation = Quaternion.Lerp(movementSnapshot.Rotation, movementSnapshot2.Rotation, t)
+			Position = Vector3.Lerp(fromSnapshot.Position, toSnapshot.Position, t),
+			Rotation = Quaternion.Lerp(fromSnapshot.Rotation, toSnapshot.Rotation, t)
 		};
 	}
 

@@ -20,8 +20,8 @@ public static class GameServiceUtil
 	public static void TryConnect(Action completedCallback)
 	{
 		// Time.time is scaled time, so the throttle window follows the game clock.
-		bool flag = timeWhenLastAttemptedConnection.HasValue && Time.time < timeWhenLastAttemptedConnection.Value + MinTimeBetweenConnectionAttempts;
-		if (flag)
+		bool isThrottled = timeWhenLastAttemptedConnection.HasValue && Time.time < timeWhenLastAttemptedConnection.Value + MinTimeBetweenConnectionAttempts;
+		if (isThrottled)
 		{
 			completedCallback();
 			return;

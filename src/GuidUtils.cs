@@ -8,13 +8,13 @@ public static class GuidUtils
 	/// </summary>
 	public static Guid NewStrongGuid()
 	{
-		RNGCryptoServiceProvider rNGCryptoServiceProvider = new RNGCryptoServiceProvider();
-		byte[] array = new byte[16];
-		rNGCryptoServiceProvider.GetBytes(array);
+		RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
+		byte[] randomBytes = new byte[16];
+		rng.GetBytes(randomBytes);
 		// Guid's byte-array constructor stores the version field little-endian, so the version
 		// nibble sits in the high half of byte 7.
-		array[7] = (byte)((array[7] | 0x40) & 0x4F);
-		array[8] = (byte)((array[8] | 0x80) & 0xBF);
-		return new Guid(array);
+		randomBytes[7] = (byte)((randomBytes[7] | 0x40) & 0x4F);
+		randomBytes[8] = (byte)((randomBytes[8] | 0x80) & 0xBF);
+		return new Guid(randomBytes);
 	}
 }

@@ -16,92 +16,92 @@ public class ImageBackgroundCover : Image
 	{
 		base.OnPopulateMesh(vh);
 		vh.GetUIVertexStream(verticesBuffer);
-		float num = 0f;
-		float num2 = 0f;
-		float num3 = 0f;
-		float num4 = 0f;
-		float num5 = 0f;
-		float num6 = 0f;
-		float num7 = 0f;
-		float num8 = 0f;
+		float minX = 0f;
+		float maxX = 0f;
+		float minY = 0f;
+		float maxY = 0f;
+		float minU = 0f;
+		float maxU = 0f;
+		float minV = 0f;
+		float maxV = 0f;
 		for (int i = 0; i < verticesBuffer.Count; i++)
 		{
-			UIVertex uIVertex = verticesBuffer[i];
-			Vector3 position = uIVertex.position;
-			Vector2 uv = uIVertex.uv0;
+			UIVertex vertex = verticesBuffer[i];
+			Vector3 position = vertex.position;
+			Vector2 uv = vertex.uv0;
 			if (i == 0)
 			{
-				num = (num2 = position.x);
-				num3 = (num4 = position.y);
-				num5 = (num6 = uv.x);
-				num7 = (num8 = uv.y);
+				minX = (maxX = position.x);
+				minY = (maxY = position.y);
+				minU = (maxU = uv.x);
+				minV = (maxV = uv.y);
 				continue;
 			}
-			if (position.x < num)
+			if (position.x < minX)
 			{
-				num = position.x;
+				minX = position.x;
 			}
-			if (position.x > num2)
+			if (position.x > maxX)
 			{
-				num2 = position.x;
+				maxX = position.x;
 			}
-			if (position.y < num3)
+			if (position.y < minY)
 			{
-				num3 = position.y;
+				minY = position.y;
 			}
-			if (position.y > num4)
+			if (position.y > maxY)
 			{
-				num4 = position.y;
+				maxY = position.y;
 			}
-			if (uv.x < num5)
+			if (uv.x < minU)
 			{
-				num5 = uv.x;
+				minU = uv.x;
 			}
-			if (uv.x > num6)
+			if (uv.x > maxU)
 			{
-				num6 = uv.x;
+				maxU = uv.x;
 			}
-			if (uv.y < num7)
+			if (uv.y < minV)
 			{
-				num7 = uv.y;
+				minV = uv.y;
 			}
-			if (uv.y > num8)
+			if (uv.y > maxV)
 			{
-				num8 = uv.y;
+				maxV = uv.y;
 			}
 		}
-		Rect rect = new Rect(num, num3, num2 - num, num4 - num3);
-		Rect rect2 = new Rect(num5, num7, num6 - num5, num8 - num7);
+		Rect positionBounds = new Rect(minX, minY, maxX - minX, maxY - minY);
+		Rect uvBounds = new Rect(minU, minV, maxU - minU, maxV - minV);
 		if (base.sprite == null)
 		{
 			return;
 		}
 		Vector3 extents = base.sprite.bounds.extents;
 		// Degenerate meshes are left as Image built them.
-		if (!(rect.width <= 0f) && !(rect2.width <= 0f) && !(rect.height <= 0f) && !(rect2.height <= 0f))
+		if (!(positionBounds.width <= 0f) && !(uvBounds.width <= 0f) && !(positionBounds.height <= 0f) && !(uvBounds.height <= 0f))
 		{
-			Rect rect3;
-			float num9 = rect.height / rect.width;
-			float num10 = extents.y / extents.x;
+			Rect croppedUvBounds;
+			float rectAspect = positionBounds.height / positionBounds.width;
+			float spriteAspect = extents.y / extents.x;
 			// A wide rect against a taller sprite crops top and bottom: rect ratio 0.5, sprite
 			// ratio 1 keeps the middle half of the UV height.
-			if (num9 < num10)
+			if (rectAspect < spriteAspect)
 			{
-				float num11 = rect2.height * num9 / num10;
-				Vector2 vector = new Vector2(0f, (rect2.height - num11) * 0.5f);
-				rect3 = new Rect(rect2.position + vector, new Vector2(rect2.width, num11));
+				float croppedUvHeight = uvBounds.height * rectAspect / spriteAspect;
+				Vector2 uvOffset = new Vector2(0f, (uvBounds.height - croppedUvHeight) * 0.5f);
+				croppedUvBounds = new Rect(uvBounds.position + uvOffset, new Vector2(uvBounds.width, croppedUvHeight));
 			}
 			else
 			{
-				float num12 = rect2.width * num10 / num9;
-				Vector2 vector2 = new Vector2((rect2.width - num12) * 0.5f, 0f);
-				rect3 = new Rect(rect2.position + vector2, new Vector2(num12, rect2.height));
+				float croppedUvWidth = uvBounds.width * spriteAspect / rectAspect;
+				Vector2 uvOffset = new Vector2((uvBounds.width - croppedUvWidth) * 0.5f, 0f);
+				croppedUvBounds = new Rect(uvBounds.position + uvOffset, new Vector2(croppedUvWidth, uvBounds.height));
 			}
 			for (int j = 0; j < verticesBuffer.Count; j++)
 			{
-				UIVertex value = verticesBuffer[j];
-				value.uv0 = new Vector2(Mathf.Lerp(rect3.xMin, rect3.xMax, Mathf.InverseLerp(rect2.xMin, rect2.xMax, value.uv0.x)), Mathf.Lerp(rect3.yMin, rect3.yMax, Mathf.InverseLerp(rect2.yMin, rect2.yMax, value.uv0.y)));
-				verticesBuffer[j] = value;
+				UIVertex vertex = verticesBuffer[j];
+				vertex.uv0 = new Vector2(Mathf.Lerp(croppedUvBounds.xMin, croppedUvBounds.xMax, Mathf.InverseLerp(uvBounds.xMin, uvBounds.xMax, vertex.uv0.x)), Mathf.Lerp(croppedUvBounds.yMin, croppedUvBounds.yMax, Mathf.InverseLerp(uvBounds.yMin, uvBounds.yMax, vertex.uv0.y)));
+				verticesBuffer[j] = vertex;
 			}
 			// Rebuilds as a triangle stream, the form GetUIVertexStream returned.
 			vh.Clear();

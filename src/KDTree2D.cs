@@ -47,48 +47,48 @@ public class KDTree2D<T>
 	/// </summary>
 	private Node FindClosestLeafToPoint(Node fromNode, Vector2 point, out float distanceSqr)
 	{
-		float distanceSqr2;
-		Node node = FindBestLeafForPoint(fromNode, point, out distanceSqr2);
+		float bestDistanceSqr;
+		Node bestLeaf = FindBestLeafForPoint(fromNode, point, out bestDistanceSqr);
 		if (!fromNode.IsLeaf)
 		{
-			Node node2 = node;
-			Node parent = node.Parent;
+			Node childOnPath = bestLeaf;
+			Node parent = bestLeaf.Parent;
 			while (true)
 			{
 				// Squared distance from the point to the split line; if 3 and best is 4, 9 is not
 				// below 16... the sibling is skipped only when this is not less than the best
 				// distance.
-				float num = parent.Threshold - (parent.IsXDimension ? point.x : point.y);
-				if (num * num < distanceSqr2)
+				float offsetFromSplit = parent.Threshold - (parent.IsXDimension ? point.x : point.y);
+				if (offsetFromSplit * offsetFromSplit < bestDistanceSqr)
 				{
-					Node fromNode2 = ((parent.LeftChild != node2) ? parent.LeftChild : parent.RightChild);
-					float distanceSqr3;
-					Node node3 = FindClosestLeafToPoint(fromNode2, point, out distanceSqr3);
-					if (distanceSqr3 < distanceSqr2)
+					Node siblingNode = ((parent.LeftChild != childOnPath) ? parent.LeftChild : parent.RightChild);
+					float siblingDistanceSqr;
+					Node siblingBestLeaf = FindClosestLeafToPoint(siblingNode, point, out siblingDistanceSqr);
+					if (siblingDistanceSqr < bestDistanceSqr)
 					{
-						node = node3;
-						distanceSqr2 = distanceSqr3;
+						bestLeaf = siblingBestLeaf;
+						bestDistanceSqr = siblingDistanceSqr;
 					}
 				}
 				if (parent == fromNode)
 				{
 					break;
 				}
-				node2 = parent;
+				childOnPath = parent;
 				parent = parent.Parent;
 			}
 		}
-		distanceSqr = distanceSqr2;
-		return node;
+		distanceSqr = bestDistanceSqr;
+		return bestLeaf;
 	}
 
 	private Node FindBestLeafForPoint(Node fromNode, Vector2 point, out float distanceSqr)
 	{
 		while (!fromNode.IsLeaf)
 		{
-			float num = (fromNode.IsXDimension ? point.x : point.y);
+			float coordinate = (fromNode.IsXDimension ? point.x : point.y);
 			// Points equal to the threshold go left, as in CreateNode.
-			fromNode = ((!(num <= fromNode.Threshold)) ? fromNode.RightChild : fromNode.LeftChild);
+			fromNode = ((!(coordinate <= fromNode.Threshold)) ? fromNode.RightChild : fromNode.LeftChild);
 		}
 		distanceSqr = (point - fromNode.LeafPosition).sqrMagnitude;
 		return fromNode;
@@ -96,38 +96,38 @@ public class KDTree2D<T>
 
 	private Node CreateNode(Node parent, ICollection<T> items, Func<T, Vector2> itemToPosition, bool isXDimension, bool isRetryDueToPointsBeingCoincident)
 	{
-		List<T> list = new List<T>();
-		list.AddRange(items);
-		list.Sort(delegate(T a, T b)
+		List<T> sortedItems = new List<T>();
+		sortedItems.AddRange(items);
+		sortedItems.Sort(delegate(T a, T b)
 		{
-			float itemPositionOnDimension3 = GetItemPositionOnDimension(a, itemToPosition, isXDimension);
-			float itemPositionOnDimension4 = GetItemPositionOnDimension(b, itemToPosition, isXDimension);
-			return (!(itemPositionOnDimension3 < itemPositionOnDimension4)) ? ((itemPositionOnDimension3 > itemPositionOnDimension4) ? 1 : 0) : (-1);
+			float positionA = GetItemPositionOnDimension(a, itemToPosition, isXDimension);
+			float positionB = GetItemPositionOnDimension(b, itemToPosition, isXDimension);
+			return (!(positionA < positionB)) ? ((positionA > positionB) ? 1 : 0) : (-1);
 		});
-		if (list.Count == 0)
+		if (sortedItems.Count == 0)
 		{
 			throw new InvalidOperationException("Cannot have a node with no items");
 		}
-		if (list.Count == 1)
+		if (sortedItems.Count == 1)
 		{
 			return new Node
 			{
 				Parent = parent,
 				IsLeaf = true,
-				LeafValue = list[0],
-				LeafPosition = itemToPosition(list[0])
+				LeafValue = sortedItems[0],
+				LeafPosition = itemToPosition(sortedItems[0])
 			};
 		}
 		// Odd counts split at the middle item, even counts halfway between the two middle items:
 		// values 1, 2, 4, 8 give 3.
-		float threshold = (((list.Count % 2 != 0) ? GetItemPositionOnDimension(list[(list.Count - 1) / 2], itemToPosition, isXDimension) : ((GetItemPositionOnDimension(list[list.Count / 2 - 1], itemToPosition, isXDimension) + GetItemPositionOnDimension(list[list.Count / 2], itemToPosition, isXDimension)) / 2f)));
-		float maxValue = GetItemPositionOnDimension(list[list.Count - 1], itemToPosition, isXDimension);
+		float threshold = (((sortedItems.Count % 2 != 0) ? GetItemPositionOnDimension(sortedItems[(sortedItems.Count - 1) / 2], itemToPosition, isXDimension) : ((GetItemPositionOnDimension(sortedItems[sortedItems.Count / 2 - 1], itemToPosition, isXDimension) + GetItemPositionOnDimension(sortedItems[sortedItems.Count / 2], itemToPosition, isXDimension)) / 2f)));
+		float maxValue = GetItemPositionOnDimension(sortedItems[sortedItems.Count - 1], itemToPosition, isXDimension);
 		if (threshold >= maxValue)
 		{
 			// The median equals the maximum, so split just below the maximum instead.
-			for (int i = list.Count - 2; i >= 0; i--)
+			for (int i = sortedItems.Count - 2; i >= 0; i--)
 			{
-				float value = GetItemPositionOnDimension(list[i], itemToPosition, isXDimension);
+				float value = GetItemPositionOnDimension(sortedItems[i], itemToPosition, isXDimension);
 				if (value < maxValue)
 				{
 					threshold = value;
@@ -135,21 +135,21 @@ public class KDTree2D<T>
 				}
 			}
 		}
-		List<T> list2 = new List<T>();
-		List<T> list3 = new List<T>();
-		foreach (T item in list)
+		List<T> leftItems = new List<T>();
+		List<T> rightItems = new List<T>();
+		foreach (T item in sortedItems)
 		{
 			float itemPositionOnDimension = GetItemPositionOnDimension(item, itemToPosition, isXDimension);
 			if (itemPositionOnDimension <= threshold)
 			{
-				list2.Add(item);
+				leftItems.Add(item);
 			}
 			else
 			{
-				list3.Add(item);
+				rightItems.Add(item);
 			}
 		}
-		if (list2.Count > 0 && list3.Count > 0)
+		if (leftItems.Count > 0 && rightItems.Count > 0)
 		{
 			Node node = new Node
 			{
@@ -158,8 +158,8 @@ public class KDTree2D<T>
 				IsXDimension = isXDimension,
 				Threshold = threshold
 			};
-			node.LeftChild = CreateNode(node, list2, itemToPosition, !isXDimension, false);
-			node.RightChild = CreateNode(node, list3, itemToPosition, !isXDimension, false);
+			node.LeftChild = CreateNode(node, leftItems, itemToPosition, !isXDimension, false);
+			node.RightChild = CreateNode(node, rightItems, itemToPosition, !isXDimension, false);
 			return node;
 		}
 		// If all items fall on one side, the other axis is tried once; failing on both means the
@@ -168,12 +168,12 @@ public class KDTree2D<T>
 		{
 			throw new ArgumentException("Two or more points are identical. Not supported.");
 		}
-		return CreateNode(parent, list, itemToPosition, !isXDimension, true);
+		return CreateNode(parent, sortedItems, itemToPosition, !isXDimension, true);
 	}
 
 	private float GetItemPositionOnDimension(T item, Func<T, Vector2> itemToPosition, bool isXDimension)
 	{
-		Vector2 vector = itemToPosition(item);
-		return isXDimension ? vector.x : vector.y;
+		Vector2 position = itemToPosition(item);
+		return isXDimension ? position.x : position.y;
 	}
 }

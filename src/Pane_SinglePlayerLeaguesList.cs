@@ -84,8 +84,8 @@ public class Pane_SinglePlayerLeaguesList : MenuPaneBase
 
 	public void OnEditPlayerNameClicked()
 	{
-		Pane_NameEntry pane_NameEntry = (Pane_NameEntry)MenuManager.Panes.Pane_NameEntry;
-		pane_NameEntry.ShowThenReturnToPane(this, this);
+		Pane_NameEntry nameEntryPane = (Pane_NameEntry)MenuManager.Panes.Pane_NameEntry;
+		nameEntryPane.ShowThenReturnToPane(this, this);
 	}
 
 	public override IBackgroundTask BeforeShowAsync()
@@ -134,16 +134,16 @@ public class Pane_SinglePlayerLeaguesList : MenuPaneBase
 			}
 			foreach (SinglePlayerLeagueGroup leagueGroupRow in leagueGroupRows)
 			{
-				Transform transform = leagueGroupRow.LeaguesInGroupContainer.transform;
+				Transform groupContainer = leagueGroupRow.LeaguesInGroupContainer.transform;
 				// Only groups holding the previous or the current league stay expanded; all other
 				// groups show just their name.
-				bool active = (playerNewLeague != null && playerNewLeague.transform.parent == transform) || (playerPreviousLeague != null && playerPreviousLeague.transform.parent == transform);
+				bool active = (playerNewLeague != null && playerNewLeague.transform.parent == groupContainer) || (playerPreviousLeague != null && playerPreviousLeague.transform.parent == groupContainer);
 				leagueGroupRow.LeaguesInGroupContainer.SetActive(active);
 			}
 			PromotedLabel.gameObject.SetActive(nextPromotionDemotionDisplay != null);
 			// When there is no pending display the demoted text is still assigned, but the label
 			// is hidden by the line above.
-			PromotedLabel.text = (((nextPromotionDemotionDisplay != null && nextPromotionDemotionDisplay.IsPromotion) ? "You're promoted!" : "You've been demoted!"));
+			PromotedLabel.text = (((nextPromotionDemotionDisplay != null && nextPromotionDemotionDisplay.IsPromotion) ? PromotedMessage : DemotedMessage));
 			PlayerNameLabel.gameObject.SetActive(!PromotedLabel.gameObject.activeSelf);
 			PlayerFlag.gameObject.SetActive(!PromotedLabel.gameObject.activeSelf);
 		});
@@ -170,13 +170,13 @@ public class Pane_SinglePlayerLeaguesList : MenuPaneBase
 		leagueGroupRows = new List<SinglePlayerLeagueGroup>();
 		// Reversed so the most senior groups, and within each group the most senior leagues, come
 		// first at the top.
-		List<CareerLeagueGroup> list = CareerLeagueGroup.AllCareerLeagueGroups.Reverse().ToList();
-		CollectionUtils.MapCollectionToTemplateSiblings(list, GroupTemplate, delegate(int index, CareerLeagueGroup leagueGroup, SinglePlayerLeagueGroup newRowForGroup)
+		List<CareerLeagueGroup> leagueGroupsSeniorFirst = CareerLeagueGroup.AllCareerLeagueGroups.Reverse().ToList();
+		CollectionUtils.MapCollectionToTemplateSiblings(leagueGroupsSeniorFirst, GroupTemplate, delegate(int index, CareerLeagueGroup leagueGroup, SinglePlayerLeagueGroup newRowForGroup)
 		{
 			leagueGroupRows.Add(newRowForGroup);
 			newRowForGroup.GroupName.text = leagueGroup.DisplayName;
-			List<CareerLeagueInfo> list2 = leagueGroup.Leagues.Reverse().ToList();
-			CollectionUtils.MapCollectionToTemplateSiblings(list2, newRowForGroup.LeagueInGroupTemplate, delegate(int leagueIndex, CareerLeagueInfo leagueInfo, RectTransform newRowForLeagueInGroup)
+			List<CareerLeagueInfo> leaguesSeniorFirst = leagueGroup.Leagues.Reverse().ToList();
+			CollectionUtils.MapCollectionToTemplateSiblings(leaguesSeniorFirst, newRowForGroup.LeagueInGroupTemplate, delegate(int leagueIndex, CareerLeagueInfo leagueInfo, RectTransform newRowForLeagueInGroup)
 			{
 				newRowForLeagueInGroup.GetComponent<TextMeshProUGUI>().text = leagueInfo.DisplayName;
 				// Add throws on a duplicate league code, so codes must be unique across all
@@ -194,26 +194,26 @@ public class Pane_SinglePlayerLeaguesList : MenuPaneBase
 
 	private void Update()
 	{
-		RectTransform value;
+		RectTransform debugLeagueRow;
 		// DebugDisplayLeagueCode set in the Inspector overrides scroll and highlight every frame,
 		// for previewing a league.
-		if (!string.IsNullOrEmpty(DebugDisplayLeagueCode) && listEntryByLeagueCode.TryGetValue(DebugDisplayLeagueCode, out value))
+		if (!string.IsNullOrEmpty(DebugDisplayLeagueCode) && listEntryByLeagueCode.TryGetValue(DebugDisplayLeagueCode, out debugLeagueRow))
 		{
-			scrollToListRow = (highlightLeagueRow = value);
+			scrollToListRow = (highlightLeagueRow = debugLeagueRow);
 		}
 		ScrollListToRect(scrollToListRow);
 		UpdateHighlighterArrow();
 		UpdateRowTextHighlighting();
 		// Timeline on unscaled time: from 0 s highlight the previous league, at 1.5 s scroll to
 		// the new one, at 2.8 s highlight it and show Start.
-		float num = Time.unscaledTime - displayStartUnscaledTime;
-		if (num > 0f)
+		float secondsSinceDisplayStart = Time.unscaledTime - displayStartUnscaledTime;
+		if (secondsSinceDisplayStart > 0f)
 		{
 			highlightLeagueRow = playerPreviousLeague;
-			if (num > 1.5f && playerNewLeague != null)
+			if (secondsSinceDisplayStart > 1.5f && playerNewLeague != null)
 			{
 				scrollToListRow = playerNewLeague;
-				if (num > 2.8f)
+				if (secondsSinceDisplayStart > 2.8f)
 				{
 					highlightLeagueRow = playerNewLeague;
 					if (!StartButton.IsActive())
@@ -228,15 +228,15 @@ public class Pane_SinglePlayerLeaguesList : MenuPaneBase
 	private void ScrollListToRect(RectTransform scrollToRowRect)
 	{
 		float height = ScrollAreaContainer.rect.height;
-		float num = height / 2f;
+		float halfViewHeight = height / 2f;
 		Vector2 rectPositionRelativeToAncestor = GetRectPositionRelativeToAncestor(scrollToRowRect, GroupsListContainer);
 		// Offset that centres the row in the viewport; row y values are negative going down, so a
 		// row 400 below the top in a 300-high view gives 400 - 150 + rowHeight/2.
-		float num2 = (0f - num - rectPositionRelativeToAncestor.y + scrollToRowRect.rect.height / 2f);
+		float targetScrollY = (0f - halfViewHeight - rectPositionRelativeToAncestor.y + scrollToRowRect.rect.height / 2f);
 		// Clamped so the list never scrolls above its first row or past its last.
-		num2 = Mathf.Clamp(num2, 0f, GroupsListContainer.rect.height - height);
+		targetScrollY = Mathf.Clamp(targetScrollY, 0f, GroupsListContainer.rect.height - height);
 		float y = GroupsListContainer.anchoredPosition.y;
-		y = ExpTween.Next(y, num2, Time.unscaledDeltaTime, 0.3f);
+		y = ExpTween.Next(y, targetScrollY, Time.unscaledDeltaTime, 0.3f);
 		GroupsListContainer.anchoredPosition = new Vector2(0f, y);
 	}
 
@@ -247,13 +247,13 @@ public class Pane_SinglePlayerLeaguesList : MenuPaneBase
 	/// </summary>
 	private static Vector2 GetRectPositionRelativeToAncestor(RectTransform target, RectTransform ancestor)
 	{
-		Vector2 vector = target.anchoredPosition;
+		Vector2 position = target.anchoredPosition;
 		while (target.parent != ancestor.transform)
 		{
 			target = target.parent.GetComponent<RectTransform>();
-			vector += target.anchoredPosition;
+			position += target.anchoredPosition;
 		}
-		return vector;
+		return position;
 	}
 
 	private void UpdateHighlighterArrow()
@@ -269,17 +269,17 @@ public class Pane_SinglePlayerLeaguesList : MenuPaneBase
 		{
 			// The arrow aims at the row's vertical centre, half the row height below its anchored
 			// top.
-			float num = GetRectPositionRelativeToAncestor(highlightLeagueRow, GroupsListContainer).y - highlightLeagueRow.rect.height / 2f;
+			float rowCentreY = GetRectPositionRelativeToAncestor(highlightLeagueRow, GroupsListContainer).y - highlightLeagueRow.rect.height / 2f;
 			if (prevHighlight == null)
 			{
 				HighlighterArrow.CrossFadeAlpha(1f, 0.3f, ignoreTimeScale: true);
 				// On first appearance the arrow starts 10 units left of its resting X, so the
 				// tween slides it into place as it fades in.
-				highlighterArrowRectTransform.anchoredPosition = new Vector2(HighlighterArrowXPos - 10, num);
+				highlighterArrowRectTransform.anchoredPosition = new Vector2(HighlighterArrowXPos - 10, rowCentreY);
 			}
 			Vector2 anchoredPosition = highlighterArrowRectTransform.anchoredPosition;
-			Vector2 vector = new Vector2(HighlighterArrowXPos, num);
-			highlighterArrowRectTransform.anchoredPosition = ExpTween.Next(anchoredPosition, vector, Time.unscaledDeltaTime, 0.3f);
+			Vector2 targetPosition = new Vector2(HighlighterArrowXPos, rowCentreY);
+			highlighterArrowRectTransform.anchoredPosition = ExpTween.Next(anchoredPosition, targetPosition, Time.unscaledDeltaTime, 0.3f);
 		}
 		prevHighlight = highlightLeagueRow;
 	}
@@ -287,17 +287,17 @@ public class Pane_SinglePlayerLeaguesList : MenuPaneBase
 	private void UpdateRowTextHighlighting()
 	{
 		// The group title of the highlighted league is lit together with the league row.
-		SinglePlayerLeagueGroup singlePlayerLeagueGroup = ((highlightLeagueRow == null) ? null : leagueGroupRows.FirstOrDefault((SinglePlayerLeagueGroup r) => r.LeaguesInGroupContainer.transform == highlightLeagueRow.parent));
+		SinglePlayerLeagueGroup highlightedGroup = ((highlightLeagueRow == null) ? null : leagueGroupRows.FirstOrDefault((SinglePlayerLeagueGroup r) => r.LeaguesInGroupContainer.transform == highlightLeagueRow.parent));
 		for (int i = 0; i < listRowTextMeshes.Length; i++)
 		{
-			TextMeshProUGUI textMeshProUGUI = listRowTextMeshes[i];
-			Color color = textMeshProUGUI.color;
-			bool num = (highlightLeagueRow != null && highlightLeagueRow.gameObject == textMeshProUGUI.gameObject) || (singlePlayerLeagueGroup != null && singlePlayerLeagueGroup.GroupName == textMeshProUGUI);
-			float target = (num ? 1f : DisabledTextBrightness);
+			TextMeshProUGUI rowText = listRowTextMeshes[i];
+			Color color = rowText.color;
+			bool isHighlighted = (highlightLeagueRow != null && highlightLeagueRow.gameObject == rowText.gameObject) || (highlightedGroup != null && highlightedGroup.GroupName == rowText);
+			float target = (isHighlighted ? 1f : DisabledTextBrightness);
 			// Only the red channel is read back and the result is written as a grey, so these
 			// texts are assumed to be grey.
-			float num2 = ExpTween.Next(color.r, target, Time.unscaledDeltaTime, 0.2f);
-			textMeshProUGUI.color = new Color(num2, num2, num2);
+			float brightness = ExpTween.Next(color.r, target, Time.unscaledDeltaTime, 0.2f);
+			rowText.color = new Color(brightness, brightness, brightness);
 		}
 	}
 

@@ -40,7 +40,7 @@ public class PopulationDb {
 		Dictionary<string, int> nationalitySameCounter = new Dictionary<string, int>();
 
 		using (var conn = Connect()) {
-			using (var pframe = new SQLiteQuery(conn.Db, GetRandomNameQuery)) {
+			using (var q = new SQLiteQuery(conn.Db, GetRandomNameQuery)) {
 				var results = new PersonInfo[count];
 
 				for (var i = 0; i < count; i++) {
@@ -62,14 +62,14 @@ public class PopulationDb {
 
 					// The same prepared statement is reused for every name, so all three
 					// parameters are bound again before each Step.
-					pframe.BindAt(results[i].Nationality.CountryCode.ToLower(), 1);
-					pframe.BindAt(FirstNameType, 2);
-					pframe.BindAt(NumericUtils.ThreadSafeRandomInRange(0f, 1f), 3);
-					results[i].FirstName = pframe.Step() ? pframe.GetString("name") : UnknownNameFallback;
+					q.BindAt(results[i].Nationality.CountryCode.ToLower(), 1);
+					q.BindAt(FirstNameType, 2);
+					q.BindAt(NumericUtils.ThreadSafeRandomInRange(0f, 1f), 3);
+					results[i].FirstName = q.Step() ? q.GetString("name") : UnknownNameFallback;
 
-					pframe.BindAt(LastNameType, 2);
-					pframe.BindAt(NumericUtils.ThreadSafeRandomInRange(0f, 1f), 3);
-					results[i].LastName = pframe.Step() ? pframe.GetString("name") : UnknownNameFallback;
+					q.BindAt(LastNameType, 2);
+					q.BindAt(NumericUtils.ThreadSafeRandomInRange(0f, 1f), 3);
+					results[i].LastName = q.Step() ? q.GetString("name") : UnknownNameFallback;
 
 					results[i].FullNameFormatted = results[i].LastName.ToUpperInvariant() + ", " + results[i].FirstName;
 				}

@@ -59,8 +59,8 @@ public class PreloaderManager : MonoBehaviour {
 	            // With activation held back, progress stops at 0.9, so 0.9 is treated as fully
 	            // loaded.
 	            SetProgress(levelLoadOperation.isDone ? 1f : Mathf.InverseLerp(0f, 0.9f, levelLoadOperation.progress));
-	            float num = Time.timeSinceLevelLoad - MinTimeBeforeTransitionToMenu;
-	            if (num > 0f) {
+	            float secondsPastMinTime = Time.timeSinceLevelLoad - MinTimeBeforeTransitionToMenu;
+	            if (secondsPastMinTime > 0f) {
 	                if (hasCompletedGameServiceConnectionAttemptOrClickedContinueButton) {
 	                    // Set before the coroutine starts so Update stops driving the bar and the
 	                    // exit runs only once.
@@ -71,7 +71,7 @@ public class PreloaderManager : MonoBehaviour {
 	                    // The button appears only if the connection attempt is still running; it
 	                    // begins fading in 0.5 s after the minimum time and is fully visible 2 s
 	                    // later.
-	                    ContinueButtonCanvasGroup.alpha = Mathf.Clamp01((num - 0.5f) * 0.5f);
+	                    ContinueButtonCanvasGroup.alpha = Mathf.Clamp01((secondsPastMinTime - 0.5f) * 0.5f);
 	                }
 	            }
 	        }

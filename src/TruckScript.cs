@@ -7,8 +7,8 @@ public class TruckScript : MonoBehaviour {
             // The horn is considered at most once every 5 unscaled seconds; when it is considered
             // it plays only 20% of the time, and only if the other collider is more than 20 units
             // in front of the truck.
-            float num = Time.unscaledTime - timeWhenLastConsideredHonkingHorn;
-            if (num > 5f) {
+            float timeSinceLastConsidered = Time.unscaledTime - timeWhenLastConsideredHonkingHorn;
+            if (timeSinceLastConsidered > 5f) {
                 timeWhenLastConsideredHonkingHorn = Time.unscaledTime;
                 if (Random.value < 0.2f && transform.InverseTransformPoint(other.transform.position).z > 20f) {
                     Horn.Play();

@@ -12,19 +12,19 @@ public class TrucksManager : MonoBehaviour {
 		private VehicleInstance[] vehicles;
 		private float equilibriumSpringLength;
 		private int callCount;
-		private static float minusTwoTimesSqrtSpringConst = -2f * Mathf.Sqrt(10f);
+		private static float minusTwoTimesSqrtSpringConst = -2f * Mathf.Sqrt(springConst);
 		
 		private void Start() {
 			driveAlongSpline = GetComponent<DriveAlongSpline>();
-			Rigidbody[] componentsInChildren = VehicleInstancesContainer.GetComponentsInChildren<Rigidbody>();
-			vehicles = new VehicleInstance[componentsInChildren.Length];
+			Rigidbody[] vehicleBodies = VehicleInstancesContainer.GetComponentsInChildren<Rigidbody>();
+			vehicles = new VehicleInstance[vehicleBodies.Length];
 			driveAlongSpline.Spline.RefreshImmediately();
 			for (int i = 0; i < vehicles.Length; i++) {
 				vehicles[i] = new VehicleInstance{
-					Rigidbody = componentsInChildren[i],
-					Transform = componentsInChildren[i].transform,
-					CarPainter = componentsInChildren[i].GetComponentInChildren<CarPainter>(),
-					StartTimeOffset = driveAlongSpline.Spline.TFToDistance(driveAlongSpline.Spline.GetNearestPointTF(componentsInChildren[i].transform.position)) / Speed,
+					Rigidbody = vehicleBodies[i],
+					Transform = vehicleBodies[i].transform,
+					CarPainter = vehicleBodies[i].GetComponentInChildren<CarPainter>(),
+					StartTimeOffset = driveAlongSpline.Spline.TFToDistance(driveAlongSpline.Spline.GetNearestPointTF(vehicleBodies[i].transform.position)) / Speed,
 					LastAppliedUpdatesForTripNumber = -1,
 					InitialStyleNumber = UnityEngine.Random.Range(0, CarPaintStyle.KnownStyles.Length)
 				};
@@ -36,7 +36,7 @@ public class TrucksManager : MonoBehaviour {
 			// The spring is critically damped: damping 2*sqrt(k) with k=10. Lead distance =
 			// 2*Speed/sqrt(10); at Speed 10 this is about 6.3, so the truck settles at the target
 			// point moving at Speed.
-			equilibriumSpringLength = 2f * Speed / Mathf.Sqrt(10f);
+			equilibriumSpringLength = 2f * Speed / Mathf.Sqrt(springConst);
 			replayRecorder = FindObjectOfType<ReplayRecorder>();
 		}
 
@@ -52,42 +52,41 @@ public class TrucksManager : MonoBehaviour {
 			callCount++;
 			// Each truck is skipped on one call in three, so step and rotation-lerp rate are
 			// scaled by 3 fixed steps.
-			float fixedDeltaTime = Time.fixedDeltaTime * 3f;
-			float num = ExpTween.Proportion(fixedDeltaTime, 0.1f);
+			float truckStepDeltaTime = Time.fixedDeltaTime * updateEveryNFixedUpdates;
+			float rotationLerpProportion = ExpTween.Proportion(truckStepDeltaTime, 0.1f);
 			float totalDistance = driveAlongSpline.TotalDistance;
 			for (int i = 0; i < vehicles.Length; i++) {
 				// (i + callCount) % 3 spreads the skipped call across trucks; a discontinuity
 				// updates every truck at once.
-				if (discontinuity || (i + callCount) % 3 != 0) {
+				if (discontinuity || (i + callCount) % updateEveryNFixedUpdates != 0) {
 					VehicleInstance vehicleInstance = vehicles[i];
-					float num2 = timeSinceRaceStarted + vehicleInstance.StartTimeOffset;
+					float vehicleTravelTime = timeSinceRaceStarted + vehicleInstance.StartTimeOffset;
 					// The trip count rises each time a truck laps the spline; on a new trip it is
 					// repainted.
-					int num3 = Mathf.FloorToInt(num2 * Speed / totalDistance);
-					if (num3 != vehicleInstance.LastAppliedUpdatesForTripNumber) {
-						ApplyUpdatesForTripNumber(num3, vehicleInstance);
+					int tripNumber = Mathf.FloorToInt(vehicleTravelTime * Speed / totalDistance);
+					if (tripNumber != vehicleInstance.LastAppliedUpdatesForTripNumber) {
+						ApplyUpdatesForTripNumber(tripNumber, vehicleInstance);
 					}
 					Rigidbody rigidbody = vehicleInstance.Rigidbody;
 					Transform tx = vehicleInstance.Transform;
-					float num4 = num2 * Speed - ((float)num3 * totalDistance);
-					float distance = num4;
-					DriveAlongSpline.MovementSnapshot movementSnapshot = driveAlongSpline.InterpolateDistance(distance);
-					Vector3 vector = movementSnapshot.Position - tx.position;
+					float distanceIntoTrip = vehicleTravelTime * Speed - ((float)tripNumber * totalDistance);
+					DriveAlongSpline.MovementSnapshot movementSnapshot = driveAlongSpline.InterpolateDistance(distanceIntoTrip);
+					Vector3 offsetToTarget = movementSnapshot.Position - tx.position;
 					// 40000 is 200 squared: a truck more than 200 units from its target, or after
 					// a time jump, is moved there directly and stopped.
-					if (discontinuity || vector.sqrMagnitude > 40000f) {
+					if (discontinuity || offsetToTarget.sqrMagnitude > instantMovementWhenOffsetSqrExceedsDistance) {
 						tx.position = movementSnapshot.Position;
 						tx.rotation = movementSnapshot.Rotation;
 						rigidbody.velocity = Vector3.zero;
 					} else {
 						Vector3 velocity = rigidbody.velocity;
-						Vector3 vector2 = movementSnapshot.Rotation * Vector3.forward;
-						Vector3 vector3 = (vector + equilibriumSpringLength * vector2) * 10f;
-						Vector3 vector4 = velocity * minusTwoTimesSqrtSpringConst;
-						Vector3 vector5 = vector3 + vector4;
-						rigidbody.velocity = velocity + vector5 * fixedDeltaTime;
+						Vector3 targetForward = movementSnapshot.Rotation * Vector3.forward;
+						Vector3 springAcceleration = (offsetToTarget + equilibriumSpringLength * targetForward) * springConst;
+						Vector3 dampingAcceleration = velocity * minusTwoTimesSqrtSpringConst;
+						Vector3 totalAcceleration = springAcceleration + dampingAcceleration;
+						rigidbody.velocity = velocity + totalAcceleration * truckStepDeltaTime;
 					}
-					tx.rotation = Quaternion.Lerp(tx.rotation, movementSnapshot.Rotation, num);
+					tx.rotation = Quaternion.Lerp(tx.rotation, movementSnapshot.Rotation, rotationLerpProportion);
 				}
 			}
 		}
@@ -97,9 +96,9 @@ public class TrucksManager : MonoBehaviour {
 			// The step of 1583 for each trip changes the colour every lap, and the modulo keeps
 			// the index within KnownStyles (also for a trip before the race start, which counts
 			// below zero).
-			int num = (vehicle.InitialStyleNumber + tripNumber * 1583) % CarPaintStyle.KnownStyles.Length;
-			if (num < 0) num += CarPaintStyle.KnownStyles.Length;
-			vehicle.CarPainter.PaintStyle = CarPaintStyle.KnownStyles[num];
+			int styleIndex = (vehicle.InitialStyleNumber + tripNumber * 1583) % CarPaintStyle.KnownStyles.Length;
+			if (styleIndex < 0) styleIndex += CarPaintStyle.KnownStyles.Length;
+			vehicle.CarPainter.PaintStyle = CarPaintStyle.KnownStyles[styleIndex];
 			vehicle.CarPainter.UpdateMeshColor();
 		}
 

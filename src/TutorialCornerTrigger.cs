@@ -44,9 +44,9 @@ public class TutorialCornerTrigger : MonoBehaviour {
 		if (!string.IsNullOrEmpty(this.SteeringMessage)) {
 			// The sign of SteeringMessageMinDirectedAngle picks the turn direction: negative needs
 			// deltaAngle at or below it, positive needs it at or above it, and zero never matches.
-			bool a = this.SteeringMessageMinDirectedAngle < 0f && deltaAngle <= this.SteeringMessageMinDirectedAngle || 
+			bool matchesSteeringDirection = this.SteeringMessageMinDirectedAngle < 0f && deltaAngle <= this.SteeringMessageMinDirectedAngle || 
 					 this.SteeringMessageMinDirectedAngle > 0f && deltaAngle >= this.SteeringMessageMinDirectedAngle;
-			if (a) {
+			if (matchesSteeringDirection) {
 				string message = this.SteeringMessage;
 				// Cleared so each steering message is returned only once per trigger.
 				this.SteeringMessage = null;
@@ -73,20 +73,20 @@ public class TutorialCornerTrigger : MonoBehaviour {
 	private void IssueWarningIfApproaching() {
 		// Warns only once, and only when the car is near the track and going faster than the speed
 		// limit above.
-		bool a = !this.hasWarned && 
+		bool isNearTrackAndFast = !this.hasWarned && 
 				 this.playerLapProgressWatcher.DistanceSqrToLastAllowedWaypoint < OnlyTriggerWhenWithinDistanceFromTrackSqr && 
 				 this.playerCarRigidbody.velocity.sqrMagnitude > OnlyTriggerWhenPlayerVelocitySqrExceeds;
-		if (a) {
-			Vector2 b = new Vector2(this.playerCarTransform.position.x, this.playerCarTransform.position.z);
+		if (isNearTrackAndFast) {
+			Vector2 carPosition2D = new Vector2(this.playerCarTransform.position.x, this.playerCarTransform.position.z);
 			Vector2 velocity = new Vector2(this.playerCarRigidbody.velocity.x, this.playerCarRigidbody.velocity.z);
-			float minDistOut;
-			float distance = NumericUtils.MinDistFromTrajectoryToPoint(b, velocity, this.selfPosition2D, out minDistOut);
+			float timeOfMinDist;
+			float distance = NumericUtils.MinDistFromTrajectoryToPoint(carPosition2D, velocity, this.selfPosition2D, out timeOfMinDist);
 			// Warns if the car's current heading will bring it inside the trigger sphere within
 			// WarnAtTMinusSeconds; a positive time means the closest approach is still ahead.
 			if (
                 distance < this.triggerRadius && 
-				minDistOut > 0f && 
-				minDistOut < this.WarnAtTMinusSeconds
+				timeOfMinDist > 0f && 
+				timeOfMinDist < this.WarnAtTMinusSeconds
             ) {
 				this.hasWarned = true;
 				this.onWarningCallback.Invoke(this.WarningMessage);

@@ -34,7 +34,7 @@ public class UnlockTrackOverlay : MenuPaneBase
 	{
 		this.trackToUnlock = trackToUnlock;
 		this.onCompletedUnlockCallback = onCompletedUnlockCallback;
-		ConfirmUnlockButtonText.text = string.Format("Unlock: {0}", trackToUnlock.SceneInfo.DisplayNameLine1);
+		ConfirmUnlockButtonText.text = string.Format(ConfirmUnlockButtonTextFormat, trackToUnlock.SceneInfo.DisplayNameLine1);
 		TrackPriceCoinsText.text = trackToUnlock.UnlockPriceCoins.ToString();
 		RefreshPlayerCoinsBalanceAsync();
 		MenuManager.ShowModalOverlay(this);
@@ -81,9 +81,9 @@ public class UnlockTrackOverlay : MenuPaneBase
 	{
 		ColorBlock origColors = ConfirmUnlockButton.colors;
 		ColorBlock newColors = origColors;
-		Color red3 = (newColors.pressedColor = Color.red);
-		newColors.highlightedColor = red3;
-		newColors.normalColor = red3;
+		Color cannotAffordColor = (newColors.pressedColor = Color.red);
+		newColors.highlightedColor = cannotAffordColor;
+		newColors.normalColor = cannotAffordColor;
 		ConfirmUnlockButton.colors = newColors;
 		StartCoroutine(AnimationUtils.ValidationWobble(BuyCoinsButton.GetComponent<RectTransform>()));
 		yield return StartCoroutine(AnimationUtils.WaitForSecondsIgnoreTimescale(0.5f));
