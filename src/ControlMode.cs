@@ -28,7 +28,7 @@ public static class ControlMode {
 	private static void LoadAndValidateChosenControlMode() {
 		
 		if (!UnityPrefs.TryGetSavedControlMode(out currentChoice)) {
-			currentChoice = ControlModeChoice.Joystick;
+			currentChoice = DefaultControlMode;
 		}
 		
 		// Validate the value loaded from prefs. Tilt can't work on all devices

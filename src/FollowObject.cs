@@ -135,7 +135,7 @@ public class FollowObject : MonoBehaviour
 			cameraInterpolator.position = base.transform.position;
 			cameraInterpolator.rotation = base.transform.rotation;
 			cameraInterpolator.OnFixedUpdate();
-			slowRotationTweeningTimeLeft = 1.5f;
+			slowRotationTweeningTimeLeft = SlowRotationTweeningTime;
 			slowRotationTweeningStartRot = base.transform.rotation;
 		}
 	}
@@ -164,10 +164,10 @@ public class FollowObject : MonoBehaviour
 		// Vertical velocity changes count 1.5 times as much, so bumps shake harder than steering
 		// does.
 		velocityChange.y *= 1.5f;
-		float sqrMagnitude = velocityChange.sqrMagnitude;
+		float velocityChangeSqrMagnitude = velocityChange.sqrMagnitude;
 		// The shake grows with the squared velocity change and with speed capped at 50, and the
 		// target is capped at 10 degrees below.
-		currentCameraBumpTarget += sqrMagnitude * ShakeAmount * Mathf.Clamp(velocity.magnitude, 0f, 50f) / Time.fixedDeltaTime;
+		currentCameraBumpTarget += velocityChangeSqrMagnitude * ShakeAmount * Mathf.Clamp(velocity.magnitude, 0f, 50f) / Time.fixedDeltaTime;
 		if (currentCameraBumpTarget > 10f)
 		{
 			currentCameraBumpTarget = 10f;
@@ -243,8 +243,8 @@ public class FollowObject : MonoBehaviour
 		}
 		else
 		{
-			Vector3 normalized = targetVelocity.normalized;
-			desiredSlopeAngle = Vector3.Dot(normalized, Vector3.up) * 57.29578f * cosOfTargetRotationAngle;
+			Vector3 velocityDirection = targetVelocity.normalized;
+			desiredSlopeAngle = Vector3.Dot(velocityDirection, Vector3.up) * 57.29578f * cosOfTargetRotationAngle;
 		}
 		currentCameraSlopeAngle = Mathf.LerpAngle(currentCameraSlopeAngle, desiredSlopeAngle, ExpTween.Proportion(cameraDeltaTime, 0.4f));
 		float cameraAngle = currentCameraSlopeAngle + angleFromVertical;
@@ -254,7 +254,7 @@ public class FollowObject : MonoBehaviour
 		if (slowRotationTweeningTimeLeft > 0f)
 		{
 			slowRotationTweeningTimeLeft -= cameraDeltaTime;
-			cameraInterpolator.rotation = Quaternion.Slerp(slowRotationTweeningStartRot, desiredRotation, Mathf.SmoothStep(0f, 1f, 1f - slowRotationTweeningTimeLeft / 1.5f));
+			cameraInterpolator.rotation = Quaternion.Slerp(slowRotationTweeningStartRot, desiredRotation, Mathf.SmoothStep(0f, 1f, 1f - slowRotationTweeningTimeLeft / SlowRotationTweeningTime));
 		}
 		else
 		{

@@ -65,7 +65,7 @@ public class FriendsLeagueCreator : MenuPaneBase
 
 		// Lap count is set before the zero-delta call below, which clamps it to 1..5 and refreshes
 		// both lap labels.
-		currentLapCount = 3;
+		currentLapCount = DefaultLapCount;
 		LeagueNameField.text = LeagueNameMaker.MakeRandomLeagueName(LeagueNameField.characterLimit);
 		ClearSelectedTracks();
 		UpdateTrackPickerCaption();

@@ -95,11 +95,11 @@ public class OnTrackSpline : MonoBehaviour
 
 	public void SetParams(float heightAboveGround, float lateralDistFromTrack, CameraSpeed cameraSpeed, float cameraTravelDuration, bool interpolateToNewPosition)
 	{
-		float magnitude = targetObjectRigidbody.velocity.magnitude;
+		float targetSpeed = targetObjectRigidbody.velocity.magnitude;
 		float distanceAlongTrack = trackSpline.Length * targetObjectLapProgressWatcher.ProportionOfLapCompleted;
 		// Centres the camera's path on where the car will be halfway through the shot, wrapped to
 		// the lap length.
-		float midpointDistance = Mathf.Repeat(distanceAlongTrack + magnitude * cameraTravelDuration / 2f, trackSpline.Length);
+		float midpointDistance = Mathf.Repeat(distanceAlongTrack + targetSpeed * cameraTravelDuration / 2f, trackSpline.Length);
 		float speedAlongTrack = cameraSpeeds[cameraSpeed];
 		// Starts half the travel distance before that midpoint, so car and camera pass each other
 		// mid-shot; for MedReverse the start is ahead of it.
@@ -126,7 +126,7 @@ public class OnTrackSpline : MonoBehaviour
 		cameraTransform.position = ((!disableTweeningForNextUpdate) ? ExpTween.Next(cameraTransform.position, desiredPosition, Time.deltaTime, 0.2f) : desiredPosition);
 		// Aims 6 units ahead along the car's velocity; a stationary car has zero velocity so the
 		// aim is the car itself.
-		Vector3 lookTarget = targetObject.position + targetObjectRigidbody.velocity.normalized * 6f;
+		Vector3 lookTarget = targetObject.position + targetObjectRigidbody.velocity.normalized * LookAheadDistance;
 		Quaternion desiredRotation = Quaternion.LookRotation(lookTarget - cameraTransform.position, Vector3.up);
 		cameraTransform.rotation = ((!disableTweeningForNextUpdate) ? Quaternion.Slerp(cameraTransform.rotation, desiredRotation, ExpTween.Proportion(Time.deltaTime, 0.1f)) : desiredRotation);
 		disableTweeningForNextUpdate = false;

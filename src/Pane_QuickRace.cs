@@ -114,11 +114,11 @@ public class Pane_QuickRace : MenuPaneBase {
 		BackgroundWorker.Instance.ExecuteBackgroundTask(() => {
 			// Maps difficulty 0-4 onto 0-1 as the mean NPC skill; each NPC is drawn around it with
 			// spread 0.10 and clamped.
-			float driverSkillThreshold = Mathf.Clamp01((float)difficultyLevel / (DifficultyDisplayTexts.Length - 1));
+			float meanNpcSkill = Mathf.Clamp01((float)difficultyLevel / (DifficultyDisplayTexts.Length - 1));
 
 			// Length matches NumCarsInQuickRace, which also bounds the player index and the count
 			// of names fetched.
-			Driver[] drivers = new Driver[8];
+			Driver[] drivers = new Driver[NumCarsInQuickRace];
 			int indexOfPlayer = NumericUtils.ThreadSafeRandomInRange(0, NumCarsInQuickRace);
 
 			CarCode playerCarCode = GameDb.Instance.LoadPlayerCurrentCarCode();
@@ -137,7 +137,7 @@ public class Pane_QuickRace : MenuPaneBase {
 
 				} else {
 					// NPC cars
-					float npcSkill = Mathf.Clamp01(NumericUtils.ThreadSafeRandomNormallyDistributed(driverSkillThreshold, 0.10f));
+					float npcSkill = Mathf.Clamp01(NumericUtils.ThreadSafeRandomNormallyDistributed(meanNpcSkill, 0.10f));
 					// Names are indexed by grid slot, so the name at the player's slot goes
 					// unused.
 					var personInfo = npcCarNames[i];
@@ -154,7 +154,7 @@ public class Pane_QuickRace : MenuPaneBase {
 			}
 
 			var raceStartInfo = new LevelLoader.RaceStartInfo {
-				RaceId = -3,
+				RaceId = Race.QuickRaceId,
 				RaceSequenceNumber = 0,
 				RaceLeagueGuid = string.Empty,
 				RaceLeagueType = LeagueType.QuickRace,

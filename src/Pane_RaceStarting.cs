@@ -136,7 +136,7 @@ public class Pane_RaceStarting : MenuPaneBase
                         .ToArray();
 
             case LeagueType.Friends:
-                return GetDriversForMultiplayerRace(raceInfo, maxReplayCarsToInclude: 5);
+                return GetDriversForMultiplayerRace(raceInfo, maxReplayCarsToInclude: Pane_MultiplayerFriendsLeagueTable.MaxGhostCarsInFriendsLeagueRace);
 
             case LeagueType.Global:
                 return GetDriversForMultiplayerRace(raceInfo, maxReplayCarsToInclude: int.MaxValue);

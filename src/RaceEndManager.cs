@@ -101,9 +101,9 @@ public class RaceEndManager : MonoBehaviour
             int raceId = this.sceneSetup.RaceId;
             // Negative ids -1, -2 and -3 mark races that are not stored; cars without a driver
             // guid are not stored either.
-            if ((raceId != -1) &&
-                (raceId != -3) &&
-                (raceId != -2) &&
+            if ((raceId != Race.NoSuchRaceId) &&
+                (raceId != Race.QuickRaceId) &&
+                (raceId != Race.TutorialRaceId) &&
                 string.IsNullOrEmpty(driverGuid) == false)
             {
                 int raceSequenceNumber = this.sceneSetup.RaceSequenceNumber;
@@ -229,13 +229,13 @@ public class RaceEndManager : MonoBehaviour
 
         // Remaining time is extrapolated from progress: 60 s at 25% gives 180 s more. Below 5%
         // progress the ratio is unreliable, so 100 s per lap is assumed instead.
-        float estimatedTotalRaceTime = (proportionSoFar > 0.050f) ? ((timeSoFar / proportionSoFar) - timeSoFar) : (this.sceneSetup.NumLapsInRace * 100.0f);
+        float estimatedRemainingRaceTime = (proportionSoFar > 0.050f) ? ((timeSoFar / proportionSoFar) - timeSoFar) : (this.sceneSetup.NumLapsInRace * 100.0f);
 
         // Apply some random factor, so that it's not just time differences - since that would look artificial.
         // And could actually put us below the fastest overall track record (impossibly fast).
-        estimatedTotalRaceTime *= UnityEngine.Random.Range(0.8f, 1.2f);
+        estimatedRemainingRaceTime *= UnityEngine.Random.Range(0.8f, 1.2f);
 
         // Returns the full race time, elapsed plus estimated remaining.
-        return timeSoFar + estimatedTotalRaceTime;
+        return timeSoFar + estimatedRemainingRaceTime;
     }
 }

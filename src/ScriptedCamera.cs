@@ -89,7 +89,7 @@ public class ScriptedCamera : MonoBehaviour
 	private void LateUpdate()
 	{
 		EnsureInitialised();
-		float deltaTime = isInScriptedPlayback ? 0.0166666675f : Time.unscaledDeltaTime;
+		float deltaTime = isInScriptedPlayback ? ScriptedPlaybackFrameDeltaTime : Time.unscaledDeltaTime;
 		UpdateCameraPosition(deltaTime);
 	}
 

@@ -57,21 +57,21 @@ public class SinglePlayerSeasonStartingOverlay : MenuPaneBase
 			// run.
 			GameDb.Instance.FinaliseAllInProgressRaces();
 			LeagueStatusOverview leagueStatusOverview = GameDb.Instance.GetCurrentCareerLeagueStatusOverview();
-			IList<Race> list = GameDb.Instance.GetRacesByLeague(leagueStatusOverview.LeagueGuid);
+			IList<Race> racesInLeague = GameDb.Instance.GetRacesByLeague(leagueStatusOverview.LeagueGuid);
 			// If a just-unlocked track isn't among this league's races, the tracks are recomputed
 			// and the data reloaded so the new track is used.
-			if (ensureUsesTrackSkuOrNull != null && !list.Any((Race r) => r.Track.UnlockableItemSkuOrNull == ensureUsesTrackSkuOrNull))
+			if (ensureUsesTrackSkuOrNull != null && !racesInLeague.Any((Race r) => r.Track.UnlockableItemSkuOrNull == ensureUsesTrackSkuOrNull))
 			{
 				CareerLeagueInfo currentCareerLeagueInfo = GameDb.Instance.GetCurrentCareerLeagueInfo();
 				GameDb.Instance.RecomputeTracksForCurrentCareerLeague(currentCareerLeagueInfo);
 				leagueStatusOverview = GameDb.Instance.GetCurrentCareerLeagueStatusOverview();
-				list = GameDb.Instance.GetRacesByLeague(leagueStatusOverview.LeagueGuid);
+				racesInLeague = GameDb.Instance.GetRacesByLeague(leagueStatusOverview.LeagueGuid);
 			}
 			return new
 			{
 				leagueInfo = GameDb.Instance.GetCurrentCareerLeagueInfo(),
 				leagueStatusOverview = leagueStatusOverview,
-				racesInLeague = list,
+				racesInLeague = racesInLeague,
 				unlockableTrack = Tracks.GetNextTrackUnlockableWithCoins()
 			};
 		}, data =>
@@ -84,8 +84,8 @@ public class SinglePlayerSeasonStartingOverlay : MenuPaneBase
 			offerUnlockTrackViaCoins = data.unlockableTrack;
 			NewTrackAdUnlockButton.enabled = true;
 			// The least senior league never shows the new-track offer.
-			bool flag = data.leagueInfo == CareerLeagues.LeaguesSortedBySeniorityAscending[0];
-			if (data.unlockableTrack == null || flag)
+			bool isLeastSeniorLeague = data.leagueInfo == CareerLeagues.LeaguesSortedBySeniorityAscending[0];
+			if (data.unlockableTrack == null || isLeastSeniorLeague)
 			{
 				NewTrackAdContent.SetActive(value: false);
 				// Zero width collapses the side panel so the race list takes its space.
@@ -94,7 +94,7 @@ public class SinglePlayerSeasonStartingOverlay : MenuPaneBase
 			else
 			{
 				NewTrackAdContent.SetActive(value: true);
-				NewTrackAdContainer.preferredWidth = 150f;
+				NewTrackAdContainer.preferredWidth = NewTrackAdContainerExpandedWidth;
 				TrackSceneInfo sceneInfo = data.unlockableTrack.SceneInfo;
 				NewTrackAdTrackNameLine1.text = sceneInfo.DisplayNameLine1;
 				NewTrackAdTrackNameLine2.text = sceneInfo.DisplayNameLine2;

@@ -31,7 +31,7 @@ public class SinglePlayerSeasonStartingRaceEntry : MonoBehaviour
 		TrackNameLine1.text = sceneInfo.DisplayNameLine1;
 		TrackNameLine2.text = sceneInfo.DisplayNameLine2;
 		// Singular only for exactly one lap, so zero shows as "0 laps".
-		NumLapsCaption.text = string.Format((raceInfo.NumLapsInRace == 1) ? "{0} lap" : "{0} laps", raceInfo.NumLapsInRace);
+		NumLapsCaption.text = string.Format((raceInfo.NumLapsInRace == 1) ? LapsTextSingularFormat : LapsTextPluralFormat, raceInfo.NumLapsInRace);
 		MirrorModeStamp.SetActive(raceInfo.Track.IsMirrorMode);
 	}
 }

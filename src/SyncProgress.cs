@@ -27,12 +27,11 @@ public class SyncProgress : MonoBehaviour {
     }
 
     public void ShowSuccess() {
-        // The 5 second limit is the same value as CanAbortAnimateInAfterDuration; if the slide-in
-        // never signals its end, success is still shown after 5 s.
-        bool flag = Time.unscaledTime - animateInStartedUnscaledTime > 5f;
+        // If the slide-in never signals its end, success is still shown after 5 s.
+        bool animateInTimedOut = Time.unscaledTime - animateInStartedUnscaledTime > CanAbortAnimateInAfterDuration;
         // During the slide-in, success is held back and replayed by OnFinishedAnimatingIn so the
         // two animations do not cut each other off.
-        if (isAnimatingIn && !flag) {
+        if (isAnimatingIn && !animateInTimedOut) {
             hasSuccessQueued = true;
         } else {
             Animator.Play("SpinnerShowSuccess");
