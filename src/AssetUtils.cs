@@ -77,8 +77,7 @@ public static class AssetUtils
 	{
 		return BackgroundWorker.Instance.ExecuteForegroundTaskAndBlock(() =>
 		{
-			var time = Time.unscaledTime;
-			return time;
+			return Time.unscaledTime;
 		});
 	}
 }

@@ -63,8 +63,7 @@ public class BuildInfo
         // Resources.Load takes the name without extension. A missing asset gives null, and the
         // next line throws.
         var textAsset = (TextAsset)Resources.Load(BuildInfoAssetFilename);
-        var str = textAsset.text;
-        return JsonUtils.Parse<BuildInfo>(str);
+        return JsonUtils.Parse<BuildInfo>(textAsset.text);
     }
 
     [JsonIgnore]

@@ -301,8 +301,7 @@ public class CarFactory
             // Solid replay cars drive on by themselves after the recording ends; ghosts keep
             // recording instead.
             var afterRecordingEndBehaviour = replayDriver.IsSolid ? AfterEndBehaviour.DriveFreely : AfterEndBehaviour.ContinueRecording;
-            var instance = ReplayStore.LoadReplay(carScript, StoragePaths.GetInternalStoragePath_CallOnUIThread(), replayDriver.ReplayGuidIfApplicable, raceStartManager, afterRecordingEndBehaviour);
-            return instance;
+            return ReplayStore.LoadReplay(carScript, StoragePaths.GetInternalStoragePath_CallOnUIThread(), replayDriver.ReplayGuidIfApplicable, raceStartManager, afterRecordingEndBehaviour);
         }
         catch
         {

@@ -32,6 +32,6 @@ public class CarModel {
 	/// </summary>
 	public CarScript LoadAndInstantiate() {
 		GameObject model = Resources.Load<GameObject>(PrefabName.ToString());
-		return ((GameObject)Object.Instantiate(model)).GetComponent<CarScript>();
+		return Object.Instantiate(model).GetComponent<CarScript>();
 	}
 }

@@ -87,8 +87,8 @@ public class CarShowroomCamera : MonoBehaviour
 	public void UpdateTarget(CarScript target)
 	{
 		this.Target = target;
-		targetRigidbody = ((Component)Target).GetComponent<Rigidbody>();
-		targetPainter = ((Component)Target).GetComponent<CarPainter>();
+		targetRigidbody = Target.GetComponent<Rigidbody>();
+		targetPainter = Target.GetComponent<CarPainter>();
 		targetPainter.RenderCamera = this.GetComponent<Camera>();
 
 		// Get bounds of all colliders on the car:
@@ -213,12 +213,12 @@ public class CarShowroomCamera : MonoBehaviour
 				this.panTotalDistance = (panEnd - panStart).magnitude;
 
 				// Speed normally:
-				var proposedSpeed = this.panTotalDistance / PanSpeedPreferred;
-				if (proposedSpeed < PanTimeMin)
+				var proposedPanTime = this.panTotalDistance / PanSpeedPreferred;
+				if (proposedPanTime < PanTimeMin)
 				{
 					this.panSpeed = this.panTotalDistance / PanTimeMin;
 				}
-				else if (proposedSpeed > PanTimeMax)
+				else if (proposedPanTime > PanTimeMax)
 				{
 					this.panSpeed = this.panTotalDistance / PanTimeMax;
 				}

@@ -174,8 +174,7 @@ public class DollyCam : MonoBehaviour
 
     private Vector3 GetAbsolute(Vector3 relativePosition)
     {
-        var absolutePosition = targetObject.TransformPoint(FixedRotation * relativePosition);
-        return absolutePosition;
+        return targetObject.TransformPoint(FixedRotation * relativePosition);
     }
 
     public Vector3 GetCurrentTargetWorldPos()

@@ -232,7 +232,7 @@ public class GameDb {
 			}
 
 			var endOfSeasonLeagueInfo = CareerLeagues.LeaguesSortedBySeniorityAscending[endOfSeasonLeagueIndex];
-			var newLeagueByCode = endOfSeasonLeagueInfo; // Default for no promotion/demotion
+			var newLeague = endOfSeasonLeagueInfo; // Default for no promotion/demotion
 
 			if (!isEarlyTermination) {
 				// Demote bottom two
@@ -259,7 +259,7 @@ public class GameDb {
 						});
 
 						if (thisDemotedDriver.Driver is PcDriver) {
-							newLeagueByCode = lowerLeague;
+							newLeague = lowerLeague;
 							isPlayerDemoted = true;
 						}
 					}
@@ -280,7 +280,7 @@ public class GameDb {
 						});
 
 						if (thisPromotedDriver.Driver is PcDriver) {
-							newLeagueByCode = higherLeague;
+							newLeague = higherLeague;
 							playerWasPromoted = true;
 							HandlePlayerPromotion(conn, endOfSeasonLeague, higherLeague);
 						}
@@ -302,12 +302,12 @@ public class GameDb {
 				endOfSeasonLeague.Drivers.Select(x => x.Driver).Where(d => !exitingDrivers.Any(ed => ed.DriverGuid == d.DriverGuid)).ToList();
 
 			var newSeasonNumber = GetCurrentCareerSeasonNumber(conn) + 1;
-			var newLeagueGuid = CreateLeagueForNewCareerSeason(conn, newLeagueByCode.LeagueCode, newSeasonNumber, continuingDrivers);
+			var newLeagueGuid = CreateLeagueForNewCareerSeason(conn, newLeague.LeagueCode, newSeasonNumber, continuingDrivers);
 
 			int continuingDriversCount = continuingDrivers.Count;
 			// For a new league of 10, 10 minus the number of continuing drivers gives the count of
 			// random NPCs to create.
-			var newDrivers = PopulateCareerLeagueWithRandomNPCs(nationalityService, conn, newLeagueGuid, newLeagueByCode, CareerDriversPerLeague - continuingDriversCount);
+			var newDrivers = PopulateCareerLeagueWithRandomNPCs(nationalityService, conn, newLeagueGuid, newLeague, CareerDriversPerLeague - continuingDriversCount);
 
 			// Fill in the entering drivers corresponding to the two promotions and demotions.
 			if (!playerWasPromoted && !isPlayerDemoted) {
@@ -2038,10 +2038,10 @@ public class GameDb {
 		// Removing an item without advancing the index examines the item that moved into that
 		// slot.
 		for (var i = 0; i < orderedUnlockedTracks.Count; ) {
-			var trackCode = orderedUnlockedTracks[i].track.SceneInfo.SceneCode;
-			var alreadyUsedIt = usedTrackSceneCodes.ContainsKey(trackCode);
+			var sceneCode = orderedUnlockedTracks[i].track.SceneInfo.SceneCode;
+			var alreadyUsedIt = usedTrackSceneCodes.ContainsKey(sceneCode);
 			if (!alreadyUsedIt) {
-				usedTrackSceneCodes.Add(trackCode, true);
+				usedTrackSceneCodes.Add(sceneCode, true);
 				++i;
 			} else {
 				// Only the first, least-avoided track for each scene code is kept.
@@ -3329,8 +3329,7 @@ CREATE VIEW ready_to_unlock_item_candidates AS
 	}
 
 	public CarCode LoadPlayerCurrentCarCode() {
-		CarCode carCode = BackgroundWorker.Instance.ExecuteForegroundTaskAndBlock(() => UnityPrefs.GetCurrentCarCodeForMenu());
-		return carCode;
+		return BackgroundWorker.Instance.ExecuteForegroundTaskAndBlock(() => UnityPrefs.GetCurrentCarCodeForMenu());
 	}
 
 	public bool IsPlayerDriverMultiplayerEnabled() {

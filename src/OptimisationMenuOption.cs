@@ -18,14 +18,13 @@ public class PerfCostDistribution
     /// </summary>
     public void UpdateDistribution(float newCost, float measurementErrorVariance = EstimatedMeasurementErrorVariance)
     {
-        var x = newCost;
         var meanPriorOld = EstimatedMean;
         var lambdaPriorOld = 1 / EstimatedVariance;
         var lambdaObservation = 1 / measurementErrorVariance;
 
         // Normal-gamma maths: see https://en.wikipedia.org/wiki/Normal-gamma_distribution#Combining_independent_observations
 
-        EstimatedMean = (lambdaPriorOld * meanPriorOld + lambdaObservation * x) / (lambdaPriorOld + lambdaObservation);
+        EstimatedMean = (lambdaPriorOld * meanPriorOld + lambdaObservation * newCost) / (lambdaPriorOld + lambdaObservation);
         EstimatedVariance = 1 / (lambdaPriorOld + lambdaObservation);
 
         // Experiments say that keeping the variance too low means that we keep

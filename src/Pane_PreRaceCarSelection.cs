@@ -166,9 +166,9 @@ public class Pane_PreRaceCarSelection : MenuPaneBase
 		return BackgroundWorker.Instance.ExecuteBackgroundTask(() => {
 			// Video ad offers are only queried once the player has started at least one race.
 			// Otherwise the offer stays null.
-			var playerDownloadedVideoAds = GameDb.Instance.HasStartedAtLeastOneRace();
+			var playerHasStartedAnyRace = GameDb.Instance.HasStartedAtLeastOneRace();
 			var adAvailabilityType = AdOffers.AvailabilityType.NotSet;
-			var adOfferOrNull = playerDownloadedVideoAds ? AdOffers.TryGetVideoAdOffer_CallOnBackgroundThread(enforceMinRacesSinceLastAd: true, allowExtraRewardIfCloseToBuyingNextCar: true, availabilityType: out adAvailabilityType) : null; 
+			var adOfferOrNull = playerHasStartedAnyRace ? AdOffers.TryGetVideoAdOffer_CallOnBackgroundThread(enforceMinRacesSinceLastAd: true, allowExtraRewardIfCloseToBuyingNextCar: true, availabilityType: out adAvailabilityType) : null; 
 			return new {
 				playerDriver = GameDb.Instance.LoadPlayerDriver(),
 				allModelPaintStates = GameDb.Instance.LoadCarModelPaintStates(),
@@ -269,9 +269,7 @@ public class Pane_PreRaceCarSelection : MenuPaneBase
 			}
 			else
 			{
-				var showPanel = true;
-
-				UpdateSelectedCarInfoPanelContents(show: showPanel);
+				UpdateSelectedCarInfoPanelContents(show: true);
 
 				//Just show a special offer over the top?
 				var nextLockedCarModel = (firstLockedCarIndex >= 0) ? spawnedModels[firstLockedCarIndex].Car.CarCode.Model : null;

@@ -104,8 +104,7 @@ public class PollForInvites : MonoBehaviour
         int maxReceivedSequence = GameDb.Instance.InviteGetMaxReceivedSequenceNumber();
         // At most 20 stored codes are sent per poll.
         IList<string> unresolvedReceivedCodes = GameDb.Instance.InviteGetUnfetchedShortCodes(20);
-        float retryInSeconds = Sync.InboundInvites(maxReceivedSequence, unresolvedReceivedCodes.ToArray(), out receivedCount);
-        return retryInSeconds;
+        return Sync.InboundInvites(maxReceivedSequence, unresolvedReceivedCodes.ToArray(), out receivedCount);
     }
 
     static void handleReceivedInviteShortCode(string inviteShortCode)

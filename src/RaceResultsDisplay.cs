@@ -108,8 +108,8 @@ public class RaceResultsDisplay : MonoBehaviour
             {
                 // Drivers added after Init get no row, and UpdateAll indexes rows by driver
                 // position, so every AddDriver call must come before Init.
-                var _ = (GameObject)Instantiate(RowTemplate);
-                rt = _.GetComponent<RectTransform>();
+                var rowObject = Instantiate(RowTemplate);
+                rt = rowObject.GetComponent<RectTransform>();
                 rt.transform.SetParent(RowsContainer.transform, false);
             }
             rt.name = "Row" + i;
@@ -243,8 +243,7 @@ public class RaceResultsDisplay : MonoBehaviour
 
         // With ads off, the feedback panel is offered straight away on the main thread, and no
         // background query is made.
-        bool adsAllowed = allowAdOffers;
-        if (!adsAllowed)
+        if (!allowAdOffers)
         {
             bool displayingFeedbackPanel = RequestFeedbackPanel.ShowIfCriteriaMet(result, playerAllTimeFinishedRacesCount, false,
                                                                                   OnGrantedRewardByFeedbackSurvey, OnCompletedFeedbackSurvey);

@@ -89,7 +89,7 @@ public class SlidingClusteredCompressor : IReplayCompressor<RigidbodyReplayFrame
 
             if (!CurrentPlaybackFrameContainsTime(timeIntoPlayback))
             {
-                UpdatePlaybackFrameIndexByBruteForceSearch(timeIntoPlayback);
+                UpdatePlaybackFrameIndexByBinarySearch(timeIntoPlayback);
             }
         }
     }
@@ -113,7 +113,7 @@ public class SlidingClusteredCompressor : IReplayCompressor<RigidbodyReplayFrame
         return false;
     }
 
-    void UpdatePlaybackFrameIndexByBruteForceSearch(float timeIntoPlayback)
+    void UpdatePlaybackFrameIndexByBinarySearch(float timeIntoPlayback)
     {
         // LastRecordedFrame throws if the list is empty, so playback needs at least one stored
         // frame.
@@ -179,8 +179,7 @@ public class SlidingClusteredCompressor : IReplayCompressor<RigidbodyReplayFrame
             // This "sort of" will fill in the missing jerkiness that the player predicted:
             if (++skippedFrameCount >= storeNextSkippedFrameAtCount)
             {
-                var slidingFrameN = storedFrames[storedFrames.Count - 1];
-                roughlyMiddleSkippedFrame = slidingFrameN;
+                roughlyMiddleSkippedFrame = storedFrames[storedFrames.Count - 1];
                 storeNextSkippedFrameAtCount *= 2;
             }
             storedFrames[storedFrames.Count - 1] = frame;
@@ -367,8 +366,7 @@ public static class ReplayStore
         // A missing file throws here. LoadReplayBytes returns null instead.
         using (var reader = new BinaryReader(new FileStream(fullPath, FileMode.Open)))
         {
-            var carReplay = CarReplayRecording.CreateToPlayBackFromBinaryReader(attachToCar, reader, raceStartManager, afterEndBehaviour);
-            return carReplay;
+            return CarReplayRecording.CreateToPlayBackFromBinaryReader(attachToCar, reader, raceStartManager, afterEndBehaviour);
         }
     }
 

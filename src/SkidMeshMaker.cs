@@ -31,7 +31,7 @@ public class SkidMeshMaker : MonoBehaviour {
 		wheelTransform = GetComponent <Transform>();
 		wheelScript = GetComponentInParent <WheelScript>();
 		skidRenderer = GameObject.Find ("SkidRenderer").GetComponent <SkidRenderer> ();
-		smokeTrailEmitter = wheelTransform.parent.FindSelfOrChild ("SmokeEmitter").GetComponent <ParticleSystem>() as ParticleSystem;
+		smokeTrailEmitter = wheelTransform.parent.FindSelfOrChild ("SmokeEmitter").GetComponent <ParticleSystem>();
 		gravelEmitter = GetGravelEmitterOrNull();
 		minDistSquared = MinDistanceBetweenQuads * MinDistanceBetweenQuads;
 		carBody = wheelTransform.GetComponentInClosest<Rigidbody>();
@@ -42,13 +42,13 @@ public class SkidMeshMaker : MonoBehaviour {
 			if (EnableSkidTrails) {
 				Vector3 groundPosition = wheelScript.GetCurrentGroundContactWorldPosition ();
 				Vector3 pointVelocity = carBody.GetPointVelocity (groundPosition);
-				Vector3 newPos = groundPosition - prevCentre;
+				Vector3 offsetFromPrevCentre = groundPosition - prevCentre;
 				// Spacing grows with time scale, so slow motion gives more, shorter quads.
-				if (Vector3.SqrMagnitude (newPos) > minDistSquared * Time.timeScale) {
+				if (Vector3.SqrMagnitude (offsetFromPrevCentre) > minDistSquared * Time.timeScale) {
 					// The centre is pushed ahead along the contact velocity, so the next quad
 					// starts roughly where the wheel will be.
 					prevCentre = (groundPosition) + (1.3f * MinDistanceBetweenQuads * Mathf.Sqrt(Time.timeScale) * Vector3.Normalize(pointVelocity));
-					Vector3 newPerpendicularOffset = Vector3.Normalize (Vector3.Cross (newPos, Vector3.up)) * HalfWidth;
+					Vector3 newPerpendicularOffset = Vector3.Normalize (Vector3.Cross (offsetFromPrevCentre, Vector3.up)) * HalfWidth;
 					Vector3 newLeft = prevCentre - newPerpendicularOffset;
 					Vector3 newRight = prevCentre + newPerpendicularOffset;
 					// A zero left point marks the start of a trail. The first quad has no length,

@@ -127,8 +127,7 @@ public class TerrainOffsetter : MonoBehaviour
 		{
 			// Proportions stay below 1 because x and y are less than the heightmap size, so the
 			// cast index never reaches the alphamap size.
-			var splat = alphaMaps[(int)(yProportion * terrainData.alphamapHeight), (int)(xProportion * terrainData.alphamapWidth), channel];
-			return splat;
+			return alphaMaps[(int)(yProportion * terrainData.alphamapHeight), (int)(xProportion * terrainData.alphamapWidth), channel];
 		}
 	}
 

@@ -149,12 +149,11 @@ public static class Tracks
 			.ToDictionary(x => x.ItemSku, x => x);
 		// Takes the first two still-locked tracks in AllTracks order and returns the second. With
 		// only one left it returns that one, and with none it returns null.
-		var result = AllTracks
+		return AllTracks
 			.Where(track => track.UnlockableItemSkuOrNull != null && !unlockedTracksBySku.ContainsKey(track.UnlockableItemSkuOrNull))
 			.Take(2)
 			.Reverse()
 			.FirstOrDefault();
-		return result;
 	}
 
 	// Returns the unlockable tracks that haven't been unlocked yet
@@ -162,10 +161,9 @@ public static class Tracks
 	{
 		var alreadyUnlockedTracksBySku = GameDb.Instance.GetUnlockedItems(UnlockedItem.SkuPrefix.Track)
 			.ToDictionary(x => x.ItemSku, x => x);
-		var toReturn = AllUnlockableTracksBySku.Values
+		return AllUnlockableTracksBySku.Values
 			.Where(trackInfo => !alreadyUnlockedTracksBySku.ContainsKey(trackInfo.UnlockableItemSkuOrNull))
 			.ToList();
-		return toReturn;
 	}
 
 	public static Dictionary<string, TrackInfo> GetKnownUnlockedTracksBySku()
