@@ -92,9 +92,9 @@ public class CarDirectionArrow : MonoBehaviour {
       this.ArrowMesh.localRotation = Quaternion.Euler(BillboardingAngle * Mathf.Cos(angleFromCameraToArrowXZ), BillboardingAngle * Mathf.Sin(angleFromCameraToArrowXZ), 180.0f);
 
       // Maps the sine to 0..1 so the quad bobs between -3.25 and -4.0 twice a second.
-      var delta = (Mathf.Sin(Time.time * TWO_PI_times_ArrowQuadAnimationCyclesPerSec) + 1.0f) / 2.0f;
+      var bobProportion = (Mathf.Sin(Time.time * TWO_PI_times_ArrowQuadAnimationCyclesPerSec) + 1.0f) / 2.0f;
       var localPosition = this.ArrowMesh.localPosition;
-      localPosition.y = Mathf.Lerp(MinArrowQuadDist, MaxArrowQuadDist, delta);
+      localPosition.y = Mathf.Lerp(MinArrowQuadDist, MaxArrowQuadDist, bobProportion);
       this.ArrowMesh.localPosition = localPosition;
     }
   }
@@ -153,9 +153,9 @@ public class CarDirectionArrow : MonoBehaviour {
     var fromVec1 = new Vector3(vec1.x, 0.0f, vec1.z);
     var fromVec2 = new Vector3(vec2.x, 0.0f, vec2.z);
 
-    var angle1 = Mathf.Atan2(fromVec2.z, fromVec2.x);
-    var angle2 = Mathf.Atan2(fromVec1.z, fromVec1.x);
-    return angle1 - angle2;
+    var angleOfVec2 = Mathf.Atan2(fromVec2.z, fromVec2.x);
+    var angleOfVec1 = Mathf.Atan2(fromVec1.z, fromVec1.x);
+    return angleOfVec2 - angleOfVec1;
   }
 
 }

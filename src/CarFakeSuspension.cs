@@ -54,8 +54,8 @@ public class CarFakeSuspension : MonoBehaviour {
 
     // Static compression under the car's weight, e.g. mass 1000, gravity 9.81, coefficient 40000
     // gives 9810/160000 ≈ 0.061; capped at SpringLength.
-    float spring0CoeffUsedForEquilibrium = Mathf.Min(this.SpringLength, -Physics.gravity.y * this.carRigidbody.mass / (NumWheels * this.SpringForceCoefficient));
-    this.equilibriumCompressions = Vector4.one * spring0CoeffUsedForEquilibrium;
+    float equilibriumCompression = Mathf.Min(this.SpringLength, -Physics.gravity.y * this.carRigidbody.mass / (NumWheels * this.SpringForceCoefficient));
+    this.equilibriumCompressions = Vector4.one * equilibriumCompression;
     this.currentSpringCompressions = this.equilibriumCompressions;
 
     this.origBodyMeshesContainerLocalPos = this.bodyMeshesContainerTransform.localPosition;

@@ -71,17 +71,17 @@ public class CarPainter : MonoBehaviour
         // blank clears any earlier override, so the renderer falls back to the shared material's
         // own values.
         var paintStyleBlock = blank ? new MaterialPropertyBlock() : GetMaterialPropertyBlockForPaintStyle(PaintStyle);
-        var meshes = meshParent.FindComponentsInChildrenEvenIfDisabled<MeshRenderer>();
+        var meshRenderers = meshParent.FindComponentsInChildrenEvenIfDisabled<MeshRenderer>();
 
-        for (int i = 0; i < meshes.Count; i++)
+        for (int i = 0; i < meshRenderers.Count; i++)
         {
-            var mesh = meshes[i];
+            var meshRenderer = meshRenderers[i];
 
             // Matched by material name, so every body mesh sharing the paint material gets the
             // block and others are left alone.
-            if (mesh.sharedMaterial.name == MaterialToPaint.name)
+            if (meshRenderer.sharedMaterial.name == MaterialToPaint.name)
             {
-                mesh.SetPropertyBlock(paintStyleBlock);
+                meshRenderer.SetPropertyBlock(paintStyleBlock);
             }
         }
     }

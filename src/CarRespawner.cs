@@ -111,13 +111,13 @@ public class CarRespawner : MonoBehaviour
     {
         float timeSinceStart = ReplayRecorder.TimeExcludingReplays - currentRespawnStartTime;
         // Raising lasts 1.5 * 0.1 = 0.15 s; lowering takes the remaining 1.35 s.
-        float shieldTimeSinceStart = RespawnAnimationDuration * ProportionOfRespawnAnimationSpentRaising;
+        float raisingDuration = RespawnAnimationDuration * ProportionOfRespawnAnimationSpentRaising;
         switch (CurrentRespawnPhase)
         {
             case RespawnPhase.Raising:
                 // 0 at respawn start, reaching 1 after 0.15 s; clamped, so a long frame jumps
                 // straight to the move.
-                float shieldFraction = Mathf.InverseLerp(0, shieldTimeSinceStart, timeSinceStart);
+                float shieldFraction = Mathf.InverseLerp(0, raisingDuration, timeSinceStart);
                 if (shieldFraction >= 1f)
                 {
                     // Don't allow other car scripts to fixed update with the old wheel positions
@@ -152,7 +152,7 @@ public class CarRespawner : MonoBehaviour
 
             case RespawnPhase.Lowering:
                 // Time runs from 0.15 s to 1.5 s; at 1.5 s the phase ends and gravity returns.
-                var lowerFraction = Mathf.InverseLerp(shieldTimeSinceStart, RespawnAnimationDuration, timeSinceStart);
+                var lowerFraction = Mathf.InverseLerp(raisingDuration, RespawnAnimationDuration, timeSinceStart);
                 if (lowerFraction >= 1)
                 {
                     SetRespawnPhase(RespawnPhase.None);

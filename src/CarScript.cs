@@ -294,8 +294,8 @@ public class CarScript : MonoBehaviour {
                 desiredWorldAngle += 180;
             }
             float currentWorldAngle = carTransform.localEulerAngles.y; // 0 to 360
-            Vector3 localChange = carTransform.InverseTransformVector(carRigidbody.angularVelocity);
-            float angularSpeed = localChange.y;
+            Vector3 localAngularVelocity = carTransform.InverseTransformVector(carRigidbody.angularVelocity);
+            float angularSpeed = localAngularVelocity.y;
             // Scaling by |angularSpeed| makes the lookahead grow with the square of yaw rate, so
             // fast spins are countersteered earlier.
             float steerCorrectionFactor = Mathf.Abs(angularSpeed / 5); // Adjusts turn speed and prevents oversteer
@@ -348,12 +348,12 @@ public class CarScript : MonoBehaviour {
             if (IsPlayerCar) {
                 tyresDrivingSlowAudioSource.pitch = Mathf.Lerp(0.9f, 1.2f, Mathf.Pow(proportionOverallSpeed, 0.5f));
                 tyresDrivingFastAudioSource.pitch = Mathf.Lerp(0.9f, 1.2f, proportionOverallSpeed * proportionOverallSpeed);
-                float carHasGrip = isAnyDriveWheelOnGround ? proportionOverallSpeed * 0.9f * GameManager.GlobalCarAudioVolumeAdjustment : 0;
+                float tyreLoopVolume = isAnyDriveWheelOnGround ? proportionOverallSpeed * 0.9f * GameManager.GlobalCarAudioVolumeAdjustment : 0;
                 // Crossfades the slow and fast tyre loops: at standstill all slow, at full speed
                 // 7% slow and 93% fast before the fast loop's 0.75 scaling.
-                float xLumpiness = 1 - proportionOverallSpeed * 0.93f;
-                tyresDrivingSlowAudioSource.volume = (xLumpiness) * carHasGrip;
-                tyresDrivingFastAudioSource.volume = (1 - xLumpiness) * carHasGrip * 0.75f;
+                float slowLoopProportion = 1 - proportionOverallSpeed * 0.93f;
+                tyresDrivingSlowAudioSource.volume = (slowLoopProportion) * tyreLoopVolume;
+                tyresDrivingFastAudioSource.volume = (1 - slowLoopProportion) * tyreLoopVolume * 0.75f;
             }
         }
 
@@ -601,13 +601,13 @@ public class CarScript : MonoBehaviour {
             };
 
             // Add skid emitter
-            GameObject tempGameObject = new GameObject();
-            tempGameObject.name = "SkidEmitter";
-            tempGameObject.transform.SetParent(wheel.transform);
+            GameObject skidEmitterObject = new GameObject();
+            skidEmitterObject.name = "SkidEmitter";
+            skidEmitterObject.transform.SetParent(wheel.transform);
             // Sits 0.15 below the wheel centre so skid quads are laid near the contact patch.
-            tempGameObject.transform.localPosition = new Vector3(0, -0.15f, 0);
-            tempGameObject.transform.localRotation = Quaternion.identity;
-            SkidMeshMaker skidMeshMaker = tempGameObject.AddComponent<SkidMeshMaker>();
+            skidEmitterObject.transform.localPosition = new Vector3(0, -0.15f, 0);
+            skidEmitterObject.transform.localRotation = Quaternion.identity;
+            SkidMeshMaker skidMeshMaker = skidEmitterObject.AddComponent<SkidMeshMaker>();
             skidMeshMaker.MinDistanceBetweenQuads = 0.5f;
             skidMeshMaker.HalfWidth = 0.1f;
             skidMeshMaker.EmitSmokeEveryNFrames = 5;

@@ -79,8 +79,8 @@ public class CollisionSoundsService : MonoBehaviour
             {
                 // Only the closing speed along the contact normal counts; a glancing scrape gives
                 // a small value, and a negative value clamps to silence.
-                var result = Vector3.Dot(collision.contacts[0].normal, collision.relativeVelocity);
-                var volume = Mathf.Clamp01(result / 70.0f);
+                var closingSpeed = Vector3.Dot(collision.contacts[0].normal, collision.relativeVelocity);
+                var volume = Mathf.Clamp01(closingSpeed / 70.0f);
                 // Random spread picks neighbouring clips around the impact strength for variety.
                 var desiredImpact = NumericUtils.ThreadUnsafeRandomNormallyDistributed(volume, ClipSelectionStdDev);
                 var selectedSound = FindClosestToSpecifiedImpact(eligibleSounds, desiredImpact);

@@ -45,9 +45,9 @@ public class GhostCarScript : MonoBehaviour
 		var lapStartTime = recording.GetLapStartTimeIntoRecording(lapNumberOneBased);
 		// The lap's start measured from the race start inside the recording, so the ghost is
 		// placed at the point in the recording where that lap began.
-		var waitDuration = lapStartTime - recording.RaceStartTimeIntoRecording;
+		var lapStartTimeSinceRaceStart = lapStartTime - recording.RaceStartTimeIntoRecording;
 
-		Play(waitDuration);
+		Play(lapStartTimeSinceRaceStart);
 	}
 
 	public void Pause(float atTimeSinceRaceStart)

@@ -18,12 +18,12 @@ public class GhostedMaterialManager : MonoBehaviour
     public void MakeGhosted(Transform transform)
     {
         EnsureInitialised();
-        var meshRenderersInAncestorsAndDescendants = transform.GetComponentsInChildren<MeshRenderer>(); /* note: doesn't look at ascendants */
-        for (var i = 0; i < meshRenderersInAncestorsAndDescendants.Length; i++)
+        var meshRenderersInSelfAndDescendants = transform.GetComponentsInChildren<MeshRenderer>();
+        for (var i = 0; i < meshRenderersInSelfAndDescendants.Length; i++)
         {
-            if (MeshTransparencyManager.HasScreendoorableMaterial(meshRenderersInAncestorsAndDescendants[i]))
+            if (MeshTransparencyManager.HasScreendoorableMaterial(meshRenderersInSelfAndDescendants[i]))
             {
-                MakeMeshRendererGhosted(meshRenderersInAncestorsAndDescendants[i]);
+                MakeMeshRendererGhosted(meshRenderersInSelfAndDescendants[i]);
             }
         }
     }

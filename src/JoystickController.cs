@@ -114,8 +114,8 @@ public class JoystickController : ControllerBase
         var multiplierIfMirroring = cameraMirrorer.enabled ? -1 : 1; // Wrong-handed coordinate system
                                                                      // No need to convert from screen to world angle - this is a reverse of the above calc
         var angleInCameraSpace = worldAngleDegrees - cameraTransform.rotation.eulerAngles.y;
-        var angleInWorldSpace = angleInCameraSpace * multiplierIfMirroring;
-        return angleInWorldSpace;
+        var mirroredAngleInCameraSpace = angleInCameraSpace * multiplierIfMirroring;
+        return mirroredAngleInCameraSpace;
     }
 
     // Returns 0 if we just want to turn the wheels (if any), -1 if reversing, 1 if accelerating forwards

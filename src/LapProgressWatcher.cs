@@ -221,27 +221,27 @@ public class LapProgressWatcher : MonoBehaviour
 		// reduce the search space with a simple poll of whether the next waypoint is closer.
 		var pos2D = new Vector2(carTransform.position.x, carTransform.position.z);
 		var currentWaypoint = waypoints[currentClosestWaypointIndex];
-		var distSqr1 = (pos2D - currentWaypoint).sqrMagnitude;
+		var currentWaypointDistSqr = (pos2D - currentWaypoint).sqrMagnitude;
 
 		// Modulo wraps from the last waypoint back to index 0.
 		var nextWaypointIndex = (currentClosestWaypointIndex + 1) % numWaypoints;
 		var nextWaypoint = waypoints[nextWaypointIndex];
-		var distSqr2 = (pos2D - nextWaypoint).sqrMagnitude;
+		var nextWaypointDistSqr = (pos2D - nextWaypoint).sqrMagnitude;
 
 		var numIterations = 0;
 		// At most 10 steps per poll; larger jumps are left to the full tree search in
 		// UpdateRespawnAvailability.
-		while(distSqr2 < distSqr1 && numIterations < 10)
+		while(nextWaypointDistSqr < currentWaypointDistSqr && numIterations < 10)
 		{
 			currentClosestWaypointIndex = nextWaypointIndex;
-			currentClosestWaypointDistSqr = distSqr2;
+			currentClosestWaypointDistSqr = nextWaypointDistSqr;
 
 			currentWaypoint = nextWaypoint;
-			distSqr1 = distSqr2;
+			currentWaypointDistSqr = nextWaypointDistSqr;
 
 			nextWaypointIndex = (currentClosestWaypointIndex + 1) % numWaypoints;
 			nextWaypoint = waypoints[nextWaypointIndex];
-			distSqr2 = (pos2D - nextWaypoint).sqrMagnitude;
+			nextWaypointDistSqr = (pos2D - nextWaypoint).sqrMagnitude;
 			numIterations++;
 		}
 
@@ -324,10 +324,10 @@ public class LapProgressWatcher : MonoBehaviour
 	{
 		// Initial placement before substituting in the correct Y.
 		var thisTransform = carTransform ?? GetComponent<Transform>(); // may be called before Init
-		var terrain = sceneSetup ?? FindObjectOfType<SceneSetup>();
+		var setup = sceneSetup ?? FindObjectOfType<SceneSetup>();
 		// Starts 100 above the sampled terrain height so the downward sweep begins above any
 		// surface at that spot.
-		var groundY = terrain.Terrain.SampleHeight(location) + 100; // start from a point far above the ground
+		var groundY = setup.Terrain.SampleHeight(location) + 100; // start from a point far above the ground
 		thisTransform.position = new Vector3(location.x, groundY, location.z);
 		thisTransform.rotation = Quaternion.AngleAxis(angleAgainstY + 180, Vector3.up);
 
@@ -613,10 +613,10 @@ public class LapProgressWatcher : MonoBehaviour
 		{
 			var pos3D = carTransform.position;
 			var pos2D = new Vector2(pos3D.x, pos3D.z);
-			var dist = (pos2D - waypoints[currentClosestWaypointIndex]).sqrMagnitude;
+			var distSqr = (pos2D - waypoints[currentClosestWaypointIndex]).sqrMagnitude;
 
 			// only do the full search if the car has moved more than 40m from the current closest waypoint
-			shouldUpdateClosestWaypoint = dist > 40*40;
+			shouldUpdateClosestWaypoint = distSqr > 40*40;
         }
 		else
 		{
@@ -715,11 +715,11 @@ public class LapProgressWatcher : MonoBehaviour
 
 		// Only updated when the earlier checks did not return, so after them the measured interval
 		// can span several checks.
-		var distTravelledSinceLastUpdate = (pos3D - positionAtLastRespawnAvailabilityCheck).sqrMagnitude;
+		var distSqrTravelledSinceLastUpdate = (pos3D - positionAtLastRespawnAvailabilityCheck).sqrMagnitude;
 		positionAtLastRespawnAvailabilityCheck = pos3D;
 
 		// If the car is barely moving, offer respawn when it is trying to drive or has had no wheels on the ground for a while
-		var avgSpeedSinceLastUpdate = distTravelledSinceLastUpdate/RespawnCheckIntervalSeconds;
+		var avgSpeedSinceLastUpdate = distSqrTravelledSinceLastUpdate/RespawnCheckIntervalSeconds;
 		if(avgSpeedSinceLastUpdate < OfferRespawnWhenAvgSpeedBelowMetresPerSecSqr)
 		{
 			if(CarController.GetDriveDirection() != 0 &&

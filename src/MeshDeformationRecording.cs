@@ -197,8 +197,8 @@ public class MeshDeformationRecording : IReplayRecording
         RaceStartTimeIntoRecording = reader.ReadSingle();
         TotalDuration = reader.ReadSingle();
 
-        int numImpactsReplayed = reader.ReadInt32();
-        for (int i = 0; i < numImpactsReplayed; i++)
+        int numImpactsToRead = reader.ReadInt32();
+        for (int i = 0; i < numImpactsToRead; i++)
         {
             impactLog.Add(ReadImpactFromBinaryReader(reader));
         }

@@ -67,9 +67,9 @@ public class MiniMap : MonoBehaviour
         Vector3 sizeOfRect = worldCorners[topRightCorner] - worldCorners[bottomLeftCorner];
         // The bottom-left corner is the origin, so x 0 to 1 spans the width and y 1 sits at half
         // the height.
-        Vector3 centerOfRect = worldCorners[bottomLeftCorner];
+        Vector3 bottomLeftOfRect = worldCorners[bottomLeftCorner];
 
-        this.projectionMatrix = Matrix4x4.TRS(centerOfRect, Quaternion.identity, new Vector3(sizeOfRect.x, sizeOfRect.y / 2f, 1f));
+        this.projectionMatrix = Matrix4x4.TRS(bottomLeftOfRect, Quaternion.identity, new Vector3(sizeOfRect.x, sizeOfRect.y / 2f, 1f));
         // Passed to the shader so markers keep their proportions on a non-square rect.
         this.editableMaterial.SetFloat("_MarkerAspectRatioCorrection", 0.5f * sizeOfRect.y / sizeOfRect.x);
     }

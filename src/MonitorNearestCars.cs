@@ -9,7 +9,7 @@ public class MonitorNearestCars : MonoBehaviour {
 
 	private const float AlwaysConsiderOnScreenWhenWithinDistToCamera = 20;
 	private const float AlwaysConsiderOnScreenWhenWithinDistToCameraSqr = AlwaysConsiderOnScreenWhenWithinDistToCamera * AlwaysConsiderOnScreenWhenWithinDistToCamera;
-	private const float UpdateFrequencyMs = 125;
+	private const float UpdateIntervalMs = 125;
 	private const int MaxCarsConsideredCloseVisually = 3;
 	private const int MaxCarsConsideredCloseAudibly = 3;
 	private const float MaxDistanceForBeingCloseAudibly = 80;
@@ -34,7 +34,7 @@ public class MonitorNearestCars : MonoBehaviour {
 		mainCamera = Camera.main;
 		mainCameraTransform = mainCamera.transform;
 
-		this.ScheduleRepeating ("RefreshAll", UpdateFrequencyMs / 1000);
+		this.ScheduleRepeating ("RefreshAll", UpdateIntervalMs / 1000);
 	}
 
 	private void RefreshAll() {
@@ -48,7 +48,7 @@ public class MonitorNearestCars : MonoBehaviour {
 		compareDistancesToStatic = null;
 		
 		// Mark which ones are close visually
-		int carsConsideredCloseVisually = MaxCarsConsideredCloseVisually;
+		int remainingCloseVisuallySlots = MaxCarsConsideredCloseVisually;
 		bool checkingAudibleClosenessNextItem = true;
 		bool playerCarIsAudiblyClose = true;
 		Vector3 playerCarPosition = compareDistancesTo.position;
@@ -82,9 +82,9 @@ public class MonitorNearestCars : MonoBehaviour {
 			
 			// Only the first 3 cars in distance order that are on screen, or are the player, are
 			// marked near visually.
-			if (carsConsideredCloseVisually > 0 && (car.IsPlayerCar || car.IsOnScreen)) {
+			if (remainingCloseVisuallySlots > 0 && (car.IsPlayerCar || car.IsOnScreen)) {
 				car.IsNearVisually = true;
-				carsConsideredCloseVisually--;
+				remainingCloseVisuallySlots--;
 			} else {
 				car.IsNearVisually = false;
 			}

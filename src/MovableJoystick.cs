@@ -282,8 +282,8 @@ public class MovableJoystick : MonoBehaviour, IPointerDownHandler, IPointerUpHan
 	{
 		// The user's finger travels a short distance, then we apply an exponential multiplier.
 		// For sufficient speed over small differences, we need to special-case the origin.
-		float differenceFromOrigin = (localCoords.magnitude - JoystickEffectMinRadius);
-		if (differenceFromOrigin < 0f)
+		float distanceBeyondDeadZone = (localCoords.magnitude - JoystickEffectMinRadius);
+		if (distanceBeyondDeadZone < 0f)
 		{
 			// Small intended distance - linear response
 			targetVisibleDelta = localCoords;
@@ -294,7 +294,7 @@ public class MovableJoystick : MonoBehaviour, IPointerDownHandler, IPointerUpHan
 		{
 			// The magnitude grows exponentially from 9: a finger 14 units past the dead zone gives
 			// 9·e ≈ 24.5, and about 31.5 units past it reaches the 86 cap.
-			float multipliedMagnitude = Mathf.Min(JoystickEffectMinRadius * Mathf.Exp(differenceFromOrigin / 14f), JoystickEffectMaxRadius);
+			float multipliedMagnitude = Mathf.Min(JoystickEffectMinRadius * Mathf.Exp(distanceBeyondDeadZone / 14f), JoystickEffectMaxRadius);
 			targetVisibleDelta = localCoords.normalized * multipliedMagnitude;
 
 			// Once driving has started it continues below 38, until the finger returns inside the

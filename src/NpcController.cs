@@ -111,8 +111,8 @@ public class NpcController : ControllerBase
         {
             // Mean reaction delay falls from 0.4 s at SkillVsPlayer = -1 to 0.1 s at 1, with 0.08
             // s spread.
-            var speedAfterReactionDelay = Mathf.Lerp(MaxSpeedAdjustmentProportion, 0.1f, (SkillVsPlayer + 1) / 2);
-            reactionTimeDelayWhenRaceStarts = NumericUtils.ThreadUnsafeRandomNormallyDistributed(speedAfterReactionDelay, 0.08f); // > 0.2f seems not to break anything, but yields unrealistically uniform starts
+            var meanReactionDelaySeconds = Mathf.Lerp(MaxSpeedAdjustmentProportion, 0.1f, (SkillVsPlayer + 1) / 2);
+            reactionTimeDelayWhenRaceStarts = NumericUtils.ThreadUnsafeRandomNormallyDistributed(meanReactionDelaySeconds, 0.08f); // > 0.2f seems not to break anything, but yields unrealistically uniform starts
             hasNotYetRealisedRaceHasStarted = true;
         }
         else
@@ -187,8 +187,7 @@ public class NpcController : ControllerBase
             {
                 isFadingInSpeedAdjustment = false;
             }
-            var result = targetSpeedAdjustmentProportion * lerpValueClamped;
-            return result;
+            return targetSpeedAdjustmentProportion * lerpValueClamped;
         }
         return targetSpeedAdjustmentProportion;
     }
@@ -360,9 +359,9 @@ public class NpcController : ControllerBase
         {
             if (DrivingMode == NpcDrivingMode.JustGoAroundTrack)
             {
-                var speedSqrMph = carRigidbody.velocity.sqrMagnitude;
+                var speedSqr = carRigidbody.velocity.sqrMagnitude;
                 // 4 is in (m/s)^2, i.e. below 2 m/s.
-                if (speedSqrMph > 4)
+                if (speedSqr > 4)
                 {
                     // Don't respawn until stopped, since otherwise it'll just look really unnatural if they're available for respawn and they aren't yet slowing
                     // Hardly ever matters anyway
@@ -442,19 +441,19 @@ public class NpcController : ControllerBase
 
                 var hitDelta = hitPosition - otherHitPosition;
 
-                var distance = hitDelta.sqrMagnitude;
-                if (distance < 20 * 20)
+                var distanceSqr = hitDelta.sqrMagnitude;
+                if (distanceSqr < 20 * 20)
                 {
-                    var hitDeltaPlaneVectorConvertedFromXY = new Vector2(hitDelta.x, hitDelta.z);
+                    var hitDeltaXZ = new Vector2(hitDelta.x, hitDelta.z);
                     if (aimToAvoid)
                     {
-                        var timesSpeed = 5;
-                        return hitDeltaPlaneVectorConvertedFromXY.normalized * timesSpeed;
+                        var avoidOffsetMetres = 5;
+                        return hitDeltaXZ.normalized * avoidOffsetMetres;
                     }
                     else
                     {
-                        var timesSpeed = 1.5f;
-                        return hitDeltaPlaneVectorConvertedFromXY * timesSpeed;
+                        var gapMultiplier = 1.5f;
+                        return hitDeltaXZ * gapMultiplier;
                     }
                 }
             }

@@ -152,7 +152,7 @@ public class NpcPlusReplayController : ControllerBase
                 // Adjust time offset - gradually reset latest jump and reset any build-up of laps ahead/behind
                 // Negative progress difference means this car is in front
 
-                const float correctXMKsPerSec =
+                const float progressToTimeOffsetFactor =
                     10; // Increase to get a stronger correction towards having the replay match actual relative positions on the circuit
 
                 var currentTimeOffsetSeconds =
@@ -163,7 +163,7 @@ public class NpcPlusReplayController : ControllerBase
 
                 currentTimeOffsetSeconds +=
                     proportionOfARaceThisCarIsAheadOfPlayer *
-                    correctXMKsPerSec; // If the car is in front the currentTimeOffset will decrease, which means the time in the replay will fast forward to catch up the car that is behind
+                    progressToTimeOffsetFactor; // If the car is in front the currentTimeOffset will decrease, which means the time in the replay will fast forward to catch up the car that is behind
 
                 if (Mathf.Abs(currentTimeOffsetSeconds) > 0.1f)
                 {
@@ -174,10 +174,10 @@ public class NpcPlusReplayController : ControllerBase
             }
 
             var secondsSinceEnteringReplayMode = ReplayRecorder.TimeExcludingReplays - replayModeEnteredAtTime;
-            var timeWithinRecordingLookForwardingFromWhereItStartedCatchingUp = replayModeEnteredAtTimeSinceReplayRaceStarted + secondsSinceEnteringReplayMode * ReplayTimeScale;
+            var replayTimeSinceRaceStart = replayModeEnteredAtTimeSinceReplayRaceStarted + secondsSinceEnteringReplayMode * ReplayTimeScale;
 
-            lastReplayedTimeIntoRecordingSinceRecordedRaceStarted = timeWithinRecordingLookForwardingFromWhereItStartedCatchingUp;
-            ReplayRecording.Playback(timeWithinRecordingLookForwardingFromWhereItStartedCatchingUp);
+            lastReplayedTimeIntoRecordingSinceRecordedRaceStarted = replayTimeSinceRaceStart;
+            ReplayRecording.Playback(replayTimeSinceRaceStart);
             // The pose is driven by Playback, so the steering output is unused in replay.
             return 0;
         }
@@ -216,15 +216,15 @@ public class NpcPlusReplayController : ControllerBase
             var deltaSpeed = carRigidbody.velocity - velocityAtCurrentRecoveryTarget;
             if (deltaSpeed.sqrMagnitude < (30 * 30))
             {
-                var deltaToRecoveryTargetInXYPlane = new Vector2(deltaVector.x, deltaVector.z);
+                var deltaToRecoveryTargetInXZPlane = new Vector2(deltaVector.x, deltaVector.z);
                 var unitVelocity = carRigidbody.velocity.normalized;
-                var velocityInXYPlane = new Vector2(unitVelocity.x, unitVelocity.z);
+                var velocityDirectionInXZPlane = new Vector2(unitVelocity.x, unitVelocity.z);
                 // Perpendicular part of the offset to the target relative to the velocity
                 // direction, i.e. how far the current trajectory would pass from it.
-                var distanceFromRecoveryTargetWhenThisTrajectory = deltaToRecoveryTargetInXYPlane - Vector2.Dot(deltaToRecoveryTargetInXYPlane, velocityInXYPlane) * velocityInXYPlane;
+                var distanceFromRecoveryTargetWhenThisTrajectory = deltaToRecoveryTargetInXZPlane - Vector2.Dot(deltaToRecoveryTargetInXZPlane, velocityDirectionInXZPlane) * velocityDirectionInXZPlane;
 
-                var miss = distanceFromRecoveryTargetWhenThisTrajectory.sqrMagnitude;
-                if (miss < LockOnTargetWhenPredictedMissDistanceSqrIsWithin) // 2m off
+                var predictedMissDistanceSqr = distanceFromRecoveryTargetWhenThisTrajectory.sqrMagnitude;
+                if (predictedMissDistanceSqr < LockOnTargetWhenPredictedMissDistanceSqrIsWithin) // 2m off
                 {
                     isLockedOnTarget = true;
 
@@ -294,12 +294,11 @@ public class NpcPlusReplayController : ControllerBase
 
         // Picks a frame from 30 s forwards to 30 s backwards that is visible and in front of the car, preferring the frame ahead, and preferring one closer to the current time. So NPC might choose the test frame at 50% forward in the window (i.e. 15 s ahead), but if it's not visible it tests 50% backwards (i.e. 5 s ahead) etc
         var secondsSinceEnteringRecovery = ReplayRecorder.TimeExcludingReplays - recoveryModeEnteredAtTime;
-        var recoveryLookaheadStartMinusSeconds = lastReplayedTimeIntoRecordingSinceRecordedRaceStarted;
-        var recoveryLookaheadEndPlusSeconds = lastReplayedTimeIntoRecordingSinceRecordedRaceStarted + secondsSinceEnteringRecovery * ReplayTimeScale + RecoveryLookaheadWindowSeconds;
-        const float recordingSampleIntervalSeconds = RecoverySnapshotsIntervalSeconds;
+        var recoveryWindowStartSeconds = lastReplayedTimeIntoRecordingSinceRecordedRaceStarted;
+        var recoveryWindowEndSeconds = lastReplayedTimeIntoRecordingSinceRecordedRaceStarted + secondsSinceEnteringRecovery * ReplayTimeScale + RecoveryLookaheadWindowSeconds;
 
-        var firstSampleIndex = Mathf.FloorToInt(recoveryLookaheadStartMinusSeconds / recordingSampleIntervalSeconds);
-        var lastSampleIndex = Mathf.CeilToInt(recoveryLookaheadEndPlusSeconds / recordingSampleIntervalSeconds);
+        var firstSampleIndex = Mathf.FloorToInt(recoveryWindowStartSeconds / RecoverySnapshotsIntervalSeconds);
+        var lastSampleIndex = Mathf.CeilToInt(recoveryWindowEndSeconds / RecoverySnapshotsIntervalSeconds);
 
         // Clamp in case of imprecision (times > race end those times in frames exactly)
         if (lastSampleIndex >= recordingFramesBySnapshotInterval.Count)
@@ -316,9 +315,9 @@ public class NpcPlusReplayController : ControllerBase
 
         // Coarse pass tries 10% to 40% of the window; the first frame more than 10 m along the
         // plane narrows the search to before it.
-        for (float dayAhead = 0.1f; dayAhead < 0.5f; dayAhead += 0.1f)
+        for (float proportionOfWindow = 0.1f; proportionOfWindow < 0.5f; proportionOfWindow += 0.1f)
         {
-            var testSampleIndex = firstSampleIndex + Mathf.RoundToInt(dayAhead * (lastSampleIndex - firstSampleIndex));
+            var testSampleIndex = firstSampleIndex + Mathf.RoundToInt(proportionOfWindow * (lastSampleIndex - firstSampleIndex));
             var testRecoveryTargetFrame = recordingFramesBySnapshotInterval[testSampleIndex];
             var testRecoveryTarget = testRecoveryTargetFrame.Position;
 

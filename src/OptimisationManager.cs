@@ -147,9 +147,9 @@ public class OptimisationManager : MonoBehaviour {
             if(optimisation.AllowAutoOptimisation) {
                 // Look at decreasing by one
                 if(optimisation.CurrentQualityLevel > 0) {
-                    float expectedFpsDropIfDecrease = optimisation.CostDistributions[optimisation.CurrentQualityLevel].SamplePredictedCost();
-                    if(expectedFpsDropIfDecrease > bestCandidateExpectedFpsGain) {
-                        bestCandidateExpectedFpsGain = expectedFpsDropIfDecrease;
+                    float expectedFpsGainIfDecrease = optimisation.CostDistributions[optimisation.CurrentQualityLevel].SamplePredictedCost();
+                    if(expectedFpsGainIfDecrease > bestCandidateExpectedFpsGain) {
+                        bestCandidateExpectedFpsGain = expectedFpsGainIfDecrease;
                         bestCandidate = optimisation;
                         isIncrease = false;
                     }

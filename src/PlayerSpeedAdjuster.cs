@@ -24,8 +24,8 @@ public class PlayerSpeedAdjuster : MonoBehaviour {
 	private void UpdateSpeed() {
 		// Progress over the whole race, from 0 to 1. With 3 laps and 1.5 laps done, this gives
 		// 0.5. That maps to 0.5/0.85, about 0.59, which gives a multiplier of about 0.79.
-		float preFullSpeedprogress = car.LapProgressWatcher.TotalRaceProgress / numLaps;
-		float progressProportion = Mathf.InverseLerp (0f, ReachFullSpeedByProgressProportion, preFullSpeedprogress);
+		float raceProgressProportion = car.LapProgressWatcher.TotalRaceProgress / numLaps;
+		float progressProportion = Mathf.InverseLerp (0f, ReachFullSpeedByProgressProportion, raceProgressProportion);
 		car.DriveForceMultiplier = Mathf.Lerp (MinDriveForceMultiplier, MaxDriveForceMultiplier, progressProportion);
 	}
 }

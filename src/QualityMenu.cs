@@ -77,8 +77,8 @@ public class QualityMenu : MonoBehaviour
 		const int windowSpacing = 4;
 		// The columns sit side by side: 277 is the second column's x, and 277 + 271 + 4 = 552 is
 		// the third column's x.
-		const int offset3 = firstWindowWidth + windowSpacing;
-		const int offset2 = offset3 + windowWidth3 + windowSpacing;
+		const int secondColumnX = firstWindowWidth + windowSpacing;
+		const int thirdColumnX = secondColumnX + windowWidth3 + windowSpacing;
 		
 		GUILayout.BeginArea(new Rect(0, 0, firstWindowWidth, MenuHeight));
 		{
@@ -125,7 +125,7 @@ public class QualityMenu : MonoBehaviour
 		}
 		GUILayout.EndArea();
 
-		GUILayout.BeginArea(new Rect(offset3, 0, windowWidth3, MenuHeight));
+		GUILayout.BeginArea(new Rect(secondColumnX, 0, windowWidth3, MenuHeight));
 		{
 			GUILayout.BeginHorizontal(GUI.skin.box);
 			GUILayout.BeginVertical();
@@ -152,7 +152,7 @@ public class QualityMenu : MonoBehaviour
 		}
 		GUILayout.EndArea();
 
-		GUILayout.BeginArea(new Rect(offset2, 0, windowWidth3, MenuHeight));
+		GUILayout.BeginArea(new Rect(thirdColumnX, 0, windowWidth3, MenuHeight));
 		{
 			if (GUILayout.Button("Close"))
 			{

@@ -22,13 +22,13 @@ public class ReflectiveDepthCamera : MonoBehaviour
 			cameraMainTransform = CameraToReflect.transform;
 		}
 
-		Vector3 prefromMainCamPos = cameraMainTransform.position;
+		Vector3 mainCamPos = cameraMainTransform.position;
 		// Mirrors the height in the plane: with plane 0 and camera at 2, the reflection sits at
 		// -2.
 		this.transform.position = new Vector3(
-			prefromMainCamPos.x,
-			2 * ReflectInPlaneAtYPos - prefromMainCamPos.y,
-			prefromMainCamPos.z
+			mainCamPos.x,
+			2 * ReflectInPlaneAtYPos - mainCamPos.y,
+			mainCamPos.z
 		);
 
 		this.transform.rotation = Quaternion.LookRotation(

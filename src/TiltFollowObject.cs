@@ -186,11 +186,11 @@ public class TiltFollowObject : MonoBehaviour {
     // --------
     // SELECT HEIGHT. AVOID INTERSECTION WITH TERRAIN.
     // --------
-    var deltaPosition = cameraDeltaTime > 0.0f ? (this.cameraInterpolator.position - this.previousCameraPosition) / cameraDeltaTime : Vector3.zero;
+    var cameraVelocity = cameraDeltaTime > 0.0f ? (this.cameraInterpolator.position - this.previousCameraPosition) / cameraDeltaTime : Vector3.zero;
     // Looks half a second ahead so the camera starts rising before it reaches a slope.
-    var dummyCameraFuturePosition = this.cameraInterpolator.position + deltaPosition * 0.5f;
+    var predictedCameraPosition = this.cameraInterpolator.position + cameraVelocity * 0.5f;
     // Only pushes upward, never down, and at most 100 units.
-    var currentVerticalOffsetToStayAboveTerrainTarget = Mathf.Clamp(this.terrain.SampleHeight(dummyCameraFuturePosition) + this.minDistanceAboveTerrain - dummyCameraFuturePosition.y, 0.0f, 100.0f);
+    var currentVerticalOffsetToStayAboveTerrainTarget = Mathf.Clamp(this.terrain.SampleHeight(predictedCameraPosition) + this.minDistanceAboveTerrain - predictedCameraPosition.y, 0.0f, 100.0f);
     this.currentVerticalOffsetToStayAboveTerrain = ExpTween.Next(this.currentVerticalOffsetToStayAboveTerrain, currentVerticalOffsetToStayAboveTerrainTarget, cameraDeltaTime, 0.4f);
 
     // --------
@@ -225,13 +225,13 @@ public class TiltFollowObject : MonoBehaviour {
     // --------
     // APPLY ROTATIONS ABOUT OFFSET, AND PANNING ROUND TARGET
     // --------
-    var distanceFromTarget = new Vector3(0f, Mathf.Cos(totalRotationAgainstXAxis * Mathf.Deg2Rad), -Mathf.Sin(totalRotationAgainstXAxis * Mathf.Deg2Rad));
-    distanceFromTarget = Quaternion.AngleAxis(this.smoothedAngleAgainstYAxis, Vector3.up) * distanceFromTarget;
+    var directionFromTarget = new Vector3(0f, Mathf.Cos(totalRotationAgainstXAxis * Mathf.Deg2Rad), -Mathf.Sin(totalRotationAgainstXAxis * Mathf.Deg2Rad));
+    directionFromTarget = Quaternion.AngleAxis(this.smoothedAngleAgainstYAxis, Vector3.up) * directionFromTarget;
 
     // Stored before the new position is written so the next call can derive camera velocity.
     this.previousCameraPosition = this.cameraInterpolator.position;
-    var cameraPos = this.targetObject.position + distanceFromTarget * this.smoothedCameraDistance + Vector3.up * this.currentVerticalOffsetToStayAboveTerrain;
-    var cameraRot = Quaternion.LookRotation(-distanceFromTarget) * Quaternion.AngleAxis(this.TiltDownAngle, Vector3.right);
+    var cameraPos = this.targetObject.position + directionFromTarget * this.smoothedCameraDistance + Vector3.up * this.currentVerticalOffsetToStayAboveTerrain;
+    var cameraRot = Quaternion.LookRotation(-directionFromTarget) * Quaternion.AngleAxis(this.TiltDownAngle, Vector3.right);
 
     if (this.isTransitioningDuringRespawn) {
       // When respawning we want the camera to move crisply between points, so we interpolate gradually with a short fixed half-life
