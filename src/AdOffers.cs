@@ -85,12 +85,10 @@ public static class AdOffers
 
         int coinsBalance = GameDb.Instance.GetCoinsBalance();
         int coinsNeededForNextModel = nextModelToUnlock.UnlockPriceCoins.Value - coinsBalance; // may be negative if player already has the coins, in which case we wouldn't award extra reward
-        // Despite the name, this is the proportion still locked, so the reward estimate rises as
-        // more cars are unlocked.
-        float proportionOfCarsUnlocked = (float) modelsNotUnlocked.Count/CarModels.ModelsExpectedForPlayerProgress.Length;
+        float proportionOfCarsStillLocked = (float) modelsNotUnlocked.Count/CarModels.ModelsExpectedForPlayerProgress.Length;
         // For example, with half the cars locked this is Lerp(1000, 3000, 0.5) = 2000, so a
         // 3000-coin shortfall is 1.5 watches and qualifies.
-        float approxRewardPer5RacesIfVeryEarlyInGame = Mathf.Lerp(MinVideoAdReward, 3000f, 1f - proportionOfCarsUnlocked);
+        float approxRewardPer5RacesIfVeryEarlyInGame = Mathf.Lerp(MinVideoAdReward, 3000f, 1f - proportionOfCarsStillLocked);
         float approxWatchesRequired = coinsNeededForNextModel/approxRewardPer5RacesIfVeryEarlyInGame;
 
         if (coinsNeededForNextModel > 0 && approxWatchesRequired < 1.8f) // if it's 1.8 videos or more away then don't promise new car
@@ -113,9 +111,9 @@ public static class AdOffers
     public static VideoAdOffer TryGetUnlockTrackVideoAdOffer_CallOnBackgroundThread(out AvailabilityType availabilityType)
     {
         bool enforceMinRacesSinceLastAd = false;
-        bool withholdExtraRewardIfCloseToNextCarAvailable = false;
+        bool allowExtraRewardIfCloseToBuyingNextCar = false;
         // Skips the race-count gate and the next-car bonus; the reward is cleared below anyway.
-        VideoAdOffer offer = TryGetVideoAdOffer_CallOnBackgroundThread(enforceMinRacesSinceLastAd, withholdExtraRewardIfCloseToNextCarAvailable, out availabilityType);
+        VideoAdOffer offer = TryGetVideoAdOffer_CallOnBackgroundThread(enforceMinRacesSinceLastAd, allowExtraRewardIfCloseToBuyingNextCar, out availabilityType);
         if (offer != null)
         {
             offer.RewardCoins = 0; // just the ability to unlock a track
@@ -218,7 +216,7 @@ public static class AdOffers
     {
         float videoReward = NumericUtils.Lerp(MinVideoAdReward, MaxVideoAdReward, GetProportionOfCarsUnlocked());
         // For example, 1780 / 50 = 35.6, which rounds to 36, giving 1800.
-        return (int) (AdRewardRoundToNearest * (int) Math.Round(videoReward/AdRewardRoundToNearest));
+        return AdRewardRoundToNearest * (int) Math.Round(videoReward/AdRewardRoundToNearest);
     }
 
     private static float GetProportionOfCarsUnlocked()

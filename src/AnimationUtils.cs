@@ -102,16 +102,16 @@ public static class AnimationUtils
 		{
 			canvasGroup.blocksRaycasts = false;
 		}
-		return Tween( duration, ( t2 ) =>
+		return Tween( duration, ( linearT ) =>
 			{
-				float t = tweening(t2);
+				float t = tweening(linearT);
 				transform.anchoredPosition = Vector2.Lerp( startPos, endPos, t );
 				if( canvasGroup != null )
 				{
 					canvasGroup.alpha = Mathf.Lerp( 1, 0, t );
 				}
-				// Tests the raw t2 because the eased value may not be exactly 1 at the end.
-				if( t2 == 1 )
+				// Tests the raw linearT because the eased value may not be exactly 1 at the end.
+				if( linearT == 1 )
 				{
 					transform.gameObject.SetActive( false );
 					// Position and alpha are reset after hiding so the next show starts from the
@@ -140,15 +140,15 @@ public static class AnimationUtils
 			canvasGroup.alpha = 0;
 		}
 		transform.gameObject.SetActive( true );
-		return Tween( duration, ( t2 ) =>
+		return Tween( duration, ( linearT ) =>
 			{
-				float t = tweening(t2);
+				float t = tweening(linearT);
 				transform.anchoredPosition = Vector2.Lerp( startPos, endPos, t );
 				if( canvasGroup != null )
 				{
 					canvasGroup.alpha = Mathf.Lerp( 0, 1, t );
 				}
-				if( t2 == 1 )
+				if( linearT == 1 )
 				{
 					transform.gameObject.SetActive( true );
 				}
@@ -195,10 +195,10 @@ public static class AnimationUtils
 		yield return scrollRect.StartCoroutine( AnimateScrollBarToPosition( scrollRect, scrollProportion, duration ) );
 	}
 
-	private static float GetScrollRectNormalizedPositionWhenOffsetIsAtCenter( ScrollRect leagueScrollRect, float verticalOffset )
+	private static float GetScrollRectNormalizedPositionWhenOffsetIsAtCenter( ScrollRect scrollRect, float verticalOffset )
 	{
-		var viewport = leagueScrollRect.GetComponent< RectTransform >().rect;
-		var content = leagueScrollRect.content.rect;
+		var viewport = scrollRect.GetComponent< RectTransform >().rect;
+		var content = scrollRect.content.rect;
 
 		float verticalOffsetNormalized = verticalOffset / content.height;
 		// Maps the centred row to a scrollable fraction; e.g. content 1000, viewport 200, offset

@@ -143,8 +143,8 @@ public static class ApiRequest
             // The signature covers path plus query as HttpWebRequest reports them after
             // canonicalisation, followed by the body bytes, so the server must hash exactly the
             // same bytes in the same order.
-            byte[] absoluteUrlBytes = Encoding.UTF8.GetBytes(request.RequestUri.PathAndQuery); // nb should be after request.RequestUri fixups (has canonicalisation in get accessor!)
-            string hmacString = GetHmacString(absoluteUrlBytes, bodyBytes);
+            byte[] pathAndQueryBytes = Encoding.UTF8.GetBytes(request.RequestUri.PathAndQuery); // nb should be after request.RequestUri fixups (has canonicalisation in get accessor!)
+            string hmacString = GetHmacString(pathAndQueryBytes, bodyBytes);
             // The header must be added before GetRequestStream, because headers cannot change once
             // the body has started.
             request.Headers.Add(HmacHeaderName, hmacString);

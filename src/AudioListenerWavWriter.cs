@@ -64,15 +64,14 @@ public class AudioListenerWavWriter : MonoBehaviour
     {
         using (FileStream file = new FileStream(path, FileMode.Create))
         {
-            // This is the data size in bytes, not a count of samples. For example, 1000 floats
-            // become 2000 bytes.
-            int sampleCount = samples.Count * 2; // multiply by two because it's 16 bit, not 8
+            // For example, 1000 floats become 2000 bytes.
+            int dataSizeBytes = samples.Count * 2; // multiply by two because it's 16 bit, not 8
             //RIFF chunk
             file.Write(System.Text.Encoding.UTF8.GetBytes("RIFF"), 0, 4);
             // The RIFF size counts everything after this field: 4 bytes for "WAVE", 24 bytes for
             // the fmt chunk, 8 bytes for the data header, then the data. That gives 36 plus the
             // data bytes.
-            file.Write(BitConverter.GetBytes(36 + sampleCount), 0, 4);
+            file.Write(BitConverter.GetBytes(36 + dataSizeBytes), 0, 4);
             file.Write(System.Text.Encoding.UTF8.GetBytes("WAVE"), 0, 4);
 
             //"fmt " sub-chunk
@@ -88,7 +87,7 @@ public class AudioListenerWavWriter : MonoBehaviour
 
             //"data" sub-chunk
             file.Write(System.Text.Encoding.UTF8.GetBytes("data"), 0, 4);
-            file.Write(BitConverter.GetBytes(sampleCount), 0, 4);
+            file.Write(BitConverter.GetBytes(dataSizeBytes), 0, 4);
 
             byte[] bytes = new byte[samples.Count * 2];
             for (int i = 0; i < samples.Count; i++)

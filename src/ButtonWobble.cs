@@ -28,11 +28,11 @@ public class ButtonWobble : MonoBehaviour
         // "saw tooth" wave: http://stackoverflow.com/a/11448980/273651
         float t = Time.unscaledTime * Frequency * TWO_PI;
         float f = (t - Mathf.Floor(t) - 0.5f);
-        // Sharpness controls how abruptly the wave snaps back; dt swings about 1 either side of
+        // Sharpness controls how abruptly the wave snaps back; waveOffset swings about 1 either side of
         // zero, scaled by Amplitude.
-        float dt = t - (tanh(f * Sharpness) / (2.0f * tanh(0.5f * Sharpness)) + Mathf.Floor(t) - 0.5f) - 0.5f;
+        float waveOffset = t - (tanh(f * Sharpness) / (2.0f * tanh(0.5f * Sharpness)) + Mathf.Floor(t) - 0.5f) - 0.5f;
 
-        anchoredPosition.x += Amplitude * dt;
+        anchoredPosition.x += Amplitude * waveOffset;
 
         this.rectTransform.anchoredPosition = anchoredPosition;
     }

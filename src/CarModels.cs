@@ -48,19 +48,19 @@ public static class CarModels {
 	static CarModels() {
 		// Building this dictionary throws if two models share a prefab name.
 		modelsByPrefabName = AllModels.ToDictionary(x => x.PrefabName, x => x);
-		IEnumerable<CarModel> specialNotNull = AllModels.Where(x => x.UnlockableItemSkuOrNull != null);
+		IEnumerable<CarModel> unlockableModels = AllModels.Where(x => x.UnlockableItemSkuOrNull != null);
 		// Building this dictionary throws on a duplicate SKU, so the static constructor fails
 		// fast.
-		Dictionary<string, CarModel> specialByUnlockableItemSku = specialNotNull.ToDictionary(x => x.UnlockableItemSkuOrNull, x => x);
-		int numberedPriceOfSpecial = 0;
+		Dictionary<string, CarModel> unlockableModelsBySku = unlockableModels.ToDictionary(x => x.UnlockableItemSkuOrNull, x => x);
+		int unlockableModelNumber = 0;
 		for (int i = 0; i < AllModels.Length; i++) {
 			if (AllModels[i].UnlockableItemSkuOrNull != null) {
-				numberedPriceOfSpecial++;
+				unlockableModelNumber++;
 				// Only unlockable models are numbered, in list order. The nth one costs 1.3^(n-1)
 				// × 3600 + 3000, rounded to 100. The first costs 6600, the second 7680 → 7700, and
 				// the third 9084 → 9100. Reordering or inserting models therefore changes the
 				// prices of all later ones.
-				AllModels[i].UnlockPriceCoins = RoundTo100(Mathf.Pow(PriceGrowthMultiplier, numberedPriceOfSpecial - 1) *
+				AllModels[i].UnlockPriceCoins = RoundTo100(Mathf.Pow(PriceGrowthMultiplier, unlockableModelNumber - 1) *
 					AbsolutePriceFactor + PriceFloor);
 			}
 		}

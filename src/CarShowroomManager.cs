@@ -37,11 +37,11 @@ public class CarShowroomManager : MonoBehaviour
 		{
 			var carScript = carModelOrNull.LoadAndInstantiate();
 
-			var carContainerTransform = carScript.transform;
-			carContainerTransform.SetParent(CarContainer.transform);
-			carContainerTransform.localPosition = Vector3.zero;
-			carContainerTransform.localRotation = Quaternion.identity;
-			carContainerTransform.localScale = Vector3.one;
+			var carTransform = carScript.transform;
+			carTransform.SetParent(CarContainer.transform);
+			carTransform.localPosition = Vector3.zero;
+			carTransform.localRotation = Quaternion.identity;
+			carTransform.localScale = Vector3.one;
 
 			// Set up the car so the wheels get off the ground
 			carScript.GetComponent<Rigidbody>().isKinematic = true;

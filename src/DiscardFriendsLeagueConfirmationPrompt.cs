@@ -14,9 +14,9 @@ public class DiscardFriendsLeagueConfirmationPrompt : MenuPaneBase
 	public void OnDiscardClicked()
 	{
 		// The callback is copied first because TerminateSelf clears the field.
-		var temp = this.onDiscardCallback;
+		var callback = this.onDiscardCallback;
 		this.TerminateSelf();
-		temp();
+		callback();
 	}
 
 	public void OnGoBackClicked()

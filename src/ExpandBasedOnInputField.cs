@@ -68,10 +68,10 @@ public class ExpandBasedOnInputField : UIBehaviour
         TextGenerationSettings settings = text.GetGenerationSettings(extents);
         // Measures all wrapped lines, not only those that fit the current rect.
         settings.generateOutOfBounds = true;
-        float pha = this.textGenerator.GetPreferredHeight(this.currentFullText, settings);
+        float textPreferredHeight = this.textGenerator.GetPreferredHeight(this.currentFullText, settings);
 
         // The result is kept in [MinFocusedHeight, MaxFocusedHeight], e.g. text 90 plus padding 25
         // gives 115, which clamps to 100.
-        this.targetPreferredHeight = Mathf.Clamp(pha + AddVerticalPadding, this.MinFocusedHeight, this.MaxFocusedHeight);
+        this.targetPreferredHeight = Mathf.Clamp(textPreferredHeight + AddVerticalPadding, this.MinFocusedHeight, this.MaxFocusedHeight);
     }
   }

@@ -80,7 +80,7 @@ public class GlobalMultiplayerLeaderboardsOverlay : MenuPaneBase {
         var league = leaderboardsData[currentLeagueIndex];
         TitleLabel.text = league.name;
         var playerRowIndex = 0;
-        int? playerRankText = null;
+        int? playerRank = null;
         int? prevLineRank = null;
         GlobalMultiplayerHome_LeaderboardLine showSeparatorAbove = null;
         // Each line's rank is compared with the line before; a jump of more than 1 (e.g. 3 then
@@ -89,7 +89,7 @@ public class GlobalMultiplayerLeaderboardsOverlay : MenuPaneBase {
             ui.Populate(data, true);
             if (data.isPlayer) {
                 playerRowIndex = index;
-                playerRankText = data.rank;
+                playerRank = data.rank;
             }
             if (prevLineRank.HasValue && data.rank.HasValue && data.rank.Value > prevLineRank.Value + 1) {
                 showSeparatorAbove = ui;
@@ -97,12 +97,12 @@ public class GlobalMultiplayerLeaderboardsOverlay : MenuPaneBase {
             prevLineRank = data.rank;
         });
 
-        ShareDriverRankContainer.gameObject.SetActive(playerRankText != null);
-        if (playerRankText != null) {
+        ShareDriverRankContainer.gameObject.SetActive(playerRank != null);
+        if (playerRank != null) {
             // Rank 1 is shown as "#1"; other ranks get an ordinal suffix, e.g. 12 gives "12" plus
             // the suffix.
             ShareDriverRankLabel.text = string.Format(league.type == "world" ? ShareDriverRankLabelWorldwideFormat : ShareDriverRankLabelFormat,
-                playerRankText.Value == 1 ? "#1" : playerRankText.Value.ToString() + NumericUtils.GetOrdinalSuffixForArrayIndex(playerRankText.Value), league.name);
+                playerRank.Value == 1 ? "#1" : playerRank.Value.ToString() + NumericUtils.GetOrdinalSuffixForArrayIndex(playerRank.Value), league.name);
         }
 
         LineSeparator.transform.SetParent(LeaderboardLineTemplate.transform.parent, false);

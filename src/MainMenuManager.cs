@@ -268,7 +268,7 @@ public class MainMenuManager : MonoBehaviour
 
                 // Zooming in runs from 1.5 to 2 seconds after the transition in; zooming out runs
                 // over the first 0.5 seconds after the transition out.
-                float proportionInTo1 = this.transitionInStartUnscaledTime > 0
+                float zoomedInProportion = this.transitionInStartUnscaledTime > 0
                                             ? Mathf.InverseLerp(
                                                 1.5f,
                                                 2,
@@ -278,12 +278,12 @@ public class MainMenuManager : MonoBehaviour
                                                 0,
                                                 Time.unscaledTime - this.transitionOutStartUnscaledTime);
 
-                float proportionAroundIn01 = AnimationUtils.easeInOutCubic(proportionInTo1);
+                float easedZoomedInProportion = AnimationUtils.easeInOutCubic(zoomedInProportion);
 
                 MovingContainer.localPosition = Vector3.zero; // fixed
                 MovingContainer.localRotation = Quaternion.identity; // fixed
                 // Scale goes from 5 to 1 as the eased proportion goes from 0 to 1.
-                MovingContainer.localScale = Vector3.one * Mathf.Lerp(5, 1, proportionAroundIn01);
+                MovingContainer.localScale = Vector3.one * Mathf.Lerp(5, 1, easedZoomedInProportion);
 
                 break;
 
@@ -407,8 +407,8 @@ public class MainMenuManager : MonoBehaviour
         currentlyAscendingInJump = allInAir && currentJumpYPos > previousJumpYPos;
 
         // True on the first frame after ascent stops, which is the jump's peak or a landing.
-        bool wasContinuallyAscendingSinceGrounded = previouslyAscending && !currentlyAscendingInJump;
-        return wasContinuallyAscendingSinceGrounded;
+        bool justStoppedAscending = previouslyAscending && !currentlyAscendingInJump;
+        return justStoppedAscending;
     }
 
     private bool IsBadTimeToEnterSlowdown()

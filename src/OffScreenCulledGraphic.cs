@@ -33,17 +33,17 @@ public class OffScreenCulledGraphic : Graphic
 
 	private void RecomputeCullingState()
 	{
-		Vector2 minSize, maxSize;
+		Vector2 boundsMin, boundsMax;
 
 		// Cull when entirely offscreen
-		rectTransform.GetRectTransformScreenBounds(UiCamera, out minSize, out maxSize);
+		rectTransform.GetRectTransformScreenBounds(UiCamera, out boundsMin, out boundsMax);
 		// Culled only when wholly outside the screen rectangle; partly visible graphics are still
 		// drawn.
 		bool isCulled = (
-					(maxSize.x < 0f) ||
-					(maxSize.y < 0f) ||
-					(minSize.x > Screen.width) ||
-					(minSize.y > Screen.height)
+					(boundsMax.x < 0f) ||
+					(boundsMax.y < 0f) ||
+					(boundsMin.x > Screen.width) ||
+					(boundsMin.y > Screen.height)
 					);
 
 		if (isCulled != IsCulled)

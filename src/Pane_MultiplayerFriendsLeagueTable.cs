@@ -329,7 +329,7 @@ public class Pane_MultiplayerFriendsLeagueTable : MenuPaneBase {
             return new List<Sync.ReplayDownloadUrl>();
         }
 
-        var thisRaceTopScores =
+        var topReplayGuids =
             GameDb.Instance
                 .GetRaceResultsFullInfo(nextRace.LeagueGuid, nextRace.SequenceNumber)
                 .Where(r => r.RaceResult != null && !r.RaceResult.DidForfeit && !string.IsNullOrEmpty(r.RaceResult.ReplayGuid) && r.RaceResult.DriverGuid != playerDriverGuid)
@@ -339,7 +339,7 @@ public class Pane_MultiplayerFriendsLeagueTable : MenuPaneBase {
 
         // Only replays missing from local storage are requested. An empty list means nothing needs
         // downloading.
-        string[] replayGuidsNotDownloaded = thisRaceTopScores.Where(replayGuid => !ReplayStore.HasReplayLocally(persistentDataPath, replayGuid)).ToArray();
+        string[] replayGuidsNotDownloaded = topReplayGuids.Where(replayGuid => !ReplayStore.HasReplayLocally(persistentDataPath, replayGuid)).ToArray();
         if (replayGuidsNotDownloaded.Length > 0) {
             return Sync.GetReplayDownloadUrls(replayGuidsNotDownloaded);
         }

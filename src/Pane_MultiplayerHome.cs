@@ -177,10 +177,10 @@ public class Pane_MultiplayerHome : MenuPaneBase
                 // dictionary.
                 this.unlockedTracksBySku = data.unlockedTracksBySku;
 
-                var flagSprite = this.NationalityService.TryFindByCountryCode(data.playerDriver.Nationality);
-                if (flagSprite != null)
+                var nationality = this.NationalityService.TryFindByCountryCode(data.playerDriver.Nationality);
+                if (nationality != null)
                 {
-                    this.PlayerFlag.sprite = flagSprite.FlagHires;
+                    this.PlayerFlag.sprite = nationality.FlagHires;
                 }
             
                 this.PlayerNameLabel.text = data.playerDriver.DisplayName;
@@ -224,14 +224,14 @@ public class Pane_MultiplayerHome : MenuPaneBase
         bool enableShowMoreButton)
     {
         // Clear existing leagues, so that refresh gets the latest sorted order.
-        var checkpointsList = this.FriendsLeagueItemTemplate.transform.parent;
+        var leagueListContainer = this.FriendsLeagueItemTemplate.transform.parent;
         var templateGameObject = this.FriendsLeagueItemTemplate.gameObject;
         templateGameObject.SetActive(false);
         // The template stays as a hidden child and is skipped so it can be cloned again; Destroy
         // is deferred to the end of the frame, so the child count stays stable during this loop.
-        for (var i = 0; i < checkpointsList.childCount; ++i)
+        for (var i = 0; i < leagueListContainer.childCount; ++i)
         {
-            var childGameObject = checkpointsList.GetChild(i).gameObject;
+            var childGameObject = leagueListContainer.GetChild(i).gameObject;
             if (childGameObject != templateGameObject)
             {
                 Destroy(childGameObject);
@@ -251,7 +251,7 @@ public class Pane_MultiplayerHome : MenuPaneBase
         IDictionary<string, PlayerRankInfo> playerRankInfos,
         bool enableShowMoreButton)
     {
-        var checkpointsList = this.FriendsLeagueItemTemplate.transform.parent;
+        var leagueListContainer = this.FriendsLeagueItemTemplate.transform.parent;
         var templateGameObject = this.FriendsLeagueItemTemplate.gameObject;
 
         foreach (var leagueInfo in friendsLeaguesSummary)
@@ -260,7 +260,7 @@ public class Pane_MultiplayerHome : MenuPaneBase
             var itemRectTransform = item.GetComponent<RectTransform>();
             
             // False keeps the template's local layout rather than its world position.
-            itemRectTransform.SetParent(checkpointsList, false);
+            itemRectTransform.SetParent(leagueListContainer, false);
             item.SetActive(true);
 
             PlayerRankInfo playerRankInfo = null;
@@ -354,12 +354,12 @@ public class Pane_MultiplayerHome : MenuPaneBase
 
     private FriendsLeagueSummaryItem FindFriendsLeagueSummaryItem(string leagueGuid)
     {
-        var checkpointsList = this.FriendsLeagueItemTemplate.transform.parent;
+        var leagueListContainer = this.FriendsLeagueItemTemplate.transform.parent;
 
         // Searches from the end so recently appended rows are found first.
-        for (var i = checkpointsList.childCount - 1; i >= 0; --i)
+        for (var i = leagueListContainer.childCount - 1; i >= 0; --i)
         {
-            var childTransform = checkpointsList.GetChild(i);
+            var childTransform = leagueListContainer.GetChild(i);
             if (childTransform != null)
             {
                 var childGameObject = childTransform.gameObject;

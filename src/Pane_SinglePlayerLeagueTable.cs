@@ -199,8 +199,8 @@ public class Pane_SinglePlayerLeagueTable : MenuPaneBase
                         playerRow.Driver.FullNameFormatted,
                         maxWidth: 120f);
 
-                    Nationality flag = NationalityService.TryFindByCountryCode(playerRow.Driver.Nationality);
-                    PlayerFlag.sprite = flag != null ? flag.FlagHires : null;
+                    Nationality nationality = NationalityService.TryFindByCountryCode(playerRow.Driver.Nationality);
+                    PlayerFlag.sprite = nationality != null ? nationality.FlagHires : null;
                     CoinsBalanceLabel.text = data.coinsBalance.ToString();
                 }
 
@@ -464,10 +464,10 @@ public class Pane_SinglePlayerLeagueTable : MenuPaneBase
         row.GetChild(2).GetComponent<TextMeshProUGUI>().text = rowData.Driver.FullNameFormatted;
         UpdatePointsOnRow(row, rowData.Points);
 
-        Nationality flag = NationalityService.TryFindByCountryCode(rowData.Driver.Nationality);
+        Nationality nationality = NationalityService.TryFindByCountryCode(rowData.Driver.Nationality);
         Image flagImg = row.GetChild(1).GetComponent<Image>();
-        flagImg.enabled = flag != null;
-        flagImg.sprite = flag != null ? flag.FlagHires : null;
+        flagImg.enabled = nationality != null;
+        flagImg.sprite = nationality != null ? nationality.FlagHires : null;
 
         bool isPlayer = rowData.Driver is PcDriver;
         row.GetComponent<Image>().color = isPlayer ? RowColorPlayer : RowColorNormal;

@@ -10,9 +10,9 @@ public static class StoragePaths {
 			{
 				using (AndroidJavaObject jo = jc.GetStatic<AndroidJavaObject>("currentActivity")) 
 				{ 
-					using (AndroidJavaClass niceClass = new AndroidJavaClass("com.ellevik.getstoragepaths.Storage"))
+					using (AndroidJavaClass storageClass = new AndroidJavaClass("com.ellevik.getstoragepaths.Storage"))
 					{
-						cachedInternalStoragePath = niceClass.CallStatic<string>("GetInternalStoragePath", jo);
+						cachedInternalStoragePath = storageClass.CallStatic<string>("GetInternalStoragePath", jo);
 					}
 				}
 			}

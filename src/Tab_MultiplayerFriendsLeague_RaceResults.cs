@@ -33,11 +33,11 @@ public class Tab_MultiplayerFriendsLeague_RaceResults : MonoBehaviour
 
             // This checks only the player's own result; other drivers' results are ignored in
             // deciding whether to reveal the race.
-            var anyResultPresent = data.results.Any(r => r.Driver.DriverGuid == data.playerDriver.DriverGuid && r.RaceResult != null);
+            var playerHasResult = data.results.Any(r => r.Driver.DriverGuid == data.playerDriver.DriverGuid && r.RaceResult != null);
 
-            var playerRow = PopulateRowsAndGetPlayerRow(data.results, data.playerDriver, anyResultPresent);
+            var playerRow = PopulateRowsAndGetPlayerRow(data.results, data.playerDriver, playerHasResult);
 
-            ToggleNotYetRacedWatermark(!anyResultPresent);
+            ToggleNotYetRacedWatermark(!playerHasResult);
 
             if (resetScrollPos)
             {

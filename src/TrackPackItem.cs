@@ -51,9 +51,9 @@ public class TrackPackItem : MonoBehaviour {
             iapProduct.FormattedLocalPrice, iapProduct.LocalPrice, iapProduct.CurrencyCode, PriceLabel.font);
         
         // Example: 5 tracks at 2.00 make 10.00; a 7.00 price shows "SAVE 30%".
-        var discountedPriceOfTarget = tracks.Count * undiscountedTrackPriceInLocalCurrencyUnits;
+        var undiscountedTotalPrice = tracks.Count * undiscountedTrackPriceInLocalCurrencyUnits;
         // If no SKU resolves, this divides by zero; the float result is not a finite discount.
-        var discountPerc = 100 * (discountedPriceOfTarget - iapProduct.LocalPrice) / discountedPriceOfTarget;
+        var discountPerc = 100 * (undiscountedTotalPrice - iapProduct.LocalPrice) / undiscountedTotalPrice;
         // Savings of 5% or less hide the badge.
         if (discountPerc > 5) {
             DiscountGameObject.SetActive(true);

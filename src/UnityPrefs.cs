@@ -63,38 +63,38 @@ public static class UnityPrefs
 	public static long LastVideoAdAcceptedDateTicks
 	{
 		// Falls back to 0 when the key is missing or can't be parsed.
-		get { return GetPrefsLongOrNull(LastVideoAdAcceptedDateTicksKey, 0); }
+		get { return GetPrefsLongOrDefault(LastVideoAdAcceptedDateTicksKey, 0); }
 		set { SetPrefsLong(LastVideoAdAcceptedDateTicksKey, value); }
 	}
 
 	public static long LastShowedCarSpecialOfferDateTicks
 	{
-		get { return GetPrefsLongOrNull(LastShowedCarSpecialOfferDateTicksKey, 0); }
+		get { return GetPrefsLongOrDefault(LastShowedCarSpecialOfferDateTicksKey, 0); }
 		set { SetPrefsLong(LastShowedCarSpecialOfferDateTicksKey, value); }
 	}
 
 	public static int NumRacesStartedSinceLastBoughtCar
 	{
 		// The value is stored as a long, and the cast truncates any value beyond int range.
-		get { return (int)GetPrefsLongOrNull(NumRacesStartedSinceLastBoughtCarKey, 0); }
+		get { return (int)GetPrefsLongOrDefault(NumRacesStartedSinceLastBoughtCarKey, 0); }
 		set { SetPrefsLong(NumRacesStartedSinceLastBoughtCarKey, value); }
 	}
 
 	public static long LastShowedGlobalMultiplayerLeaderboardsDateTicks
 	{
-		get { return GetPrefsLongOrNull(LastShowedGMLeaderboardsDateTicksKey, 0); }
+		get { return GetPrefsLongOrDefault(LastShowedGMLeaderboardsDateTicksKey, 0); }
 		set { SetPrefsLong(LastShowedGMLeaderboardsDateTicksKey, value); }
 	}
 
 	public static long LastUnlockedAnyTrackDateTicks
 	{
-		get { return GetPrefsLongOrNull(LastUnlockedAnyTrackDateTicksKey, 0); }
+		get { return GetPrefsLongOrDefault(LastUnlockedAnyTrackDateTicksKey, 0); }
 		set { SetPrefsLong(LastUnlockedAnyTrackDateTicksKey, value); }
 	}
 
 	public static long LastAutoShowedGetMoreTracksDateTicks
 	{
-		get { return GetPrefsLongOrNull(LastAutoShowedGetMoreTracksDateTicksKey, 0); }
+		get { return GetPrefsLongOrDefault(LastAutoShowedGetMoreTracksDateTicksKey, 0); }
 		set { SetPrefsLong(LastAutoShowedGetMoreTracksDateTicksKey, value); }
 	}
 
@@ -285,9 +285,9 @@ public static class UnityPrefs
 	}
 
 	/// <summary>
-	/// Despite the name it never returns null. A missing or unparseable value yields defaultValue.
+	/// A missing or unparseable value yields defaultValue.
 	/// </summary>
-	static long GetPrefsLongOrNull(string key, long defaultValue)
+	static long GetPrefsLongOrDefault(string key, long defaultValue)
 	{
 		long result;
 		if (PlayerPrefs.HasKey(key))
