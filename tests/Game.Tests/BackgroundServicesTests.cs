@@ -8,7 +8,7 @@ using System.Threading;
 using UnityEngine;
 using Xunit;
 
-/// Background services (J): analytics, error reports, unlock sync, licence check, deep links, push token, threading.
+/// Background services: analytics, error reports, unlock sync, licence check, deep links, push token, threading.
 public class BackgroundServicesTests
 {
 	[Fact]

@@ -7,8 +7,8 @@ using UnityEngine;
 using Xunit;
 using static MenuTests;
 
-/// Smaller jobs: the menu music (A5), an invite code typed in (E11), sharing a leaderboard position (F4) and the
-/// automatic quality optimisation in a race (G15).
+/// Smaller jobs: the menu music, an invite code typed in, sharing a leaderboard position and the
+/// automatic quality optimisation in a race.
 public class MoreJobsTests
 {
 	[Fact]

@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using Xunit;
 
-/// Friends leagues (E) and global multiplayer (F) through the calls their panes make, against the server stand-in.
+/// Friends leagues and global multiplayer through the calls their panes make, against the server stand-in.
 public class MultiplayerTests
 {
 	[Fact]

@@ -4,8 +4,8 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-/// After the race (G9: the results screen's video ad multiplier and feedback request) and before the next one
-/// (H3: a replay download that fails, and its retry).
+/// After the race (the results screen's video ad multiplier and feedback request) and before the next one
+/// (a replay download that fails, and its retry).
 public class PostRaceTests
 {
 	[Fact]

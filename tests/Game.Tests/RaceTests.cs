@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
 
-/// The race scene (jobs G): a race started as the panes start it, on the host's track scene. Physics is inert, so
+/// The race scene: a race started as the panes start it, on the host's track scene. Physics is inert, so
 /// the player's car is moved along the waypoints spline, and it is sent the checkpoint triggers it passes.
 public class RaceTests
 {
@@ -278,7 +278,7 @@ public class RaceTests
 		float playerTime = results.Single(r => r.Driver is PcDriver).RaceResult.TotalRaceTime;
 		// Cars still on the grid made no progress: about 100 s a lap from the start, give or take a fifth.
 		Assert.All(results.Where(r => !(r.Driver is PcDriver)), r => Assert.InRange(r.RaceResult.TotalRaceTime, playerTime + 75f, playerTime + 125f));
-		// The automatic quality settings are kept for the next race (G15).
+		// The automatic quality settings are kept for the next race.
 		Assert.False(string.IsNullOrEmpty(PlayerPrefs.GetString("Optimisations")));
 	}
 

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// Replays (jobs H, G5): recorded in the race, watched as an action replay, saved and raced against.
+/// Replays: recorded in the race, watched as an action replay, saved and raced against.
 public class ReplayTests
 {
 	[Fact]
