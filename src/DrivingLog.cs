@@ -85,7 +85,7 @@ public class DrivingLog : MonoBehaviour
 		var playerDesiredAngleLocal = rotLocalToWorldInverse*playerDesiredAngle;
 
 		// Car-relative velocity: x is sideways, y is vertical, z is along the heading.
-		var floatoryVelocityLocal = rotLocalToWorldInverse*carScript.carRigidbody.velocity;
+		var velocityLocal = rotLocalToWorldInverse*carScript.carRigidbody.velocity;
 
 		float closestWaypointDistSqr;
 		var closestWaypointIndex = lapProgressWatcher.FindClosestWaypointIndexToCurrentPosition(out closestWaypointDistSqr);
@@ -113,9 +113,9 @@ public class DrivingLog : MonoBehaviour
 			NormaliseAngle(nearWaypointDirToFacingRot.eulerAngles.x), // local rotation about X axis (pitch) towards a waypoint +4 waypoints from the nearest waypoint
 			NormaliseAngle(farWaypointDirToFacingRot.eulerAngles.y), // local rotation about Y axis (angle) towards a waypoint +17 waypoints from the nearest waypoint
 			NormaliseAngle(farWaypointDirToFacingRot.eulerAngles.x), // local rotation about X axis (pitch) towards a waypoint +17 waypoints from the nearest waypoint
-			floatoryVelocityLocal.x, // local velocity along X axis
-			floatoryVelocityLocal.y, // local velocity along Y axis
-			floatoryVelocityLocal.z, // local velocity along Z axis
+			velocityLocal.x, // local velocity along X axis
+			velocityLocal.y, // local velocity along Y axis
+			velocityLocal.z, // local velocity along Z axis
 		};
 
 		WriteRow(dataRow);
