@@ -36,6 +36,7 @@ public class RaceTests
 			Assert.True(UnityPrefs.HasCompletedTutorialFlag);
 			race.AssertNoErrors();
 			TestGame.StepUntil(() => lastScene == LevelLoader.MainMenuSceneName, 30f);
+			MenuTests.WaitForMenu();
 		}
 		finally
 		{
@@ -266,6 +267,9 @@ public class RaceTests
 		{
 			race.Results.OnExitToMenusClicked();
 			TestGame.StepUntil(() => lastScene == LevelLoader.MainMenuSceneName, 30f);
+			// The standings are shown once their table is read; ending earlier would leave that read to the next test.
+			var menu = MenuTests.WaitForMenu();
+			MenuTests.StepUntilShown(menu, menu.Panes.Pane_SinglePlayerLeagueTable);
 		}
 		finally
 		{
