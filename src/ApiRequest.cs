@@ -30,7 +30,7 @@ public static class ApiRequest
     {
         {BackendEnvironment.localhost, "https://localhost:44300"},
         {BackendEnvironment.dev, "https://192.168.0.116:44300"},
-        {BackendEnvironment.prod, "https://game-backend.example/"}
+        {BackendEnvironment.prod, "https://game-backend.example"}
     };
 
     private static Dictionary<BackendEnvironment, string> eventLoggerUrlBase = new Dictionary<BackendEnvironment, string>

@@ -29,12 +29,14 @@ public class GlobalMultiplayerRestartLevelConfirmationPrompt : MenuPaneBase {
         // The disabled button also marks the restart as in progress, which blocks closing through
         // CanExitNow.
         ConfirmButton.interactable = false;
-        // Only a success callback is passed; the button is enabled again only after the restart
-        // finishes.
+        // The button is enabled again once the restart finishes or fails.
         BackgroundWorker.Instance.ExecuteBackgroundTask(() => GameDb.Instance.RestartCurrentGlobalMultiplayerLevel(), () => {
             ConfirmButton.interactable = true;
             MenuManager.CloseModalOverlay();
             MenuManager.ShowPane(MenuManager.Panes.Pane_GlobalMultiplayerLevelStarting);
+        }, e => {
+            Debug.LogException(e);
+            ConfirmButton.interactable = true;
         });
     }
 
